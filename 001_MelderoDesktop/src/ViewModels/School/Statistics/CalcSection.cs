@@ -1,0 +1,5 @@
+namespace Meldero.Desktop.ViewModels.School.Statistics;
+/// <summary>
+/// Three sections only, and default(CalcSection) is OneVar.
+/// </summary>
+public enum CalcSection { OneVar, TwoVar, Regression }

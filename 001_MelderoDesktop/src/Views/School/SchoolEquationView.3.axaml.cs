@@ -1,0 +1,6 @@
+using Avalonia.Controls;
+
+namespace Meldero.Desktop.Views.School {
+    public partial class SchoolEquationView : UserControl {
+    }
+}

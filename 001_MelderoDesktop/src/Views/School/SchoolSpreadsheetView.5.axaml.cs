@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Meldero.Desktop.Views.School;
+
+public partial class SchoolSpreadsheetView : UserControl
+{
+}

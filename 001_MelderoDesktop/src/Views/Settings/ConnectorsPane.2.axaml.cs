@@ -1,0 +1,34 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+
+namespace Meldero.Desktop.Views.Settings;
+
+public partial class ConnectorsPane : UserControl
+{
+    private static void InitializeComponent2(ConnectorsPane pane)
+    {
+        // When populateAction is set it builds the pane instead; the return stops
+        // PopulateVisualTree running too.
+        if (populateAction != null)
+        {
+            populateAction(pane);
+            return;
+        }
+        PopulateVisualTree(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), pane);
+    }
+
+    private class ConnectorsPaneBuilder
+    {
+        public static object BuildRoot(IServiceProvider serviceProvider)
+        {
+            var root = new StackPanel();
+            root.BeginInit();
+            // Template priority lets a later local value override this spacing.
+            root.SetValue(StackPanel.SpacingProperty, 10d, BindingPriority.Template);
+            root.EndInit();
+            return root;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Meldero.Engine.Leibniz.Ir;
+
+namespace Meldero.Engine.Leibniz;
+
+public sealed class ConnectorRequiredException : Exception
+{
+    /// <summary>
+    /// The request describing the connector call that must be answered before evaluation can
+    /// continue.
+    /// </summary>
+    public ConnectorRequest Request { get; }
+}
