@@ -259,7 +259,7 @@ public abstract class LlmProviderBase : ILlmProvider, IConnector
         string model = args[0].AsText();
         string prompt = args[1].AsText();
         // The prompt is sent as a single user message with no system message or history.
-        return new LlmRequest(model, Messages: [new LlmMessage(LlmRole.User, prompt)]);
+        return new LlmRequest(model, messages: [new LlmMessage(LlmRole.User, prompt)]);
     }
 
     /// <summary>Parses JSON text into a JObject.</summary>
