@@ -61,7 +61,7 @@ internal sealed class ChecksumValidator : IChecksumValidator
     /// Throws FormatException on a missing colon or wrong length and NotSupportedException on an
     /// unknown or weak algorithm; the hex characters themselves are not checked.
     /// </summary>
-    public (ChecksumAlgorithm Algorithm, string HashHex) Parse(string checksumString)
+    public (ChecksumAlgorithm Algorithm, string Hex) Parse(string checksumString)
     {
         // The first colon splits the string, so any later colons end up in the hash part and fail
         // the length check.
