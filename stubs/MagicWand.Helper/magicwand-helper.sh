@@ -37,8 +37,9 @@ else
 fi
 
 exe=$(val executablePath)
+args=$(val restartArgs)
 if [ "$(val restartAfterUpdate)" = true ] && [ -n "$exe" ]; then
     # restartArgs is split on spaces on purpose.
-    nohup "$exe" $(val restartArgs) >/dev/null 2>&1 &
+    nohup "$exe" $args >/dev/null 2>&1 &
 fi
 rm -f "$cfg"
