@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Meldero.Engine.Leibniz.Ast;
-using Meldero.Engine.Leibniz.Formula.Diagnostics;
 using Meldero.Engine.Leibniz.Numeric;
 
 namespace Meldero.Engine.Leibniz;

@@ -1,7 +1,4 @@
 using System.Numerics;
-using Meldero.Engine.Leibniz.Ast;
-using Meldero.Engine.Leibniz.Formula.Diagnostics;
-using Meldero.Engine.Leibniz.Formula.Expressions;
 using Meldero.Engine.Leibniz.Ir;
 
 namespace Meldero.Engine.Leibniz;

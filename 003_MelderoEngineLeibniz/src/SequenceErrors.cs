@@ -1,5 +1,4 @@
 using Meldero.Engine.Leibniz.Ir;
-using Meldero.Engine.Leibniz.Library;
 
 namespace Meldero.Engine.Leibniz;
 

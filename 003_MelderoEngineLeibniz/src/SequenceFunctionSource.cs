@@ -1,5 +1,4 @@
 using Meldero.Engine.Leibniz.Ir;
-using Meldero.Engine.Leibniz.Library;
 using Meldero.Engine.Leibniz.Units;
 
 namespace Meldero.Engine.Leibniz;

@@ -75,7 +75,7 @@ public sealed class BaseNFunctionRegistry : IFunctionRegistry
             result = EngineResult<Value>.Fail(new EngineError(
                 Code: "E7001-DIMENSION-MISMATCH",
                 Severity: ErrorSeverity.Error,
-                Context: new Dictionary<string, object?>
+                Slots: new Dictionary<string, object>
                 {
                     ["detail"] = $"{name} takes {desc.MinArity}..{desc.MaxArity} args, got {args.Count}",
                 },
@@ -100,7 +100,7 @@ public sealed class BaseNFunctionRegistry : IFunctionRegistry
         if (_entries.ContainsKey(name))
             throw new InvalidOperationException($"BaseN function '{name}' is already registered.");
         _entries[name] = new BaseNFunctionEntry(
-            new FunctionDescriptor(name, minArity, maxArity, category, RequiresConnectors: false),
+            new FunctionDescriptor(name, minArity, maxArity, category),
             body);
     }
 

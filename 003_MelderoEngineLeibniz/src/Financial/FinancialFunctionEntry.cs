@@ -1,4 +1,3 @@
-using Meldero.Core.Abstractions.Descriptors;
 
 namespace Meldero.Engine.Leibniz.Financial;
 

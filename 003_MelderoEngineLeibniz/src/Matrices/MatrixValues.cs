@@ -1,4 +1,3 @@
-using Meldero.Engine.Leibniz.Algebra;
 using Meldero.Engine.Leibniz.Numeric;
 using MathNet.Numerics.LinearAlgebra;
 

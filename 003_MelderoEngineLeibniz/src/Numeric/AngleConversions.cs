@@ -1,5 +1,3 @@
-using Meldero.Engine.Leibniz.Core;
-using Meldero.Engine.Leibniz.Orchestration;
 
 namespace Meldero.Engine.Leibniz.Numeric;
 

@@ -1,6 +1,4 @@
 using System.Numerics;
-using Meldero.Engine.Leibniz.Core;
-using Meldero.Engine.Leibniz.Orchestration;
 
 namespace Meldero.Engine.Leibniz.Numeric;
 

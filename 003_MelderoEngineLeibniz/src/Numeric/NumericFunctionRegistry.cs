@@ -91,7 +91,7 @@ public sealed class NumericFunctionRegistry : IFunctionRegistry
             throw new InvalidOperationException($"Numeric function '{name}' is already registered.");
         }
         _entries[name] = new NumericFunctionEntry(
-            new FunctionDescriptor(name, minArity, maxArity, category, IsCompendiumStub: false), body);
+            new FunctionDescriptor(name, minArity, maxArity, category), body);
     }
 
     /// <summary>

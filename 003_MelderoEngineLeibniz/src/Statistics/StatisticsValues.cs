@@ -1,6 +1,4 @@
 using System.Numerics;
-using ExprNumber = Meldero.Engine.Leibniz.Numeric.ExprNumber;
-using ExprRational = Meldero.Engine.Leibniz.Numeric.ExprRational;
 using NumericCore = Meldero.Engine.Leibniz.Numeric;
 using NumericValues = Meldero.Engine.Leibniz.Numeric.NumericValues;
 

@@ -29,11 +29,11 @@ public static class ConstantsCatalog
                 Name: (string)entry["name"]!,
                 Alias: null,
                 Symbol: (string)entry["symbol"]!,
-                Value: (string)entry["value"]!,
-                Unit: (string)entry["unit"]!,
-                Uncertainty: (string)entry["uncertainty"]!,
-                Mathematical: false,
-                What: (string)entry["what"]!);
+                ValueText: (string)entry["value"]!,
+                UnitExpression: (string)entry["unit"]!,
+                UncertaintyText: (string)entry["uncertainty"]!,
+                IsMathematical: false,
+                Description: (string)entry["what"]!);
             Register(all, byName, constant);
         }
         // Physical entries are registered first, so All holds them at indices 0 to PhysicalCount -
@@ -48,11 +48,11 @@ public static class ConstantsCatalog
                 Name: (string)entry["name"]!,
                 Alias: string.IsNullOrEmpty(alias) ? null : alias,
                 Symbol: (string)entry["symbol"]!,
-                Value: (string)entry["value"]!,
-                Unit: string.Empty,
-                Uncertainty: "0",
-                Mathematical: true,
-                What: (string)entry["symbol"]!);
+                ValueText: (string)entry["value"]!,
+                UnitExpression: string.Empty,
+                UncertaintyText: "0",
+                IsMathematical: true,
+                Description: (string)entry["symbol"]!);
             Register(all, byName, constant);
         }
         // Derived from the running total: with 20 physical and 25 total entries this is 5.

@@ -52,7 +52,7 @@ internal static class UnitCatalog
                     hasBaseToken = true;
                 }
 
-                UnitDomain domain = isBase ? UnitDomain.Base : UnitDomain.User;
+                UnitDomain domain = isBase ? UnitDomain.Base : UnitDomain.Derived;
                 UnitCatalogEntry entry = new(symbol, name, baseSymbol, factor, isBase, domain, flags, offset);
                 entries.Add(entry);
                 categoryEntries.Add(entry);
