@@ -47,7 +47,7 @@ internal static class NumericEquationSolver
             if (fR == 0.0) { AddRoot(roots, pR, fR, 0, pR, pR); }
             else if (double.IsFinite(fL) && double.IsFinite(fR) && Math.Sign(fL) != Math.Sign(fR))
             {
-                var r = RootFinding.Brent(f, pL, pR, tol: 1e-9, eps: 1e-12, maxIter: 1000, ct);
+                var r = RootFinding.Brent(f, pL, pR, rtol: 1e-9, atol: 1e-12, maxIter: 1000, ct);
                 // A bracket that does not converge is left out without any message, so it never
                 // appears as a root.
                 if (r.Converged) AddRoot(roots, r.Root, f(r.Root), r.Iterations, pL, pR);
@@ -74,7 +74,7 @@ internal static class NumericEquationSolver
             ? (i, xx, ffx) => trace.Add(new NewtonIterationStep(i, (decimal)xx, (decimal)ffx))
             : null;
 
-        var res = RootFinding.Newton(f, x, tol: 1e-9, eps: 1e-12, maxIter: 1000, traceAction, ct);
+        var res = RootFinding.Newton(f, x, rtol: 1e-9, atol: 1e-12, maxIter: 1000, traceAction, ct);
         if (!res.Converged)
             return EngineResult<NumericSolution>.Fail(EquationErrors.Convergence(Surface, res.Iterations));
         var residual = (decimal)f(res.Root);

@@ -127,7 +127,7 @@ internal static class SignChart
     {
         // ≥ / ≤ keep their zeros; > / < drop them. Only zeros are reconsidered:
         // an isolated discontinuity never satisfies anything.
-        bool IncludesPoint(int n) => critical[n].Kind == CriticalKind.Zero && !strict;
+        bool IncludesPoint(int n) => critical[n].Kind == CriticalPointKind.Root && !strict;
 
         var n = critical.Count;
         var intervals = new System.Collections.Generic.List<SolutionInterval>();
@@ -173,7 +173,7 @@ internal static class SignChart
         {
             for (var i = 0; i < n; i++)
             {
-                if (critical[i].Kind != CriticalKind.Zero) continue;
+                if (critical[i].Kind != CriticalPointKind.Root) continue;
                 // The zero is added only when both neighbouring gaps fail; if either satisfies,
                 // the loop above already ended a run there as a closed bound.
                 var inNeither = !satisfies[i] && !satisfies[i + 1];
