@@ -13,12 +13,6 @@ public enum ComparisonOp
     NotEqual
 }
 
-public enum SamplerKind
-{
-    WeightedCategorical,
-    Urn
-}
-
 public enum SampleStatistic
 {
     SampleProportion,

@@ -141,7 +141,7 @@ public static class SimulationEngine
             var replicationSeed = MixSeed(spec.Seed, replication);
 
             ExperimentSpec subSpec;
-            if (spec.Statistic == SampleStatistic.ProportionOfEvent)
+            if (spec.Statistic == SampleStatistic.SampleProportion)
             {
                 // A proportion statistic counts event successes, so the sub-experiment's own Event
                 // is replaced by ProportionEvent. For a mean statistic the event is cleared so
@@ -155,17 +155,13 @@ public static class SimulationEngine
 
             var options = new RunOptions(
                 Trials: spec.SampleSize,
-                Seed: replicationSeed,
-                AbsToleranceOverride: null,
-                ConsecutiveStableTrialsOverride: 50,
-                RelToleranceOverride: null,
-                MinTrials: 0);
+                Seed: replicationSeed);
 
             var run = new SimulationRun(subSpec, options, predicate: null, predicateVars: null);
             run.Advance(spec.SampleSize, ct);
 
             decimal replicationMean;
-            if (spec.Statistic == SampleStatistic.ProportionOfEvent)
+            if (spec.Statistic == SampleStatistic.SampleProportion)
             {
                 // SampleSize is at least 1 after validation, so this cannot divide by zero. For
                 // example, 37 successes in 100 trials gives 0.37.
@@ -219,7 +215,7 @@ public static class SimulationEngine
             return SimulationErrors.Of(SimulationErrors.DrawsNonPositive, ("count", spec.DrawsPerTrial));
         }
 
-        if (spec.Kind == ExperimentKind.CategoryWeights)
+        if (spec.Kind == SamplerKind.WeightedCategorical)
         {
             if (spec.Categories is null || spec.Categories.Count == 0)
             {
@@ -301,7 +297,7 @@ public static class SimulationEngine
         // The null-forgiving access relies on ValidateExperiment having already rejected null or
         // empty collections for the matching kind. Labels match by ordinal, so the comparison is
         // case-sensitive.
-        var found = spec.Kind == ExperimentKind.CategoryWeights
+        var found = spec.Kind == SamplerKind.WeightedCategorical
             ? spec.Categories!.Any(c => string.Equals(c.Label, target, StringComparison.Ordinal))
             : spec.UrnItems!.Any(u => string.Equals(u.Label, target, StringComparison.Ordinal));
 
@@ -384,7 +380,7 @@ public static class SimulationEngine
                 ("count", spec.Replications), ("max", 1_000_000));
         }
 
-        if (spec.Statistic == SampleStatistic.ProportionOfEvent)
+        if (spec.Statistic == SampleStatistic.SampleProportion)
         {
             if (spec.ProportionEvent is null)
             {

@@ -44,7 +44,7 @@ public sealed class SimulationRun
         _drawsPerTrial = spec.DrawsPerTrial;
         // Sequences always draw with replacement from weighted categories, whatever
         // WithReplacement says.
-        _withReplacement = spec.Kind == DrawMechanism.Sequences || spec.WithReplacement;
+        _withReplacement = spec.Kind == SamplerKind.WeightedCategorical || spec.WithReplacement;
         // Tuple mode tallies ordered label sequences instead of scalar scores. It needs more than
         // one draw, because a single draw falls back to scoring its value.
         _tupleMode = spec.Derived == DerivedQuantity.RawTuple && spec.DrawsPerTrial > 1;
@@ -57,7 +57,7 @@ public sealed class SimulationRun
         _predicateVars = predicateVars;
         _hasEvent = spec.Event is not null || predicate is not null;
 
-        if (spec.Kind == DrawMechanism.Sequences)
+        if (spec.Kind == SamplerKind.WeightedCategorical)
         {
             var n = spec.Categories.Count;
             _values = new decimal[n];

@@ -10,7 +10,7 @@ internal static class TheoryEngine
         var d = spec.DrawsPerTrial;
         // A spinner is always sampled with replacement, whatever the spec's WithReplacement flag
         // says.
-        var withReplacement = spec.Kind == DeviceKind.Spinner || spec.WithReplacement;
+        var withReplacement = spec.Kind == SamplerKind.WeightedCategorical || spec.WithReplacement;
 
         // Reason recorded only for the FIRST failure (drives the unavailability caption when both fail).
         var mainPmf = DerivedPmf(spec.Derived, spec.TargetLabel, device, d, withReplacement, out var mainReason);
@@ -237,7 +237,7 @@ internal static class TheoryEngine
     {
         var items = new List<(string Label, decimal Value, BigInteger Weight)>();
         BigInteger grand;
-        if (spec.Kind == DeviceKind.Spinner)
+        if (spec.Kind == SamplerKind.WeightedCategorical)
         {
             var maxPlaces = 0;
             foreach (var c in spec.Categories)
