@@ -1,4 +1,5 @@
 using Meldero.Engine.Leibniz.Cas.Ir;
+using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 
 namespace Meldero.Engine.Leibniz.Cas;

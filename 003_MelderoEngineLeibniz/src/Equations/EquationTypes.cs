@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Meldero.Engine.Connectors.Errors;
+using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 
 namespace Meldero.Engine.Leibniz.Equations;

@@ -1,3 +1,4 @@
+using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 
 namespace Meldero.Engine.Leibniz.Cas.Ir;
