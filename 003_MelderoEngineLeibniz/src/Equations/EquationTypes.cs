@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Meldero.Engine.Connectors.Errors;
 using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 
