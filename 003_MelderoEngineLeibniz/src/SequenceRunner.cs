@@ -224,9 +224,9 @@ public sealed class SequenceRunner : ISequenceRunner
 
         var items = naturalBag.AsBag;
 
-        // Both checks are needed: an Integer or BigInteger kind that still fails TryToInteger
+        // Both checks are needed: a Decimal or BigInteger kind that still fails TryToInteger
         // falls through to the integer fault below rather than to the Text or generic branch.
-        if (index.Kind is ValueKind.Integer or ValueKind.BigInteger
+        if (index.Kind is ValueKind.Decimal or ValueKind.BigInteger
             && NumericValues.TryToInteger(index, out var position))
         {
             // Positions are 1-based: for a 3-element bag only 1 to 3 are accepted, and X(0) or
@@ -251,7 +251,7 @@ public sealed class SequenceRunner : ISequenceRunner
             return Value.Bag(replaced, provenance);
         }
 
-        if (index.Kind is ValueKind.Integer or ValueKind.BigInteger)
+        if (index.Kind is ValueKind.Decimal or ValueKind.BigInteger)
         {
             throw new RunFaultException(RunnerErrors.Domain(targetName, "a positional bag-element index must be an integer"));
         }

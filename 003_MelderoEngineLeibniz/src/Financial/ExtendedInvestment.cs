@@ -502,10 +502,10 @@ internal static class ExtendedInvestment
                     return XnpvAt(rate, values, yearFractions);
                 },
                 guess,
-                lowerBound: -0.999,
-                upperBound: 1_000_000.0,
+                lo: -0.999,
+                hi: 1_000_000.0,
                 tolerance: XirrTolerance,
-                amountScale: amountScale,
+                residualScale: amountScale,
                 maxIterations: XirrMaxIterations,
                 out var rate)
             || !double.IsFinite(rate))

@@ -40,7 +40,7 @@ internal static class Tax
                 return amountValue;
             if (!taxValue.IsSuccess)
                 return taxValue;
-            return EngineResult<Value>.Ok(FinancialValues.ResultBag(new DimensionBag<Value>(amountValue.Value, taxValue.Value)));
+            return EngineResult<Value>.Ok(FinancialValues.ResultBag([amountValue.Value, taxValue.Value]));
         }
         return FinancialValues.Scalar(amount * (1d + rate / 100d), "add_tax");
     }

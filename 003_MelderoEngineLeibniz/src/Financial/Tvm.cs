@@ -232,7 +232,7 @@ internal static class Tvm
         if (!first.IsSuccess) return first;
         if (!second.IsSuccess) return second;
         if (!third.IsSuccess) return third;
-        return EngineResult<Value>.Ok(FinancialValues.ResultBag(new DimensionBag<Value>(first.Value, second.Value, third.Value)));
+        return EngineResult<Value>.Ok(FinancialValues.ResultBag([first.Value, second.Value, third.Value]));
     }
 
     /// <summary>

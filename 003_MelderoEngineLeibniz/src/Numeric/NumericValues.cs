@@ -19,7 +19,7 @@ internal static class NumericValues
     private static readonly System.Numerics.BigInteger DecimalMinInteger =
         new(decimal.MinValue);
 
-    public static bool IsRealScalar(Value v) =>
+    public static bool IsRealScalar(this Value v) =>
         v.Kind is ValueKind.Decimal or ValueKind.BigInteger or ValueKind.Rational;
 
     public static bool IsNumericScalar(Value v) => IsRealScalar(v) || v.Kind == ValueKind.Complex;
@@ -60,7 +60,7 @@ internal static class NumericValues
         }
     }
 
-    public static double ToDouble(Value v) => v.Kind switch
+    public static double ToDouble(this Value v) => v.Kind switch
     {
         ValueKind.Decimal => (double)v.AsDecimal,
         ValueKind.BigInteger => (double)v.AsBigInteger,
@@ -68,7 +68,7 @@ internal static class NumericValues
         _ => throw new InvalidOperationException($"Value of kind {v.Kind} is not a real scalar."),
     };
 
-    public static bool TryToInteger(Value v, out System.Numerics.BigInteger result)
+    public static bool TryToInteger(this Value v, out System.Numerics.BigInteger result)
     {
         switch (v.Kind)
         {

@@ -1,6 +1,7 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Globalization;
+using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 using Newtonsoft.Json.Linq;
 
@@ -65,7 +66,7 @@ internal static class UnitCatalog
             if (!hasBaseToken)
             {
                 UnitCatalogEntry baseEntry = new(
-                    baseSymbol, name, baseSymbol, 1m, isBase: true, domain: UnitDomain.Base, flags: UnitTokenFlag.None);
+                    baseSymbol, name, baseSymbol, 1m, IsBase: true, Domain: UnitDomain.Base, Flag: UnitTokenFlag.None, AffineOffset: null);
                 categoryEntries.Add(baseEntry);
                 AddBySymbol(baseEntry, bySymbol);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Globalization;
+using System.Numerics;
 using Meldero.Build;
 using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Units.Parser;
