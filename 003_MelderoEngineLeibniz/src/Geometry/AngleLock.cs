@@ -55,11 +55,11 @@ public sealed class AngleLock : IGeoConstraint
         {
             return null;
         }
-        if (arm1.Validity != GeoValidity.Valid || arm1.Figure is null)
+        if (arm1.Validity != GeoValidity.Defined || arm1.Figure is null)
         {
             return null;
         }
-        if (vertex.Validity != GeoValidity.Valid || vertex.Figure is null)
+        if (vertex.Validity != GeoValidity.Defined || vertex.Figure is null)
         {
             return null;
         }

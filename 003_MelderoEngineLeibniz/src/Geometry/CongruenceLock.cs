@@ -57,15 +57,15 @@ public sealed class CongruenceLock : IGeoConstraint
         {
             return null;
         }
-        if (refAnchor.Validity != GeoValidity.Valid || refAnchor.Figure is null)
+        if (refAnchor.Validity != GeoValidity.Defined || refAnchor.Figure is null)
         {
             return null;
         }
-        if (refMovable.Validity != GeoValidity.Valid || refMovable.Figure is null)
+        if (refMovable.Validity != GeoValidity.Defined || refMovable.Figure is null)
         {
             return null;
         }
-        if (anchor.Validity != GeoValidity.Valid || anchor.Figure is null)
+        if (anchor.Validity != GeoValidity.Defined || anchor.Figure is null)
         {
             return null;
         }

@@ -51,7 +51,7 @@ public sealed class DistanceLock : IGeoConstraint
         {
             return null;
         }
-        if (anchor.Validity != GeoValidity.Valid || anchor.Figure is null)
+        if (anchor.Validity != GeoValidity.Defined || anchor.Figure is null)
         {
             return null;
         }

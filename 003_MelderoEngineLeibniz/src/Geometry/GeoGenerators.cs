@@ -214,7 +214,7 @@ internal static class GeoGenerators
                 decimal radiusScale2 = GeoTolerance.Magnitude(new GeoVec2[] { center3, start, end });
                 if (tol.Sign(radius22, radiusScale2) != 0)
                 {
-                    return GeoEval.Ok(GeoFigure.Arc(center3, radius22, start, end, counterclockwise: true));
+                    return GeoEval.Ok(GeoFigure.Arc(center3, radius22, start, end, ccw: true));
                 }
                 return GeoEval.Degenerate;
             }
@@ -231,7 +231,7 @@ internal static class GeoGenerators
                 // the circle.
                 GeoVec2 mid = GeoOps.Midpoint(origin, through);
                 decimal radius3 = mid.DistanceTo(origin);
-                return GeoEval.Ok(GeoFigure.Arc(mid, radius3, origin, through, counterclockwise: true));
+                return GeoEval.Ok(GeoFigure.Arc(mid, radius3, origin, through, ccw: true));
             }
             case GeoGenerator.PerpendicularLine:
             {

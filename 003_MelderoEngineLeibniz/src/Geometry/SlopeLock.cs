@@ -49,7 +49,7 @@ public sealed class SlopeLock : IGeoConstraint
         {
             return null;
         }
-        if (anchor.Validity != GeoValidity.Valid || anchor.Figure is null)
+        if (anchor.Validity != GeoValidity.Defined || anchor.Figure is null)
         {
             return null;
         }

@@ -100,7 +100,7 @@ internal static class IntervalAlgebra
         if (runOpen)
         {
             // The run reaches the final +∞ gap piece, so it is unbounded above.
-            result.Add(new SolutionInterval(runLo, null, runLoOpen, hiOpen: true));
+            result.Add(new SolutionInterval(runLo, null, runLoOpen, HiOpen: true));
         }
 
         return Finalise(result, left.Operator, approximate);

@@ -1,8 +1,8 @@
 namespace Meldero.Engine.Leibniz.NumericalMethods;
 public sealed record NumericalMethodsFunctionEntry(
     FunctionDescriptor Descriptor,
-    NumericalMethodsFunction Body,
-    NumericalMethodsCancellableFunction CancellableBody,
+    NumericalMethodsFunction Body = null,
+    NumericalMethodsCancellableFunction CancellableBody = null,
     NumericalMethodsCallableFunction CallableBody = null)
 {
     /// <summary>

@@ -462,7 +462,7 @@ internal static class Distributions
       var dist = new Binomial(p, n);
       // The binomial support is [0, n], so the scan is bounded exactly.
       int q = DiscreteQuantile(prob, 0, n, k => dist.CumulativeDistribution(k));
-      return EngineResult<Value>.Ok(Value.Decimal(q, decimalPlaces: null));
+      return EngineResult<Value>.Ok(Value.Decimal(q));
     }
 
     private static EngineResult<Value> PoisMass(IReadOnlyList<Value> a, string name)
@@ -505,7 +505,7 @@ internal static class Distributions
       // the CDF at that cap, DiscreteQuantile returns the cap itself.
       int hi = (int)Math.Ceiling(lambda + (10.0 * Math.Sqrt(lambda)) + 10);
       int q = DiscreteQuantile(prob, 0, hi, k => dist.CumulativeDistribution(k));
-      return EngineResult<Value>.Ok(Value.Decimal(q, decimalPlaces: null));
+      return EngineResult<Value>.Ok(Value.Decimal(q));
     }
 
     private static EngineResult<Value> GeomMass(IReadOnlyList<Value> a, string name)
@@ -551,7 +551,7 @@ internal static class Distributions
       int hi = Math.Max(10, (int)Math.Ceiling(Math.Log(1 - Math.Min(prob, 1 - 1e-15)) / Math.Log(1 - p)) + 5);
       // The scan starts at 1 to match that support.
       int q = DiscreteQuantile(prob, 1, hi, k => dist.CumulativeDistribution(k));
-      return EngineResult<Value>.Ok(Value.Decimal(q, decimalPlaces: null));
+      return EngineResult<Value>.Ok(Value.Decimal(q));
     }
 
     private static EngineResult<Value> HyperMass(IReadOnlyList<Value> a, string name)
@@ -606,7 +606,7 @@ internal static class Distributions
       int lo = Math.Max(0, draws + success - pop);
       int hi = Math.Min(draws, success);
       int q = DiscreteQuantile(prob, lo, hi, k => dist.CumulativeDistribution(k));
-      return EngineResult<Value>.Ok(Value.Decimal(q, decimalPlaces: null));
+      return EngineResult<Value>.Ok(Value.Decimal(q));
     }
 
     // ---------- Sampling ----------
@@ -669,13 +669,13 @@ internal static class Distributions
         if (count == 1) {
           // Discrete draws are returned as integer decimals with no fixed decimal places, matching
           // the quantile results.
-          return EngineResult<Value>.Ok(Value.Decimal(drawOne(p), decimalPlaces: null));
+          return EngineResult<Value>.Ok(Value.Decimal(drawOne(p)));
         }
         var items = new List<Value>(count);
         for (int i = 0; i < count; i++) {
-          items.Add(Value.Decimal(drawOne(p), decimalPlaces: null));
+          items.Add(Value.Decimal(drawOne(p)));
         }
-        return EngineResult<Value>.Ok(Value.Bag(items, decimalPlaces: null));
+        return EngineResult<Value>.Ok(Value.Bag(items));
       } catch (ArgumentException) {
         return EngineResult<Value>.Fail(StatisticsErrors.Domain(name, "invalid distribution parameter"));
       }

@@ -456,7 +456,7 @@ internal static class Regression
         {
             if (e.Kind == ValueKind.Decimal)
             {
-                all.Add(e.AsDecimal);
+                all.Add((double)e.AsDecimal);
             }
             else if (e.Kind == ValueKind.Text)
             {
