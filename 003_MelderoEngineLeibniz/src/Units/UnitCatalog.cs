@@ -1,6 +1,7 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Globalization;
+using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 using Newtonsoft.Json.Linq;
 

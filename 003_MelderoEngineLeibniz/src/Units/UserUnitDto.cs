@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Globalization;
 using Meldero.Build;
+using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Units.Parser;
 using Newtonsoft.Json;
