@@ -5,7 +5,7 @@ namespace Meldero.Engine.Leibniz;
 public sealed class ConnectorRequiredException : Exception
 {
     public ConnectorRequiredException(ConnectorRequest request)
-        : base($"connector '{request.ConnectorName}' must answer {request.Function}")
+        : base($"connector '{request.ConnectorName}' must answer '{request.Function}'")
     {
         Request = request;
     }
