@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Globalization;
+using System.Numerics;
 using Meldero.Build;
 using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
