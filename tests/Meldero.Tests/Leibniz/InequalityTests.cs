@@ -35,4 +35,14 @@ public class InequalityTests
         Assert.Equal(1.41421356237309504880m, iv.Hi!.Decimal, 18);
         Assert.Equal(-1.41421356237309504880m, iv.Lo!.Decimal, 18);
     }
+
+    [Fact]
+    public void NumericSweepIsCutToTheRange()
+    {
+        var r = InequalitySolver.SolveNumericInRange(Math.Sin, 1m, 6m, InequalityOperator.Gt);
+
+        var iv = Assert.Single(r.Value.Intervals);
+        Assert.Equal((1m, false), (iv.Lo!.Decimal, iv.LoOpen));
+        Assert.Equal((decimal)Math.PI, iv.Hi!.Decimal, 9);
+    }
 }
