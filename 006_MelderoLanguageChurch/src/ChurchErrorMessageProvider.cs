@@ -92,10 +92,10 @@ public sealed class ChurchErrorMessageProvider
             // dictionary.
             var slots = diagnostic.Slots.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             var engineError = new EngineError(
-                code: diagnostic.Code,
-                severity: ErrorSeverity.Error,
-                templateSlots: slots,
-                domainPrefix: "church");
+                Code: diagnostic.Code,
+                Severity: ErrorSeverity.Error,
+                Slots: slots,
+                Source: "church");
             return _engineFallback.Get(engineError, culture);
         }
 

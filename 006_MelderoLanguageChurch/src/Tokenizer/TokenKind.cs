@@ -1,0 +1,36 @@
+namespace Meldero.Language.Church.Tokenizer;
+
+/// <summary>Kinds of <see cref="Token"/> the <see cref="Lexer"/> produces.</summary>
+public enum TokenKind
+{
+    Number,
+    Money,
+    Quantity,
+    Duration,
+    Time,
+    Text,
+    Bool,
+    Identifier,
+    Keyword,
+    LParen,
+    RParen,
+    LBracket,
+    RBracket,
+    Comma,
+    Dot,
+    Arrow,
+    Equals,
+    NotEquals,
+    LessThan,
+    GreaterThan,
+    LessOrEqual,
+    GreaterOrEqual,
+    Plus,
+    Minus,
+    Star,
+    Slash,
+    Caret,
+    Comment,
+    Newline,
+    Eof,
+}
