@@ -107,7 +107,7 @@ public sealed class IrRaiser
         BagLiteral bag => new BagExpr { Elements = Exprs(bag.Elements) },
         VariableReference v => new IdentifierExpr { Name = v.Name },
         Meldero.Engine.Leibniz.Ir.PhraseBinding p => new IdentifierExpr { Name = p.BoundIdentifier },
-        AnsReference a => new AnsExpr { IsCurrent = a.IsCurrent, Index = a.Index },
+        AnsReference a => new AnsExpr { IsCurrent = a.IsCurrent, Index = a.Index ?? 0 },
         BinaryOperator b => new BinaryExpr { Op = b.Op, Left = RaiseExpr(b.Left), Right = RaiseExpr(b.Right) },
         UnaryOperator u => new UnaryExpr { Op = u.Op, Operand = RaiseExpr(u.Operand) },
         AsConversion a => new AsExpr { Operand = RaiseExpr(a.Operand), Target = a.Target, TargetKind = a.TargetKind },
