@@ -1,0 +1,74 @@
+using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Financial;
+using Meldero.Engine.Leibniz.Numeric;
+using Xunit;
+
+namespace Meldero.Tests.Leibniz;
+
+public class BuiltInFunctionTests
+{
+    private static readonly FunctionDispatcher Dispatcher = new();
+
+    private static Value Call(string name, params Value[] args)
+    {
+        Assert.True(Dispatcher.TryInvoke(name, args, NumericEvalOptions.Default, default, out var result));
+        Assert.True(result.IsSuccess, result.Error?.Code);
+        return result.Value;
+    }
+
+    private static Value N(decimal v) => Value.Decimal(v);
+
+    private static Value Bag(params decimal[] items) => Value.Bag(items.Select(i => Value.Decimal(i)).ToArray());
+
+    private static double D(Value v) => v.Kind switch
+    {
+        ValueKind.BigInteger => (double)v.AsBigInteger,
+        ValueKind.Rational => (double)v.AsRational,
+        _ => (double)v.AsDecimal,
+    };
+
+    [Fact]
+    public void Numeric_sqrt_and_sin_in_degrees()
+    {
+        Assert.Equal(4d, D(Call("sqrt", N(16))));
+        Assert.Equal(0.5, D(Call("sin", N(30))), 12);
+    }
+
+    [Fact]
+    public void Statistics_mean_and_linear_regression()
+    {
+        Assert.Equal(2.5, D(Call("mean", Bag(1, 2, 3, 4))), 12);
+        var fit = Call("reg_lin_ab", Bag(1, 2, 3), Bag(3, 5, 7)).AsBag;
+        Assert.Equal(2d, D(fit[0]), 9);
+        Assert.Equal(1d, D(fit[1]), 9);
+    }
+
+    [Fact]
+    public void BaseN_to_bin_and_bit_and()
+    {
+        Assert.Equal("1010", Call("to_bin", N(10)).AsText);
+        Assert.Equal(8m, Call("bit_and", N(12), N(10)).AsDecimal);
+    }
+
+    [Fact]
+    public void DateBagText_median_and_iso_date()
+    {
+        Assert.Equal(3m, Call("bag_median", Bag(9, 1, 4, 2)).AsDecimal);
+        var date = Value.Date(new DateTimeOffset(2024, 2, 29, 10, 0, 0, TimeSpan.Zero));
+        Assert.Equal("2024-02-29", Call("date_iso", date).AsText);
+    }
+
+    [Fact]
+    public void Financial_payment_npv_irr_and_schedule()
+    {
+        Assert.Equal(-88.85, D(Call("tvm_pmt", N(12), N(12), N(1000), N(0))), 2);
+        var flows = Value.Bag([Bag(500, 1), Bag(700, 1)]);
+        Assert.Equal(33.057851, D(Call("npv", N(10), N(-1000), flows)), 5);
+        Assert.Equal(12.3212, D(Call("irr", N(-1000), flows)), 3);
+
+        Assert.True(AmortizationSchedule.TryBuild(1000m, 12m, -100m, 2, 12m, 12m, false, out var rows, out _));
+        Assert.Equal(910m, Math.Round(rows[0].Balance, 6));
+        Assert.Equal(-10m, Math.Round(rows[0].Interest, 6));
+        Assert.Equal(-90m, Math.Round(rows[0].Principal, 6));
+    }
+}
