@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Numerics;
 using Meldero.Build;
-using System.Numerics;
 using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Units.Parser;
 using Newtonsoft.Json;
