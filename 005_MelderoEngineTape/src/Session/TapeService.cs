@@ -110,6 +110,7 @@ public sealed class TapeService : ITapeService, IDisposable
         {
             _definitions[parsed.AssignmentTarget] = id;
             _targetsById[id] = parsed.AssignmentTarget;
+            Bind(id, entry.Value);
         }
 
         Commit(entry);
@@ -316,7 +317,16 @@ public sealed class TapeService : ITapeService, IDisposable
         if (node.Expression is null)
             return _byId.TryGetValue(node.Id, out var entry) ? entry.Value : null;
         var result = _evaluator.Evaluate(node.Expression, _evalContext);
-        return result.IsSuccess ? result.Value : null;
+        Value? value = result.IsSuccess ? result.Value : null;
+        Bind(node.Id, value);
+        return value;
+    }
+
+    // A name the tape assigns is set in the run context, so later lines resolve it.
+    private void Bind(TapeEntryId id, Value? value)
+    {
+        if (value is { } v && _targetsById.TryGetValue(id, out var name) && _evalContext is IRunContext run)
+            run.SetVariable(name, v);
     }
 
     private bool EvaluateRuleCondition(ReactiveNode rule)
