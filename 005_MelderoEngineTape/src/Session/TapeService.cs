@@ -337,7 +337,7 @@ public sealed class TapeService : ITapeService, IDisposable
         // A rule fires only on a successful boolean true. Errors and non-boolean values count as
         // not firing, but the value is still kept on the node.
         return result.IsSuccess
-               && result.Value is { Kind: ValueKind.Boolean } truth
+               && result.Value is { Kind: ValueKind.Bool } truth
                && truth.AsBool;
     }
 
