@@ -75,7 +75,7 @@ public interface IReactiveGraph
     bool TryGetNodeValue(TapeEntryId id, out Value? value);
 
     /// <summary>Marks a node as dirty; the next <see cref="Propagate"/> call will recompute it and any descendants.</summary>
-    void Mark(TapeEntryId id, bool dirty);
+    void Mark(TapeEntryId id, bool dirty = true);
 
     /// <summary>
     /// Runs three-colour DFS from a root and returns the cycle path if any back-edge is

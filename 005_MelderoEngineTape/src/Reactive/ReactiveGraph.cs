@@ -189,7 +189,7 @@ public sealed class ReactiveGraph
     }
 
     /// <inheritdoc />
-    public void Mark(TapeEntryId id, bool dirty)
+    public void Mark(TapeEntryId id, bool dirty = true)
     {
         if (!_nodes.ContainsKey(id))
         {
