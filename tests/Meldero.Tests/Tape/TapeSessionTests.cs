@@ -1,4 +1,5 @@
 using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Units;
 using Meldero.Engine.Tape.Computation;
 using Meldero.Engine.Tape.Persistence;
@@ -11,11 +12,10 @@ public class TapeSessionTests
 {
     internal static TapeService NewTape(NDJsonAppendWriter? writer = null)
     {
-        var functions = new FunctionDispatcher();
         return new TapeService(
             new ChurchTapeInputParser(),
-            new ExpressionEvaluator(functions),
-            new RunContext(functions, new UnitRegistry()),
+            new ExpressionEvaluator(new FunctionDispatcher()),
+            new RunContext(new NumericFunctionRegistry(), new UnitRegistry()),
             writer);
     }
 
