@@ -47,35 +47,3 @@ public enum ThresholdComparison
     /// Exclusive range.</summary>
     NotBetween,
 }
-
-/// <summary>
-/// Where a <see cref="ConditionalRuleType.ColorScale"/> rule's anchor position comes from.
-/// </summary>
-public enum ScaleAnchor
-{
-    /// <summary>
-    /// The range's minimum value.</summary>
-    MinValue,
-    /// <summary>
-    /// The range's maximum value.</summary>
-    MaxValue,
-    /// <summary>
-    /// An explicit number.</summary>
-    Number,
-    /// <summary>
-    /// A percentile of the range.</summary>
-    Percentile,
-}
-
-/// <summary>
-/// The upper anchor a <see cref="ConditionalRuleType.DataBar"/> rule's bar is measured against.
-/// </summary>
-public enum DataBarAnchor
-{
-    /// <summary>
-    /// Follows the data automatically.</summary>
-    Auto,
-    /// <summary>
-    /// An explicit number.</summary>
-    Number,
-}

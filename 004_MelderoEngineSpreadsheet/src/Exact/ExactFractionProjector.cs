@@ -27,7 +27,7 @@ public sealed class ExactFractionProjector
         // recover an exact value through the CAS, and without it the result is null.
         return committedValue.Kind switch
         {
-            ValueKind.Integer => ExactProjection.Integer(committedValue.AsBigInteger),
+            ValueKind.BigInteger => ExactProjection.Integer(committedValue.AsBigInteger),
             ValueKind.Rational => FromRational(committedValue.AsRational),
             _ => ir is null ? null : ProjectCas(TrySimplify(ir, ct)),
         };

@@ -316,17 +316,17 @@ public sealed class FormulaParser
 
         return value.Kind switch
         {
-            ValueKind.Int => new NumberLiteral
+            ValueKind.BigInteger => new NumberLiteral
             {
                 Value = value.AsBigInteger.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Type = "Int"
             },
-            ValueKind.Num => new NumberLiteral
+            ValueKind.Decimal => new NumberLiteral
             {
                 Value = value.AsDecimal.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Type = "Num"
             },
-            ValueKind.BigRational => new NumberLiteral
+            ValueKind.Rational => new NumberLiteral
             {
                 Value = value.AsRational.ToString(),
                 Type = "BigRational"

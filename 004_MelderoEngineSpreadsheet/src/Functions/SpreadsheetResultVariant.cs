@@ -28,9 +28,9 @@ public static class SpreadsheetResultVariant
         // aggregates, falls through to None, and HasDispersionVariant depends on that.
         return SpreadsheetFunctionNames.Canonicalise(name) switch
         {
-            SpreadsheetFunctionNames.StDev or SpreadsheetFunctionNames.Var =>
+            "STDEV" or "VAR" =>
                 SpreadDispersionVariant.Sample,
-            SpreadsheetFunctionNames.StDevP or SpreadsheetFunctionNames.VarP =>
+            "STDEVP" or "VARP" =>
                 SpreadDispersionVariant.Population,
             _ => SpreadDispersionVariant.None,
         };

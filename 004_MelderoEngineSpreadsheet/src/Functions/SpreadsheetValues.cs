@@ -64,7 +64,7 @@ internal static class SpreadsheetValues
         or ValueKind.BigInteger or ValueKind.Rational;
 
     /// <summary>True for an empty cell.</summary>
-    public static bool IsBlank(Value v) => v.Kind == ValueKind.Null;
+    public static bool IsBlank(Value v) => v.Kind == ValueKind.Missing;
 
     /// <summary>
     /// The exact-decimal rendering of a numeric value, or false when the magnitude is
@@ -241,7 +241,7 @@ internal static class SpreadsheetValues
             ValueKind.BigInteger => unwrapped.AsBigInteger.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ValueKind.Rational => unwrapped.AsRational.ToString(),
             ValueKind.Bool => unwrapped.AsBool ? "TRUE" : "FALSE",
-            ValueKind.Null => string.Empty,
+            ValueKind.Missing => string.Empty,
             // Dates/points are out of scope for the text concatenation.
             _ => unwrapped.ToString() ?? string.Empty,
         };

@@ -381,7 +381,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
 
     private static int SortRank(Value v) => v.Kind switch
     {
-        ValueKind.Decimal or ValueKind.BigInt or ValueKind.Rational => 0,
+        ValueKind.Decimal or ValueKind.BigInteger or ValueKind.Rational => 0,
         ValueKind.Text or ValueKind.Bool => 1,
         _ => 2,
     };
@@ -832,10 +832,10 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
         var owner = OwnAddress(key);
         if (!parse.IsSuccess)
         {
-            // A malformed range gives InvalidReference; every other parse failure is reported as a
+            // A malformed range gives a Range error; every other parse failure is reported as a
             // Name error.
             var code = parse.Error!.Cause == FormulaParseErrorCause.MalformedRange
-                ? CellErrorCode.InvalidReference
+                ? CellErrorCode.Range
                 : CellErrorCode.Name;
             return CellComputedState.FromError(CellError.Of(code, owner, parse.Error.Message));
         }
@@ -1504,7 +1504,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
     private static string ExactLiteral(Value value) => value.Kind switch
     {
         ValueKind.Decimal => value.AsDecimal.ToString(CultureInfo.InvariantCulture),
-        ValueKind.BigInt => value.AsBigInteger.ToString("R", CultureInfo.InvariantCulture),
+        ValueKind.BigInteger => value.AsBigInteger.ToString("R", CultureInfo.InvariantCulture),
         ValueKind.Rational => value.AsRational.ToString(),
         ValueKind.Text => value.AsText,
         ValueKind.Bool => value.AsBool ? "TRUE" : "FALSE",

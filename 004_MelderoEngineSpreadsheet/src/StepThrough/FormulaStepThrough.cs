@@ -328,7 +328,7 @@ public static class FormulaStepThrough
             }
 
             var selected = conditionValue.Value;
-            if (selected.Kind != ValueKind.Boolean)
+            if (selected.Kind != ValueKind.Bool)
             {
                 // Not a boolean condition: evaluate the whole selection as one step.
                 return EmitNodeEvaluation(ifNode);

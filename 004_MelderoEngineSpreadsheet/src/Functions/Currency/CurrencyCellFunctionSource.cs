@@ -237,7 +237,7 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         var unwrapped = Unwrap(args[at]);
         switch (unwrapped.Kind)
         {
-            case ValueKind.Null:
+            case ValueKind.Missing:
                 return true;
 
             case ValueKind.Date:
