@@ -620,7 +620,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
         if (AutoRecalc)
         {
             // A default id means there is no node to mark; clearing a never-used cell has no node.
-            if (_nodeIds.TryGetValue(key, out var nodeId) && nodeId != default(TapeEntryId)) _graph.Mark(nodeId);
+            if (_nodeIds.TryGetValue(key, out var nodeId) && nodeId != default(TapeEntryId)) _graph.Mark(nodeId, true);
             Propagate();
         }
         else
@@ -636,7 +636,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
     {
         // Marks every node, not only changed ones, so a full recalculation re-evaluates the whole
         // sheet.
-        foreach (var nodeId in _nodeIds.Values) _graph.Mark(nodeId);
+        foreach (var nodeId in _nodeIds.Values) _graph.Mark(nodeId, true);
         Propagate();
     }
 
@@ -960,7 +960,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
             // The node is kept but its inputs are emptied, not removed, because dependents still
             // point at this id; marking it lets them recompute against the blank value.
             _graph.AddNode(nodeId, null, Array.Empty<TapeEntryId>());
-            _graph.Mark(nodeId);
+            _graph.Mark(nodeId, true);
         }
     }
 
@@ -1097,7 +1097,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
     internal void MarkAllNodesDirty()
     {
         foreach (var nodeId in _nodeIds.Values)
-            _graph.Mark(nodeId);
+            _graph.Mark(nodeId, true);
     }
 
     internal void PropagateShared() => Propagate();
@@ -1436,7 +1436,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
         {
             _firingThisPass.Add(key);
             if (_nodeIds.TryGetValue(key, out var id))
-                _graph.Mark(id);
+                _graph.Mark(id, true);
         }
     }
 
@@ -1448,7 +1448,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
         foreach (var key in targets)
         {
             _firingThisPass.Add(key);
-            if (_nodeIds.TryGetValue(key, out var id)) _graph.Mark(id);
+            if (_nodeIds.TryGetValue(key, out var id)) _graph.Mark(id, true);
         }
 
         Propagate();
@@ -1480,7 +1480,7 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
         RegisterNode(key, content);
         if (AutoRecalc)
         {
-            if (_nodeIds.TryGetValue(key, out var nodeId) && nodeId != default) _graph.Mark(nodeId);
+            if (_nodeIds.TryGetValue(key, out var nodeId) && nodeId != default) _graph.Mark(nodeId, true);
             Propagate();
         }
     }
