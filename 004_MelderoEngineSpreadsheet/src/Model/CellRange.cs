@@ -4,10 +4,23 @@ namespace Meldero.Engine.Spreadsheet.Model;
 
 /// <summary>
 /// A rectangular block of cells from <see cref="Start"/> (top-left) to <see cref="End"/>
-/// (bottom-right), both inclusive; each endpoint keeps its absolute markers.
+/// (bottom-right), both inclusive; each coordinate keeps its absolute marker.
 /// </summary>
-public readonly record struct CellRange(CellAddress Start, CellAddress End)
+public readonly record struct CellRange
 {
+    /// <summary>Corners given the other way round are put in top-left/bottom-right order.</summary>
+    public CellRange(CellAddress start, CellAddress end)
+    {
+        var (left, right) = end.Column < start.Column ? (end, start) : (start, end);
+        var (top, bottom) = end.Row < start.Row ? (end, start) : (start, end);
+        Start = new CellAddress(left.Column, top.Row, left.ColumnAbsolute, top.RowAbsolute);
+        End = new CellAddress(right.Column, bottom.Row, right.ColumnAbsolute, bottom.RowAbsolute);
+    }
+
+    public CellAddress Start { get; }
+
+    public CellAddress End { get; }
+
     public int RowCount => End.Row - Start.Row + 1;
 
     public int ColumnCount => End.Column - Start.Column + 1;
@@ -35,10 +48,7 @@ public readonly record struct CellRange(CellAddress Start, CellAddress End)
     public static CellRange Parse(string text) =>
         TryParse(text, out var range, out var error) ? range : throw new FormatException(error);
 
-    /// <summary>
-    /// TryParse "A1:B3" (with optional $ markers) without throwing. The start must not lie
-    /// right of or below the end.
-    /// </summary>
+    /// <summary>TryParse "A1:B3" (with optional $ markers) without throwing.</summary>
     public static bool TryParse(string text, out CellRange range, out string? error)
     {
         range = default;
@@ -51,11 +61,6 @@ public readonly record struct CellRange(CellAddress Start, CellAddress End)
         if (!CellAddress.TryParse(text[..colon], out var start, out error)
             || !CellAddress.TryParse(text[(colon + 1)..], out var end, out error))
             return false;
-        if (end.Column < start.Column || end.Row < start.Row)
-        {
-            error = $"'{text}' runs backwards; write the top-left cell first.";
-            return false;
-        }
         range = new CellRange(start, end);
         return true;
     }

@@ -92,10 +92,10 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         {
             descriptor = new FunctionDescriptor(
                 RateFunction,
-                minimumArity: 2,
-                maximumArity: 3,
-                category: Category,
-                isPure: true);
+                MinArity: 2,
+                MaxArity: 3,
+                Category: Category,
+                IsRefreshable: false);
             return true;
         }
 
@@ -103,10 +103,10 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         {
             descriptor = new FunctionDescriptor(
                 ConvertFunction,
-                minimumArity: 3,
-                maximumArity: 4,
-                category: Category,
-                isPure: true);
+                MinArity: 3,
+                MaxArity: 4,
+                Category: Category,
+                IsRefreshable: false);
             return true;
         }
 
