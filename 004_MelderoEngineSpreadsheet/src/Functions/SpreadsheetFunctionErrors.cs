@@ -81,12 +81,12 @@ internal static class SpreadsheetFunctionErrors
             Source);
 
     /// <summary>
-    /// Empty aggregate (S3001), reported with Info severity.
+    /// Empty aggregate (S3001), reported with Warning severity, the mildest there is.
     /// </summary>
     public static EngineError Empty(string function) =>
         new(
             EmptyAggregate,
-            ErrorSeverity.Info,
+            ErrorSeverity.Warning,
             new Dictionary<string, object> { ["function"] = function },
             Source);
 
