@@ -18,7 +18,7 @@ public class DataTests
         sheet.SetCell("B1", "\"a,b\"");
         sheet.SetCell("A2", "=A1*2");
         string csv = CsvExporter.Export(sheet);
-        Assert.Equal("1.5,\"a,b\"\r\n3,\r\n", csv);
+        Assert.Equal("1.5,\"a,b\"\r\n3.0,\r\n", csv);
 
         var copy = new SheetModel(3, 3);
         Assert.Equal(3, CsvImporter.Import(copy, csv));

@@ -72,5 +72,9 @@ public class WorkbookTests
 
         sheet.Sequence("x*x", "x", 1, 3, 1, CellAddress.Parse("C1"));
         Assert.Equal([1m, 4m, 9m], new[] { Num(sheet, "C1"), Num(sheet, "C2"), Num(sheet, "C3") });
+        sheet.SetCell("D1", "=C1+$A$1");
+        sheet.Fill(CellAddress.Parse("D1"), CellRange.Parse("D2:D3"));
+        Assert.Equal("C3+$A$1", Raw(sheet, "D3"));
+        Assert.Equal(10m, Num(sheet, "D3"));
     }
 }
