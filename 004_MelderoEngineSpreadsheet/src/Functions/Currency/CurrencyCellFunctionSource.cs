@@ -228,7 +228,7 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         asof = null;
         error = null;
         // A missing optional argument means the live rate. An explicitly blank cell means the
-        // same, as the Null case shows.
+        // same, as the Missing case shows.
         if (args.Count <= at)
         {
             return true;
