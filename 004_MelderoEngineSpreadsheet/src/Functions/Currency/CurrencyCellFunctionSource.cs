@@ -92,10 +92,10 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         {
             descriptor = new FunctionDescriptor(
                 RateFunction,
-                minimumArity: 2,
-                maximumArity: 3,
-                category: Category,
-                isPure: true);
+                MinArity: 2,
+                MaxArity: 3,
+                Category: Category,
+                IsRefreshable: false);
             return true;
         }
 
@@ -103,10 +103,10 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         {
             descriptor = new FunctionDescriptor(
                 ConvertFunction,
-                minimumArity: 3,
-                maximumArity: 4,
-                category: Category,
-                isPure: true);
+                MinArity: 3,
+                MaxArity: 4,
+                Category: Category,
+                IsRefreshable: false);
             return true;
         }
 
@@ -228,7 +228,7 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         asof = null;
         error = null;
         // A missing optional argument means the live rate. An explicitly blank cell means the
-        // same, as the Null case shows.
+        // same, as the Missing case shows.
         if (args.Count <= at)
         {
             return true;
@@ -237,7 +237,7 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
         var unwrapped = Unwrap(args[at]);
         switch (unwrapped.Kind)
         {
-            case ValueKind.Null:
+            case ValueKind.Missing:
                 return true;
 
             case ValueKind.Date:
