@@ -7,7 +7,7 @@ namespace CompiledAvaloniaXaml
     {
         public static unsafe void PopulateStyles(global::System.IServiceProvider serviceProvider, global::Avalonia.Styling.Styles rootInstance)
         {
-            var __avaloniaXamlIlContext = new XamlIlContext.Context<global::Avalonia.Styling.Styles>(serviceProvider, new object[] {global::CompiledAvaloniaXaml.AuthoringStylesPopulator.StaticResourceKey.Singleton}, "avares://Meldero.Desktop/Resources/Components/Tape.axaml");
+            var __avaloniaXamlIlContext = new XamlIlContext.Context<global::Avalonia.Styling.Styles>(serviceProvider, new object[] {global::CompiledAvaloniaXaml.AuthoringStylesPopulator.NamespaceInfoProvider.Singleton}, "avares://Meldero.Desktop/Resources/Components/Tape.axaml");
             __avaloniaXamlIlContext.RootObject = rootInstance;
             __avaloniaXamlIlContext.IntermediateRoot = rootInstance;
             var obj = (global::Avalonia.Styling.Styles)rootInstance;
@@ -29,7 +29,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj6 = obj5Setter;
             var obj7 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.tape.ruling");
             var obj7Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj7;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj8 = obj7Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj6.Value = (object)obj8;
@@ -54,7 +54,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj17 = obj5Setter;
             var obj18 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.tape.perforation");
             var obj18Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj18;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj19 = obj18Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj17.Value = (object)obj19;
@@ -76,7 +76,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj28 = obj5Setter;
             var obj29 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"font.mono");
             var obj29Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj29;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj30 = obj29Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj28.Value = (object)obj30;
@@ -92,7 +92,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj34 = obj5Setter;
             var obj35 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.ink.dim");
             var obj35Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj35;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj36 = obj35Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj34.Value = (object)obj36;
@@ -114,7 +114,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj43 = obj5Setter;
             var obj44 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"font.mono");
             var obj44Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj44;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj45 = obj44Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj43.Value = (object)obj45;
@@ -128,7 +128,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj49 = obj5Setter;
             var obj50 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.ink.dim");
             var obj50Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj50;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj51 = obj50Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj49.Value = (object)obj51;
@@ -150,7 +150,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj58 = obj5Setter;
             var obj59 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"font.mono");
             var obj59Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj59;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj60 = obj59Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj58.Value = (object)obj60;
@@ -165,7 +165,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj65 = obj5Setter;
             var obj66 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.ink");
             var obj66Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj66;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj67 = obj66Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj65.Value = (object)obj67;
@@ -194,7 +194,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj77 = obj5Setter;
             var obj78 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.semantic.negative");
             var obj78Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj78;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj79 = obj78Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj77.Value = (object)obj79;
@@ -216,7 +216,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj86 = obj5Setter;
             var obj87 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.ink");
             var obj87Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj87;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj88 = obj87Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj86.Value = (object)obj88;
@@ -242,7 +242,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj97 = obj5Setter;
             var obj98 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.accent");
             var obj98Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj98;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj99 = obj98Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj97.Value = (object)obj99;
@@ -265,7 +265,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj106 = obj5Setter;
             var obj107 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"font.mono");
             var obj107Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj107;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj108 = obj107Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj106.Value = (object)obj108;
@@ -279,7 +279,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj112 = obj5Setter;
             var obj113 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.ink.dim");
             var obj113Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj113;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj114 = obj113Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj112.Value = (object)obj114;
@@ -301,7 +301,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj121 = obj5Setter;
             var obj122 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"font.mono");
             var obj122Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj122;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj123 = obj122Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj121.Value = (object)obj123;
@@ -317,7 +317,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter obj129 = obj5Setter;
             var obj130 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.accent");
             var obj130Binding = (global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension)obj130;
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj131 = obj130Binding.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj129.Value = (object)obj131;
@@ -344,7 +344,7 @@ namespace CompiledAvaloniaXaml
             obj5Setter.Property = (global::Avalonia.AvaloniaProperty)global::Avalonia.Controls.Shapes.Shape.StrokeProperty;
             global::Avalonia.Styling.Setter obj140 = obj5Setter;
             var obj141 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"brush.line");
-            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.hmu();
+            __avaloniaXamlIlContext.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
             var obj143 = obj141.ProvideValue(__avaloniaXamlIlContext);
             __avaloniaXamlIlContext.ProvideTargetProperty = null;
             obj140.Value = (object)obj143;

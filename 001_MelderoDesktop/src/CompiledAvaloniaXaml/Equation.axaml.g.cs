@@ -17,7 +17,7 @@ namespace CompiledAvaloniaXaml
     {
         public static void PopulateStyles4(IServiceProvider serviceProvider, Styles rootInstance)
         {
-            var context = new XamlIlContext.Context<Styles>(serviceProvider, new object[] { SharedServiceProvider.Singleton }, "avares://Meldero.Desktop/Resources/Components/Equation.axaml");
+            var context = new XamlIlContext.Context<Styles>(serviceProvider, new object[] { NamespaceInfoProvider.Singleton }, "avares://Meldero.Desktop/Resources/Components/Equation.axaml");
             context.RootObject = rootInstance;
             context.IntermediateRoot = rootInstance;
             context.PushParent(rootInstance);
@@ -47,7 +47,7 @@ namespace CompiledAvaloniaXaml
                 context.PushParent(setter);
                 setter.Property = property;
                 var extension = new DynamicResourceExtension(key);
-                context.ProvideTargetProperty = XamlIlHelpers.GetProvideTargetProperty_uhl();
+                context.ProvideTargetProperty = XamlIlHelpers.SetterValueInfo();
                 setter.Value = extension.ProvideValue(context);
                 context.ProvideTargetProperty = null;
                 context.PopParent();

@@ -7,7 +7,7 @@ global using global::Avalonia.Input;
 global using global::Avalonia.Interactivity;
 global using global::Avalonia.Media;
 global using global::Avalonia.Media.Imaging;
-global using XamlIl = global::CompiledAvaloniaXaml.XamlIlRuntimeHelpers;
+global using XamlIl = global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers;
 global using global::System;
 namespace CompiledAvaloniaXaml
 {

@@ -29,7 +29,7 @@ namespace CompiledAvaloniaXaml {
             // The context carries the service provider and the resource URI that the
             // dynamic-resource extensions and name scope resolve against. Every setter built below
             // asks it for a value while that setter sits on top of its parent stack.
-            XamlIlContext.Context<global::Avalonia.Styling.Styles> context = new XamlIlContext.Context<global::Avalonia.Styling.Styles>(serviceProvider, new object[] { ServiceSingletons.Singleton }, "avares://Meldero.Desktop/Resources/Components/Cards.axaml");
+            XamlIlContext.Context<global::Avalonia.Styling.Styles> context = new XamlIlContext.Context<global::Avalonia.Styling.Styles>(serviceProvider, new object[] { NamespaceInfoProvider.Singleton }, "avares://Meldero.Desktop/Resources/Components/Cards.axaml");
             // RootObject and IntermediateRoot both point at the caller's collection, so resource
             // lookups made while building start from that collection.
             context.RootObject = styles;

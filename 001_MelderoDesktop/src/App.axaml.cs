@@ -1,0 +1,74 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using CompiledAvaloniaXaml;
+using Meldero.Desktop.Licensing;
+using Meldero.Desktop.Localisation;
+using Meldero.Desktop.Settings;
+using Meldero.Desktop.ViewModels;
+
+namespace Meldero.Desktop;
+
+public partial class App : Application
+{
+    public override void Initialize()
+    {
+        // The design resources (App.axaml) come first: the styles below look them up.
+        AvaloniaXamlLoader.Load(this);
+        var serviceProvider = XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
+        var styles = new Styles();
+        Action<IServiceProvider, Styles>[] populators =
+        [
+            AuthoringStylesPopulator.PopulateStyles, AuthoringStylesPopulator.PopulateStyles2,
+            AuthoringStylesPopulator.PopulateStyles4, AuthoringStylesPopulator.PopulateStyles6,
+            AuthoringStylesPopulator.PopulateStyles8, AuthoringStylesPopulator.Populate2,
+            AuthoringStylesPopulator.Populate3, AuthoringStylesPopulator.Populate4, AuthoringStylesPopulator.Populate5,
+            AuthoringStylesPopulator.PopulateButtonStyles, AuthoringStylesPopulator.PopulateChipStyles,
+            AuthoringStylesPopulator.BuildKeypadStyles, AuthoringStylesPopulator.BuildOnboardingStyles,
+        ];
+        foreach (var populate in populators)
+            populate(serviceProvider, styles);
+        Styles.Add(styles);
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var args = desktop.Args ?? [];
+            var store = new JsonSettingsStore(JsonSettingsStore.DefaultFolder);
+            store.Load();
+            RequestedThemeVariant = store.Settings.Theme switch
+            {
+                "light" => ThemeVariant.Light,
+                "dark" => ThemeVariant.Dark,
+                _ => ThemeVariant.Default,
+            };
+            var verdict = new FreeTierVerdictReader().ReadAsync(CancellationToken.None).GetAwaiter().GetResult();
+            var timer = new FreeTimerService(FreeTimerService.DefaultSidecarPath, FreeTimerService.AllowanceSeconds,
+                code => Dispatcher.UIThread.Post(() => desktop.Shutdown(code)));
+            desktop.Exit += (_, _) => timer.Dispose();
+            var calculatorOnly = args.Contains("--calculator-only");
+            desktop.MainWindow = new MainWindow
+            {
+                DataContext = new MainWindowViewModel(CreateModeView, timer, verdict, store.Settings, calculatorOnly)
+                {
+                    ShowModeTabs = !(calculatorOnly && args.Contains("--fast")),
+                },
+            };
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The view of a mode; modes that join in later issues show a plain placeholder.</summary>
+    private static object? CreateModeView(CalculatorMode mode) => new TextBlock
+    {
+        Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),
+        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+    };
+}

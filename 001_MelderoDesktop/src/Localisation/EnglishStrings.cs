@@ -1,0 +1,10 @@
+namespace Meldero.Desktop.Localisation;
+
+/// <summary>The English text of each dotted key that the joined screens use.</summary>
+internal static class EnglishStrings
+{
+    public static readonly IReadOnlyDictionary<string, string> Table = new Dictionary<string, string>
+    {
+        ["shell.mode.later"] = "{0} mode arrives in a later version.",
+    };
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Meldero.Desktop;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,92 @@
+using Meldero.Desktop.Input;
+using Meldero.Desktop.ViewModels;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Meldero.Desktop.Settings;
+
+/// <summary>The user's settings as stored in settings.json.</summary>
+public sealed class SettingsRoot
+{
+    /// <summary>Schema version "major.minor" of the stored document.</summary>
+    public string Version { get; set; } = JsonSettingsStore.CurrentVersion;
+
+    /// <summary>Catalog id of the mode the app starts in.</summary>
+    public string DefaultMode { get; set; } = ModeCatalog.IdFor(CalculatorMode.Simple);
+
+    /// <summary>Catalog ids of the modes shown as tabs; empty shows all.</summary>
+    public List<string> EnabledModes { get; set; } = ModeCatalog.DefaultEnabled.Select(ModeCatalog.IdFor).ToList();
+
+    public DisplayFormatSettings NumberFormat { get; set; } = new();
+
+    /// <summary>"light", "dark" or "follow-system".</summary>
+    public string Theme { get; set; } = "follow-system";
+
+    /// <summary>Index of the chosen accent colour.</summary>
+    public int Accent { get; set; }
+}
+
+/// <summary>The skin the user picked, kept in its own file.</summary>
+public sealed class SkinReference
+{
+    public string? Id { get; set; }
+}
+
+/// <summary>How the stored settings document was taken.</summary>
+public sealed record SettingsLoadResult(SettingsCompatibility Compatibility);
+
+/// <summary><see cref="ISettingsStore"/> over JSON files in the user's configuration folder.</summary>
+public sealed class JsonSettingsStore : ISettingsStore
+{
+    public const string CurrentVersion = "1.0";
+
+    private readonly string _settingsPath;
+    private readonly string _skinPath;
+
+    public JsonSettingsStore(string folder)
+    {
+        _settingsPath = Path.Combine(folder, "settings.json");
+        _skinPath = Path.Combine(folder, "skin.json");
+    }
+
+    /// <summary>Meldero's folder under the user's configuration folder.</summary>
+    public static string DefaultFolder
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Meldero");
+
+    public SettingsRoot Settings { get; private set; } = new();
+    public SkinReference SkinReference { get; private set; } = new();
+    public bool WasFirstRun { get; private set; }
+
+    public SettingsLoadResult Load()
+    {
+        WasFirstRun = !File.Exists(_settingsPath);
+        if (File.Exists(_skinPath))
+            SkinReference = JsonConvert.DeserializeObject<SkinReference>(File.ReadAllText(_skinPath)) ?? new();
+        if (WasFirstRun)
+            return new SettingsLoadResult(SettingsCompatibility.Accept);
+
+        var document = JObject.Parse(File.ReadAllText(_settingsPath));
+        var stored = Version.Parse((string?)document[nameof(SettingsRoot.Version)] ?? CurrentVersion);
+        var current = Version.Parse(CurrentVersion);
+        // A newer major version is refused: its meaning is unknown, so the defaults stay.
+        if (stored.Major > current.Major)
+            return new SettingsLoadResult(SettingsCompatibility.RefuseHigherMajor);
+
+        // Replace, so stored lists are not appended to the defaults.
+        Settings = document.ToObject<SettingsRoot>(JsonSerializer.Create(
+            new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace })) ?? new();
+        return new SettingsLoadResult(stored.Minor > current.Minor
+            ? SettingsCompatibility.AcceptWithHigherMinorWarning
+            : SettingsCompatibility.Accept);
+    }
+
+    public void Save() => Write(_settingsPath, Settings);
+
+    public void SaveSkinReference() => Write(_skinPath, SkinReference);
+
+    private static void Write(string path, object value)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonConvert.SerializeObject(value, Formatting.Indented));
+    }
+}

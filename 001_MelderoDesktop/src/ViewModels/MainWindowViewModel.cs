@@ -1,0 +1,56 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Meldero.Desktop.Licensing;
+using Meldero.Desktop.Settings;
+
+namespace Meldero.Desktop.ViewModels;
+
+/// <summary>The main window: the mode tabs, the active mode's view and the way back.</summary>
+public sealed partial class MainWindowViewModel : ObservableObject
+{
+    private readonly List<CalculatorMode> _history = new();
+
+    public MainWindowViewModel(
+        Func<CalculatorMode, object?> viewFactory,
+        IFreeTimerService timer,
+        LicenseVerdict? verdict,
+        SettingsRoot settings,
+        bool calculatorOnly = false)
+    {
+        var visible = calculatorOnly
+            ? new HashSet<CalculatorMode> { CalculatorMode.Simple }
+            : ModeCatalog.VisibleModes(settings.EnabledModes);
+        ModeTabs = new ModeTabsViewModel(
+            mode =>
+            {
+                // Every selection lands on the history stack before its view is made.
+                _history.Add(mode);
+                return viewFactory(mode);
+            },
+            view => ActiveView = view,
+            timer,
+            verdict,
+            ModeCatalog.ResolveInitialMode(settings.DefaultMode, visible),
+            visible);
+    }
+
+    public ModeTabsViewModel ModeTabs { get; }
+
+    [ObservableProperty]
+    private object? _activeView;
+
+    [ObservableProperty]
+    private bool _showModeTabs = true;
+
+    /// <summary>Returns to the previous mode; the tabs tell the free timer of the change.</summary>
+    [RelayCommand]
+    private void NavigateBack()
+    {
+        if (_history.Count < 2)
+            return;
+        _history.RemoveAt(_history.Count - 1);
+        var previous = _history[^1];
+        _history.RemoveAt(_history.Count - 1);
+        ModeTabs.SelectMode(previous);
+    }
+}
