@@ -33,7 +33,9 @@ public sealed class FreeTimerService : IFreeTimerService
 
     /// <summary>The sidecar's place, outside the user data folder.</summary>
     public static string DefaultSidecarPath
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ".meldero-ft");
+        => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+            ".meldero-ft");
 
     public bool IsArmed => _ticker is not null;
     public int ElapsedSeconds { get; private set; }

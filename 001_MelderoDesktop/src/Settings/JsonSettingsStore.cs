@@ -51,7 +51,9 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     /// <summary>Meldero's folder under the user's configuration folder.</summary>
     public static string DefaultFolder
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Meldero");
+        => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+            "Meldero");
 
     public SettingsRoot Settings { get; private set; } = new();
     public SkinReference SkinReference { get; private set; } = new();
