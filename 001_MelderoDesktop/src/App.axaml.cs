@@ -8,13 +8,19 @@ using Avalonia.Threading;
 using CompiledAvaloniaXaml;
 using Meldero.Desktop.Licensing;
 using Meldero.Desktop.Localisation;
+using Meldero.Desktop.Input;
 using Meldero.Desktop.Settings;
+using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
+using Meldero.Desktop.Views;
 
 namespace Meldero.Desktop;
 
 public partial class App : Application
 {
+    /// <summary>The one tape session the modes' calculators evaluate in.</summary>
+    private readonly DesktopTapeSession _session = new();
+
     public override void Initialize()
     {
         // The design resources (App.axaml) come first: the styles below look them up.
@@ -29,6 +35,7 @@ public partial class App : Application
             AuthoringStylesPopulator.Populate3, AuthoringStylesPopulator.Populate4, AuthoringStylesPopulator.Populate5,
             AuthoringStylesPopulator.PopulateButtonStyles, AuthoringStylesPopulator.PopulateChipStyles,
             AuthoringStylesPopulator.BuildKeypadStyles, AuthoringStylesPopulator.BuildOnboardingStyles,
+            AuthoringStylesPopulator.Populate, AuthoringStylesPopulator.PopulateStyles10,
         ];
         foreach (var populate in populators)
             populate(serviceProvider, styles);
@@ -55,7 +62,8 @@ public partial class App : Application
             var calculatorOnly = args.Contains("--calculator-only");
             desktop.MainWindow = new MainWindow
             {
-                DataContext = new MainWindowViewModel(CreateModeView, timer, verdict, store.Settings, calculatorOnly)
+                DataContext = new MainWindowViewModel(mode => CreateModeView(mode, store.Settings.NumberFormat),
+                    timer, verdict, store.Settings, calculatorOnly)
                 {
                     ShowModeTabs = !(calculatorOnly && args.Contains("--fast")),
                 },
@@ -65,7 +73,9 @@ public partial class App : Application
     }
 
     /// <summary>The view of a mode; modes that join in later issues show a plain placeholder.</summary>
-    private static object? CreateModeView(CalculatorMode mode) => new TextBlock
+    private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format) => mode == CalculatorMode.Simple
+        ? new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) }
+        : new TextBlock
     {
         Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),
         HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,

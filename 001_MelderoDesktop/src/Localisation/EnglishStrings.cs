@@ -6,5 +6,9 @@ internal static class EnglishStrings
     public static readonly IReadOnlyDictionary<string, string> Table = new Dictionary<string, string>
     {
         ["shell.mode.later"] = "{0} mode arrives in a later version.",
+        ["disp.simple.gt"] = "GT",
+        ["disp.simple.items"] = "ITEMS",
+        ["tape.docked.title"] = "TAPE",
+        ["tape.docked.expand"] = "Expand tape",
     };
 }

@@ -4,5 +4,3 @@ namespace Meldero.Desktop.ViewModels;
 /// Order matters: modes after Programming count as the paid tier for the free timer.
 /// </summary>
 public enum CalculatorMode { Simple, School, Engineer, Financial, Programming, ProgrammingPlus }
-
-public enum DockedTapeRowKind { Value, Subtotal, Tax }

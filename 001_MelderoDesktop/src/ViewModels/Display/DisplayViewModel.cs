@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Meldero.Desktop.Input;
+using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Display;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Meldero.Desktop.ViewModels.Display;
@@ -17,10 +19,10 @@ public partial class DisplayViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private bool _hasEcho;
     [ObservableProperty] private IReadOnlyList<EchoToken> _echoRuns = Array.Empty<EchoToken>();
-    [ObservableProperty] private IReadOnlyList<DisplayRun> _resultRuns = Array.Empty<DisplayRun>();
+    [ObservableProperty] private IReadOnlyList<FormattedRun> _resultRuns = Array.Empty<FormattedRun>();
     [ObservableProperty] private string _errorText;
     [ObservableProperty] private bool _hasError;
-    [ObservableProperty] private IReadOnlyList<DisplayRun> _grandTotalRuns = Array.Empty<DisplayRun>();
+    [ObservableProperty] private IReadOnlyList<FormattedRun> _grandTotalRuns = Array.Empty<FormattedRun>();
     [ObservableProperty] private string _itemCountText = "0";
     [ObservableProperty] private bool _subRowVisible;
 
@@ -96,7 +98,7 @@ public partial class DisplayViewModel : ObservableObject, IDisposable
     {
         AngleMode.Degrees => "DEG",
         AngleMode.Radians => "RAD",
-        AngleMode.Gradians => "GRAD",
+        AngleMode.Grads => "GRAD",
         _ => "DEG"
     };
 

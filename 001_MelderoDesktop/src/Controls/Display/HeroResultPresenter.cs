@@ -1,0 +1,77 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Media;
+using Meldero.Engine.Leibniz.Display;
+
+namespace Meldero.Desktop.Controls.Display;
+
+/// <summary>
+/// The display's big number: its formatter runs as one line, exponents raised and smaller, shrunk
+/// to fit the width down to <see cref="MinScale"/> of its size.
+/// </summary>
+public sealed class HeroResultPresenter : TextBlock
+{
+    public static readonly StyledProperty<IReadOnlyList<FormattedRun>?> RunsProperty =
+        AvaloniaProperty.Register<HeroResultPresenter, IReadOnlyList<FormattedRun>?>(nameof(Runs));
+
+    public static readonly StyledProperty<double> MinScaleProperty =
+        AvaloniaProperty.Register<HeroResultPresenter, double>(nameof(MinScale), 0.4);
+
+    private double _scale = 1;
+
+    static HeroResultPresenter()
+    {
+        RunsProperty.Changed.AddClassHandler<HeroResultPresenter>((p, _) => p.RebuildInlines());
+        AffectsMeasure<HeroResultPresenter>(MinScaleProperty);
+    }
+
+    public HeroResultPresenter()
+    {
+        // The "hero-result" TextBlock style gives the display font, ink and right alignment.
+        Classes.Add("hero-result");
+        RenderTransformOrigin = RelativePoint.TopLeft;
+    }
+
+    protected override Type StyleKeyOverride => typeof(TextBlock);
+
+    public IReadOnlyList<FormattedRun>? Runs
+    {
+        get => GetValue(RunsProperty);
+        set => SetValue(RunsProperty, value);
+    }
+
+    public double MinScale
+    {
+        get => GetValue(MinScaleProperty);
+        set => SetValue(MinScaleProperty, value);
+    }
+
+    private void RebuildInlines()
+    {
+        var inlines = new InlineCollection();
+        foreach (var run in Runs ?? Array.Empty<FormattedRun>())
+        {
+            inlines.Add(run.IsExponent
+                ? new Run(run.Text) { FontSize = FontSize * 0.45, BaselineAlignment = BaselineAlignment.Superscript }
+                : new Run(run.Text));
+        }
+        Inlines = inlines;
+    }
+
+    protected override Size MeasureOverride(Size availableSize)
+    {
+        var natural = base.MeasureOverride(availableSize.WithWidth(double.PositiveInfinity));
+        _scale = natural.Width > availableSize.Width
+            ? Math.Max(MinScale, availableSize.Width / natural.Width)
+            : 1;
+        RenderTransform = _scale < 1 ? new ScaleTransform(_scale, _scale) : null;
+        return natural * _scale;
+    }
+
+    protected override Size ArrangeOverride(Size finalSize)
+    {
+        base.ArrangeOverride(finalSize / _scale);
+        return finalSize;
+    }
+}

@@ -1,0 +1,18 @@
+namespace Meldero.Desktop.Input;
+
+/// <summary>One key's command, as the keypads and the keyboard map send it to <see cref="ICalculatorInput"/>.</summary>
+public abstract record CalcCommand
+{
+    public sealed record Digit(int Value) : CalcCommand;
+    public sealed record Operator(OperatorKind Kind) : CalcCommand;
+    public sealed record Equal : CalcCommand;
+    public sealed record DecimalPoint : CalcCommand;
+    public sealed record Negate : CalcCommand;
+    public sealed record AllClear : CalcCommand;
+    public sealed record Backspace : CalcCommand;
+    public sealed record Paren : CalcCommand;
+    public sealed record Ans : CalcCommand;
+    public sealed record Function(string Name) : CalcCommand;
+    public sealed record Template(TemplateKind Kind) : CalcCommand;
+    public sealed record Shift : CalcCommand;
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Meldero.Desktop.Views;
+
+public partial class DockedTapeView : UserControl
+{
+    public DockedTapeView()
+    {
+        InitializeComponent();
+    }
+}
