@@ -1,4 +1,5 @@
 using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Units;
 using Meldero.Engine.Tape.Session;
 
@@ -9,11 +10,10 @@ public sealed class DesktopTapeSession
 {
     public DesktopTapeSession()
     {
-        var functions = new FunctionDispatcher();
         Tape = new TapeService(
             new ChurchTapeInputParser(),
-            new ExpressionEvaluator(functions),
-            new RunContext(functions, new UnitRegistry()));
+            new ExpressionEvaluator(new FunctionDispatcher()),
+            new RunContext(new NumericFunctionRegistry(), new UnitRegistry()));
     }
 
     public TapeService Tape { get; }

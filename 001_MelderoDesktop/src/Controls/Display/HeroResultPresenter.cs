@@ -28,12 +28,8 @@ public sealed class HeroResultPresenter : TextBlock
 
     public HeroResultPresenter()
     {
-        // The "hero-result" TextBlock style gives the display font, ink and right alignment.
-        Classes.Add("hero-result");
-        RenderTransformOrigin = RelativePoint.TopLeft;
+        TextAlignment = TextAlignment.Right;
     }
-
-    protected override Type StyleKeyOverride => typeof(TextBlock);
 
     public IReadOnlyList<FormattedRun>? Runs
     {
@@ -65,7 +61,6 @@ public sealed class HeroResultPresenter : TextBlock
         _scale = natural.Width > availableSize.Width
             ? Math.Max(MinScale, availableSize.Width / natural.Width)
             : 1;
-        RenderTransform = _scale < 1 ? new ScaleTransform(_scale, _scale) : null;
         return natural * _scale;
     }
 
@@ -73,5 +68,12 @@ public sealed class HeroResultPresenter : TextBlock
     {
         base.ArrangeOverride(finalSize / _scale);
         return finalSize;
+    }
+
+    /// <summary>Draws the text laid out at full size, scaled down into the arranged bounds.</summary>
+    protected override void RenderTextLayout(DrawingContext context, Point origin)
+    {
+        using (context.PushTransform(Matrix.CreateScale(_scale, _scale)))
+            base.RenderTextLayout(context, origin);
     }
 }
