@@ -115,6 +115,19 @@ public sealed class ExpressionEvaluator : IExpressionEvaluator
                 : Fail(n);
         }
 
+        // "n/d" literals, as CasBridge and the formula parser write them, stay exact.
+        if (n.Type is "BigRational")
+        {
+            try
+            {
+                return EngineResult<Value>.Ok(Value.Rational(BigRational.Parse(n.Value)));
+            }
+            catch (Exception e) when (e is FormatException or DivideByZeroException)
+            {
+                return Fail(n);
+            }
+        }
+
         // Other literals try decimal first; an integer too large for decimal, such as 10^30, falls
         // back to BigInteger.
         if (decimal.TryParse(n.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal dec))

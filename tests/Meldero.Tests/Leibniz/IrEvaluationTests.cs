@@ -48,6 +48,14 @@ public class IrEvaluationTests
     }
 
     [Fact]
+    public void Rational_literal_from_the_cas_bridge_stays_exact()
+    {
+        var result = Evaluate(new NumberLiteral { Value = "1/3", Type = "BigRational" }, NewContext());
+
+        Assert.Equal(new System.Numerics.BigRational(1, 3), result.Value.AsRational);
+    }
+
+    [Fact]
     public async Task Runner_runs_a_sequence_with_a_loop_and_returns_its_value()
     {
         var x = new VariableReference { Name = "x" };
