@@ -21,6 +21,9 @@ public partial class App : Application
     /// <summary>The one tape session the modes' calculators evaluate in.</summary>
     private readonly DesktopTapeSession _session = new();
 
+    /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
+    private readonly Dictionary<CalculatorMode, object?> _views = new();
+
     public override void Initialize()
     {
         // The design resources (App.axaml) come first: the styles below look them up.
@@ -73,7 +76,8 @@ public partial class App : Application
     }
 
     /// <summary>The view of a mode; modes that join in later issues show a plain placeholder.</summary>
-    private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format) => mode == CalculatorMode.Simple
+    private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format)
+        => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode == CalculatorMode.Simple
         ? new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) }
         : new TextBlock
     {

@@ -10,9 +10,5 @@ public abstract record CalcCommand
     public sealed record Negate : CalcCommand;
     public sealed record AllClear : CalcCommand;
     public sealed record Backspace : CalcCommand;
-    public sealed record Paren : CalcCommand;
     public sealed record Ans : CalcCommand;
-    public sealed record Function(string Name) : CalcCommand;
-    public sealed record Template(TemplateKind Kind) : CalcCommand;
-    public sealed record Shift : CalcCommand;
 }

@@ -20,14 +20,6 @@ public static class Loc
     /// <summary>Raised after the language changes.</summary>
     public static event EventHandler? CultureChanged;
 
-    /// <summary>Switches the UI language and tells every listener.</summary>
-    public static void SetCulture(CultureInfo culture)
-    {
-        CultureInfo.CurrentCulture = culture;
-        CultureInfo.CurrentUICulture = culture;
-        CultureChanged?.Invoke(null, EventArgs.Empty);
-    }
-
     /// <summary>The text for a dotted key, with <paramref name="args"/> formatted in; an unknown key shows as itself.</summary>
     public static string Get(string key, params object?[] args)
         => EnglishStrings.Table.TryGetValue(key, out var english) ? english.Tr(args) : key;

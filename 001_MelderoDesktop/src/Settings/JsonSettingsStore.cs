@@ -21,15 +21,11 @@ public sealed class SettingsRoot
 
     /// <summary>"light", "dark" or "follow-system".</summary>
     public string Theme { get; set; } = "follow-system";
-
-    /// <summary>Index of the chosen accent colour.</summary>
-    public int Accent { get; set; }
 }
 
 /// <summary>The skin the user picked, kept in its own file.</summary>
 public sealed class SkinReference
 {
-    public string? Id { get; set; }
 }
 
 /// <summary>How the stored settings document was taken.</summary>
@@ -62,6 +58,19 @@ public sealed class JsonSettingsStore : ISettingsStore
     public SettingsLoadResult Load()
     {
         WasFirstRun = !File.Exists(_settingsPath);
+        try
+        {
+            return Read();
+        }
+        // A damaged file counts as absent: the defaults stay and the next save replaces it.
+        catch (Exception e) when (e is JsonException or FormatException or ArgumentException or OverflowException)
+        {
+            return new SettingsLoadResult(SettingsCompatibility.Accept);
+        }
+    }
+
+    private SettingsLoadResult Read()
+    {
         if (File.Exists(_skinPath))
             SkinReference = JsonConvert.DeserializeObject<SkinReference>(File.ReadAllText(_skinPath)) ?? new();
         if (WasFirstRun)

@@ -37,6 +37,15 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
+    public void A_damaged_settings_file_starts_on_the_defaults()
+    {
+        using var timer = new FreeTimerService(Path.Combine(_folder, "ft"), 3600, _ => { });
+        var shell = StartShell("""{ "Version": "x", "DefaultMode": "financial" """, timer, LicenseTier.Paid);
+
+        Assert.Equal("Simple", shell.ActiveView);
+    }
+
+    [Fact]
     public void Free_tier_mode_changes_arm_and_disarm_the_timer_and_navigate_back_rearms_it()
     {
         using var timer = new FreeTimerService(Path.Combine(_folder, "ft"), 3600, _ => { });

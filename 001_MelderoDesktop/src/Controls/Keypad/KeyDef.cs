@@ -8,9 +8,6 @@ public enum KeycapVariant { Digit, Op, Fn, Util, Mem, Eq, Ans }
 /// <summary>A drawn figure that replaces a key's label.</summary>
 public enum KeyGlyph { None, Fraction, SquareRoot, Square, Power }
 
-/// <summary>The layer a key belongs to; keys of the other layers share a Base key's cell.</summary>
-public enum KeyLayer { Base, Shift, Second, Third }
-
 /// <summary>
 /// One key of a keypad as data: the command it sends, its look, its label and its grid cell.
 /// </summary>
@@ -22,5 +19,4 @@ public sealed record KeyDef(
     string? SecondLabel,
     int Row,
     int Col,
-    KeyLayer Layer = KeyLayer.Base,
     string? AutomationName = null);

@@ -5,28 +5,23 @@ using Meldero.Desktop.Input;
 namespace Meldero.Desktop.Controls.Keypad;
 
 /// <summary>
-/// Lays out a keypad's Base-layer keys as <see cref="Keycap"/>s in a grid by their cells; a press
+/// Lays out a keypad's keys as <see cref="Keycap"/>s in a grid by their cells; a press
 /// sends the key's command to <see cref="CommandSink"/>.
 /// </summary>
 public sealed class KeypadControl : Decorator
 {
+    private const double Gap = 8;
+    private const double KeyMinHeight = 54;
+
     public static readonly StyledProperty<IReadOnlyList<KeyDef>?> KeysProperty =
         AvaloniaProperty.Register<KeypadControl, IReadOnlyList<KeyDef>?>(nameof(Keys));
 
     public static readonly StyledProperty<ICalculatorInput?> CommandSinkProperty =
         AvaloniaProperty.Register<KeypadControl, ICalculatorInput?>(nameof(CommandSink));
 
-    public static readonly StyledProperty<double> GapProperty =
-        AvaloniaProperty.Register<KeypadControl, double>(nameof(Gap), 8);
-
-    public static readonly StyledProperty<double> KeyMinHeightProperty =
-        AvaloniaProperty.Register<KeypadControl, double>(nameof(KeyMinHeight), 54);
-
     static KeypadControl()
     {
         KeysProperty.Changed.AddClassHandler<KeypadControl>((k, _) => k.Rebuild());
-        GapProperty.Changed.AddClassHandler<KeypadControl>((k, _) => k.Rebuild());
-        KeyMinHeightProperty.Changed.AddClassHandler<KeypadControl>((k, _) => k.Rebuild());
     }
 
     public IReadOnlyList<KeyDef>? Keys
@@ -41,21 +36,9 @@ public sealed class KeypadControl : Decorator
         set => SetValue(CommandSinkProperty, value);
     }
 
-    public double Gap
-    {
-        get => GetValue(GapProperty);
-        set => SetValue(GapProperty, value);
-    }
-
-    public double KeyMinHeight
-    {
-        get => GetValue(KeyMinHeightProperty);
-        set => SetValue(KeyMinHeightProperty, value);
-    }
-
     private void Rebuild()
     {
-        var keys = (Keys ?? Array.Empty<KeyDef>()).Where(k => k.Layer == KeyLayer.Base).ToList();
+        var keys = Keys ?? Array.Empty<KeyDef>();
         var grid = new Grid { RowSpacing = Gap, ColumnSpacing = Gap };
         var rows = keys.Count == 0 ? 0 : keys.Max(k => k.Row) + 1;
         var cols = keys.Count == 0 ? 0 : keys.Max(k => k.Col) + 1;
