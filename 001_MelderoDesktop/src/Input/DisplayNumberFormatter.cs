@@ -41,5 +41,5 @@ public sealed class DisplayNumberFormatter
     };
 
     private static DisplayNumber From(IReadOnlyList<FormattedRun> runs) =>
-        new(runs, string.Concat(runs.Select(r => r.Text)), runs.Count > 0 && runs[0].IsNegativeGlyph);
+        new(runs, string.Concat(runs.Select(r => r.IsExponent ? r.Text + "^" : r.Text)), runs.Count > 0 && runs[0].IsNegativeGlyph);
 }

@@ -7,7 +7,7 @@ using Meldero.Engine.Leibniz.Display;
 namespace Meldero.Desktop.Controls.Display;
 
 /// <summary>
-/// The display's big number: its formatter runs as one line, exponents raised and smaller, shrunk
+/// The display's big number: its formatter runs as one line, exponent digits raised and smaller, shrunk
 /// to fit the width down to <see cref="MinScale"/> of its size.
 /// </summary>
 public sealed class HeroResultPresenter : TextBlock
@@ -46,11 +46,14 @@ public sealed class HeroResultPresenter : TextBlock
     private void RebuildInlines()
     {
         var inlines = new InlineCollection();
+        var raise = false;
         foreach (var run in Runs ?? Array.Empty<FormattedRun>())
         {
-            inlines.Add(run.IsExponent
+            // The exponent trailer (" × 10") is followed by the exponent digits, which are raised.
+            inlines.Add(raise
                 ? new Run(run.Text) { FontSize = FontSize * 0.45, BaselineAlignment = BaselineAlignment.Superscript }
                 : new Run(run.Text));
+            raise = run.IsExponent;
         }
         Inlines = inlines;
     }
