@@ -56,11 +56,8 @@ public interface IPhraseBindings
 {
     bool IsAmbiguous(string phrase);
 
-    IEnumerable<PhraseBinding> Enumerate();
+    IEnumerable<PhraseBindings.PhraseBinding> Enumerate();
 }
-
-/// <summary>One phrase and the identifier it stands for.</summary>
-public sealed record PhraseBinding(string Phrase, string BoundIdentifier);
 
 public sealed class ParseOptions
 {

@@ -22,13 +22,13 @@ public sealed class CalcEvaluator
         // The trailing '=' only asks for the result; it is not part of the expression.
         var entry = _tape.AppendInput(linearSource.Trim().TrimEnd('='));
         return entry.Kind == EntryKind.Error || entry.Value is null
-            ? new CalcEvalResult(entry.Id, null, entry.DisplayString ?? "Could not evaluate.")
-            : new CalcEvalResult(entry.Id, entry.Value, null);
+            ? new CalcEvalResult(null, entry.DisplayString ?? "Could not evaluate.")
+            : new CalcEvalResult(entry.Value, null);
     }
 }
 
-/// <summary>The value of one evaluated line, or its error; EntryId names the tape entry it made.</summary>
-public sealed record CalcEvalResult(TapeEntryId EntryId, Value? Value, string? Error)
+/// <summary>The value of one evaluated line, or its error.</summary>
+public sealed record CalcEvalResult(Value? Value, string? Error)
 {
     public bool IsSuccess => Error is null;
 }

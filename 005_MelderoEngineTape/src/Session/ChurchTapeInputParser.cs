@@ -10,6 +10,7 @@ namespace Meldero.Engine.Tape.Session;
 /// </summary>
 public sealed class ChurchTapeInputParser : ITapeInputParser
 {
+    private static readonly ChurchErrorMessageProvider Messages = new();
     private readonly Church _church;
 
     public ChurchTapeInputParser(IFunctionRegistry? functions = null)
@@ -22,7 +23,7 @@ public sealed class ChurchTapeInputParser : ITapeInputParser
         var doc = _church.Parse(sourceText, new ParseOptions());
         var error = doc.ParseDiagnostics.FirstOrDefault(d => d.IsError);
         if (error != null)
-            return TapeParseResult.Error(string.IsNullOrEmpty(error.RenderedMessage) ? error.Code : error.RenderedMessage);
+            return TapeParseResult.Error(Messages.Get(error));
 
         var file = (CatenaSequenceFile)_church.EmitToObject(doc, new EmitOptions());
         var body = file.Sequence.Body.Where(s => s is not CommentStatement).ToList();

@@ -364,7 +364,7 @@ namespace Meldero.Language.Church.Emitter
             // to the source identifier.
             if (phrase is not null && phrase.TryResolveIdentifier(id.Name, out var phraseName))
             {
-                return new Meldero.Engine.Leibniz.Ir.PhraseBinding { Phrase = phraseName, BoundIdentifier = id.Name };
+                return new PhraseBinding { Phrase = phraseName, BoundIdentifier = id.Name };
             }
             // Unresolved names, and all names when no table is present, fall back to a plain
             // variable reference.

@@ -106,7 +106,7 @@ public sealed class IrRaiser
         BoolLiteral b => new BoolExpr { Value = b.Value },
         BagLiteral bag => new BagExpr { Elements = Exprs(bag.Elements) },
         VariableReference v => new IdentifierExpr { Name = v.Name },
-        Meldero.Engine.Leibniz.Ir.PhraseBinding p => new IdentifierExpr { Name = p.BoundIdentifier },
+        PhraseBinding p => new IdentifierExpr { Name = p.BoundIdentifier },
         AnsReference a => new AnsExpr { IsCurrent = a.IsCurrent, Index = a.Index ?? 0 },
         BinaryOperator b => new BinaryExpr { Op = b.Op, Left = RaiseExpr(b.Left), Right = RaiseExpr(b.Right) },
         UnaryOperator u => new UnaryExpr { Op = u.Op, Operand = RaiseExpr(u.Operand) },

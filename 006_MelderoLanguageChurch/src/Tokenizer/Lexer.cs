@@ -175,11 +175,13 @@ public sealed class Lexer
                     return;
                 }
 
-                // Compound units join without spaces: m/s, kg*m/s^2.
+                // Compound units join without spaces: m/s, kg*m/s^2, m*s^-2. A number after '/'
+                // or '*' is a divisor, not a unit: "6 m/2" is 3 m.
                 int unitStart = _pos - word.Length;
-                while (Peek(0) is '/' or '*' or '·' or '^' && (char.IsLetterOrDigit(Peek(1))))
+                while ((Peek(0) is '/' or '*' or '·' && char.IsLetter(Peek(1)))
+                    || (Peek(0) == '^' && (char.IsAsciiDigit(Peek(1)) || (Peek(1) == '-' && char.IsAsciiDigit(Peek(2))))))
                 {
-                    _pos++;
+                    _pos += Peek(1) == '-' ? 2 : 1;
                     ReadWord();
                 }
 

@@ -77,6 +77,17 @@ public class ChurchTests
     }
 
     [Fact]
+    public void Parse_NumberBeforeWordIsQuantity_ButNotBeforeKeywordOrDivisor()
+    {
+        CalcExpression Expr(string source) => ((ExpressionStmt)Assert.Single(_church.Parse(source, new ParseOptions()).Body)).Expression;
+
+        Assert.Equal("m*s^-2", Assert.IsType<QuantityExpr>(Expr("5 m*s^-2")).UnitExpression);
+        var half = Assert.IsType<BinaryExpr>(Expr("6 m/2"));
+        Assert.Equal("m", Assert.IsType<QuantityExpr>(half.Left).UnitExpression);
+        Assert.Equal("AND", Assert.IsType<BinaryExpr>(Expr("3 AND TRUE")).Op);
+    }
+
+    [Fact]
     public void Parse_AppliesUserAliasesAndWarnsOnAmbiguousPhrase()
     {
         var table = new PhraseBindingTable();

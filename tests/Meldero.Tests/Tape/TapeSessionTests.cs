@@ -77,5 +77,6 @@ public class TapeSessionTests
         Assert.Equal(15m, calc.Evaluate("12+3=").Value!.Value.AsDecimal);
         Assert.Equal(4m, calc.Evaluate("sqrt(16)").Value!.Value.AsDecimal);
         Assert.False(calc.Evaluate("7/0").IsSuccess);
+        Assert.StartsWith("Syntax error:", calc.Evaluate("1+").Error);
     }
 }
