@@ -470,10 +470,11 @@ public sealed class CatenaParser
         return new PromptStmt { PromptText = pt, ExpectedType = expectedType, Target = target };
     }
 
-    private OutputStmt ParseOutput(OutputKind kind)
+    private OutputStmt ParseOutput(OutputKind kind, bool allowParen = true)
     {
+        int keyword = _i;
         Advance(); // consume keyword
-        bool hadParen = Match(TokenKind.LParen);
+        bool hadParen = allowParen && Match(TokenKind.LParen);
 
         var expr = ParseExpression();
 
@@ -493,7 +494,16 @@ public sealed class CatenaParser
         }
 
         if (hadParen)
+        {
             Expect(TokenKind.RParen);
+            // The leading bracket is the statement's own only when it closes the line; in
+            // DISPLAY (a + b) * c it opens the expression, so the line is read again without it.
+            if (!Check(TokenKind.Newline) && !Check(TokenKind.Comment) && !Check(TokenKind.Eof))
+            {
+                _i = keyword;
+                return ParseOutput(kind, allowParen: false);
+            }
+        }
         return new OutputStmt { Kind = kind, Expression = expr };
     }
 
