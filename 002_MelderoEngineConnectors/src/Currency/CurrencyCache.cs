@@ -20,14 +20,12 @@ public sealed class CurrencyCacheEntry
 public sealed record CurrencyCacheRead(decimal Rate, DateTimeOffset FetchedAt, bool StaleCache);
 
 /// <summary>
-/// Reads rates through an <see cref="ICurrencyCacheStore"/> and judges the freshness of the latest
-/// one by the scope: until the next local midnight, for a number of hours, or never fresh.
+/// Reads rates through an <see cref="ICurrencyCacheStore"/>; the latest rate stays fresh until the
+/// next local midnight after it was fetched.
 /// </summary>
-public sealed class CurrencyCache(ICurrencyCacheStore store, CurrencyCacheScope scope = CurrencyCacheScope.UntilNextLocalMidnight, int hours = 24, TimeProvider? clock = null)
+public sealed class CurrencyCache(ICurrencyCacheStore store)
 {
     private readonly ICurrencyCacheStore _store = store ?? throw new ArgumentNullException(nameof(store));
-
-    private readonly TimeProvider _clock = clock ?? TimeProvider.System;
 
     /// <summary>
     /// The latest rate of the pair, or null when none is cached.
@@ -35,7 +33,7 @@ public sealed class CurrencyCache(ICurrencyCacheStore store, CurrencyCacheScope 
     public CurrencyCacheRead? Read(string from, string to)
     {
         CurrencyCacheEntry? entry = _store.Load(from, to);
-        return entry is null ? null : new CurrencyCacheRead(entry.Rate, entry.FetchedAt, IsStale(entry.FetchedAt));
+        return entry is null ? null : new CurrencyCacheRead(entry.Rate, entry.FetchedAt, entry.FetchedAt.ToLocalTime().Date < DateTime.Today);
     }
 
     /// <summary>
@@ -45,16 +43,5 @@ public sealed class CurrencyCache(ICurrencyCacheStore store, CurrencyCacheScope 
     {
         CurrencyCacheEntry? entry = _store.Load(from, to, asof);
         return entry is null ? null : new CurrencyCacheRead(entry.Rate, entry.FetchedAt, false);
-    }
-
-    private bool IsStale(DateTimeOffset fetchedAt)
-    {
-        DateTimeOffset now = _clock.GetLocalNow();
-        return scope switch
-        {
-            CurrencyCacheScope.UntilNextLocalMidnight => fetchedAt.ToOffset(now.Offset).Date < now.Date,
-            CurrencyCacheScope.ForHours => now - fetchedAt > TimeSpan.FromHours(hours),
-            _ => true,
-        };
     }
 }

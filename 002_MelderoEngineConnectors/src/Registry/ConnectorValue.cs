@@ -25,8 +25,6 @@ public sealed class ConnectorValue
 
     public static ConnectorValue Bytes(byte[] value) => new(ConnectorValueKind.Bytes, value ?? throw new ArgumentNullException(nameof(value)));
 
-    public static ConnectorValue Bag(IReadOnlyList<ConnectorValue> items) => new(ConnectorValueKind.Bag, items ?? throw new ArgumentNullException(nameof(items)));
-
     public string AsText() => _value switch
     {
         string s => s,
@@ -38,8 +36,6 @@ public sealed class ConnectorValue
     public decimal AsDecimal() => _value is decimal d ? d : throw WrongKind(ConnectorValueKind.Decimal);
 
     public bool AsBool() => _value is bool b ? b : throw WrongKind(ConnectorValueKind.Bool);
-
-    public byte[] AsBytes() => _value is byte[] b ? b : throw WrongKind(ConnectorValueKind.Bytes);
 
     public IReadOnlyList<ConnectorValue> AsBag() => _value is IReadOnlyList<ConnectorValue> bag ? bag : throw WrongKind(ConnectorValueKind.Bag);
 
@@ -75,15 +71,11 @@ public sealed class ConnectorResult
 public sealed record ConnectorError(string Code, string Source, IReadOnlyDictionary<string, object?> Slots);
 
 /// <summary>
-/// Raised before a failed call is given up; handlers set Decision (and EnteredValue for EnterValue).
+/// Raised before a failed call is given up.
 /// </summary>
 public sealed class RecoveryRequestedEventArgs(ConnectorError error) : EventArgs
 {
     public ConnectorError Error { get; } = error;
-
-    public RecoveryDecisionKind Decision { get; set; } = RecoveryDecisionKind.Stop;
-
-    public ConnectorValue? EnteredValue { get; set; }
 }
 
 public sealed class ConnectorRegisteredEventArgs(ConnectorCapabilityDocument capability) : EventArgs

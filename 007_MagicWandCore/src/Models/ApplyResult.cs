@@ -5,10 +5,6 @@ namespace MagicWand.Core.Models;
 public sealed class ApplyResult
 {
 	public bool Success { get; set; }
-	/// <summary>
-	/// True when the helper process finishes the update: the app has to exit so it can.
-	/// </summary>
-	public bool RestartRequired { get; set; }
 	public string? ErrorMessage { get; set; }
 }
 

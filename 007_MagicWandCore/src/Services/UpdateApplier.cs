@@ -130,6 +130,6 @@ internal sealed class UpdateApplier : IUpdateApplier
 
         _logger.LogInformation("Files are in use; handing the update to the helper process");
         await _helperLauncher.LaunchHelperAsync(config, ct);
-        return new ApplyResult { Success = true, RestartRequired = true };
+        return new ApplyResult { Success = true };
     }
 }

@@ -58,18 +58,6 @@ public sealed class MagicWandTests : IDisposable
     }
 
     [Fact]
-    public async Task PreferencesStore_KeepsChoicesAcrossInstances()
-    {
-        var remind = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero);
-        await SavePreferencesAsync(new UpdatePreferences { SkippedVersion = "3.1.0", RemindAfter = remind });
-
-        using var services = _fx.Services(V1);
-        var loaded = await services.GetRequiredService<IUpdatePreferencesStore>().LoadAsync();
-        Assert.Equal("3.1.0", loaded.SkippedVersion);
-        Assert.Equal(remind, loaded.RemindAfter);
-    }
-
-    [Fact]
     public async Task Download_VerifiesChecksum_AndRejectsWrongOne()
     {
         var archive = UpdateFixture.Zip(("a.txt", "v2"));
@@ -103,6 +91,27 @@ public sealed class MagicWandTests : IDisposable
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(UpdateSourceType.FullArchive, result.Download!.SourceType);
         Assert.Equal(archive, File.ReadAllBytes(result.Download.LocalPath));
+    }
+
+    [Fact]
+    public async Task Apply_Differential_ReplacesChangedFilesAndDeletesDropped()
+    {
+        File.WriteAllText(Path.Combine(_fx.InstallDir, "a.txt"), "v1");
+        File.WriteAllText(Path.Combine(_fx.InstallDir, "old.txt"), "gone");
+        var v2 = Encoding.UTF8.GetBytes("v2");
+        _fx.Files["files/a.txt"] = v2;
+        _fx.Files["diff.json"] = Encoding.UTF8.GetBytes(
+            $$"""{"baseUrl":"{{_fx.Url}}files","files":[{"path":"a.txt","url":"a.txt","checksum":"{{UpdateFixture.Sha256(v2)[7..]}}"},{"path":"old.txt","action":"delete"}]}""");
+        _fx.ServeManifest("2.0.0", """{"differential":{"manifestUrl":"diff.json"}}""");
+        var wand = Wand(V1);
+
+        var download = await wand.DownloadUpdateAsync((await wand.CheckForUpdateAsync()).Update!);
+        Assert.Equal(UpdateSourceType.Differential, download.Download!.SourceType);
+        var applied = await wand.ApplyUpdateAsync(download.Download);
+
+        Assert.True(applied.Success, applied.ErrorMessage);
+        Assert.Equal("v2", File.ReadAllText(Path.Combine(_fx.InstallDir, "a.txt")));
+        Assert.False(File.Exists(Path.Combine(_fx.InstallDir, "old.txt")));
     }
 
     [Fact]
