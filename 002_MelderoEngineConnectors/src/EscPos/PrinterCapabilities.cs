@@ -1,6 +1,6 @@
 namespace Meldero.Engine.Connectors.EscPos;
 
 /// <summary>
-/// What a probed printer reports: the characters that fit on one line.
+/// What a probed printer reports.
 /// </summary>
-public sealed record PrinterCapabilities(int Columns);
+public sealed record PrinterCapabilities;

@@ -78,10 +78,7 @@ public sealed class RecoveryRequestedEventArgs(ConnectorError error) : EventArgs
     public ConnectorError Error { get; } = error;
 }
 
-public sealed class ConnectorRegisteredEventArgs(ConnectorCapabilityDocument capability) : EventArgs
-{
-    public ConnectorCapabilityDocument Capability { get; } = capability;
-}
+public sealed class ConnectorRegisteredEventArgs : EventArgs;
 
 /// <summary>
 /// Sends the HTTP requests of a connector; the streaming form returns as soon as the headers are read.
