@@ -77,12 +77,14 @@ public partial class App : Application
 
     /// <summary>The view of a mode; modes that join in later issues show a plain placeholder.</summary>
     private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format)
-        => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode == CalculatorMode.Simple
-        ? new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) }
-        : new TextBlock
-    {
-        Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),
-        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
-        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-    };
+        => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
+        {
+            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) },
+            _ => new TextBlock
+            {
+                Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+            },
+        };
 }
