@@ -6,6 +6,7 @@ using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using CompiledAvaloniaXaml;
+using Meldero.Desktop.Connectors;
 using Meldero.Desktop.Licensing;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.Input;
@@ -18,8 +19,11 @@ namespace Meldero.Desktop;
 
 public partial class App : Application
 {
-    /// <summary>The one tape session the modes' calculators evaluate in.</summary>
-    private readonly DesktopTapeSession _session = new();
+    /// <summary>The one tape session the modes' calculators evaluate in; made at start with the connectors.</summary>
+    private DesktopTapeSession _session = new();
+
+    /// <summary>The connector registry and context, handed to every run context the program builds.</summary>
+    private DesktopConnectors _connectors = null!;
 
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
@@ -52,6 +56,8 @@ public partial class App : Application
             var args = desktop.Args ?? [];
             var store = new JsonSettingsStore(JsonSettingsStore.DefaultFolder);
             store.Load();
+            _connectors = new DesktopConnectors(store.Settings, JsonSettingsStore.DefaultFolder);
+            _session = new DesktopTapeSession(_connectors.Registry, _connectors.Context);
             RequestedThemeVariant = store.Settings.Theme switch
             {
                 "light" => ThemeVariant.Light,

@@ -21,6 +21,12 @@ public sealed class SettingsRoot
 
     /// <summary>"light", "dark" or "follow-system".</summary>
     public string Theme { get; set; } = "follow-system";
+
+    /// <summary>Base address of the currency rate host (the rates stand-in in stubs/ by default).</summary>
+    public string CurrencyRateHost { get; set; } = "http://127.0.0.1:5180/";
+
+    /// <summary>Base address of the LLM host (the LLM stand-in in stubs/ by default).</summary>
+    public string LlmHost { get; set; } = "http://127.0.0.1:5181/";
 }
 
 /// <summary>The skin the user picked, kept in its own file.</summary>

@@ -1,0 +1,27 @@
+using Meldero.Desktop.Settings;
+using Meldero.Engine.Connectors.Registry;
+
+namespace Meldero.Desktop.Connectors;
+
+/// <summary>
+/// The connectors the program offers: one registry and one context over an HTTP transport, made
+/// at start and handed to every run context the program builds.
+/// </summary>
+public sealed class DesktopConnectors
+{
+    /// <param name="settings">The hosts' addresses.</param>
+    /// <param name="dataFolder">The user's data folder (currency cache, printer output).</param>
+    public DesktopConnectors(SettingsRoot settings, string dataFolder)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentException.ThrowIfNullOrEmpty(dataFolder);
+        Transport = new HttpConnectorTransport(new HttpClient { Timeout = TimeSpan.FromSeconds(30) });
+        Context = new ConnectorContext(Transport);
+    }
+
+    public ConnectorRegistry Registry { get; } = new();
+
+    public IConnectorContext Context { get; }
+
+    public IConnectorTransport Transport { get; }
+}
