@@ -1,4 +1,5 @@
 using Meldero.Desktop.Settings;
+using Meldero.Engine.Connectors.Currency;
 using Meldero.Engine.Connectors.Registry;
 
 namespace Meldero.Desktop.Connectors;
@@ -17,6 +18,8 @@ public sealed class DesktopConnectors
         ArgumentException.ThrowIfNullOrEmpty(dataFolder);
         Transport = new HttpConnectorTransport(new HttpClient { Timeout = TimeSpan.FromSeconds(30) });
         Context = new ConnectorContext(Transport);
+        Registry.Register(CurrencyRateConnector.Capability,
+            new CurrencyRateConnector(new Uri(settings.CurrencyRateHost), new FileCurrencyCacheStore(dataFolder)));
     }
 
     public ConnectorRegistry Registry { get; } = new();

@@ -25,6 +25,8 @@ public sealed class ConnectorValue
 
     public static ConnectorValue Bytes(byte[] value) => new(ConnectorValueKind.Bytes, value ?? throw new ArgumentNullException(nameof(value)));
 
+    public static ConnectorValue Bag(IReadOnlyList<ConnectorValue> items) => new(ConnectorValueKind.Bag, items ?? throw new ArgumentNullException(nameof(items)));
+
     public string AsText() => _value switch
     {
         string s => s,
@@ -36,6 +38,8 @@ public sealed class ConnectorValue
     public decimal AsDecimal() => _value is decimal d ? d : throw WrongKind(ConnectorValueKind.Decimal);
 
     public bool AsBool() => _value is bool b ? b : throw WrongKind(ConnectorValueKind.Bool);
+
+    public byte[] AsBytes() => _value is byte[] bytes ? bytes : throw WrongKind(ConnectorValueKind.Bytes);
 
     public IReadOnlyList<ConnectorValue> AsBag() => _value is IReadOnlyList<ConnectorValue> bag ? bag : throw WrongKind(ConnectorValueKind.Bag);
 

@@ -316,7 +316,7 @@ public sealed class TapeService : ITapeService, IDisposable
         // evaluated.
         if (node.Expression is null)
             return _byId.TryGetValue(node.Id, out var entry) ? entry.Value : null;
-        var result = _evaluator.Evaluate(node.Expression, _evalContext);
+        var result = EvaluateExpression(node.Expression);
         Value? value = result.IsSuccess ? result.Value : null;
         Bind(node.Id, value);
         return value;
@@ -332,7 +332,7 @@ public sealed class TapeService : ITapeService, IDisposable
     private bool EvaluateRuleCondition(ReactiveNode rule)
     {
         if (rule.Expression is null) return false;
-        var result = _evaluator.Evaluate(rule.Expression, _evalContext);
+        var result = EvaluateExpression(rule.Expression);
         rule.CurrentValue = result.IsSuccess ? result.Value : null;
         // A rule fires only on a successful boolean true. Errors and non-boolean values count as
         // not firing, but the value is still kept on the node.
@@ -341,10 +341,26 @@ public sealed class TapeService : ITapeService, IDisposable
                && truth.AsBool;
     }
 
+    // A line with a connector call (convert, exchange_rate) is run through the sequence runner,
+    // which answers the call over the run context's connectors.
+    private EngineResult<Value> EvaluateExpression(Leibniz.Ir.IrExpression expr)
+    {
+        try
+        {
+            return _evaluator.Evaluate(expr, _evalContext);
+        }
+        catch (ConnectorRequiredException) when (_evalContext is IRunContext run)
+        {
+            var doc = new Leibniz.Ir.CatenaSequenceFile { Sequence = new Leibniz.Ir.SequenceDefinition { Body = [new Leibniz.Ir.ExpressionStatement { Expression = expr }] } };
+            var outcome = Task.Run(() => new SequenceRunner().RunAsync(doc, run, CancellationToken.None)).GetAwaiter().GetResult();
+            return outcome.Error is null ? EngineResult<Value>.Ok(outcome.Result!.Value) : EngineResult<Value>.Fail(outcome.Error);
+        }
+    }
+
     private void Evaluate(TapeEntry entry)
     {
         if (entry.Ir is null) return;
-        var result = _evaluator.Evaluate(entry.Ir, _evalContext);
+        var result = EvaluateExpression(entry.Ir);
         if (result.IsSuccess)
         {
             entry.Value = result.Value;

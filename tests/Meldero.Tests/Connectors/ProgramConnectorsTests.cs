@@ -1,0 +1,50 @@
+using Meldero.Desktop.Connectors;
+using Meldero.Desktop.Settings;
+using Meldero.Desktop.Tape;
+using Meldero.Engine.Connectors.Currency;
+using Meldero.Engine.Tape.Session;
+using Meldero.StandIns;
+using Xunit;
+
+namespace Meldero.Tests.Connectors;
+
+/// <summary>The connectors as the program makes them (DesktopConnectors, DesktopTapeSession), against the stand-ins.</summary>
+public sealed class ProgramConnectorsTests
+{
+    private static string DataFolder() => Directory.CreateTempSubdirectory("meldero-conn").FullName;
+
+    private static DesktopTapeSession Session(SettingsRoot settings, string dataFolder)
+    {
+        var connectors = new DesktopConnectors(settings, dataFolder);
+        return new DesktopTapeSession(connectors.Registry, connectors.Context);
+    }
+
+    [Fact]
+    public void Tape_converts_at_the_rate_hosts_rate_then_stale_cache_then_error_code()
+    {
+        var settings = new SettingsRoot();
+        string folder = DataFolder();
+        using (var rates = new RatesServer(0, RatesServer.DefaultDataFile))
+        {
+            settings.CurrencyRateHost = rates.Address.ToString();
+            var entry = Session(settings, folder).Tape.AppendInput("convert(100, \"EUR\", \"USD\")");
+            Assert.Equal(EntryKind.Input, entry.Kind);
+            Assert.Equal(108.45m, entry.Value!.Value.AsDecimal);
+            Assert.False(entry.Value!.Value.Provenance.StaleCache);
+        }
+
+        // The host is gone: a rate cached yesterday answers, marked stale.
+        new FileCurrencyCacheStore(folder).Save(new CurrencyCacheEntry
+        {
+            BaseCurrency = "EUR", QuoteCurrency = "USD", Rate = 1.1m, FetchedAt = DateTimeOffset.Now.AddDays(-1),
+        });
+        var stale = Session(settings, folder).Tape.AppendInput("convert(100, \"EUR\", \"USD\")");
+        Assert.Equal(110m, stale.Value!.Value.AsDecimal);
+        Assert.True(stale.Provenance.StaleCache);
+
+        // No host and no cached rate: the connector's error code, not an exception.
+        var none = Session(settings, DataFolder()).Tape.AppendInput("convert(100, \"EUR\", \"USD\")");
+        Assert.Equal(EntryKind.Error, none.Kind);
+        Assert.Equal("E7003-CURRENCY-NO-RATE", none.DisplayString);
+    }
+}
