@@ -11,4 +11,9 @@ public abstract record CalcCommand
     public sealed record AllClear : CalcCommand;
     public sealed record Backspace : CalcCommand;
     public sealed record Ans : CalcCommand;
+    public sealed record Function(string Name) : CalcCommand;
+    public sealed record Template(TemplateKind Kind) : CalcCommand;
+    public sealed record Square : CalcCommand;
+    public sealed record Paren(ParenSide Side = ParenSide.None) : CalcCommand;
+    public sealed record Recall : CalcCommand;
 }

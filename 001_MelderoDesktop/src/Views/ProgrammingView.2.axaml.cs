@@ -9,7 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Meldero.Desktop.Localisation;
-using Meldero.Desktop.ViewModels;
+using Meldero.Desktop.ViewModels.Programming;
 
 namespace Meldero.Desktop.Views;
 
@@ -17,7 +17,7 @@ public partial class ProgrammingView : UserControl
 {
     private void OnBlockTapped(object? sender, TappedEventArgs e)
     {
-        if (sender is Border { DataContext: ProgBlockViewModel block } border)
+        if (sender is Border { DataContext: BlockNodeViewModel block } border)
         {
             var vm = DataContext as ProgrammingViewModel;
             vm?.SelectBlock(block);
@@ -28,19 +28,18 @@ public partial class ProgrammingView : UserControl
 
     private void OnBlockDoubleTapped(object? sender, TappedEventArgs e)
     {
-        if (sender is Control { DataContext: ProgBlockViewModel block })
+        if (sender is Control { DataContext: BlockNodeViewModel block })
         {
             // Container types toggle expansion on double tap, so a container that is also editable
             // never enters edit mode this way.
-            if (block.Type is BlockType.Nest or BlockType.Rolled
-                or BlockType.Spawns or BlockType.Track or BlockType.Refract)
+            if (block.Children.Count > 0)
             {
                 block.IsExpanded = !block.IsExpanded;
                 e.Handled = true;
             }
-            else if (block.IsEditable)
+            else if (block.CanEdit)
             {
-                block.IsEditing = true;
+                block.EditCommand.Execute(null);
                 e.Handled = true;
             }
         }
@@ -112,7 +111,7 @@ public partial class ProgrammingView : UserControl
             children.Bind(ItemsControl.ItemsSourceProperty, new Binding("Children"));
             // Children use the same BlockTemplate resource, so nested blocks are drawn by this
             // builder again at every depth.
-            children.ItemTemplate = new StaticResourceExtension("BlockTemplate").ProvideValue(serviceProvider) as IDataTemplate;
+            children.ItemTemplate = root?.Resources["BlockTemplate"] as IDataTemplate;
             children.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildCompactStack2(serviceProvider));
             nest.Child = children;
             panel.Children.Add(nest);

@@ -10,7 +10,19 @@ using Meldero.Desktop.ViewModels;
 namespace Meldero.Desktop.Views;
 public partial class ProgrammingView:UserControl { public ProgrammingView(){
 AvaloniaXamlLoader.Load(this);
+// The block template's content is built in code (XamlViewBuilders.BuildRootPanel).
+var root = new RootProvider(this);
+Resources["BlockTemplate"] = new Avalonia.Controls.Templates.FuncDataTemplate<Meldero.Desktop.ViewModels.Programming.BlockNodeViewModel>(
+    (_, _) => (Control)XamlViewBuilders.BuildRootPanel(root));
 }
+
+    /// <summary>Hands the view to the builders as their root object.</summary>
+    private sealed class RootProvider(ProgrammingView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+    }
 
     private partial class XamlViewBuilders
     {

@@ -16,7 +16,9 @@ public sealed record KeyDef(
     CalcCommand Command,
     KeycapVariant Variant,
     string Label,
-    string? SecondLabel,
-    int Row,
-    int Col,
-    string? AutomationName = null);
+    string? SecondLabel = null,
+    int Row = 0,
+    int Col = 0,
+    string? AutomationName = null,
+    string? LabelKey = null,
+    KeyGlyph GlyphKind = KeyGlyph.None);

@@ -10,8 +10,9 @@ namespace Meldero.Desktop.Controls.Keypad;
 /// </summary>
 public sealed class KeypadControl : Decorator
 {
-    private const double Gap = 8;
-    private const double KeyMinHeight = 54;
+    public double Gap { get; set; } = 8;
+    public double KeyMinHeight { get; set; } = 54;
+    public Meldero.Engine.Leibniz.IStringProvider? StringProvider { get; set; }
 
     public static readonly StyledProperty<IReadOnlyList<KeyDef>?> KeysProperty =
         AvaloniaProperty.Register<KeypadControl, IReadOnlyList<KeyDef>?>(nameof(Keys));
