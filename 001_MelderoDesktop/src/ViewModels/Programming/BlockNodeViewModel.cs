@@ -115,7 +115,11 @@ public static class CatenaBlockBuilder
         {
             var statement = body[i];
             var (category, tag) = Describe(statement);
-            var block = new BlockNodeViewModel(actions, counter++, category, tag, RenderStatementLabel(statement), i > 0, i < body.Count - 1);
+            // The tag already names the statement's keyword, so the label starts after it.
+            var label = RenderStatementLabel(statement);
+            if (tag.Length > 0 && label.StartsWith(tag + " ", StringComparison.Ordinal))
+                label = label[(tag.Length + 1)..];
+            var block = new BlockNodeViewModel(actions, counter++, category, tag, label, i > 0, i < body.Count - 1);
             foreach (var list in BlockNavigation.ChildLists(statement))
                 foreach (var child in Build(list, actions, ref counter))
                     block.Children.Add(child);

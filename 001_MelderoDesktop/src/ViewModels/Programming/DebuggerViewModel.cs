@@ -80,6 +80,7 @@ public sealed partial class DebuggerViewModel : ObservableObject, IDebugStepCont
         IsDebugging = debugging;
         _stepMode = false;
         _sequenceName = sequenceName;
+        VariableRows.Clear();
         StatusText = Loc.Get(debugging ? "programming.debugger.status.running" : "programming.debugger.status.idle");
         return _run.Token;
     }

@@ -164,7 +164,7 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
         if (result.Failed)
         {
             Debugger.WriteLine(result.Error!, DebugConsoleLineKind.StatusFail);
-            Listing.ErrorLine = result.ErrorLine;
+            Listing.ErrorLine = result.Status == RunStatus.Faulted ? result.ErrorLine : 0;
         }
         else
         {
