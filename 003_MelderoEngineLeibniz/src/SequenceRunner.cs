@@ -155,6 +155,18 @@ public sealed class SequenceRunner : ISequenceRunner
                 var value = await EvaluateAsync(s.Expression, state, statement).ConfigureAwait(false);
                 state.LastValue = value;
                 state.Context.EmitTape(value, statement.Annotation?.Text);
+                // PRINT also goes to the receipt printer (print.escpos) when the host wired connectors.
+                if (state.Context.Connectors is not null && state.Context.ConnectorContext is not null)
+                {
+                    var text = value.Kind == ValueKind.Text ? value.AsText : NumericValues.Describe(value);
+                    var printed = await new EscPosPrintOperator(state.Context.Connectors, state.Context.ConnectorContext)
+                        .PrintAsync(System.Text.Encoding.UTF8.GetBytes(text + "\n")).ConfigureAwait(false);
+                    if (!printed.IsSuccess)
+                    {
+                        throw new RunFaultException(printed.Error!);
+                    }
+                }
+
                 return Flow.Normal();
             }
 

@@ -1,5 +1,6 @@
 using Meldero.Desktop.Settings;
 using Meldero.Engine.Connectors.Currency;
+using Meldero.Engine.Connectors.EscPos;
 using Meldero.Engine.Connectors.Registry;
 
 namespace Meldero.Desktop.Connectors;
@@ -20,6 +21,8 @@ public sealed class DesktopConnectors
         Context = new ConnectorContext(Transport);
         Registry.Register(CurrencyRateConnector.Capability,
             new CurrencyRateConnector(new Uri(settings.CurrencyRateHost), new FileCurrencyCacheStore(dataFolder)));
+        Printer = new FilePrinterTransport(Path.Combine(dataFolder, "Printer", "receipts.escpos"));
+        Registry.Register(EscPosPrinterConnector.Capability, new EscPosPrinterConnector(Printer));
     }
 
     public ConnectorRegistry Registry { get; } = new();
@@ -27,4 +30,7 @@ public sealed class DesktopConnectors
     public IConnectorContext Context { get; }
 
     public IConnectorTransport Transport { get; }
+
+    /// <summary>The receipt printer stand-in.</summary>
+    public FilePrinterTransport Printer { get; }
 }

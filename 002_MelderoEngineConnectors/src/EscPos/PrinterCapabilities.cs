@@ -1,6 +1,6 @@
 namespace Meldero.Engine.Connectors.EscPos;
 
 /// <summary>
-/// What a probed printer reports.
+/// What a probed printer reports: the characters that fit on one line.
 /// </summary>
-public sealed record PrinterCapabilities;
+public sealed record PrinterCapabilities(int Columns);

@@ -2,7 +2,10 @@ using Meldero.Desktop.Connectors;
 using Meldero.Desktop.Settings;
 using Meldero.Desktop.Tape;
 using Meldero.Engine.Connectors.Currency;
+using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Ir;
 using Meldero.Engine.Tape.Session;
+using Meldero.Language.Church;
 using Meldero.StandIns;
 using Xunit;
 
@@ -46,5 +49,20 @@ public sealed class ProgramConnectorsTests
         var none = Session(settings, DataFolder()).Tape.AppendInput("convert(100, \"EUR\", \"USD\")");
         Assert.Equal(EntryKind.Error, none.Kind);
         Assert.Equal("E7003-CURRENCY-NO-RATE", none.DisplayString);
+    }
+
+    [Fact]
+    public async Task Church_PRINT_leaves_its_escpos_bytes_in_the_printer_file()
+    {
+        var connectors = new DesktopConnectors(new SettingsRoot(), DataFolder());
+        var session = new DesktopTapeSession(connectors.Registry, connectors.Context);
+        var church = new Meldero.Language.Church.Church();
+        var doc = (CatenaSequenceFile)church.EmitToObject(church.Parse("12 * 4 -> total\nPRINT \"Total\"\nPRINT total", new ParseOptions()), new EmitOptions());
+
+        var outcome = await new SequenceRunner().RunAsync(doc, session.Context, CancellationToken.None);
+
+        Assert.Null(outcome.Error);
+        byte[] printed = File.ReadAllBytes(connectors.Printer.Path);
+        Assert.Equal("\u001b@Total\n\u001bd\u0003\u001dV\u0001\u001b@48\n\u001bd\u0003\u001dV\u0001", System.Text.Encoding.ASCII.GetString(printed));
     }
 }
