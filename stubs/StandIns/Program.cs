@@ -9,6 +9,7 @@ int port = args.Length > 1 ? int.Parse(args[1]) : kind == "llm" ? 5181 : 5180;
 using StandInServer server = kind switch
 {
     "rates" => new RatesServer(port, RatesServer.DefaultDataFile),
+    "llm" => new LlmServer(port),
     _ => throw new ArgumentException("usage: rates|llm [port]"),
 };
 Console.WriteLine($"{kind} stand-in listening on {server.Address}");

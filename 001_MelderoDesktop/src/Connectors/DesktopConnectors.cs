@@ -1,6 +1,7 @@
 using Meldero.Desktop.Settings;
 using Meldero.Engine.Connectors.Currency;
 using Meldero.Engine.Connectors.EscPos;
+using Meldero.Engine.Connectors.Llm;
 using Meldero.Engine.Connectors.Registry;
 
 namespace Meldero.Desktop.Connectors;
@@ -17,12 +18,20 @@ public sealed class DesktopConnectors
     {
         ArgumentNullException.ThrowIfNull(settings);
         ArgumentException.ThrowIfNullOrEmpty(dataFolder);
-        Transport = new HttpConnectorTransport(new HttpClient { Timeout = TimeSpan.FromSeconds(30) });
+        Transport = new HttpConnectorTransport();
         Context = new ConnectorContext(Transport);
         Registry.Register(CurrencyRateConnector.Capability,
             new CurrencyRateConnector(new Uri(settings.CurrencyRateHost), new FileCurrencyCacheStore(dataFolder)));
         Printer = new FilePrinterTransport(Path.Combine(dataFolder, "Printer", "receipts.escpos"));
         Registry.Register(EscPosPrinterConnector.Capability, new EscPosPrinterConnector(Printer));
+        // One provider per LLM host the settings name; the messages format is llm.anthropic's, the others speak chat completions.
+        foreach (var (id, host) in settings.LlmHosts)
+        {
+            LlmProviderBase provider = id == "llm.anthropic"
+                ? new MessagesLlmProvider(Transport, new Uri(host))
+                : new ChatCompletionsLlmProvider(id, Transport, new Uri(host));
+            Registry.Register(provider.Capability, provider);
+        }
     }
 
     public ConnectorRegistry Registry { get; } = new();

@@ -25,8 +25,9 @@ public sealed class SettingsRoot
     /// <summary>Base address of the currency rate host (the rates stand-in in stubs/ by default).</summary>
     public string CurrencyRateHost { get; set; } = "http://127.0.0.1:5180/";
 
-    /// <summary>Base address of the LLM host (the LLM stand-in in stubs/ by default).</summary>
-    public string LlmHost { get; set; } = "http://127.0.0.1:5181/";
+    /// <summary>Base address of each LLM provider's host, by provider id (the LLM stand-in in stubs/ by default).</summary>
+    public Dictionary<string, string> LlmHosts { get; set; }
+        = Meldero.Engine.Connectors.Llm.LlmModelCatalog.Default.ProviderIds.ToDictionary(id => id, _ => "http://127.0.0.1:5181/");
 }
 
 /// <summary>The skin the user picked, kept in its own file.</summary>

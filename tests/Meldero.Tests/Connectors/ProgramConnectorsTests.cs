@@ -2,8 +2,10 @@ using Meldero.Desktop.Connectors;
 using Meldero.Desktop.Settings;
 using Meldero.Desktop.Tape;
 using Meldero.Engine.Connectors.Currency;
+using Meldero.Engine.Connectors.Llm;
 using Meldero.Engine.Leibniz;
 using Meldero.Engine.Leibniz.Ir;
+using Meldero.Engine.Leibniz.Operators;
 using Meldero.Engine.Tape.Session;
 using Meldero.Language.Church;
 using Meldero.StandIns;
@@ -64,5 +66,35 @@ public sealed class ProgramConnectorsTests
         Assert.Null(outcome.Error);
         byte[] printed = File.ReadAllBytes(connectors.Printer.Path);
         Assert.Equal("\u001b@Total\n\u001bd\u0003\u001dV\u0001\u001b@48\n\u001bd\u0003\u001dV\u0001", System.Text.Encoding.ASCII.GetString(printed));
+    }
+
+    [Theory]
+    [InlineData("llm.anthropic")]
+    [InlineData("llm.openai")]
+    public async Task Llm_provider_answers_the_stand_ins_program_whole_and_streamed(string providerId)
+    {
+        using var llm = new LlmServer(0);
+        var settings = new SettingsRoot();
+        settings.LlmHosts[providerId] = llm.Address.ToString();
+        var connectors = new DesktopConnectors(settings, DataFolder());
+        var session = new DesktopTapeSession(connectors.Registry, connectors.Context);
+        string expected = LlmServer.Reply("add tax to a price");
+
+        var whole = await new LlmCallOperator(session.Context.Connectors!, session.Context.ConnectorContext!).CompleteAsync(providerId, "m", "add tax to a price");
+        Assert.Equal(expected + "\n", whole.Value.AsText);
+        var provider = (ILlmProvider)connectors.Registry.Get(providerId);
+        var streamed = new List<string>();
+        await foreach (var chunk in provider.StreamAsync(new LlmRequest("m", [new LlmMessage(LlmRole.User, "add tax to a price")]), CancellationToken.None))
+            streamed.Add(chunk.TextDelta);
+        Assert.True(streamed.Count > 2);
+        Assert.Equal(whole.Value.AsText, string.Concat(streamed));
+        var parsed = new Meldero.Language.Church.Church().Parse(whole.Value.AsText, new ParseOptions());
+        Assert.DoesNotContain(parsed.ParseDiagnostics, d => d.IsError);
+
+        // A wrong base address: the provider's health error.
+        settings.LlmHosts[providerId] = "http://127.0.0.1:1/";
+        var health = await ((ILlmProvider)new DesktopConnectors(settings, DataFolder()).Registry.Get(providerId)).CheckHealthAsync(CancellationToken.None);
+        Assert.False(health.IsHealthy);
+        Assert.StartsWith(providerId + " unreachable", health.Message);
     }
 }
