@@ -11,5 +11,5 @@ public enum FinancialTapeBatchKind { Receipt, Printing, CloseCard }
 public enum FinancialWorksheetTarget
 {
     CashFlow, Amortization, Bond, Depreciation, Breakeven, ProfitMargin, InterestConversion,
-    TaxRates, Date, PercentChange
+    TaxRates, Date, PercentChange, Statistics
 }
