@@ -11,6 +11,7 @@ namespace Meldero.Tests.Desktop;
 public sealed class FinancialTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "meldero-fin-" + Guid.NewGuid());
+    private readonly DesktopConnectors _connectors;
     private readonly DesktopTapeSession _session;
     private readonly FinancialViewModel _vm;
 
@@ -18,9 +19,9 @@ public sealed class FinancialTests : IDisposable
     public FinancialTests()
     {
         Directory.CreateDirectory(_folder);
-        var connectors = new DesktopConnectors(new SettingsRoot(), _folder);
-        _session = new DesktopTapeSession(connectors.Registry, connectors.Context);
-        _vm = new FinancialViewModel(_session, connectors.Registry, connectors.Context);
+        _connectors = new DesktopConnectors(new SettingsRoot(), _folder);
+        _session = new DesktopTapeSession(_connectors.Registry, _connectors.Context);
+        _vm = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context);
     }
 
     public void Dispose() => Directory.Delete(_folder, true);
@@ -46,7 +47,7 @@ public sealed class FinancialTests : IDisposable
     {
         Loan();
         Assert.False(_vm.HasError);
-        Assert.Equal("-1199.1", _vm.PmtText);
+        Assert.Equal("-1199.10", _vm.PmtText);
         var pmt = _vm.Registers.Single(c => c.Label == "PMT");
         Assert.True(pmt.IsSolved && pmt.IsNegative);
         Assert.Equal("−1,199.10", pmt.ValueText);
@@ -167,7 +168,7 @@ public sealed class FinancialTests : IDisposable
         pm.SetSolveSellingPriceCommand.Execute(null);
         pm.MarginText = "40";
         pm.ComputeCommand.Execute(null);
-        Assert.Equal("125", pm.SellText);
+        Assert.Equal("125.00", pm.SellText);
     }
 
     [Fact]
@@ -252,16 +253,22 @@ public sealed class FinancialTests : IDisposable
     }
 
     [Fact]
-    public void A_bad_entry_names_its_field_and_a_printout_without_a_printer_shows_the_connector_error()
+    public async Task A_printout_goes_on_the_tape_and_through_print_escpos_to_the_printer_stand_in()
+    {
+        Loan();
+        await _vm.PrintCommand.ExecuteAsync(null);
+        Assert.False(_vm.HasError, _vm.ErrorText);
+        Assert.Contains(_session.Tape.Entries, e => e.SourceText == "PMT");
+        var printed = File.ReadAllBytes(_connectors.Printer.Path);
+        Assert.Equal(new byte[] { 0x1B, 0x40 }, printed[..2]);
+        Assert.Contains("PMT", System.Text.Encoding.ASCII.GetString(printed));
+    }
+
+    [Fact]
+    public void A_bad_entry_names_its_field()
     {
         _vm.NText = "abc";
         _vm.SolveCommand.Execute(FinancialRegisterKind.Payment);
         Assert.Equal("N is not a number.", _vm.ErrorText);
-
-        Loan();
-        _vm.PrintCommand.Execute(null);
-        Assert.True(_vm.HasError);
-        Assert.StartsWith("E5001", _vm.ErrorText);
-        Assert.Contains(_session.Tape.Entries, e => e.SourceText == "PMT");
     }
 }

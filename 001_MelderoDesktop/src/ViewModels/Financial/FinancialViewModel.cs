@@ -206,6 +206,7 @@ public sealed partial class FinancialViewModel : ObservableObject
     [RelayCommand]
     private async Task PrintAsync()
     {
+        HasError = false;
         var batch = FinancialTapeBatch.Printing(Currency, TvmLines());
         Send(batch);
         if (_connectors is null || _connectorContext is null)

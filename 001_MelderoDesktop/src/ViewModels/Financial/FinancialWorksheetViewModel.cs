@@ -127,7 +127,7 @@ public static class FinancialText
     public static string Plain(decimal value) => Signed(Math.Round(value, 4, MidpointRounding.AwayFromZero).ToString("#,##0.####", Invariant));
 
     /// <summary>The entry form of a value: what the person could type back.</summary>
-    public static string Entry(decimal value, int places) => Math.Round(value, places, MidpointRounding.AwayFromZero).ToString("0.##########", Invariant);
+    public static string Entry(decimal value, int places) => Math.Round(value, places, MidpointRounding.AwayFromZero).ToString(places == 2 ? "0.00" : "0.##########", Invariant);
 
     private static string Signed(string text) => text.StartsWith('-') && text.Trim('-', '0', '.', ',').Length > 0 ? "−" + text[1..] : text.TrimStart('-');
 }
