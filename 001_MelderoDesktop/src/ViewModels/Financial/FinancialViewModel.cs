@@ -243,12 +243,12 @@ public sealed partial class FinancialViewModel : ObservableObject
         StatusText = Loc.Get("financial.tape.sent", batch.Lines.Count);
     }
 
-    /// <summary>The printout as ESC/POS: initialise, one text line a tape line, feed and cut.</summary>
+    /// <summary>The printout's text, one line a tape line; the print.escpos connector frames it (initialise, feed and cut).</summary>
     private static byte[] EscPosDocument(FinancialTapeBatch batch)
     {
         var text = new StringBuilder($"{batch.Context} {batch.Currency}".Trim()).Append('\n');
         foreach (var line in batch.Lines)
             text.Append(line.Label.PadRight(8)).Append(line.Value.Replace('−', '-').PadLeft(24)).Append('\n');
-        return [0x1B, 0x40, .. Encoding.ASCII.GetBytes(text.ToString()), 0x1B, 0x64, 0x03, 0x1D, 0x56, 0x42, 0x00];
+        return Encoding.ASCII.GetBytes(text.ToString());
     }
 }
