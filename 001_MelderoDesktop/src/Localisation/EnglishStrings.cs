@@ -10,5 +10,18 @@ internal static class EnglishStrings
         ["disp.simple.items"] = "ITEMS",
         ["tape.docked.title"] = "TAPE",
         ["tape.docked.expand"] = "Expand tape",
+        ["school.dist.title"] = "Distribution",
+        ["school.dist.modeVariable"] = "Variable",
+        ["school.dist.modeList"] = "List",
+        ["school.dist.formPd"] = "PD",
+        ["school.dist.formCd"] = "CD",
+        ["school.dist.formInverse"] = "Inverse",
+        ["school.dist.parameters"] = "PARAMETERS",
+        ["school.dist.pasteColumn"] = "Paste or type a column of values",
+        ["school.dist.result"] = "RESULT",
+        ["school.dist.resultColumn"] = "RESULTS",
+        ["school.dist.footer"] = "Values from Leibniz's distributions",
+        ["school.dist.variablesHeader"] = "VARIABLES",
+        ["school.dist.showWorkingHeader"] = "SHOW WORKING",
     };
 }

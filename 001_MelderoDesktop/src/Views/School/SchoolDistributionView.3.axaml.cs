@@ -10,12 +10,7 @@ namespace Meldero.Desktop.Views.School;
 
 public partial class SchoolDistributionView : UserControl
 {
-    public SchoolDistributionView()
-    {
-        InitializeComponent();
-    }
-
-    private class ContentBuilder
+    private partial class ContentBuilder
     {
         public static object BuildBorderLayout(IServiceProvider serviceProvider)
         {

@@ -38,24 +38,24 @@ public sealed partial class StatDistViewModel : ObservableObject
         Distributions = new[]
         {
             new DistChip(new DistSpec(StringTranslate.Tr("Normal"), "normal", true,
-                new StatFieldSpec[] { new("μ", StatFieldKind.Scalar, 0, 0m), new("σ", StatFieldKind.Scalar, 0, 1m) }, defaultPoint: 0m)),
+                new StatFieldSpec[] { new("μ", StatFieldKind.Scalar, 0, 0m), new("σ", StatFieldKind.Scalar, 0, 1m) }, DefaultPoint: 0m)),
             new DistChip(new DistSpec(StringTranslate.Tr("Student-t"), "t", true,
-                new StatFieldSpec[] { new("df", StatFieldKind.Scalar, 0, 10m) }, defaultPoint: 1m)),
+                new StatFieldSpec[] { new("df", StatFieldKind.Scalar, 0, 10m) }, DefaultPoint: 1m)),
             new DistChip(new DistSpec("χ²", "chisq", true,
-                new StatFieldSpec[] { new("df", StatFieldKind.Scalar, 0, 5m) }, defaultPoint: 5m)),
+                new StatFieldSpec[] { new("df", StatFieldKind.Scalar, 0, 5m) }, DefaultPoint: 5m)),
             new DistChip(new DistSpec("F", "f", true,
-                new StatFieldSpec[] { new("df1", StatFieldKind.Scalar, 0, 5m), new("df2", StatFieldKind.Scalar, 0, 10m) }, defaultPoint: 1m)),
+                new StatFieldSpec[] { new("df1", StatFieldKind.Scalar, 0, 5m), new("df2", StatFieldKind.Scalar, 0, 10m) }, DefaultPoint: 1m)),
             new DistChip(new DistSpec(StringTranslate.Tr("Binomial"), "binom", false,
-                new StatFieldSpec[] { new("n", StatFieldKind.Scalar, 0, 10m), new("p", StatFieldKind.Scalar, 0, 0.5m) }, defaultPoint: 5m)),
+                new StatFieldSpec[] { new("n", StatFieldKind.Scalar, 0, 10m), new("p", StatFieldKind.Scalar, 0, 0.5m) }, DefaultPoint: 5m)),
             new DistChip(new DistSpec(StringTranslate.Tr("Poisson"), "pois", false,
-                new StatFieldSpec[] { new("λ", StatFieldKind.Scalar, 0, 3m) }, defaultPoint: 3m)),
+                new StatFieldSpec[] { new("λ", StatFieldKind.Scalar, 0, 3m) }, DefaultPoint: 3m)),
             new DistChip(new DistSpec(StringTranslate.Tr("Geometric"), "geom", false,
-                new StatFieldSpec[] { new("p", StatFieldKind.Scalar, 0, 0.3m) }, defaultPoint: 1m)),
+                new StatFieldSpec[] { new("p", StatFieldKind.Scalar, 0, 0.3m) }, DefaultPoint: 1m)),
             new DistChip(new DistSpec(StringTranslate.Tr("Hypergeometric"), "hypergeo", false,
                 new StatFieldSpec[] { new(StringTranslate.Tr("draws n"), StatFieldKind.Scalar, 0, 5m),
                                        new(StringTranslate.Tr("success M"), StatFieldKind.Scalar, 0, 10m),
                                        new(StringTranslate.Tr("population N"), StatFieldKind.Scalar, 0, 20m) },
-                defaultPoint: 2m)),
+                DefaultPoint: 2m)),
         };
         // Assigning the backing field skips OnSelectedDistributionChanged, so the chip flag,
         // fields and first result are set up by hand just below.
@@ -146,7 +146,7 @@ public sealed partial class StatDistViewModel : ObservableObject
         var args = new List<Meldero.Engine.Leibniz.Value> { StatisticsEngine.Number(x) };
         args.AddRange(p.Select(StatisticsEngine.Number));
         var r = _engine.Invoke(spec.Key + suffix, args);
-        if (!r.Success || r.Value.Kind != Meldero.Engine.Leibniz.ValueKind.Number)
+        if (!r.Success || r.Value.Kind != Meldero.Engine.Leibniz.ValueKind.Decimal)
         {
             HasResult = false;
             ErrorCode = r.Error ?? StringTranslate.Tr("could not evaluate the distribution");
@@ -154,7 +154,7 @@ public sealed partial class StatDistViewModel : ObservableObject
             ResultLabel = string.Empty;
             // The curve depends only on the parameters, so it is still drawn unshaded when the
             // point alone fails.
-            Plot = BuildCurve(spec, p, null);
+            Plot = BuildCurve(_engine, spec, p, null);
             return;
         }
 
@@ -168,7 +168,7 @@ public sealed partial class StatDistViewModel : ObservableObject
             _ => StringTranslate.Tr("value"),
         };
         // Only the cdf form is shaded; an inverse result is a point on the x axis, not an area.
-        Plot = BuildCurve(spec, p, Form == DistForm.Cd ? (double)x : null);
+        Plot = BuildCurve(_engine, spec, p, Form == DistForm.Cd ? (double)x : null);
     }
 
     /// <summary>
@@ -176,7 +176,7 @@ public sealed partial class StatDistViewModel : ObservableObject
     /// density that does not evaluate (a discrete pmf off the support, a degenerate parameter)
     /// is skipped.
     /// </summary>
-    private StatPlotData? BuildCurve(DistSpec spec, decimal[] p, double? shadeTo)
+    internal static StatPlotData? BuildCurve(StatisticsEngine engine, DistSpec spec, decimal[] p, double? shadeTo)
     {
         var (min, max) = Range(spec, p);
         // A range can be empty, e.g. normal with σ ≤ 0 gives μ−4σ ≥ μ+4σ; then there is no plot.
@@ -191,7 +191,7 @@ public sealed partial class StatDistViewModel : ObservableObject
             for (var i = 0; i <= 96; i++)
             {
                 var x = min + (max - min) * i / 96.0;
-                var y = Density(spec.Key + "_pdf", x, p);
+                var y = Density(engine, spec.Key + "_pdf", x, p);
                 if (y is null || !double.IsFinite(y.Value))
                     continue;
                 line.Add(new StatXY(x, y.Value));
@@ -213,7 +213,7 @@ public sealed partial class StatDistViewModel : ObservableObject
         // Every integer from floor(min) to ceil(max) is tried; off-support points give no bar.
         for (var k = (int)Math.Floor(min); k <= (int)Math.Ceiling(max); k++)
         {
-            var y = Density(spec.Key + "_pdf", k, p);
+            var y = Density(engine, spec.Key + "_pdf", k, p);
             if (y is null || !double.IsFinite(y.Value) || y.Value <= 0)
                 continue;
             // Bars are 0.84 wide around k, and the axis is padded by 0.6 so the outer bars fit.
@@ -226,12 +226,12 @@ public sealed partial class StatDistViewModel : ObservableObject
     }
 
     /// <summary>The pmf/pdf at one point, or null when the call does not evaluate.</summary>
-    private double? Density(string function, double x, decimal[] p)
+    private static double? Density(StatisticsEngine engine, string function, double x, decimal[] p)
     {
         var args = new List<Meldero.Engine.Leibniz.Value> { StatisticsEngine.Number((decimal)x) };
         args.AddRange(p.Select(StatisticsEngine.Number));
-        var r = _engine.Invoke(function, args);
-        if (!r.Success || r.Value.Kind != Meldero.Engine.Leibniz.ValueKind.Number)
+        var r = engine.Invoke(function, args);
+        if (!r.Success || r.Value.Kind != Meldero.Engine.Leibniz.ValueKind.Decimal)
             return null;
         return (double)r.Value.AsDecimal;
     }
@@ -251,6 +251,12 @@ public sealed partial class StatDistViewModel : ObservableObject
             "pois" => (0, D(0, 3) * 3 + 10),
             "geom" => (0, 25),
             "hypergeo" => (0, Math.Max(1, D(0, 5))),
+            "expon" => (0, 5 / D(0, 1)),
+            "gamma" => (0, (D(0, 2) + 4 * Math.Sqrt(D(0, 2))) / D(1, 1)),
+            "beta" => (0, 1),
+            "lognorm" => (0, Math.Exp(D(0, 0) + 3 * D(1, 0.5))),
+            "weibull" => (0, 3 * D(1, 1)),
+            "cauchy" => (D(0, 0) - 8 * D(1, 1), D(0, 0) + 8 * D(1, 1)),
             _ => (0, 1),
         };
     }

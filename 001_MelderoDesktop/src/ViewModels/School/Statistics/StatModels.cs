@@ -14,7 +14,7 @@ using Meldero.Desktop.Statistics;
 /// (accent colour, negative colour).
 /// </summary>
 public sealed record StatCell(string Label, string Value,
-    bool Accent = false, bool Negative = false);
+    bool Accent = false, bool Negative = false, bool Mathematical = false);
 
 /// <summary>
 /// Formats statistic scalars for display: integers without
