@@ -1,0 +1,71 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Meldero.Desktop.Input;
+using Meldero.Desktop.Localisation;
+using Meldero.Desktop.Tape;
+using Meldero.Desktop.ViewModels.School;
+
+namespace Meldero.Desktop.ViewModels;
+
+/// <summary>
+/// School mode: the rail of tool surfaces and the surface it is on. Each surface is made the first
+/// time the rail opens it and kept, so its work stays across rail changes.
+/// </summary>
+public sealed partial class SchoolModeViewModel : ObservableObject
+{
+    private static readonly SchoolSurfaceKind[] FooterKinds =
+    [
+        SchoolSurfaceKind.Database, SchoolSurfaceKind.Python, SchoolSurfaceKind.Financial, SchoolSurfaceKind.Settings,
+    ];
+
+    private readonly DesktopTapeSession _session;
+    private readonly DisplayFormatSettings _format;
+    private readonly Dictionary<SchoolSurfaceKind, object> _surfaces = new();
+
+    public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format)
+    {
+        _session = session ?? throw new ArgumentNullException(nameof(session));
+        _format = format ?? throw new ArgumentNullException(nameof(format));
+        foreach (var kind in Enum.GetValues<SchoolSurfaceKind>())
+            (FooterKinds.Contains(kind) ? RailFooterItems : RailItems).Add(Item(kind));
+        NavigateTo(RailItems[0]);
+    }
+
+    /// <summary>Home and the tools, in <see cref="SchoolSurfaceKind"/> order.</summary>
+    public ObservableCollection<SchoolSurfaceItem> RailItems { get; } = new();
+
+    /// <summary>Database, Python, Financial and Settings, at the foot of the rail.</summary>
+    public ObservableCollection<SchoolSurfaceItem> RailFooterItems { get; } = new();
+
+    /// <summary>The view model of the surface the rail is on; the shell's templates pick its view.</summary>
+    [ObservableProperty]
+    private object? _activeSurfaceContent;
+
+    [RelayCommand]
+    private void NavigateTo(SchoolSurfaceItem? item)
+    {
+        if (item is null || !item.IsEnabled)
+            return;
+        foreach (var other in RailItems.Concat(RailFooterItems))
+            other.IsActive = ReferenceEquals(other, item);
+        if (!_surfaces.TryGetValue(item.Kind, out var surface))
+            _surfaces[item.Kind] = surface = CreateSurface(item);
+        ActiveSurfaceContent = surface;
+    }
+
+    /// <summary>The surface of a rail item; each surface's issue adds its arm.</summary>
+    private object CreateSurface(SchoolSurfaceItem item) => item.Kind switch
+    {
+        SchoolSurfaceKind.Home => new SchoolHomeViewModel(RailItems.Skip(1).ToArray(), NavigateToCommand),
+        SchoolSurfaceKind.Calculate => new SchoolCalculatePlaceholderViewModel(new TapeViewModel(_session)),
+        _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
+    };
+
+    private static SchoolSurfaceItem Item(SchoolSurfaceKind kind)
+    {
+        var key = "school.rail." + kind.ToString().ToLowerInvariant();
+        var icon = (string)typeof(SchoolIcons).GetField(kind.ToString())!.GetValue(null)!;
+        return new SchoolSurfaceItem(kind, Loc.Get(key), icon, Loc.Get(key + ".description"));
+    }
+}
