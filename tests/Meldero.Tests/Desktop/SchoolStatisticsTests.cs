@@ -1,4 +1,7 @@
-using Meldero.Desktop.Statistics;
+using Meldero.Desktop.Input;
+using Meldero.Desktop.Tape;
+using Meldero.Desktop.ViewModels;
+using Meldero.Desktop.ViewModels.School;
 using Meldero.Desktop.ViewModels.School.Distribution;
 using Meldero.Desktop.ViewModels.School.Statistics;
 using Xunit;
@@ -7,9 +10,17 @@ namespace Meldero.Tests.Desktop;
 
 public sealed class SchoolStatisticsTests
 {
-    private static SchoolStatisticsViewModel Statistics() => new(new StatisticsEngine());
+    /// <summary>The surface as the School rail opens it.</summary>
+    private static T Open<T>(SchoolSurfaceKind kind)
+    {
+        var school = new SchoolModeViewModel(new DesktopTapeSession(), new DisplayFormatSettings());
+        school.NavigateToCommand.Execute(school.RailItems.Single(i => i.Kind == kind));
+        return (T)school.ActiveSurfaceContent!;
+    }
 
-    private static SchoolDistributionViewModel Distribution() => new(new StatisticsEngine());
+    private static SchoolStatisticsViewModel Statistics() => Open<SchoolStatisticsViewModel>(SchoolSurfaceKind.Statistics);
+
+    private static SchoolDistributionViewModel Distribution() => Open<SchoolDistributionViewModel>(SchoolSurfaceKind.Distribution);
 
     private static string Cell(IEnumerable<StatCell> cells, string label) => cells.Single(c => c.Label == label).Value;
 
