@@ -201,7 +201,7 @@ public sealed partial class SchoolDistributionViewModel : ObservableObject
         ResultText = StatFormat.Number(value);
         Variables.Add(new DistVariable(PointName, string.Empty, pointText));
         Variables.Add(new DistVariable("Ans", string.Empty, ResultText));
-        Working.Add(new DistWorkingRow($"{spec.Key}{Suffix}({pointText}, {string.Join(", ", parameters.Select(p => StatFormat.Number(p)))})", ResultText));
+        Working.Add(new DistWorkingRow(CallText(spec, point, parameters), ResultText));
 
         // The curve is shaded up to x for CD, and up to the found x for Inverse (the area is then p).
         var x = Form == DistForm.Inverse ? value : point;
@@ -233,7 +233,7 @@ public sealed partial class SchoolDistributionViewModel : ObservableObject
             ResultIsGhost = true;
             ResultLabel = ListResultHeader;
             ResultText = "—";
-            ResultSub = StringTranslate.Tr("Paste a column of values to evaluate each one.");
+            ResultSub = StringTranslate.Tr("Paste values to evaluate.");
             return;
         }
         foreach (var token in tokens)
@@ -246,11 +246,15 @@ public sealed partial class SchoolDistributionViewModel : ObservableObject
             var r = Call(spec.Key + Suffix, point, parameters);
             var text = r.Success && r.Value.Kind == ValueKind.Decimal ? StatFormat.Number(r.Value.AsDecimal) : r.Error ?? "—";
             ListRows.Add(new DistResultRow(StatFormat.Number(point), text));
-            Working.Add(new DistWorkingRow($"{spec.Key}{Suffix}({StatFormat.Number(point)})", text));
+            Working.Add(new DistWorkingRow(CallText(spec, point, parameters), text));
         }
         ShowResultTable = true;
         Variables.Add(new DistVariable(ListName, string.Empty, StringTranslate.Tr("{0} values", ListRows.Count)));
     }
+
+    /// <summary>The call as the working shows it, e.g. <c>normal_cdf(1.96, 0, 1)</c>.</summary>
+    private string CallText(DistSpec spec, decimal point, decimal[] parameters) =>
+        $"{spec.Key}{Suffix}({string.Join(", ", parameters.Prepend(point).Select(p => StatFormat.Number(p)))})";
 
     private StatInvoke Call(string function, decimal point, decimal[] parameters)
     {
