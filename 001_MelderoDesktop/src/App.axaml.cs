@@ -90,6 +90,7 @@ public partial class App : Application
             CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) },
             CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
+            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),
