@@ -24,6 +24,9 @@ public partial class App : Application
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
 
+    /// <summary>The localisation table for the keypads' labels and spoken phrases.</summary>
+    private readonly LocStringProvider _strings = new();
+
     public override void Initialize()
     {
         // The design resources (App.axaml) come first: the styles below look them up.
@@ -79,8 +82,8 @@ public partial class App : Application
     private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format)
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
-            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) },
-            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format) },
+            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings) },
+            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),

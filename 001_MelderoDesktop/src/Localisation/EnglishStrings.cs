@@ -50,5 +50,16 @@ internal static class EnglishStrings
         ["school.home.title"] = "School tools",
         ["school.shell.functions"] = "Functions",
         ["school.shell.history"] = "History",
+        ["school.calculate.showWorking"] = "SHOW WORKING",
+        ["school.calculate.expandWorking"] = "Expand working",
+        ["school.calculate.shareWorking"] = "Share working",
+        ["school.calculate.workingFooter"] = "{0} lines",
+        ["keypad.toggleSD"] = "S⇔D",
+        ["keypad.shift"] = "SHIFT",
+        ["keypad.alpha"] = "ALPHA",
+        ["keypad.ctrl"] = "CTRL",
+        ["keypad.allClear"] = "AC",
+        ["keypad.ans"] = "Ans",
+        ["keypad.exe"] = "EXE",
     };
 }

@@ -7,4 +7,7 @@ public sealed class TapeVisibilityState
 {
     /// <summary>Opens the expanded tape; null where the expanded tape is not available.</summary>
     public ICommand? ExpandCommand { get; init; }
+
+    /// <summary>Whether the mode shows its tape (or working) pane beside the calculator.</summary>
+    public bool IsTapeVisible { get; init; } = true;
 }

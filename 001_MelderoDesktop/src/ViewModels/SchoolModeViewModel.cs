@@ -5,6 +5,7 @@ using Meldero.Desktop.Input;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels.School;
+using Meldero.Engine.Leibniz;
 
 namespace Meldero.Desktop.ViewModels;
 
@@ -21,10 +22,12 @@ public sealed partial class SchoolModeViewModel : ObservableObject
 
     private readonly DesktopTapeSession _session;
     private readonly DisplayFormatSettings _format;
+    private readonly IStringProvider? _strings;
     private readonly Dictionary<SchoolSurfaceKind, object> _surfaces = new();
 
-    public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format)
+    public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format, IStringProvider? strings = null)
     {
+        _strings = strings;
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _format = format ?? throw new ArgumentNullException(nameof(format));
         foreach (var kind in Enum.GetValues<SchoolSurfaceKind>())
@@ -58,7 +61,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
     private object CreateSurface(SchoolSurfaceItem item) => item.Kind switch
     {
         SchoolSurfaceKind.Home => new SchoolHomeViewModel(RailItems.Skip(1).ToArray(), NavigateToCommand),
-        SchoolSurfaceKind.Calculate => new SchoolCalculatePlaceholderViewModel(new TapeViewModel(_session)),
+        SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };
 

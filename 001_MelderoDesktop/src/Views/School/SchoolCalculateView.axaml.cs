@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Meldero.Desktop.Views.School;
 
-public class SchoolCalculateView : UserControl
+public partial class SchoolCalculateView : UserControl
 {
     public SchoolCalculateView()
     {
