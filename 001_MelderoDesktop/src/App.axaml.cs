@@ -42,6 +42,7 @@ public partial class App : Application
             AuthoringStylesPopulator.PopulateButtonStyles, AuthoringStylesPopulator.PopulateChipStyles,
             AuthoringStylesPopulator.BuildKeypadStyles, AuthoringStylesPopulator.BuildOnboardingStyles,
             AuthoringStylesPopulator.Populate, AuthoringStylesPopulator.PopulateStyles10,
+            AuthoringStylesPopulator.PopulateStyles3, AuthoringStylesPopulator.PopulateStyles9,
         ];
         foreach (var populate in populators)
             populate(serviceProvider, styles);

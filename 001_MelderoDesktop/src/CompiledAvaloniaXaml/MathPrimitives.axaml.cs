@@ -9,7 +9,6 @@ using Avalonia.Styling;
 using Meldero.Desktop.Controls.MathPrimitives;
 
 namespace CompiledAvaloniaXaml {
-    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
     public partial class AuthoringStylesPopulator {
         /// <summary>
         /// Both styles select from this list, so a presenter added here gets the font, focusability

@@ -53,7 +53,7 @@ internal static class EnglishStrings
         ["school.calculate.showWorking"] = "SHOW WORKING",
         ["school.calculate.expandWorking"] = "Expand working",
         ["school.calculate.shareWorking"] = "Share working",
-        ["school.calculate.workingFooter"] = "{0} lines",
+        ["school.calculate.workingFooter"] = "Lines: {0}",
         ["keypad.toggleSD"] = "S⇔D",
         ["keypad.shift"] = "SHIFT",
         ["keypad.alpha"] = "ALPHA",

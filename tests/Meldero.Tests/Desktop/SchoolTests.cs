@@ -1,4 +1,7 @@
 using Meldero.Desktop.Input;
+using Meldero.Desktop.Licensing;
+using Meldero.Desktop.Localisation;
+using Meldero.Desktop.Settings;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.ViewModels.School;
@@ -112,7 +115,7 @@ public sealed class SchoolTests
 
         Assert.Equal(new[] { "1÷0", "(1)/(4)" }, calc.Working.Entries.Select(e => Text(e.Input)));
         Assert.Equal("(1)/(4)", Text(calc.Working.Entries[1].Result));
-        Assert.Equal("2 lines", calc.Working.Footer);
+        Assert.Equal("Lines: 2", calc.Working.Footer);
         Assert.Equal(2, session.Tape.Entries.Count);
         Assert.Equal(0.25m, session.Tape.Entries[^1].Value!.Value.AsDecimal);
     }
@@ -146,5 +149,40 @@ public sealed class SchoolTests
     public void Exact_evaluator_gives_no_form_where_there_is_none(string source)
     {
         Assert.Null(new SchoolExactEvaluator().TryEvaluate(source, AngleMode.Degrees));
+    }
+
+    [Fact]
+    public void The_free_timer_counts_in_School_as_in_Simple()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "meldero-school-" + Guid.NewGuid());
+        Directory.CreateDirectory(folder);
+        try
+        {
+            using var timer = new FreeTimerService(Path.Combine(folder, "ft"), 3600, _ => { });
+            var session = new DesktopTapeSession();
+            var shell = new MainWindowViewModel(
+                mode => mode == CalculatorMode.School ? new SchoolModeViewModel(session, new DisplayFormatSettings()) : mode.ToString(),
+                timer, new LicenseVerdict(LicenseTier.Free), new SettingsRoot());
+
+            shell.ModeTabs.SelectMode(CalculatorMode.School);
+            Assert.IsType<SchoolModeViewModel>(shell.ActiveView);
+            Assert.True(timer.IsArmed);
+
+            shell.ModeTabs.SelectMode(CalculatorMode.Engineer);
+            Assert.False(timer.IsArmed);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void Keycap_labels_come_from_the_localisation_table_and_an_unknown_key_stays_itself()
+    {
+        var strings = new LocStringProvider();
+        Assert.Equal("EXE", strings.Get(new SchoolCalculateViewModel(new DesktopTapeSession(), new DisplayFormatSettings(), strings)
+            .NumKeys.Single(k => k.Id == "exe").GlyphLocalization!));
+        Assert.Equal("no.such.key", strings.Get("no.such.key"));
     }
 }
