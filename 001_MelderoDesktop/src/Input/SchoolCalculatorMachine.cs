@@ -414,6 +414,13 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
             _showExact = _exactValue is { IsInteger: false };
             if (value.Kind is ValueKind.Decimal or ValueKind.BigInteger)
                 _ans = value.Kind == ValueKind.Decimal ? value.AsDecimal : (decimal)value.AsBigInteger;
+            // A whole exact result is the truth the decimal only approximates (√2×√8 is 4, not 4.0000000001).
+            if (_exactValue is { IsInteger: true } whole && whole.Rational.N <= (System.Numerics.BigInteger)decimal.MaxValue
+                && whole.Rational.N >= (System.Numerics.BigInteger)decimal.MinValue)
+            {
+                _ans = (decimal)whole.Rational.N;
+                _decimal = _formatter.Format(_ans.Value);
+            }
             _ansExact = _exactValue is null ? null : "(" + ExactSource(_exactValue) + ")";
             _itemCount++;
             result = _showExact ? _exactValue!.ToEchoNodes() : [new SchoolEchoNode.Run(_decimal.Text, EchoTokenKind.Number)];

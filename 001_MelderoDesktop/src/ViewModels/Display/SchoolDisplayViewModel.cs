@@ -47,7 +47,8 @@ public sealed partial class SchoolDisplayViewModel : DisplayViewModel
         ExactNodes = state.ExactNodes;
         ExactIsHeadline = state.ShowExact;
         ShowExactGhost = state.HasExact && !state.ShowExact;
-        DecimalGhost = state.HasExact ? "≈ " + state.DecimalText : string.Empty;
+        var (ghost, cut) = SplitHeadline(state.DecimalText);
+        DecimalGhost = state.HasExact ? "≈ " + ghost + cut : string.Empty;
         // An error shows whole in the headline; a long decimal is cut with a marker.
         (DecimalHeadline, HeadlineEllipsis) = state.ErrorText.Length > 0
             ? (state.ErrorText, string.Empty)
