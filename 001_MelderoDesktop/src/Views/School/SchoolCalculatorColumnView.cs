@@ -73,7 +73,7 @@ public sealed class SchoolCalculatorColumnView : UserControl
 
     private static KeypadControl Keypad(SchoolCalculateViewModel vm, IReadOnlyList<KeyDef> keys) => new()
     {
-        Margin = new Thickness(20, 12, 20, 0),
+        Margin = new Thickness(20, 8, 20, 0),
         Keys = keys,
         CommandSink = vm.Machine,
         StringProvider = vm.Strings,
