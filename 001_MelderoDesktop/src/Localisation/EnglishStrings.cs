@@ -422,5 +422,16 @@ internal static class EnglishStrings
         ["school.dist.footer"] = "Values from Leibniz's distributions",
         ["school.dist.variablesHeader"] = "VARIABLES",
         ["school.dist.showWorkingHeader"] = "SHOW WORKING",
+        ["school.calculate.showWorking"] = "SHOW WORKING",
+        ["school.calculate.expandWorking"] = "Expand working",
+        ["school.calculate.shareWorking"] = "Share working",
+        ["school.calculate.workingFooter"] = "Lines: {0}",
+        ["keypad.toggleSD"] = "S⇔D",
+        ["keypad.shift"] = "SHIFT",
+        ["keypad.alpha"] = "ALPHA",
+        ["keypad.ctrl"] = "CTRL",
+        ["keypad.allClear"] = "AC",
+        ["keypad.ans"] = "Ans",
+        ["keypad.exe"] = "EXE",
     };
 }

@@ -5,6 +5,9 @@ namespace Meldero.Desktop.Controls.Keypad;
 /// <summary>The colour class of a key.</summary>
 public enum KeycapVariant { Digit, Op, Fn, Util, Mem, Eq, Ans }
 
+/// <summary>The plane a key belongs to: Base shows on the keypad; the others act after SHIFT, 2nd or CTRL.</summary>
+public enum KeyLayer { Base, Second, Shift, Third }
+
 /// <summary>A drawn figure that replaces a key's label.</summary>
 public enum KeyGlyph { None, Fraction, SquareRoot, Square, Power }
 
@@ -20,5 +23,10 @@ public sealed record KeyDef(
     int Row = 0,
     int Col = 0,
     string? AutomationName = null,
-    string? LabelKey = null,
-    KeyGlyph GlyphKind = KeyGlyph.None);
+    KeyLayer Layer = KeyLayer.Base,
+    KeyGlyph Glyph = KeyGlyph.None,
+    string? GlyphLocalization = null,
+    string? AltAdorner = null,
+    string? ShiftTitle = null,
+    string? AltGlyph = null,
+    bool IsShiftAware = false);
