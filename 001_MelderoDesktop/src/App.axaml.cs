@@ -71,6 +71,9 @@ public partial class App : Application
                     ShowModeTabs = !(calculatorOnly && args.Contains("--fast")),
                 },
             };
+            var mainViewModel = (MainWindowViewModel)desktop.MainWindow.DataContext!;
+            mainViewModel.OpenSettings = () => OpenSettings(store, mainViewModel, desktop.MainWindow);
+            ApplyAppearance(store.Settings);
         }
         base.OnFrameworkInitializationCompleted();
     }

@@ -21,6 +21,51 @@ public sealed class SettingsRoot
 
     /// <summary>"light", "dark" or "follow-system".</summary>
     public string Theme { get; set; } = "follow-system";
+
+    /// <summary>Index into <see cref="ViewModels.Settings.AccentPalette.Accents"/>.</summary>
+    public int Accent { get; set; }
+
+    public Resources.ButtonShape ButtonShape { get; set; } = Resources.ButtonShape.Squircle;
+
+    public bool KeyFeedback { get; set; } = true;
+
+    /// <summary>Language code of the user interface.</summary>
+    public string Language { get; set; } = "en";
+
+    /// <summary>"degrees", "radians" or "grads".</summary>
+    public string AngleMode { get; set; } = "degrees";
+
+    public Meldero.Engine.Leibniz.Display.RoundingMode RoundingMode { get; set; } = Meldero.Engine.Leibniz.Display.RoundingMode.HalfUp;
+
+    /// <summary>Decimal places of School and Engineer mode (Simple's are NumberFormat.FixDigits).</summary>
+    public int SchoolPrecision { get; set; } = 10;
+
+    public int EngineerPrecision { get; set; } = 10;
+
+    public bool UserFriendlyArithmetics { get; set; } = true;
+
+    public bool GridCommitOnCellChange { get; set; }
+
+    /// <summary>Tape conversions use cached rates without asking the rate provider.</summary>
+    public bool OfflineCurrency { get; set; }
+
+    /// <summary>Checks for an update at start.</summary>
+    public bool UpdaterAutoCheck { get; set; } = true;
+
+    /// <summary>Where the updater reads its manifest: the update server stand-in on this machine.</summary>
+    public string UpdateManifestUrl { get; set; } = "http://127.0.0.1:8765/manifest.json";
+
+    /// <summary>"concise" or "verbose".</summary>
+    public string MathVocalisation { get; set; } = "concise";
+
+    /// <summary>"off", "function-keys" or "all-keys".</summary>
+    public string TooltipDisplay { get; set; } = "function-keys";
+
+    /// <summary>"short" or "verbose".</summary>
+    public string TooltipVerbosity { get; set; } = "short";
+
+    /// <summary>Linux secret backend: "secret-service" or "file".</summary>
+    public string SecretBackend { get; set; } = "secret-service";
 }
 
 /// <summary>The skin the user picked, kept in its own file.</summary>

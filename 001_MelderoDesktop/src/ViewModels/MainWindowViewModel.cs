@@ -42,6 +42,20 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private bool _showModeTabs = true;
 
+    /// <summary>Opens the settings window; the program sets it.</summary>
+    public Action? OpenSettings { get; set; }
+
+    [RelayCommand]
+    private void ShowSettings() => OpenSettings?.Invoke();
+
+    /// <summary>Shows the tabs of the modes <paramref name="enabledIds"/> name and hides the others.</summary>
+    public void ShowModes(IReadOnlyCollection<string> enabledIds)
+    {
+        var visible = ModeCatalog.VisibleModes(enabledIds);
+        foreach (var tab in ModeTabs.Tabs)
+            tab.IsVisible = visible.Contains(tab.Mode);
+    }
+
     /// <summary>Returns to the previous mode; the tabs tell the free timer of the change.</summary>
     [RelayCommand]
     private void NavigateBack()

@@ -5,7 +5,7 @@ namespace Meldero.Desktop.Views.Settings;
 
 // CalculationPane - the "Calculation" settings category: the calc-mode, rounding and display defaults (with an
 // "apply" button), the per-mode precision choices, the input toggles, and the mode visibility list; all localised.
-public class CalculationPane : UserControl
+public partial class CalculationPane : UserControl
 {
     public CalculationPane()
     {

@@ -5,7 +5,7 @@ using Avalonia.Markup.Xaml;
 using Meldero.Desktop;
 namespace Meldero.Desktop.Views.Settings;
 
-public class TapeProfilesPane : UserControl
+public partial class TapeProfilesPane : UserControl
 {
     public TapeProfilesPane()
     {

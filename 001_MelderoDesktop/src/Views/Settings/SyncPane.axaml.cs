@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Meldero.Desktop.Views.Settings;
 
-public class SyncPane : UserControl
+public partial class SyncPane : UserControl
 {
     public SyncPane()
     {

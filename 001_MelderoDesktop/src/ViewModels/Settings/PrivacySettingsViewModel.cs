@@ -1,0 +1,69 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Meldero.Desktop.Localisation;
+using Meldero.Desktop.Settings;
+
+namespace Meldero.Desktop.ViewModels.Settings;
+
+/// <summary>The Privacy and Accessibility pane: the Linux secret backend, math vocalisation and
+/// key tooltips, each saved at once.</summary>
+[Meldero.Build.ReactorObfuscationAttribute(Exclude = true)]
+public sealed partial class PrivacySettingsViewModel : ObservableObject
+{
+    private readonly ISettingsStore _store;
+
+    public PrivacySettingsViewModel(ISettingsStore store)
+    {
+        _store = store;
+        _mathVocalisation = store.Settings.MathVocalisation;
+        _tooltipDisplay = store.Settings.TooltipDisplay;
+        _tooltipVerbosity = store.Settings.TooltipVerbosity;
+    }
+
+    public bool IsLinux => OperatingSystem.IsLinux();
+
+    /// <summary>The backend the secrets are kept in, by name.</summary>
+    public string LinuxSecretBackend => Loc.Get("settings.privacy.secretBackend." + _store.Settings.SecretBackend);
+
+    [ObservableProperty]
+    private string? _secretMigrationStatus;
+
+    [RelayCommand]
+    private void SwitchSecretBackend()
+    {
+        _store.Settings.SecretBackend = _store.Settings.SecretBackend == "file" ? "secret-service" : "file";
+        _store.Save();
+        OnPropertyChanged(nameof(LinuxSecretBackend));
+        SecretMigrationStatus = Loc.Get("settings.privacy.secretBackend.switched", LinuxSecretBackend);
+    }
+
+    [ObservableProperty]
+    private string _mathVocalisation;
+
+    [ObservableProperty]
+    private string _tooltipDisplay;
+
+    [ObservableProperty]
+    private string _tooltipVerbosity;
+
+    [RelayCommand]
+    private void ApplyMathVocalisation(string value)
+    {
+        MathVocalisation = _store.Settings.MathVocalisation = value;
+        _store.Save();
+    }
+
+    [RelayCommand]
+    private void ApplyTooltipDisplay(string value)
+    {
+        TooltipDisplay = _store.Settings.TooltipDisplay = value;
+        _store.Save();
+    }
+
+    [RelayCommand]
+    private void ApplyTooltipVerbosity(string value)
+    {
+        TooltipVerbosity = _store.Settings.TooltipVerbosity = value;
+        _store.Save();
+    }
+}

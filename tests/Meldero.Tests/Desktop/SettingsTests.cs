@@ -1,0 +1,148 @@
+using System.Globalization;
+using Meldero.Desktop;
+using Meldero.Desktop.Input;
+using Meldero.Desktop.Integration;
+using Meldero.Desktop.Licensing;
+using Meldero.Desktop.Resources;
+using Meldero.Desktop.Settings;
+using Meldero.Desktop.ViewModels;
+using Meldero.Desktop.ViewModels.Settings;
+using Xunit;
+
+namespace Meldero.Tests.Desktop;
+
+public sealed class SettingsTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "meldero-settings-" + Guid.NewGuid());
+    private readonly List<string> _switched = new();
+    private int _formatChanges;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private sealed class RecordingSwitch(List<string> calls) : ILiveAppearanceSwitch
+    {
+        public void SwapAccent(int accentIndex) => calls.Add("accent " + accentIndex);
+        public void SetTheme(string theme) => calls.Add("theme " + theme);
+        public bool SetLanguage(CultureInfo culture) => true;
+        public void SetButtonShape(ButtonShape shape) => calls.Add("shape " + shape);
+    }
+
+    private (SettingsWindowViewModel Settings, MainWindowViewModel Main, FreeTimerService Timer) Open()
+    {
+        var store = new JsonSettingsStore(_folder);
+        store.Load();
+        var timer = new FreeTimerService(Path.Combine(_folder, "ft"), 3600, _ => { });
+        var main = new MainWindowViewModel(mode => mode.ToString(), timer, new LicenseVerdict(LicenseTier.Paid), store.Settings);
+        var registration = new DesktopEntryCalculatorRegistration(Path.Combine(_folder, "applications"), "/opt/meldero/Meldero.Desktop");
+        return (App.CreateSettingsWindowViewModel(store, new RecordingSwitch(_switched), registration, main, () => _formatChanges++),
+            main, timer);
+    }
+
+    [Fact]
+    public void Appearance_switches_live_and_the_choices_hold_after_a_restart()
+    {
+        var (window, _, timer) = Open();
+        using (timer)
+        {
+            window.Settings.ApplyThemeCommand.Execute("dark");
+            window.ApplyAccentCommand.Execute(2);
+            window.ApplyButtonShapeCommand.Execute(ButtonShape.Square);
+        }
+
+        Assert.Equal(["theme dark", "accent 2", "shape Square"], _switched);
+        var (again, _, timer2) = Open();
+        using (timer2)
+        {
+            Assert.Equal("dark", again.Settings.Theme);
+            Assert.True(again.AccentSwatches[2].IsSelected);
+            Assert.Equal(ButtonShape.Square, again.ButtonShape);
+        }
+    }
+
+    [Fact]
+    public void Decimal_comma_and_grouping_change_the_number_format_Simple_mode_formats_with()
+    {
+        var (window, _, timer) = Open();
+        using var _ = timer;
+
+        window.Settings.ApplyDecimalSeparatorCommand.Execute(DecimalSeparatorChoice.Comma);
+        window.Settings.ApplyDigitGroupingCommand.Execute(DigitGrouping.Space);
+
+        Assert.Equal(2, _formatChanges);
+        Assert.Equal("1 234 567,89", window.Settings.NumberPreview);
+        Assert.Equal("1 234,5", new DisplayNumberFormatter(window.Settings.Root.NumberFormat).Format(1234.5m).Text);
+    }
+
+    [Fact]
+    public void A_mode_turned_off_loses_its_tab_and_defaults_applied_hold_after_a_restart()
+    {
+        var (window, main, timer) = Open();
+        using (timer)
+        {
+            window.ModesShown.Single(r => r.Mode == CalculatorMode.Engineer).IsShown = false;
+            Assert.False(main.ModeTabs.Tabs.Single(t => t.Mode == CalculatorMode.Engineer).IsVisible);
+
+            window.Settings.DefaultMode = "Financial";
+            window.SimplePrecision = 4;
+            window.Settings.DefaultDisplayMode = DisplayNumberMode.Fix;
+            window.Settings.ApplyGeneralCommand.Execute(null);
+        }
+
+        var (_, restarted, timer2) = Open();
+        using (timer2)
+        {
+            Assert.Equal("Financial", restarted.ActiveView);
+            Assert.False(restarted.ModeTabs.Tabs.Single(t => t.Mode == CalculatorMode.Engineer).IsVisible);
+        }
+        var stored = new JsonSettingsStore(_folder);
+        stored.Load();
+        Assert.Equal(4, stored.Settings.NumberFormat.FixDigits);
+        Assert.Equal(DisplayNumberMode.Fix, stored.Settings.NumberFormat.Mode);
+    }
+
+    [Fact]
+    public void The_last_shown_mode_cannot_be_turned_off()
+    {
+        var (window, main, timer) = Open();
+        using var _ = timer;
+
+        foreach (var row in window.ModesShown)
+            row.IsShown = false;
+
+        Assert.Single(window.ModesShown, r => r.IsShown);
+        Assert.Single(main.ModeTabs.Tabs, t => t.IsVisible);
+    }
+
+    [Fact]
+    public void Registers_as_default_calculator_normal_then_fast_reads_it_back_and_unregisters()
+    {
+        var (window, _, timer) = Open();
+        using var _ = timer;
+        var system = window.Settings;
+        var entry = Path.Combine(_folder, "applications", DesktopEntryCalculatorRegistration.FileName);
+
+        system.DefaultCalculatorRegistered = true;
+        Assert.Contains("Exec=\"/opt/meldero/Meldero.Desktop\" --calculator-only\n", File.ReadAllText(entry));
+        system.DefaultCalculatorFastMode = true;
+        Assert.Contains("--calculator-only --fast", File.ReadAllText(entry));
+        system.ReadDefaultCalculator();
+        Assert.True(system.DefaultCalculatorRegistered && system.DefaultCalculatorFastMode);
+
+        system.DefaultCalculatorRegistered = false;
+        Assert.False(File.Exists(entry));
+        Assert.Equal("Meldero is not the default calculator.", system.DefaultCalculatorStatus);
+    }
+
+    [Fact]
+    public void An_entry_of_another_program_reads_as_other_and_an_unsupported_platform_says_why()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_folder, "applications")).FullName;
+        File.WriteAllText(Path.Combine(folder, DesktopEntryCalculatorRegistration.FileName), "[Desktop Entry]\nExec=gnome-calculator\n");
+
+        Assert.Equal(new DefaultCalculatorStatus(DefaultCalculatorState.RegisteredOther, "gnome-calculator"),
+            new DesktopEntryCalculatorRegistration(folder, "/opt/meldero/Meldero.Desktop").Read());
+        var unsupported = new UnsupportedCalculatorRegistration("no path here");
+        Assert.Equal(DefaultCalculatorState.Unsupported, unsupported.Read().State);
+        Assert.Throws<InvalidOperationException>(() => unsupported.Register(false));
+    }
+}
