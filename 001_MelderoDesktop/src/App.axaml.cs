@@ -74,6 +74,8 @@ public partial class App : Application
             var mainViewModel = (MainWindowViewModel)desktop.MainWindow.DataContext!;
             mainViewModel.OpenSettings = () => OpenSettings(store, mainViewModel, desktop.MainWindow);
             ApplyAppearance(store.Settings);
+            if (store.WasFirstRun && !calculatorOnly)
+                ShowOnboarding(store, mainViewModel, desktop.MainWindow);
         }
         base.OnFrameworkInitializationCompleted();
     }
