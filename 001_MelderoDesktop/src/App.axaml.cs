@@ -76,6 +76,10 @@ public partial class App : Application
             ApplyAppearance(store.Settings);
             if (store.WasFirstRun && !calculatorOnly)
                 ShowOnboarding(store, mainViewModel, desktop.MainWindow);
+            _ = new StoreReview.StoreReviewPrompt(
+                    new StoreReview.JsonReviewStateStore(Path.Combine(JsonSettingsStore.DefaultFolder, "review-state.json")),
+                    new StoreReview.UnavailableStoreReviewLauncher())
+                .OnLaunchAsync(CancellationToken.None);
         }
         base.OnFrameworkInitializationCompleted();
     }

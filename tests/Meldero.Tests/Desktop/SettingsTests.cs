@@ -5,6 +5,7 @@ using Meldero.Desktop.Integration;
 using Meldero.Desktop.Licensing;
 using Meldero.Desktop.Resources;
 using Meldero.Desktop.Settings;
+using Meldero.Desktop.StoreReview;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.ViewModels.Settings;
 using Xunit;
@@ -144,5 +145,31 @@ public sealed class SettingsTests : IDisposable
         var unsupported = new UnsupportedCalculatorRegistration("no path here");
         Assert.Equal(DefaultCalculatorState.Unsupported, unsupported.Read().State);
         Assert.Throws<InvalidOperationException>(() => unsupported.Register(false));
+    }
+
+    [Fact]
+    public async Task After_the_fifth_start_the_store_review_is_requested_and_its_unavailable_answer_recorded()
+    {
+        var store = new JsonReviewStateStore(Path.Combine(_folder, "review-state.json"));
+        var prompt = new StoreReviewPrompt(store, new UnavailableStoreReviewLauncher());
+
+        for (var start = 1; start < StoreReviewPrompt.LaunchesBeforeRequest; start++)
+            Assert.Null(await prompt.OnLaunchAsync(CancellationToken.None));
+        Assert.Equal(StoreReviewOutcome.Unavailable, await prompt.OnLaunchAsync(CancellationToken.None));
+
+        var state = store.Load();
+        Assert.Equal((5, 1, StoreReviewOutcome.Unavailable), (state.LaunchCount, state.RequestCount, state.LastOutcome));
+    }
+
+    [Fact]
+    public async Task The_review_is_requested_at_most_three_times_and_never_after_a_submitted_review()
+    {
+        var store = new JsonReviewStateStore(Path.Combine(_folder, "review-state.json"));
+        store.Save(new ReviewState { LaunchCount = 9, RequestCount = StoreReviewPrompt.MaxRequests });
+        var prompt = new StoreReviewPrompt(store, new UnavailableStoreReviewLauncher());
+        Assert.Null(await prompt.OnLaunchAsync(CancellationToken.None));
+
+        store.Save(new ReviewState { LaunchCount = 9, RequestCount = 1, LastOutcome = StoreReviewOutcome.Submitted });
+        Assert.Null(await prompt.OnLaunchAsync(CancellationToken.None));
     }
 }
