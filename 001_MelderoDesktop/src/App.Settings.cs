@@ -20,7 +20,8 @@ public partial class App : ILiveAppearanceSwitch
     public static SettingsWindowViewModel CreateSettingsWindowViewModel(ISettingsStore store, ILiveAppearanceSwitch appearance,
         IDefaultCalculatorRegistration registration, MainWindowViewModel main, Action numberFormatChanged)
     {
-        var settings = new SettingsViewModel(store, appearance, registration);
+        var settings = new SettingsViewModel(store, appearance, registration, Updater.UpdateEnvironment.PackageFormat,
+            Updater.UpdateEnvironment.CapabilityFor(Updater.UpdateEnvironment.PackageFormat, store.Settings.UpdateManifestUrl));
         settings.ModesShownChanged += (_, _) => main.ShowModes(store.Settings.EnabledModes);
         settings.NumberFormatChanged += (_, _) => numberFormatChanged();
         return new SettingsWindowViewModel(settings, store, appearance);

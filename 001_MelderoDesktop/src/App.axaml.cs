@@ -80,6 +80,9 @@ public partial class App : Application
                     new StoreReview.JsonReviewStateStore(Path.Combine(JsonSettingsStore.DefaultFolder, "review-state.json")),
                     new StoreReview.UnavailableStoreReviewLauncher())
                 .OnLaunchAsync(CancellationToken.None);
+            _ = CheckForUpdateAsync(store.Settings,
+                Updater.UpdateEnvironment.CapabilityFor(Updater.UpdateEnvironment.PackageFormat, store.Settings.UpdateManifestUrl),
+                Version.Parse(Views.Settings.AboutPane.AppVersion), AppContext.BaseDirectory, mainViewModel);
         }
         base.OnFrameworkInitializationCompleted();
     }

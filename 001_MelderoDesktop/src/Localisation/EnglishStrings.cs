@@ -171,5 +171,12 @@ internal static class EnglishStrings
         ["onboarding.summary.theme"] = "Theme",
         ["onboarding.summary.accent"] = "Accent",
         ["onboarding.summary.modes"] = "Modes",
+        ["update.available"] = "Meldero {0} is available.",
+        ["update.install"] = "Install",
+        ["update.dismiss"] = "Later",
+        ["update.downloading"] = "Downloading the update…",
+        ["update.installing"] = "Installing the update…",
+        ["update.installed"] = "The update is installed; it takes effect when Meldero starts again.",
+        ["update.failed"] = "The update failed: {0}",
     };
 }

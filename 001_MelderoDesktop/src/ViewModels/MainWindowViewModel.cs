@@ -42,6 +42,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private bool _showModeTabs = true;
 
+    /// <summary>The "update available" notice; null until the update check ran.</summary>
+    [ObservableProperty]
+    private Updater.UpdateNoticeViewModel? _updateNotice;
+
     /// <summary>Opens the settings window; the program sets it.</summary>
     public Action? OpenSettings { get; set; }
 

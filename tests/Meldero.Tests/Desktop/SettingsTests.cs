@@ -6,6 +6,9 @@ using Meldero.Desktop.Licensing;
 using Meldero.Desktop.Resources;
 using Meldero.Desktop.Settings;
 using Meldero.Desktop.StoreReview;
+using Meldero.Desktop.Updater;
+using MagicWand.Core.Models;
+using Meldero.Tests.MagicWand;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.ViewModels.Settings;
 using Xunit;
@@ -171,5 +174,47 @@ public sealed class SettingsTests : IDisposable
 
         store.Save(new ReviewState { LaunchCount = 9, RequestCount = 1, LastOutcome = StoreReviewOutcome.Submitted });
         Assert.Null(await prompt.OnLaunchAsync(CancellationToken.None));
+    }
+
+    private static MainWindowViewModel Shell(SettingsRoot settings, FreeTimerService timer)
+        => new(mode => mode.ToString(), timer, new LicenseVerdict(LicenseTier.Paid), settings);
+
+    [Fact]
+    public async Task A_newer_version_on_the_update_server_shows_the_notice_whose_install_applies_it()
+    {
+        using var fx = new UpdateFixture();
+        var package = UpdateFixture.Zip(("UPDATE-NOTE.txt", "v2"));
+        fx.Files["package.zip"] = package;
+        fx.ServeManifest("2.0.0", $$$"""{"full":{"url":"{{{fx.Url}}}package.zip","checksum":"{{{UpdateFixture.Sha256(package)}}}"}}""");
+        using var timer = new FreeTimerService(Path.Combine(_folder, "ft"), 3600, _ => { });
+        var settings = new SettingsRoot { UpdateManifestUrl = fx.Url + "manifest.json" };
+        var main = Shell(settings, timer);
+
+        var status = await App.CheckForUpdateAsync(settings, UpdateCapability.SelfUpdate, new Version(1, 0, 0), fx.InstallDir, main);
+
+        Assert.Equal(UpdateCheckStatus.UpdateAvailable, status);
+        Assert.True(main.UpdateNotice!.IsOpen);
+        Assert.Equal("Meldero 2.0.0 is available.", main.UpdateNotice.Title);
+        await main.UpdateNotice.InstallCommand.ExecuteAsync(null);
+        Assert.Equal("v2", File.ReadAllText(Path.Combine(fx.InstallDir, "UPDATE-NOTE.txt")));
+    }
+
+    [Fact]
+    public async Task An_older_version_shows_no_notice_and_with_auto_update_off_nothing_is_asked()
+    {
+        using var fx = new UpdateFixture();
+        fx.ServeManifest("0.9.0", """{"full":{"url":"x","checksum":"sha256:00"}}""");
+        using var timer = new FreeTimerService(Path.Combine(_folder, "ft"), 3600, _ => { });
+        var settings = new SettingsRoot { UpdateManifestUrl = fx.Url + "manifest.json" };
+        var main = Shell(settings, timer);
+
+        Assert.Equal(UpdateCheckStatus.NoUpdateAvailable,
+            await App.CheckForUpdateAsync(settings, UpdateCapability.NotifyOnly, new Version(1, 0, 0), fx.InstallDir, main));
+        Assert.False(main.UpdateNotice!.IsOpen);
+        Assert.False(main.UpdateNotice.CanInstall);
+
+        settings.UpdaterAutoCheck = false;
+        Assert.Null(await App.CheckForUpdateAsync(settings, UpdateCapability.SelfUpdate, new Version(1, 0, 0), fx.InstallDir, main));
+        Assert.Equal(UpdateCapability.None, UpdateEnvironment.CapabilityFor(UpdatePackageFormat.LinuxFlatpak, settings.UpdateManifestUrl));
     }
 }
