@@ -83,6 +83,18 @@ public partial class App : Application
                     ShowModeTabs = !(calculatorOnly && args.Contains("--fast")),
                 },
             };
+            var mainViewModel = (MainWindowViewModel)desktop.MainWindow.DataContext!;
+            mainViewModel.OpenSettings = () => OpenSettings(store, mainViewModel, desktop.MainWindow);
+            ApplyAppearance(store.Settings);
+            if (store.WasFirstRun && !calculatorOnly)
+                ShowOnboarding(store, mainViewModel, desktop.MainWindow);
+            _ = new StoreReview.StoreReviewPrompt(
+                    new StoreReview.JsonReviewStateStore(Path.Combine(JsonSettingsStore.DefaultFolder, "review-state.json")),
+                    new StoreReview.UnavailableStoreReviewLauncher())
+                .OnLaunchAsync(CancellationToken.None);
+            _ = CheckForUpdateAsync(store.Settings,
+                Updater.UpdateEnvironment.CapabilityFor(Updater.UpdateEnvironment.PackageFormat, store.Settings.UpdateManifestUrl),
+                Version.Parse(Views.Settings.AboutPane.AppVersion), AppContext.BaseDirectory, mainViewModel);
         }
         base.OnFrameworkInitializationCompleted();
     }
