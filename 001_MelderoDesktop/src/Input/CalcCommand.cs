@@ -11,4 +11,13 @@ public abstract record CalcCommand
     public sealed record AllClear : CalcCommand;
     public sealed record Backspace : CalcCommand;
     public sealed record Ans : CalcCommand;
+    public sealed record Function(string Name) : CalcCommand;
+    public sealed record Template(TemplateKind Kind) : CalcCommand;
+    public sealed record Square : CalcCommand;
+    public sealed record Paren(ParenSide Side = ParenSide.None) : CalcCommand;
+    public sealed record Second : CalcCommand;
+    public sealed record Third : CalcCommand;
+    public sealed record Alpha : CalcCommand;
+    public sealed record ToggleExactDec : CalcCommand;
+    public sealed record Navigate(NavigateDirection Direction) : CalcCommand;
 }

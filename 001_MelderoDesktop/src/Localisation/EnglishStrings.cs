@@ -10,5 +10,13 @@ internal static class EnglishStrings
         ["disp.simple.items"] = "ITEMS",
         ["tape.docked.title"] = "TAPE",
         ["tape.docked.expand"] = "Expand tape",
+        ["engineer.calc.linePlaceholder"] = "Type an expression, Enter evaluates",
+        ["engineer.calc.variables"] = "VARIABLES",
+        ["engineer.calc.store"] = "Store Ans",
+        ["engineer.calc.history"] = "HISTORY",
+        ["engineer.constants.title"] = "Constants",
+        ["engineer.constants.subtitle"] = "Click a card to insert its name",
+        ["engineer.constants.searchPlaceholder"] = "Search constants",
+        ["engineer.constants.insertTip"] = "Insert into the calculator",
     };
 }

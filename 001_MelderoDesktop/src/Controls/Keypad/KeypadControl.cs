@@ -47,23 +47,49 @@ public sealed class KeypadControl : Decorator
         for (var c = 0; c < cols; c++)
             grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
 
-        foreach (var key in keys)
+        _layer = KeyLayer.Base;
+        // Keys of the 2nd and 3rd layers sit on a base key's cell: they are not drawn, a press of
+        // that base key sends them while their layer is on.
+        foreach (var key in keys.Where(k => k.KeyLayer == KeyLayer.Base))
         {
             var cap = new Keycap
             {
                 Variant = key.Variant,
                 Label = key.Label,
+                Glyph = key.Glyph,
                 SecondLabel = key.SecondLabel,
+                CtrlGlyph = key.LabelThird ?? key.LabelNav,
                 AutomationName = key.AutomationName,
                 MinHeight = KeyMinHeight,
                 Focusable = false,
             };
-            cap.Click += (_, _) => CommandSink?.Execute(key.Command);
+            cap.Click += (_, _) => Press(key, keys);
             Grid.SetRow(cap, key.Row);
             Grid.SetColumn(cap, key.Col);
+            Grid.SetRowSpan(cap, key.RowSpan);
+            Grid.SetColumnSpan(cap, key.ColSpan);
             grid.Children.Add(cap);
         }
 
         Child = grid;
+    }
+
+    private KeyLayer _layer;
+
+    /// <summary>2nd and 3rd switch the layer for the next key; a key with no face there sends its base command.</summary>
+    private void Press(KeyDef key, IReadOnlyList<KeyDef> keys)
+    {
+        var command = key.Command;
+        if (command is CalcCommand.Second or CalcCommand.Third)
+        {
+            var layer = command is CalcCommand.Second ? KeyLayer.Second : KeyLayer.Third;
+            _layer = _layer == layer ? KeyLayer.Base : layer;
+        }
+        else if (_layer != KeyLayer.Base)
+        {
+            command = keys.FirstOrDefault(k => k.KeyLayer == _layer && k.Row == key.Row && k.Col == key.Col)?.Command ?? command;
+            _layer = KeyLayer.Base;
+        }
+        CommandSink?.Execute(command);
     }
 }

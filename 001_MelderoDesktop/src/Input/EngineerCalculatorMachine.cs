@@ -1,0 +1,339 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Meldero.Desktop.ViewModels.Engineer;
+using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Display;
+
+namespace Meldero.Desktop.Input;
+
+/// <summary>One stored name of the Engineer calculator and its value.</summary>
+public sealed record EngineerVariable(string Name, decimal Value, string ValueText);
+
+/// <summary>
+/// The Engineer calculator: keys and typing compose one line of linear syntax; EXE evaluates it in
+/// the tape session. Functions open their bracket, x!, nCr and nPr take the number before them,
+/// ENG shows results in engineering notation and S⇔D switches a result to its exact form.
+/// Results go to the history; Ans can be stored under a name.
+/// </summary>
+public sealed class EngineerCalculatorMachine : ICalculatorInput, System.ComponentModel.INotifyPropertyChanged, IDisposable
+{
+    private static readonly Regex TrailingOperand = new(@"(\d+(\.\d*)?|[A-Za-z_]\w*|Ans)$", RegexOptions.Compiled);
+    private static readonly Regex AnsWord = new(@"\bAns\b", RegexOptions.Compiled);
+
+    private readonly EngineerEvaluator _evaluator;
+    private readonly DisplayNumberFormatter _formatter;
+    private readonly SchoolExactEvaluator _exact;
+    private string _input = string.Empty;
+    private string _echo = string.Empty;
+    private Value? _result;
+    private decimal? _ans;
+    private string _error = string.Empty;
+    private bool _engineering;
+    private bool _exactShown;
+    private int _itemCount;
+    private int _historyCursor = -1;
+
+    public EngineerCalculatorMachine(EngineerEvaluator evaluator, DisplayNumberFormatter formatter, SchoolExactEvaluator exact)
+    {
+        _evaluator = evaluator ?? throw new ArgumentNullException(nameof(evaluator));
+        _formatter = formatter ?? throw new ArgumentNullException(nameof(formatter));
+        _exact = exact ?? throw new ArgumentNullException(nameof(exact));
+        State = BuildState();
+    }
+
+    public CalcInputState State { get; private set; }
+
+    public event EventHandler<CalcInputChanged>? Changed;
+
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+    public ObservableCollection<EngineerVariable> Variables { get; } = new();
+
+    public ObservableCollection<EngineerHistoryEntry> History { get; } = new();
+
+    public bool Engineering => _engineering;
+    public bool ExactShown => _exactShown;
+    public bool SecondActive { get; private set; }
+    public bool ThirdActive { get; private set; }
+
+    /// <summary>The line being composed, in linear syntax; typing edits it directly.</summary>
+    public string Input
+    {
+        get => _input;
+        set
+        {
+            if (_input == (value ?? string.Empty))
+                return;
+            _input = value ?? string.Empty;
+            _error = string.Empty;
+            Raise();
+        }
+    }
+
+    /// <summary>The last result's text as shown, empty before the first result.</summary>
+    public string ResultText => State.HasError ? string.Empty : State.DisplayValue.Text;
+
+    public void Execute(CalcCommand command)
+    {
+        switch (command)
+        {
+            case CalcCommand.Digit d:
+                Append(d.Value.ToString(CultureInfo.InvariantCulture));
+                break;
+            case CalcCommand.DecimalPoint:
+                Append(".");
+                break;
+            case CalcCommand.Operator op:
+                // An operator on an empty line carries on from the last result.
+                if (_input.Length == 0 && _ans is not null)
+                    _input = "Ans";
+                Append(op.Kind switch
+                {
+                    OperatorKind.Add => "+",
+                    OperatorKind.Subtract => "-",
+                    OperatorKind.Multiply => "*",
+                    _ => "/",
+                });
+                break;
+            case CalcCommand.Negate:
+                Append("-");
+                break;
+            case CalcCommand.Ans:
+                Append("Ans");
+                break;
+            case CalcCommand.Paren p:
+                Append(p.Side == ParenSide.Close || (p.Side == ParenSide.None && OpenBrackets() > 0) ? ")" : "(");
+                break;
+            case CalcCommand.Square:
+                Append("^2");
+                break;
+            case CalcCommand.Template t:
+                Append(t.Kind switch
+                {
+                    TemplateKind.Fraction => "/",
+                    TemplateKind.Root => "sqrt(",
+                    TemplateKind.Power => "^",
+                    TemplateKind.Integral => "integrate(",
+                    TemplateKind.Diff => "diff(",
+                    _ => "sum(",
+                });
+                break;
+            case CalcCommand.Function f:
+                ApplyFunction(f.Name);
+                break;
+            case CalcCommand.ToggleExactDec:
+                _exactShown = !_exactShown;
+                break;
+            case CalcCommand.Second:
+                SecondActive = !SecondActive;
+                ThirdActive = false;
+                break;
+            case CalcCommand.Third:
+                ThirdActive = !ThirdActive;
+                SecondActive = false;
+                break;
+            case CalcCommand.Navigate n:
+                Navigate(n.Direction);
+                break;
+            case CalcCommand.Backspace:
+                _error = string.Empty;
+                if (_input.Length > 0)
+                    _input = _input[..^1];
+                break;
+            case CalcCommand.AllClear:
+                _input = string.Empty;
+                _echo = string.Empty;
+                _result = null;
+                _error = string.Empty;
+                break;
+            case CalcCommand.Equal:
+                Evaluate();
+                break;
+        }
+
+        // A key other than a layer key uses up 2nd and 3rd.
+        if (command is not (CalcCommand.Second or CalcCommand.Third))
+            SecondActive = ThirdActive = false;
+        Raise();
+    }
+
+    private void ApplyFunction(string name)
+    {
+        switch (name)
+        {
+            case "eng":
+                _engineering = !_engineering;
+                return;
+            case "store":
+                Append("->");
+                return;
+            case "pi" or "e" or "i":
+                Append(name);
+                return;
+            case "factorial":
+                WrapOperand("factorial(", ")");
+                return;
+            case "nCr" or "nPr":
+                WrapOperand(name + "(", ",");
+                return;
+            default:
+                Append(name + "(");
+                return;
+        }
+    }
+
+    /// <summary>Wraps the number before the cursor; with none, the function opens empty.</summary>
+    private void WrapOperand(string head, string tail)
+    {
+        if (_input.Length == 0 && _ans is not null)
+            _input = "Ans";
+        var match = TrailingOperand.Match(_input);
+        _input = match.Success
+            ? _input[..match.Index] + head + match.Value + tail
+            : _input + head;
+        _error = string.Empty;
+    }
+
+    private void Append(string text)
+    {
+        _error = string.Empty;
+        _input += text;
+    }
+
+    private int OpenBrackets() => _input.Count(c => c == '(') - _input.Count(c => c == ')');
+
+    private void Navigate(NavigateDirection direction)
+    {
+        // Up and down walk the history; the line takes the recalled expression.
+        if (History.Count == 0 || direction is NavigateDirection.Left or NavigateDirection.Right)
+            return;
+        _historyCursor = direction == NavigateDirection.Up
+            ? Math.Min(_historyCursor + 1, History.Count - 1)
+            : Math.Max(_historyCursor - 1, 0);
+        _input = History[History.Count - 1 - _historyCursor].Expression;
+    }
+
+    private void Evaluate()
+    {
+        var line = _input.Trim();
+        if (line.Length == 0)
+            return;
+        // Brackets left open close at the end of the line.
+        line += new string(')', Math.Max(0, OpenBrackets()));
+        var source = _ans is { } ans ? AnsWord.Replace(line, "(" + ans.ToString(CultureInfo.InvariantCulture) + ")") : line;
+        var outcome = _evaluator.Evaluate(source + "=");
+        _echo = line;
+        _historyCursor = -1;
+        if (!outcome.IsSuccess || outcome.Value is not { } value)
+        {
+            _result = null;
+            _error = outcome.Error ?? "Could not evaluate.";
+            return;
+        }
+
+        _input = string.Empty;
+        _error = string.Empty;
+        _result = value;
+        _exactShown = false;
+        if (value.Kind is ValueKind.Decimal or ValueKind.BigInteger)
+            _ans = value.Kind == ValueKind.Decimal ? value.AsDecimal : (decimal)value.AsBigInteger;
+        _itemCount++;
+        History.Add(new EngineerHistoryEntry(line, Format(value).Text, value));
+        // An assignment line (x -> name) also shows the name among the variables.
+        var arrow = line.LastIndexOf("->", StringComparison.Ordinal);
+        if (arrow >= 0 && _ans is { } stored)
+            SetVariable(line[(arrow + 2)..].Trim(), stored);
+    }
+
+    /// <summary>Takes a history line back into the input.</summary>
+    public void RecallHistory(EngineerHistoryEntry entry)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        _input = entry.Expression;
+        _error = string.Empty;
+        Raise();
+    }
+
+    /// <summary>Stores the last answer under <paramref name="name"/> in the session, so later lines can use it.</summary>
+    public void AssignVariable(string name)
+    {
+        if (_ans is not { } ans || string.IsNullOrWhiteSpace(name))
+            return;
+        var outcome = _evaluator.Evaluate(ans.ToString(CultureInfo.InvariantCulture) + "->" + name + "=");
+        if (!outcome.IsSuccess)
+        {
+            _error = outcome.Error ?? string.Empty;
+            Raise();
+            return;
+        }
+        SetVariable(name, ans);
+        Raise();
+    }
+
+    /// <summary>Inserts a stored name into the line.</summary>
+    public void InsertName(string name)
+    {
+        Append(name);
+        Raise();
+    }
+
+    private void SetVariable(string name, decimal value)
+    {
+        var row = new EngineerVariable(name, value, _formatter.Format(value).Text);
+        var index = Variables.ToList().FindIndex(v => v.Name == name);
+        if (index >= 0)
+            Variables[index] = row;
+        else
+            Variables.Add(row);
+    }
+
+    /// <summary>A result as shown: the number format, engineering notation, or the exact form.</summary>
+    private DisplayNumber Format(Value value)
+    {
+        if (value.Kind == ValueKind.Decimal && _exactShown && _exact.TryExactText(value.AsDecimal) is { } exact)
+            return new DisplayNumber(new[] { new FormattedRun(exact, false, false) }, exact, value.AsDecimal < 0);
+        if (value.Kind == ValueKind.Decimal && _engineering && value.AsDecimal != 0m)
+        {
+            var (mantissa, exponent) = NumberFormatter.NormaliseToEng(Math.Abs(value.AsDecimal));
+            var negative = value.AsDecimal < 0;
+            var head = (negative ? NumberFormatter.MinusGlyph.ToString() : string.Empty)
+                + Math.Round(mantissa, 9).ToString("0.#########", CultureInfo.InvariantCulture).Replace(".", _formatter.Settings.DecimalSeparator)
+                + "×10";
+            var exp = exponent.ToString(CultureInfo.InvariantCulture);
+            var runs = new[] { new FormattedRun(head, negative, false), new FormattedRun(exp, false, true) };
+            return new DisplayNumber(runs, head + "^" + exp, negative);
+        }
+        return _formatter.Format(value);
+    }
+
+    private void Raise()
+    {
+        State = BuildState();
+        Changed?.Invoke(this, new CalcInputChanged(State));
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Input)));
+    }
+
+    private CalcInputState BuildState()
+    {
+        var echo = _input.Length > 0 ? _input : _echo.Length > 0 ? _echo + " =" : string.Empty;
+        var tokens = echo.Length == 0 ? Array.Empty<EchoToken>() : new[] { new EchoToken(echo, EchoTokenKind.Number) };
+        return new CalcInputState(
+            tokens,
+            _result is { } value ? Format(value) : _formatter.Format(0m),
+            _error,
+            _itemCount,
+            _formatter.Format(0m),
+            false,
+            _evaluator.AngleMode,
+            _formatter.Settings.Mode,
+            _formatter.Settings.FixDigits,
+            Variables.Count > 0);
+    }
+
+    public void Dispose()
+    {
+        Variables.Clear();
+        History.Clear();
+    }
+}

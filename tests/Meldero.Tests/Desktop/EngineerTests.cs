@@ -1,0 +1,92 @@
+using Meldero.Desktop.Input;
+using Meldero.Desktop.Tape;
+using Meldero.Desktop.ViewModels.Engineer;
+using Xunit;
+
+namespace Meldero.Tests.Desktop;
+
+public sealed class EngineerTests
+{
+    /// <summary>The Engineer mode as App's factory makes it.</summary>
+    private static (EngineerViewModel Shell, DesktopTapeSession Session) Create()
+    {
+        var session = new DesktopTapeSession();
+        return (new EngineerViewModel(session, new DisplayFormatSettings()), session);
+    }
+
+    /// <summary>Presses keys of the Engineer keypad by their ids.</summary>
+    private static void Press(EngineerCalculateViewModel vm, params string[] ids)
+    {
+        foreach (var id in ids)
+            vm.Machine.Execute(vm.SciKeys.Concat(vm.NumKeys).First(k => k.Id == id).Command);
+    }
+
+    private static string Result(EngineerCalculateViewModel vm) => string.Concat(vm.Display.ResultRuns.Select(r => r.Text));
+
+    [Fact]
+    public void Sine_in_degrees_and_nCr_from_the_keypad_reach_history_and_tape()
+    {
+        var (shell, session) = Create();
+        var vm = shell.Calculate;
+        Press(vm, "sin", "d3", "d0", "exe");
+        Assert.Equal("0.5", Result(vm));
+        Press(vm, "d5", "ncr", "d2", "exe");
+        Assert.Equal("10", Result(vm));
+        Assert.Equal(new[] { "sin(30)", "nCr(5,2)" }, vm.History.Select(h => h.Expression));
+        Assert.Equal(new[] { "0.5", "10" }, shell.DockedTape.Rows.Select(r => r.Value));
+        Assert.Equal(2, session.Tape.Entries.Count);
+    }
+
+    [Fact]
+    public void Eng_shows_engineering_notation_and_SD_shows_one_third_exactly()
+    {
+        var vm = Create().Shell.Calculate;
+        vm.Machine.Input = "12500";
+        Press(vm, "exe", "eng");
+        Assert.Equal("12.5×10^3", vm.Display.ResultRuns.Count == 2 ? vm.Display.ResultRuns[0].Text + "^" + vm.Display.ResultRuns[1].Text : Result(vm));
+        Press(vm, "eng", "d1", "div", "d3", "exe");
+        Assert.StartsWith("0.333", Result(vm));
+        Press(vm, "sd");
+        Assert.Equal("1/3", Result(vm));
+    }
+
+    [Fact]
+    public void Ans_stored_as_C_is_used_in_a_later_line_and_a_history_line_recalls()
+    {
+        var vm = Create().Shell.Calculate;
+        vm.Machine.Input = "6*7";
+        Press(vm, "exe");
+        vm.AssignVariableCommand.Execute(null);
+        Assert.Equal("C", Assert.Single(vm.VariableRows).Name);
+        vm.Machine.Input = "C+1";
+        Press(vm, "exe");
+        Assert.Equal("43", Result(vm));
+
+        vm.RecallHistoryCommand.Execute(vm.History[0]);
+        Assert.Equal("6*7", vm.Machine.Input);
+    }
+
+    [Fact]
+    public void Division_by_zero_shows_the_error_and_keeps_the_line()
+    {
+        var vm = Create().Shell.Calculate;
+        Press(vm, "d1", "div", "d0", "exe");
+        Assert.True(vm.Display.HasError);
+        Assert.False(string.IsNullOrEmpty(vm.Display.ErrorText));
+        Assert.Equal("1/0", vm.Machine.Input);
+        Assert.Empty(vm.History);
+    }
+
+    [Fact]
+    public void Constants_search_light_and_insert_c_into_the_calculator()
+    {
+        var (shell, _) = Create();
+        shell.Select(EngineerSurfaceKind.Const);
+        var constants = Assert.IsType<EngineerConstantsViewModel>(shell.ActiveSurface);
+        constants.SearchText = "light";
+        var card = constants.Constants.First();
+        constants.InsertCommand.Execute(card);
+        Assert.Equal(EngineerSurfaceKind.Calculate, shell.ActiveKind);
+        Assert.Equal(card.InsertToken, shell.Calculate.Machine.Input);
+    }
+}
