@@ -89,4 +89,46 @@ public sealed class EngineerTests
         Assert.Equal(EngineerSurfaceKind.Calculate, shell.ActiveKind);
         Assert.Equal(card.InsertToken, shell.Calculate.Machine.Input);
     }
+
+    private static MatrixOperation Op(EngineerMatrixViewModel vm, string function) =>
+        vm.PropertyCards.Concat(vm.TransformCards).Concat(vm.SolutionCards).Concat(vm.DecompositionCards).Concat(vm.SpectralCards)
+            .First(o => o.Function == function);
+
+    [Fact]
+    public void Matrix_operations_on_A_and_B_give_cards_and_a_result_is_adopted_as_A()
+    {
+        var (shell, _) = Create();
+        shell.Select(EngineerSurfaceKind.Matrix);
+        var vm = Assert.IsType<EngineerMatrixViewModel>(shell.ActiveSurface);
+        Assert.Equal(new[] { "1", "2", "3", "4" }, vm.MatrixA.Cells.Select(c => c.Text));
+        vm.SeedIdentityCommand.Execute(vm.MatrixB);
+
+        vm.RunOperationCommand.Execute(Op(vm, "matrix_mul"));
+        Assert.Equal(new[] { new[] { "1", "2" }, new[] { "3", "4" } }, vm.Results[0].MatrixCells);
+        vm.RunOperationCommand.Execute(Op(vm, "det"));
+        Assert.Equal("−2", vm.Results[0].ScalarValue);
+        vm.RunOperationCommand.Execute(Op(vm, "inverse"));
+        Assert.Equal(new[] { new[] { "−2", "1" }, new[] { "1.5", "−0.5" } }, vm.Results[0].MatrixCells);
+        vm.RunOperationCommand.Execute(Op(vm, "rref"));
+        Assert.Equal(new[] { new[] { "1", "0" }, new[] { "0", "1" } }, vm.Results[0].MatrixCells);
+        vm.RunOperationCommand.Execute(Op(vm, "transpose"));
+        Assert.Equal(new[] { new[] { "1", "3" }, new[] { "2", "4" } }, vm.Results[0].MatrixCells);
+        vm.RunOperationCommand.Execute(Op(vm, "eigenvalues"));
+        Assert.Contains("5.372281323", vm.Results[0].ScalarValue);
+        Assert.True(vm.Results[0].IsNewest && !vm.Results[1].IsNewest);
+
+        vm.UseAsACommand.Execute(vm.Results[1]);
+        Assert.Equal(new[] { "1", "3", "2", "4" }, vm.MatrixA.Cells.Select(c => c.Text));
+    }
+
+    [Fact]
+    public void Matrix_inverse_of_a_singular_matrix_shows_its_error_and_no_card()
+    {
+        var vm = new EngineerMatrixViewModel();
+        vm.SeedKMatrixCommand.Execute(vm.MatrixA);
+        vm.RunOperationCommand.Execute(Op(vm, "inverse"));
+        Assert.Contains("SINGULAR", vm.ActionTraceText);
+        Assert.Empty(vm.Results);
+        Assert.False(Op(vm, "hessenberg").IsEnabled);
+    }
 }

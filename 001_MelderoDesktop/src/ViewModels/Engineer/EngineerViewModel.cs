@@ -59,6 +59,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
     public static IReadOnlyList<EngineerSurfaceKind> SurfaceKinds { get; } =
     [
         EngineerSurfaceKind.Calculate,
+        EngineerSurfaceKind.Matrix,
         EngineerSurfaceKind.Const,
     ];
 
@@ -99,6 +100,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
         surface = kind switch
         {
             EngineerSurfaceKind.Calculate => CreateCalculate(),
+            EngineerSurfaceKind.Matrix => new EngineerMatrixViewModel(),
             EngineerSurfaceKind.Const => new EngineerConstantsViewModel(InsertIntoCalculate),
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "This surface has no view yet."),
         };

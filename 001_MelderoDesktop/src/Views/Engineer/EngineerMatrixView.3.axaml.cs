@@ -119,7 +119,7 @@ public partial class EngineerMatrixView : UserControl
     {
       // A binding is attached rather than evaluated, so the label can update instead of being
       // fixed at build time.
-      if (value is IBinding binding)
+      if (value is BindingBase binding)
         textBlock.Bind(TextBlock.TextProperty, binding);
       else
         textBlock.Text = value?.ToString();

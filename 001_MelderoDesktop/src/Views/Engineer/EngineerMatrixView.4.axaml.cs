@@ -14,11 +14,6 @@ namespace Meldero.Desktop.Views.Engineer;
 
 public partial class EngineerMatrixView : UserControl
 {
-    public EngineerMatrixView()
-    {
-        InitializeComponent();
-    }
-
     private partial class EngineerMatrixViewBuilders
     {
         public static object BuildCellTextBox(IServiceProvider serviceProvider)

@@ -10,8 +10,8 @@ namespace Meldero.Desktop.Views.Engineer;
 
 public partial class EngineerMatrixView : UserControl
 {
-    public EngineerMatrixView() { InitializeComponent(); }
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+    /// <summary>There is no AXAML: the tree is built in code (.2).</summary>
+    private void InitializeComponent() => InitializeComponent(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), this);
 
     private partial class EngineerMatrixViewBuilders
     {

@@ -18,9 +18,7 @@ namespace Meldero.Desktop.Views.Engineer;
 /// matrix results.</summary>
 public partial class EngineerMatrixView : UserControl
 {
-    public EngineerMatrixView() => AvaloniaXamlLoader.Load(this);
-
-    private class EngineerMatrixViewBuilders
+    private partial class EngineerMatrixViewBuilders
     {
         public static object BuildViewTree(IServiceProvider serviceProvider)
         {
