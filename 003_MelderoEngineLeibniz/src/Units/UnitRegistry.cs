@@ -51,6 +51,10 @@ public sealed class UnitRegistry : IUnitRegistry
         _userUnits[key] = unit;
     }
 
+    /// <summary>The catalogue's categories with their tokens, in catalogue order.</summary>
+    public static IReadOnlyList<UnitCategory> Categories { get; } =
+        UnitCatalog.AllEntries.Select(e => e.Category).Distinct().Select(n => UnitCatalog.ByCategory[n]).ToList();
+
     public IEnumerable<Unit> Enumerate()
     {
         // Listed catalogue entries come first in catalogue order, then user units in ordinal key

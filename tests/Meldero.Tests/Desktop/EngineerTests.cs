@@ -131,4 +131,71 @@ public sealed class EngineerTests
         Assert.Empty(vm.Results);
         Assert.False(Op(vm, "hessenberg").IsEnabled);
     }
+
+    private static T Open<T>(EngineerSurfaceKind kind)
+    {
+        var (shell, _) = Create();
+        shell.Select(kind);
+        return Assert.IsType<T>(shell.ActiveSurface);
+    }
+
+    [Fact]
+    public void Vector_dot_cross_magnitude_and_angle_of_A_and_B()
+    {
+        var vm = Open<EngineerVectorViewModel>(EngineerSurfaceKind.Vector);
+        VectorOperation Op(string f) => vm.ScalarOperations.Concat(vm.VectorOperations).First(o => o.Function == f);
+        vm.RunOperationCommand.Execute(Op("dot"));
+        Assert.Equal("32", vm.Results[0].ScalarValue);
+        vm.RunOperationCommand.Execute(Op("cross"));
+        Assert.Equal(new[] { "−3", "6", "−3" }, vm.Results[0].ColumnCells.Select(c => c[0]));
+        vm.RunOperationCommand.Execute(Op("mag"));
+        Assert.StartsWith("3.741657", vm.Results[0].ScalarValue);
+        vm.RunOperationCommand.Execute(Op("angle_between"));
+        Assert.StartsWith("12.933", vm.Results[0].ScalarValue);
+
+        // The cross product needs three dimensions.
+        vm.RemoveDimensionCommand.Execute(null);
+        vm.RunOperationCommand.Execute(Op("cross"));
+        Assert.Contains("dimension 3", vm.Status);
+        Assert.Equal(4, vm.Results.Count);
+    }
+
+    [Fact]
+    public void Units_convert_km_to_m_and_fahrenheit_to_celsius_and_swap()
+    {
+        var vm = Open<EngineerUnitsViewModel>(EngineerSurfaceKind.Units);
+        vm.SelectCategoryCommand.Execute(vm.Categories.First(c => c.Name == "Length"));
+        vm.FromUnit = vm.FromUnits.First(u => u.Symbol == "km");
+        vm.ToUnit = vm.ToUnits.First(u => u.Symbol == "m");
+        vm.FromText = "5";
+        Assert.Equal("5000", vm.ToText);
+        Assert.Contains(vm.CommonUnits, e => e.Unit == "m" && e.Value == "5000");
+
+        vm.SelectCategoryCommand.Execute(vm.Categories.First(c => c.Name == "Temperature"));
+        vm.FromUnit = vm.FromUnits.First(u => u.Symbol == "°F");
+        vm.ToUnit = vm.ToUnits.First(u => u.Symbol == "°C");
+        vm.FromText = "100";
+        Assert.StartsWith("37.77", vm.ToText);
+        vm.SwapCommand.Execute(null);
+        Assert.Equal("°C", vm.FromUnit!.Symbol);
+        Assert.Equal("212", vm.ToText);
+    }
+
+    [Fact]
+    public void Numeric_newton_solves_the_cubic_from_two_with_its_trace()
+    {
+        var vm = Open<EngineerNumericViewModel>(EngineerSurfaceKind.Numeric);
+        vm.Equation = "x³ − 2x − 5 = 0";
+        vm.InitialGuess = "2";
+        vm.SolveCommand.Execute(null);
+        Assert.True(vm.HasResult, vm.Status);
+        Assert.StartsWith("x = 2.0945514", vm.RootText);
+        Assert.Equal("2", vm.Trace[0].X);
+        Assert.True(vm.Trace[^1].IsConverged);
+
+        vm.Equation = "x + y = 1";
+        vm.SolveCommand.Execute(null);
+        Assert.False(vm.HasResult);
+        Assert.False(string.IsNullOrEmpty(vm.Status));
+    }
 }

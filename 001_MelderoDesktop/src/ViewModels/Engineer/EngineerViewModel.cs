@@ -60,7 +60,10 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
     [
         EngineerSurfaceKind.Calculate,
         EngineerSurfaceKind.Matrix,
+        EngineerSurfaceKind.Vector,
+        EngineerSurfaceKind.Units,
         EngineerSurfaceKind.Const,
+        EngineerSurfaceKind.Numeric,
     ];
 
     public ObservableCollection<EngineerSurfaceItem> Surfaces { get; }
@@ -101,7 +104,10 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
         {
             EngineerSurfaceKind.Calculate => CreateCalculate(),
             EngineerSurfaceKind.Matrix => new EngineerMatrixViewModel(),
+            EngineerSurfaceKind.Vector => new EngineerVectorViewModel(),
+            EngineerSurfaceKind.Units => new EngineerUnitsViewModel(_units),
             EngineerSurfaceKind.Const => new EngineerConstantsViewModel(InsertIntoCalculate),
+            EngineerSurfaceKind.Numeric => new EngineerNumericViewModel(),
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "This surface has no view yet."),
         };
         _surfaces[kind] = surface;
