@@ -11,13 +11,18 @@ public abstract record CalcCommand
     public sealed record AllClear : CalcCommand;
     public sealed record Backspace : CalcCommand;
     public sealed record Ans : CalcCommand;
-    public sealed record Function(string Name) : CalcCommand;
     public sealed record Template(TemplateKind Kind) : CalcCommand;
     public sealed record Square : CalcCommand;
+    /// <summary>A named function, or a constant (pi, e) keyed by its name.</summary>
+    public sealed record Function(string Name) : CalcCommand;
+    /// <summary>The keypads send no side; the keypad control sets it from the key's label.</summary>
     public sealed record Paren(ParenSide Side = ParenSide.None) : CalcCommand;
-    public sealed record Second : CalcCommand;
-    public sealed record Third : CalcCommand;
+    public sealed record Shift : CalcCommand;
     public sealed record Alpha : CalcCommand;
-    public sealed record ToggleExactDec : CalcCommand;
+    public sealed record Third : CalcCommand;
+    public sealed record ToggleSD : CalcCommand;
     public sealed record Navigate(NavigateDirection Direction) : CalcCommand;
+    /// <summary>The Engineer keypad's 2nd layer key and its exact/decimal switch (S⇔D).</summary>
+    public sealed record Second : CalcCommand;
+    public sealed record ToggleExactDec : CalcCommand;
 }

@@ -27,6 +27,7 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
     private string _input = string.Empty;
     private string _echo = string.Empty;
     private Value? _result;
+    private ExactValue? _exactResult;
     private decimal? _ans;
     private string _error = string.Empty;
     private bool _engineering;
@@ -235,6 +236,7 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
         _input = string.Empty;
         _error = string.Empty;
         _result = value;
+        _exactResult = _exact.TryEvaluate(source, _evaluator.AngleMode);
         _exactShown = false;
         if (value.Kind is ValueKind.Decimal or ValueKind.BigInteger)
             _ans = value.Kind == ValueKind.Decimal ? value.AsDecimal : (decimal)value.AsBigInteger;
@@ -291,8 +293,8 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
     /// <summary>A result as shown: the number format, engineering notation, or the exact form.</summary>
     private DisplayNumber Format(Value value)
     {
-        if (value.Kind == ValueKind.Decimal && _exactShown && _exact.TryExactText(value.AsDecimal) is { } exact)
-            return new DisplayNumber(new[] { new FormattedRun(exact, false, false) }, exact, value.AsDecimal < 0);
+        if (_exactShown && ExactText(_exactResult) is { } exact)
+            return new DisplayNumber(new[] { new FormattedRun(exact, false, false) }, exact, exact.StartsWith('−'));
         if (value.Kind == ValueKind.Decimal && _engineering && value.AsDecimal != 0m)
         {
             var (mantissa, exponent) = NumberFormatter.NormaliseToEng(Math.Abs(value.AsDecimal));
@@ -306,6 +308,15 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
         }
         return _formatter.Format(value);
     }
+
+    /// <summary>The exact form as one line: p/q for a rational, the textbook figures' text for a surd.</summary>
+    private static string? ExactText(ExactValue? exact) => exact switch
+    {
+        null => null,
+        { IsRational: true } => (exact.Rational.N.Sign < 0 ? "−" : string.Empty) + System.Numerics.BigInteger.Abs(exact.Rational.N)
+            + (exact.Rational.D.IsOne ? string.Empty : "/" + exact.Rational.D),
+        _ => SchoolEchoNode.ToText(exact.ToEchoNodes()).Replace('-', '−'),
+    };
 
     private void Raise()
     {

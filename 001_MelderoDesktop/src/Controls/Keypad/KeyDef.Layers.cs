@@ -3,8 +3,8 @@ using Meldero.Desktop.Input;
 namespace Meldero.Desktop.Controls.Keypad;
 
 /// <summary>
-/// The layered form of a key that the scientific layouts write: a cell span, the layer the key
-/// belongs to, a drawn glyph, a label key and the labels printed for 2nd, 3rd and the arrows.
+/// The form the Engineer layout writes its keys in: a cell span, the key's layer and glyph, a label
+/// key, the labels printed for 2nd, 3rd and the arrows, and the spoken description.
 /// </summary>
 public sealed partial record KeyDef
 {
@@ -12,26 +12,8 @@ public sealed partial record KeyDef
         int Row, int Col, int RowSpan, int ColSpan, KeyLayer KeyLayer = KeyLayer.Base, KeyGlyph Glyph = KeyGlyph.None,
         string? LabelKey = null, string? LabelSecond = null, string? LabelThird = null, string? LabelNav = null,
         bool HasDegMew = false, string? description = null)
-        : this(Id, Command, Variant, Label, LabelSecond ?? SecondLabel, Row, Col, description)
+        : this(Id, Command, Variant, Label, SecondLabel, Row, Col, description, KeyLayer, Glyph, LabelKey,
+            description, LabelSecond, LabelThird ?? LabelNav, HasDegMew)
     {
-        this.RowSpan = RowSpan;
-        this.ColSpan = ColSpan;
-        this.KeyLayer = KeyLayer;
-        this.Glyph = Glyph;
-        this.LabelKey = LabelKey;
-        this.LabelThird = LabelThird;
-        this.LabelNav = LabelNav;
-        this.HasDegMew = HasDegMew;
     }
-
-    public int RowSpan { get; init; } = 1;
-    public int ColSpan { get; init; } = 1;
-    public KeyLayer KeyLayer { get; init; }
-    public KeyGlyph Glyph { get; init; }
-    public string? LabelKey { get; init; }
-    public string? LabelThird { get; init; }
-    public string? LabelNav { get; init; }
-
-    /// <summary>True for the trigonometric keys, whose result follows the angle mode.</summary>
-    public bool HasDegMew { get; init; }
 }

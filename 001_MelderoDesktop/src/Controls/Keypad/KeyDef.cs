@@ -5,11 +5,11 @@ namespace Meldero.Desktop.Controls.Keypad;
 /// <summary>The colour class of a key.</summary>
 public enum KeycapVariant { Digit, Op, Fn, Util, Mem, Eq, Ans }
 
+/// <summary>The plane a key belongs to: Base shows on the keypad; the others act after SHIFT, 2nd or CTRL.</summary>
+public enum KeyLayer { Base, Second, Shift, Third }
+
 /// <summary>A drawn figure that replaces a key's label.</summary>
 public enum KeyGlyph { None, Fraction, SquareRoot, Square, Power }
-
-/// <summary>The layer a key belongs to: the base face, or the face under 2nd or 3rd.</summary>
-public enum KeyLayer { Base, Second, Third }
 
 /// <summary>
 /// One key of a keypad as data: the command it sends, its look, its label and its grid cell.
@@ -22,4 +22,11 @@ public sealed partial record KeyDef(
     string? SecondLabel,
     int Row,
     int Col,
-    string? AutomationName = null);
+    string? AutomationName = null,
+    KeyLayer Layer = KeyLayer.Base,
+    KeyGlyph Glyph = KeyGlyph.None,
+    string? GlyphLocalization = null,
+    string? AltAdorner = null,
+    string? ShiftTitle = null,
+    string? AltGlyph = null,
+    bool IsShiftAware = false);

@@ -1,12 +1,15 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Meldero.Desktop.Input;
+using Meldero.Engine.Leibniz;
 
 namespace Meldero.Desktop.Controls.Keypad;
 
 /// <summary>
-/// Lays out a keypad's keys as <see cref="Keycap"/>s in a grid by their cells; a press
-/// sends the key's command to <see cref="CommandSink"/>.
+/// Lays out a keypad's base keys as <see cref="Keycap"/>s in a grid by their cells; a press
+/// sends the key's command to <see cref="CommandSink"/>. After SHIFT, 2nd or CTRL the next key
+/// sends the command of its cell on that layer, where the layout has one.
 /// </summary>
 public sealed class KeypadControl : Decorator
 {
@@ -19,9 +22,17 @@ public sealed class KeypadControl : Decorator
     public static readonly StyledProperty<ICalculatorInput?> CommandSinkProperty =
         AvaloniaProperty.Register<KeypadControl, ICalculatorInput?>(nameof(CommandSink));
 
+    /// <summary>Gives the keys' localised labels (<see cref="KeyDef.GlyphLocalization"/>) and spoken phrases.</summary>
+    public static readonly StyledProperty<IStringProvider?> StringProviderProperty =
+        AvaloniaProperty.Register<KeypadControl, IStringProvider?>(nameof(StringProvider));
+
+    // The layer waiting for its key, per sink, so that keypads sharing one machine share it too.
+    private static readonly ConditionalWeakTable<ICalculatorInput, StrongBox<KeyLayer>> Armed = new();
+
     static KeypadControl()
     {
         KeysProperty.Changed.AddClassHandler<KeypadControl>((k, _) => k.Rebuild());
+        StringProviderProperty.Changed.AddClassHandler<KeypadControl>((k, _) => k.Rebuild());
     }
 
     public IReadOnlyList<KeyDef>? Keys
@@ -36,9 +47,16 @@ public sealed class KeypadControl : Decorator
         set => SetValue(CommandSinkProperty, value);
     }
 
+    public IStringProvider? StringProvider
+    {
+        get => GetValue(StringProviderProperty);
+        set => SetValue(StringProviderProperty, value);
+    }
+
     private void Rebuild()
     {
-        var keys = Keys ?? Array.Empty<KeyDef>();
+        var all = Keys ?? Array.Empty<KeyDef>();
+        var keys = all.Where(k => k.Layer == KeyLayer.Base).ToList();
         var grid = new Grid { RowSpacing = Gap, ColumnSpacing = Gap };
         var rows = keys.Count == 0 ? 0 : keys.Max(k => k.Row) + 1;
         var cols = keys.Count == 0 ? 0 : keys.Max(k => k.Col) + 1;
@@ -47,49 +65,67 @@ public sealed class KeypadControl : Decorator
         for (var c = 0; c < cols; c++)
             grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
 
-        _layer = KeyLayer.Base;
-        // Keys of the 2nd and 3rd layers sit on a base key's cell: they are not drawn, a press of
-        // that base key sends them while their layer is on.
-        foreach (var key in keys.Where(k => k.KeyLayer == KeyLayer.Base))
+        foreach (var key in keys)
         {
             var cap = new Keycap
             {
                 Variant = key.Variant,
-                Label = key.Label,
-                Glyph = key.Glyph,
+                Label = LabelOf(key),
                 SecondLabel = key.SecondLabel,
-                CtrlGlyph = key.LabelThird ?? key.LabelNav,
-                AutomationName = key.AutomationName,
+                Glyph = key.Glyph,
+                ShiftGlyph = key.ShiftTitle,
+                CtrlGlyph = key.AltGlyph,
+                AutomationName = key.AutomationName ?? key.AltAdorner,
+                StringProvider = StringProvider,
                 MinHeight = KeyMinHeight,
                 Focusable = false,
             };
-            cap.Click += (_, _) => Press(key, keys);
+            cap.Click += (_, _) => Press(key, all);
             Grid.SetRow(cap, key.Row);
             Grid.SetColumn(cap, key.Col);
-            Grid.SetRowSpan(cap, key.RowSpan);
-            Grid.SetColumnSpan(cap, key.ColSpan);
             grid.Children.Add(cap);
         }
 
         Child = grid;
     }
 
-    private KeyLayer _layer;
-
-    /// <summary>2nd and 3rd switch the layer for the next key; a key with no face there sends its base command.</summary>
-    private void Press(KeyDef key, IReadOnlyList<KeyDef> keys)
+    private string LabelOf(KeyDef key)
     {
+        if (key.GlyphLocalization is null || StringProvider is null)
+            return key.Label;
+        var text = StringProvider.Get(key.GlyphLocalization);
+        return text == key.GlyphLocalization ? key.Label : text;
+    }
+
+    private void Press(KeyDef key, IReadOnlyList<KeyDef> all)
+    {
+        if (CommandSink is not { } sink)
+            return;
+        var armed = Armed.GetOrCreateValue(sink);
         var command = key.Command;
-        if (command is CalcCommand.Second or CalcCommand.Third)
+        var layer = command switch
         {
-            var layer = command is CalcCommand.Second ? KeyLayer.Second : KeyLayer.Third;
-            _layer = _layer == layer ? KeyLayer.Base : layer;
-        }
-        else if (_layer != KeyLayer.Base)
+            CalcCommand.Shift => KeyLayer.Shift,
+            CalcCommand.Second => KeyLayer.Second,
+            CalcCommand.Third => KeyLayer.Third,
+            _ => (KeyLayer?)null,
+        };
+        if (layer is { } pressed)
         {
-            command = keys.FirstOrDefault(k => k.KeyLayer == _layer && k.Row == key.Row && k.Col == key.Col)?.Command ?? command;
-            _layer = KeyLayer.Base;
+            // A modifier toggles its layer; the sink hears it too, for its annunciator.
+            armed.Value = armed.Value == pressed ? KeyLayer.Base : pressed;
         }
-        CommandSink?.Execute(command);
+        else
+        {
+            if (armed.Value != KeyLayer.Base &&
+                all.FirstOrDefault(k => k.Layer == armed.Value && k.Row == key.Row && k.Col == key.Col) is { } shifted)
+                command = shifted.Command;
+            armed.Value = KeyLayer.Base;
+        }
+
+        // The layouts send one bracket command for both keys; the label says which side.
+        if (command is CalcCommand.Paren { Side: ParenSide.None })
+            command = new CalcCommand.Paren(key.Label == ")" ? ParenSide.Close : ParenSide.Open);
+        sink.Execute(command);
     }
 }

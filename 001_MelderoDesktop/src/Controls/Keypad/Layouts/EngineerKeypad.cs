@@ -108,8 +108,8 @@ public static class EngineerKeypad
         new("d1",    new CalcCommand.Digit(1),            KeycapVariant.Digit, "1", null, 2, 0, 1, 1),
         new("d2",    new CalcCommand.Digit(2),            KeycapVariant.Digit, "2", null, 2, 1, 1, 1, LabelNav: "▼"),
         new("d3",    new CalcCommand.Digit(3),            KeycapVariant.Digit, "3", null, 2, 2, 1, 1),
-        new("lparen",new CalcCommand.Paren(ParenSide.Open),             KeycapVariant.Util,  "(", null, 2, 3, 1, 1, description: "open parenthesis"),
-        new("rparen",new CalcCommand.Paren(ParenSide.Close),             KeycapVariant.Util,  ")", null, 2, 4, 1, 1, description: "close parenthesis"),
+        new("lparen",new CalcCommand.Paren(),             KeycapVariant.Util,  "(", null, 2, 3, 1, 1, description: "open parenthesis"),
+        new("rparen",new CalcCommand.Paren(),             KeycapVariant.Util,  ")", null, 2, 4, 1, 1, description: "close parenthesis"),
 
         // === R3 — 0 . ± Ans EXE ===
         new("d0",    new CalcCommand.Digit(0),            KeycapVariant.Digit, "0",    null, 3, 0, 1, 1),
