@@ -21,6 +21,10 @@ public partial class App : Application
     /// <summary>The one tape session the modes' calculators evaluate in.</summary>
     private readonly DesktopTapeSession _session = new();
 
+    /// <summary>The CAS notebook's .cas open and save pickers, over the main window.</summary>
+    private readonly Notebook.CasNotebookStoragePickers _casPickers = new(() =>
+        (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
 
@@ -80,7 +84,8 @@ public partial class App : Application
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
             CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) },
-            CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format) },
+            CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format,
+                _casPickers, _casPickers) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),

@@ -1,4 +1,5 @@
 using Meldero.Desktop.Input;
+using Meldero.Engine.Leibniz.Cas.Operations;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels.Engineer;
 using Xunit;
@@ -197,5 +198,100 @@ public sealed class EngineerTests
         vm.SolveCommand.Execute(null);
         Assert.False(vm.HasResult);
         Assert.False(string.IsNullOrEmpty(vm.Status));
+    }
+
+    private static CasCellViewModel Cell(EngineerCasViewModel vm, string input, CasOperation operation)
+    {
+        vm.InputText = input;
+        vm.InsertPaletteItemCommand.Execute(vm.Sections.SelectMany(s => s.Items).First(i => i.Operation == operation));
+        return vm.Cells[^1];
+    }
+
+    private static string Out(CasCellViewModel cell) => cell.HasResult ? SchoolEchoNode.ToText(cell.OutputNodes) : "error: " + cell.ErrorMessage;
+
+    [Fact]
+    public void Cas_cells_expand_factor_differentiate_integrate_limit_series_and_solve()
+    {
+        var vm = Open<EngineerCasViewModel>(EngineerSurfaceKind.Cas);
+        Assert.Equal("x^(3) + 3x^(2) + 3x + 1", Out(Cell(vm, "(x + 1)^3", CasOperation.Expand)));
+        Assert.Contains("(x + 1)", Out(Cell(vm, "x^2 - 1", CasOperation.Factor)));
+        var derivative = Out(Cell(vm, "x*sin(x)", CasOperation.Differentiate));
+        Assert.Contains("cos(x)", derivative);
+        Assert.Contains("sin(x)", derivative);
+
+        var integral = Cell(vm, "x^2", CasOperation.Integrate);
+        vm.OpenParameterCommand.Execute(integral.ParameterChips.First(c => c.Kind == CasParameterKind.Bounds));
+        vm.ParameterText = "0, 3";
+        vm.ApplyParameterCommand.Execute(null);
+        Assert.Equal("9", Out(integral));
+
+        Assert.Equal("1", Out(Cell(vm, "sin(x)/x", CasOperation.Limit)));
+        var series = Cell(vm, "exp(x)", CasOperation.Series);
+        vm.OpenParameterCommand.Execute(series.ParameterChips.First(c => c.Kind == CasParameterKind.Order));
+        vm.ParameterText = "4";
+        vm.ApplyParameterCommand.Execute(null);
+        Assert.Contains("(1)/(24)", Out(series));
+
+        var solve = Cell(vm, "x^2", CasOperation.Solve);
+        vm.OpenParameterCommand.Execute(solve.ParameterChips.Single());
+        vm.ParameterText = "4";
+        vm.ApplyParameterCommand.Execute(null);
+        Assert.Contains("x = 2", Out(solve));
+        Assert.Contains("x = −2", Out(solve));
+        Assert.Equal(7, vm.Cells.Count);
+        Assert.Equal(7, vm.Cells[^1].CellNumber);
+    }
+
+    [Fact]
+    public void Cas_chip_reruns_the_cell_a_bad_chip_turns_red_and_latex_copies()
+    {
+        var vm = Open<EngineerCasViewModel>(EngineerSurfaceKind.Cas);
+        var cell = Cell(vm, "x^3", CasOperation.Differentiate);
+        Assert.Equal("3x^(2)", Out(cell));
+        vm.OpenParameterCommand.Execute(cell.ParameterChips.First(c => c.Kind == CasParameterKind.Order));
+        vm.ParameterText = "2";
+        vm.ApplyParameterCommand.Execute(null);
+        Assert.Equal("6x", Out(cell));
+        Assert.True(cell.IsJustReran);
+
+        vm.CopyCellLatexCommand.Execute(cell);
+        Assert.Equal("6 x", vm.LastCopied);
+
+        vm.OpenParameterCommand.Execute(cell.ParameterChips.First(c => c.Kind == CasParameterKind.Order));
+        vm.ParameterText = "two";
+        vm.ApplyParameterCommand.Execute(null);
+        Assert.True(cell.HasError);
+        Assert.True(cell.ParameterChips.First(c => c.Kind == CasParameterKind.Order).IsInvalid);
+    }
+
+    [Fact]
+    public void Cas_notebook_saves_and_opens_again_with_its_cells_and_edits_move_duplicate_remove()
+    {
+        var vm = Open<EngineerCasViewModel>(EngineerSurfaceKind.Cas);
+        var first = Cell(vm, "(x + 1)^2", CasOperation.Expand);
+        Cell(vm, "x^2 - 1", CasOperation.Factor);
+        vm.StartEditCommand.Execute(first);
+        vm.InputText = "(x + 2)^2";
+        vm.CommitEditCommand.Execute(null);
+        Assert.Equal("x^(2) + 4x + 4", Out(first));
+        vm.MoveCellDownCommand.Execute(first);
+        Assert.Same(first, vm.Cells[1]);
+        vm.DuplicateCellCommand.Execute(first);
+        vm.RemoveCellCommand.Execute(vm.Cells[0]);
+        Assert.Equal(2, vm.Cells.Count);
+
+        var path = Path.Combine(Path.GetTempPath(), $"engineer-{Guid.NewGuid():N}.cas");
+        try
+        {
+            vm.SaveTo(path);
+            var reopened = new EngineerCasViewModel();
+            reopened.Load(path);
+            Assert.Equal(vm.Cells.Select(Out), reopened.Cells.Select(Out));
+            Assert.Equal(path, reopened.Files.Single().Path);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 }

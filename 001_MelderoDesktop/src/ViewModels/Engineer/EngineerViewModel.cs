@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Meldero.Desktop.Input;
 using Meldero.Desktop.Localisation;
+using Meldero.Desktop.Notebook;
 using Meldero.Desktop.Tape;
 using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Units;
@@ -39,8 +40,14 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
     private readonly NumericFunctionRegistry _functions = new();
     private readonly UnitRegistry _units = new();
 
-    public EngineerViewModel(DesktopTapeSession session, DisplayFormatSettings format)
+    private readonly ICasNotebookFilePicker? _openPicker;
+    private readonly ICasNotebookSaveLocationPicker? _savePicker;
+
+    public EngineerViewModel(DesktopTapeSession session, DisplayFormatSettings format,
+        ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null)
     {
+        _openPicker = openPicker;
+        _savePicker = savePicker;
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _format = format ?? throw new ArgumentNullException(nameof(format));
         DockedTape = new DockedTapeViewModel(new DisplayNumberFormatter(format));
@@ -59,6 +66,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
     public static IReadOnlyList<EngineerSurfaceKind> SurfaceKinds { get; } =
     [
         EngineerSurfaceKind.Calculate,
+        EngineerSurfaceKind.Cas,
         EngineerSurfaceKind.Matrix,
         EngineerSurfaceKind.Vector,
         EngineerSurfaceKind.Units,
@@ -103,6 +111,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
         surface = kind switch
         {
             EngineerSurfaceKind.Calculate => CreateCalculate(),
+            EngineerSurfaceKind.Cas => new EngineerCasViewModel(_openPicker, _savePicker),
             EngineerSurfaceKind.Matrix => new EngineerMatrixViewModel(),
             EngineerSurfaceKind.Vector => new EngineerVectorViewModel(),
             EngineerSurfaceKind.Units => new EngineerUnitsViewModel(_units),

@@ -418,12 +418,12 @@ namespace Meldero.Desktop.ViewModels.Engineer
                     // Any direction other than Right or Left reads as "both".
                     string directionWord = p.LimitDirection switch
                     {
-                        CasLimit.Direction.Right => StringTranslate.Tr("right"),
-                        CasLimit.Direction.Left  => StringTranslate.Tr("left"),
+                        CasLimit.Direction.FromRight => StringTranslate.Tr("right"),
+                        CasLimit.Direction.FromLeft  => StringTranslate.Tr("left"),
                         _                        => StringTranslate.Tr("both"),
                     };
                     Chip("from", CasParameterKind.Direction,
-                        directionWord, p.LimitDirection != CasLimit.Direction.TwoSided,
+                        directionWord, p.LimitDirection != CasLimit.Direction.Both,
                         caption: StringTranslate.Tr("from"));
                     break;
                 }

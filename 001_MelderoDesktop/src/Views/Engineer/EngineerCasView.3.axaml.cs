@@ -2,6 +2,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
