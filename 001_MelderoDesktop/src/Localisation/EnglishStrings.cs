@@ -78,5 +78,12 @@ internal static class EnglishStrings
         ["engineer.cas.reran"] = "re-ran",
         ["engineer.cas.recovery.recover"] = "Recover",
         ["engineer.cas.recovery.discard"] = "Discard",
+        ["engineer.plot.title"] = "Plot",
+        ["engineer.plot.trace"] = "Trace",
+        ["engineer.plot.zoom"] = "Zoom box",
+        ["engineer.plot.gsolve"] = "G-Solve",
+        ["engineer.plot.nextCurve"] = "Next curve",
+        ["engineer.plot.reset"] = "Standard window",
+        ["engineer.plot.boxHint"] = "Drag across the plot: a zoom box becomes the window; a G-Solve range is searched for roots.",
     };
 }

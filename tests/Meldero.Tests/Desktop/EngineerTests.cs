@@ -294,4 +294,33 @@ public sealed class EngineerTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void Plot_draws_sine_traces_zooms_to_a_box_and_g_solves_a_root()
+    {
+        var vm = Open<EngineerPlotViewModel>(EngineerSurfaceKind.Plot);
+        var curve = Assert.Single(vm.Series);
+        Assert.Equal(Math.Sin(curve.Points[10].X), curve.Points[10].Y, 9);
+
+        vm.TraceAt(Math.PI / 2);
+        Assert.Equal(1, vm.TracePoint!.Value.Y, 9);
+        Assert.Contains("y = 1", vm.TraceText);
+
+        vm.SetToolCommand.Execute(PlotToolMode.Zoom);
+        vm.Viewport.ZoomTo(new Avalonia.Point(0, 0), new Avalonia.Point(100, 50), new Avalonia.Size(200, 100));
+        Assert.Equal((-10d, 0d, 0d, 6d), (vm.Viewport.XMin, vm.Viewport.XMax, vm.Viewport.YMin, vm.Viewport.YMax));
+        Assert.Equal(-10, vm.Series[0].Points[0].X);
+
+        vm.SetToolCommand.Execute(PlotToolMode.GSolve);
+        vm.Solve(2, 4);
+        Assert.Equal(Math.PI, Assert.Single(vm.Marks).X, 7);
+
+        vm.Expression2 = "0.5";
+        vm.Solve(0, 3);
+        Assert.Equal(Math.PI / 6, vm.Marks[0].X, 7);
+        Assert.StartsWith("Intersection", vm.SolveText);
+
+        vm.Expression1 = "sin(x y)";
+        Assert.False(string.IsNullOrEmpty(vm.Status));
+    }
 }

@@ -71,6 +71,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
         EngineerSurfaceKind.Vector,
         EngineerSurfaceKind.Units,
         EngineerSurfaceKind.Const,
+        EngineerSurfaceKind.Plot,
         EngineerSurfaceKind.Numeric,
     ];
 
@@ -116,6 +117,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
             EngineerSurfaceKind.Vector => new EngineerVectorViewModel(),
             EngineerSurfaceKind.Units => new EngineerUnitsViewModel(_units),
             EngineerSurfaceKind.Const => new EngineerConstantsViewModel(InsertIntoCalculate),
+            EngineerSurfaceKind.Plot => new EngineerPlotViewModel(),
             EngineerSurfaceKind.Numeric => new EngineerNumericViewModel(),
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "This surface has no view yet."),
         };
