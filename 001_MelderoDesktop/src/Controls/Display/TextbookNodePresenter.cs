@@ -69,9 +69,9 @@ public sealed class TextbookNodePresenter : ContentControl
                         VerticalAlignment = VerticalAlignment.Center,
                         Children =
                         {
-                            Centred(Line(fraction.Numerator, size * 0.8)),
+                            Centred(Line(fraction.Numerator, size * 0.7)),
                             bar,
-                            Centred(Line(fraction.Denominator, size * 0.8)),
+                            Centred(Line(fraction.Denominator, size * 0.7)),
                         },
                     });
                     break;
