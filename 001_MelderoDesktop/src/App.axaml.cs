@@ -27,6 +27,10 @@ public partial class App : Application
     /// <summary>The connector registry and context, handed to every run context the program builds.</summary>
     private DesktopConnectors _connectors = null!;
 
+    /// <summary>The CAS notebook's .cas open and save pickers, over the main window.</summary>
+    private readonly Notebook.CasNotebookStoragePickers _casPickers = new(() =>
+        (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
 
@@ -107,6 +111,8 @@ public partial class App : Application
             CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
             CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
+            CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format,
+                _casPickers, _casPickers) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),

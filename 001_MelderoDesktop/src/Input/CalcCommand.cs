@@ -23,4 +23,7 @@ public abstract record CalcCommand
     public sealed record Third : CalcCommand;
     public sealed record ToggleSD : CalcCommand;
     public sealed record Navigate(NavigateDirection Direction) : CalcCommand;
+    /// <summary>The Engineer keypad's 2nd layer key and its exact/decimal switch (S⇔D).</summary>
+    public sealed record Second : CalcCommand;
+    public sealed record ToggleExactDec : CalcCommand;
 }

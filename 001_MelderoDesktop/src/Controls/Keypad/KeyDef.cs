@@ -14,7 +14,7 @@ public enum KeyGlyph { None, Fraction, SquareRoot, Square, Power }
 /// <summary>
 /// One key of a keypad as data: the command it sends, its look, its label and its grid cell.
 /// </summary>
-public sealed record KeyDef(
+public sealed partial record KeyDef(
     string Id,
     CalcCommand Command,
     KeycapVariant Variant,

@@ -106,6 +106,7 @@ public sealed class KeypadControl : Decorator
         var layer = command switch
         {
             CalcCommand.Shift => KeyLayer.Shift,
+            CalcCommand.Second => KeyLayer.Second,
             CalcCommand.Third => KeyLayer.Third,
             _ => (KeyLayer?)null,
         };
