@@ -11,4 +11,6 @@ public abstract record CalcCommand
     public sealed record AllClear : CalcCommand;
     public sealed record Backspace : CalcCommand;
     public sealed record Ans : CalcCommand;
+    /// <summary>Enters a value recalled from the tape as the current entry.</summary>
+    public sealed record RecallValue(decimal Value) : CalcCommand;
 }

@@ -14,6 +14,7 @@ public sealed class SimpleCalculatorMachine : ICalculatorInput
     private readonly ICalcEvaluator _evaluator;
     private readonly DisplayNumberFormatter _formatter;
     private readonly AngleMode _angleMode;
+    private readonly bool _externalGrandTotal;
 
     // The committed line in linear syntax: numbers and operators in turn.
     private readonly List<(string Source, EchoToken Echo)> _line = new();
@@ -28,11 +29,15 @@ public sealed class SimpleCalculatorMachine : ICalculatorInput
     public SimpleCalculatorMachine(
         ICalcEvaluator evaluator,
         DisplayNumberFormatter formatter,
-        AngleMode angleMode = AngleMode.Degrees)
+        AngleMode angleMode = AngleMode.Degrees,
+        bool externalGrandTotal = false)
     {
         _evaluator = evaluator ?? throw new ArgumentNullException(nameof(evaluator));
         _formatter = formatter ?? throw new ArgumentNullException(nameof(formatter));
         _angleMode = angleMode;
+        // With an outside grand total (the expanded tape's), the items and total come only
+        // through SyncGrandTotal, so a result is not counted twice.
+        _externalGrandTotal = externalGrandTotal;
         State = BuildState();
     }
 
@@ -67,6 +72,10 @@ public sealed class SimpleCalculatorMachine : ICalculatorInput
             case CalcCommand.Ans when _ans is { } ans:
                 StartEntry();
                 _entry = ans.ToString(CultureInfo.InvariantCulture);
+                break;
+            case CalcCommand.RecallValue recall:
+                StartEntry();
+                _entry = recall.Value.ToString(CultureInfo.InvariantCulture);
                 break;
             case CalcCommand.Operator op:
                 CommitOperator(op.Kind);
@@ -167,9 +176,20 @@ public sealed class SimpleCalculatorMachine : ICalculatorInput
         if (value.Kind is ValueKind.Decimal or ValueKind.BigInteger)
         {
             _ans = value.Kind == ValueKind.Decimal ? value.AsDecimal : (decimal)value.AsBigInteger;
-            _grandTotal += _ans.Value;
+            if (!_externalGrandTotal)
+                _grandTotal += _ans.Value;
         }
-        _itemCount++;
+        if (!_externalGrandTotal)
+            _itemCount++;
+    }
+
+    /// <summary>Takes the grand total and item count kept elsewhere (the expanded tape's) and shows them.</summary>
+    public void SyncGrandTotal(decimal grandTotal, int itemCount)
+    {
+        _grandTotal = grandTotal;
+        _itemCount = itemCount;
+        State = BuildState();
+        Changed?.Invoke(this, new CalcInputChanged(State));
     }
 
     /// <summary>The typed number as shown: the settings' decimal mark and a true minus sign.</summary>

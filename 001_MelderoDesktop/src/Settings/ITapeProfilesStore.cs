@@ -21,4 +21,6 @@ public enum TapeRateSource
 {
     Auto,
     Manual,
+    /// <summary>The rate of the program's rate provider, as Auto.</summary>
+    Global,
 }

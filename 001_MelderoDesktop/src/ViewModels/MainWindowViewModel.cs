@@ -10,6 +10,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 {
     private readonly List<CalculatorMode> _history = new();
 
+    /// <summary>Surfaces opened over the mode (the expanded tape, the profile manager), newest last.</summary>
+    private readonly List<object> _surfaces = new();
+    private object? _modeView;
+
     public MainWindowViewModel(
         Func<CalculatorMode, object?> viewFactory,
         IFreeTimerService timer,
@@ -27,7 +31,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 _history.Add(mode);
                 return viewFactory(mode);
             },
-            view => ActiveView = view,
+            view =>
+            {
+                // A mode change leaves any open surface.
+                while (_surfaces.Count > 0)
+                    CloseSurface();
+                ActiveView = _modeView = view;
+            },
             timer,
             verdict,
             ModeCatalog.ResolveInitialMode(settings.DefaultMode, visible),
@@ -46,11 +56,34 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     private void NavigateBack()
     {
+        if (_surfaces.Count > 0)
+        {
+            CloseSurface();
+            return;
+        }
         if (_history.Count < 2)
             return;
         _history.RemoveAt(_history.Count - 1);
         var previous = _history[^1];
         _history.RemoveAt(_history.Count - 1);
         ModeTabs.SelectMode(previous);
+    }
+
+    /// <summary>Shows a surface over the mode; back returns to what was shown before.</summary>
+    public void ShowSurface(object surface)
+    {
+        _surfaces.Add(surface);
+        ActiveView = surface;
+    }
+
+    /// <summary>Closes the newest surface (disposing it) and shows the one below it, or the mode.</summary>
+    public void CloseSurface()
+    {
+        if (_surfaces.Count == 0)
+            return;
+        var top = _surfaces[^1];
+        _surfaces.RemoveAt(_surfaces.Count - 1);
+        ActiveView = _surfaces.Count > 0 ? _surfaces[^1] : _modeView;
+        (top as IDisposable)?.Dispose();
     }
 }

@@ -178,10 +178,10 @@ public sealed class ExpandedTapeSurfaceViewModel : IDisposable
         };
         return new NumberFormatConfig(
             format.Mode == DisplayNumberMode.Fix
-                ? DisplayMode.FixFloat
-                : DisplayMode.SciFloat,
+                ? DisplayMode.Fix
+                : DisplayMode.Norm,
             Math.Clamp(format.FixDigits, 0, 28),
-            RoundingMode.Trunc,
+            RoundingMode.Down,
             dec,
             sep,
             format.GroupingSize > 0 ? format.GroupingSize : 3,
