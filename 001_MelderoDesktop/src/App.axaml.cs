@@ -25,6 +25,9 @@ public partial class App : Application
     /// <summary>The connector registry and context, handed to every run context the program builds.</summary>
     private DesktopConnectors _connectors = null!;
 
+    /// <summary>The expanded tape, the tape profiles and their editor, opened over the mode.</summary>
+    private TapeSurfaces _tapeSurfaces = null!;
+
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
 
@@ -58,6 +61,11 @@ public partial class App : Application
             store.Load();
             _connectors = new DesktopConnectors(store.Settings, JsonSettingsStore.DefaultFolder);
             _session = new DesktopTapeSession(_connectors.Registry, _connectors.Context);
+            MainWindowViewModel? shell = null;
+            _tapeSurfaces = new TapeSurfaces(_session, store.Settings.NumberFormat,
+                new JsonTapeProfilesStore(JsonSettingsStore.DefaultFolder),
+                new CurrencyRateService(_connectors.Registry, _connectors.Context),
+                new ExpandedTapePrinter(_connectors.Registry, _connectors.Context), () => shell);
             RequestedThemeVariant = store.Settings.Theme switch
             {
                 "light" => ThemeVariant.Light,
@@ -71,7 +79,7 @@ public partial class App : Application
             var calculatorOnly = args.Contains("--calculator-only");
             desktop.MainWindow = new MainWindow
             {
-                DataContext = new MainWindowViewModel(mode => CreateModeView(mode, store.Settings.NumberFormat),
+                DataContext = shell = new MainWindowViewModel(mode => CreateModeView(mode, store.Settings.NumberFormat),
                     timer, verdict, store.Settings, calculatorOnly)
                 {
                     ShowModeTabs = !(calculatorOnly && args.Contains("--fast")),
@@ -85,7 +93,7 @@ public partial class App : Application
     private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format)
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
-            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format) },
+            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, null, _tapeSurfaces.Chrome) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),

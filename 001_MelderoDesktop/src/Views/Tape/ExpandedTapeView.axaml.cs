@@ -7,9 +7,15 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.ViewModels.Tape;
 using Path = Avalonia.Controls.Shapes.Path;
@@ -432,5 +438,260 @@ public partial class ExpandedTapeView : UserControl
             target.Bind(property, binding);
         else
             target.SetValue(property, value);
+    }
+
+    private static readonly IServiceProvider Services = XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null!);
+
+    public ExpandedTapeView()
+    {
+        // The row template and the print-roll styles come from ExpandedTapeView.axaml; the rest is built here.
+        InitializeComponent();
+        BuildLayout(Services, this);
+        if (NameScope.GetNameScope(this)?.Find<ContentControl>("PART_CurrencyPopoverHost") is { } popoverHost)
+            popoverHost.Content = BuildCurrencyPopover(Services);
+    }
+
+    private ExpandedTapeViewModel? ViewModel => DataContext as ExpandedTapeViewModel;
+
+    /// <summary>Each list row shows the TapeRowTemplate of ExpandedTapeView.axaml, looked up from the view's resources.</summary>
+    private static Control BuildTapeRowTemplate(IServiceProvider services)
+    {
+        var row = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        row.Bind(ContentControl.ContentProperty, new Binding());
+        row.Bind(ContentControl.ContentTemplateProperty, row.GetResourceObservable("TapeRowTemplate"));
+        return row;
+    }
+
+    private static Panel BuildTapeItemsPanel(IServiceProvider services) => new VirtualizingStackPanel();
+
+    /// <summary>One line of the paper roll: label and value, the note below.</summary>
+    private static Control BuildRollLineTemplate(IServiceProvider services)
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto"),
+            Margin = new Thickness(0, 2, 0, 2)
+        };
+        grid.Classes.Add("proll-line");
+        grid.BindClass("total", new Binding("IsTotal"), null!);
+
+        var label = new TextBlock();
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        grid.Children.Add(label);
+
+        var value = new TextBlock { TextAlignment = TextAlignment.Right };
+        Grid.SetColumn(value, 1);
+        value.Classes.Add("val");
+        value.BindClass("neg", new Binding("IsNegative"), null!);
+        value.Bind(TextBlock.TextProperty, new Binding("ValueText"));
+        grid.Children.Add(value);
+
+        var note = new TextBlock();
+        Grid.SetRow(note, 1);
+        Grid.SetColumnSpan(note, 2);
+        note.Classes.Add("note");
+        note.Bind(TextBlock.TextProperty, new Binding("NoteText"));
+        note.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
+        grid.Children.Add(note);
+        return grid;
+    }
+
+    /// <summary>One conversion target: currency, rate (4 dp), converted grand total and the stale flag.</summary>
+    private static Control BuildConversionRowTemplate(IServiceProvider services)
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), Margin = new Thickness(0, 2, 0, 2) };
+        grid.Classes.Add("proll-line");
+
+        var name = new TextBlock();
+        name.Bind(TextBlock.TextProperty, new Binding("CurrencyCode"));
+        name.Bind(ToolTip.TipProperty, new Binding("CurrencyName"));
+        grid.Children.Add(name);
+
+        var rate = new TextBlock { Margin = new Thickness(12, 0, 12, 0) };
+        Grid.SetColumn(rate, 1);
+        rate.Classes.Add("note");
+        rate.Bind(TextBlock.TextProperty, new Binding("RateText"));
+        grid.Children.Add(rate);
+
+        var amount = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        Grid.SetColumn(amount, 2);
+        var stale = new TextBlock { Text = "stale".Tr() };
+        stale.Classes.Add("stale");
+        stale.Bind(Visual.IsVisibleProperty, new Binding("IsStale"));
+        amount.Children.Add(stale);
+        var converted = new TextBlock();
+        converted.Classes.Add("val");
+        converted.Bind(TextBlock.TextProperty, new Binding("ConvertedText"));
+        amount.Children.Add(converted);
+        grid.Children.Add(amount);
+        return grid;
+    }
+
+    /// <summary>The currency chip's popover: Ad-hoc or a saved profile, the targets, and the profile manager.</summary>
+    private static Control BuildCurrencyPopover(IServiceProvider services)
+    {
+        var panel = new StackPanel { Spacing = 6, Width = 320 };
+
+        var profiles = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<TapeProfileMenuItem>((_, _) =>
+            {
+                var tag = new TextBlock { Width = 36, FontWeight = FontWeight.Bold };
+                tag.Bind(TextBlock.TextProperty, new Binding("Tag"));
+                var name = new TextBlock { FontWeight = FontWeight.SemiBold };
+                name.Bind(TextBlock.TextProperty, new Binding("Name"));
+                var sub = new TextBlock { FontSize = 11, Opacity = 0.7 };
+                sub.Bind(TextBlock.TextProperty, new Binding("Sub"));
+                var check = new TextBlock { Text = "✓" };
+                check.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
+                var row = new DockPanel();
+                DockPanel.SetDock(tag, Dock.Left);
+                DockPanel.SetDock(check, Dock.Right);
+                row.Children.Add(tag);
+                row.Children.Add(check);
+                row.Children.Add(new StackPanel { Children = { name, sub } });
+                var button = new Button { Content = row, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Brushes.Transparent };
+                button.Bind(Button.CommandProperty, new Binding("DataContext.SelectProfileCommand")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+                });
+                button.Bind(Button.CommandParameterProperty, new Binding("Id"));
+                return button;
+            })
+        };
+        profiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Currency.ProfileMenuItems"));
+        panel.Children.Add(profiles);
+
+        panel.Children.Add(CreateDash());
+        var header = new TextBlock { FontSize = 11, Opacity = 0.7 };
+        header.Bind(TextBlock.TextProperty, new Binding("ConversionHeaderText"));
+        panel.Children.Add(header);
+        var targets = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<TapeConversionRowViewModel>((_, _) => BuildConversionRowTemplate(services))
+        };
+        targets.Bind(ItemsControl.ItemsSourceProperty, new Binding("ConversionLines"));
+        panel.Children.Add(targets);
+
+        var manage = new Button { HorizontalAlignment = HorizontalAlignment.Right };
+        Localize(services, manage, ContentControl.ContentProperty, "tape.expanded.manageProfiles");
+        manage.Bind(Button.CommandProperty, new Binding("ManageProfilesCommand"));
+        panel.Children.Add(manage);
+        return panel;
+    }
+
+    // ----- header actions -----
+
+    private async void OnCopyAsTextClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } vm && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            await clipboard.SetTextAsync(vm.ToPlainText());
+    }
+
+    /// <summary>Saves through the save dialog; where no dialog opens here, into the user's documents folder.</summary>
+    private async void OnSaveAsTextClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is not { } vm)
+            return;
+        var text = vm.ToPlainText();
+        var suggested = "meldero-tape-" + DateTime.Now.ToString("yyyyMMdd-HHmm", System.Globalization.CultureInfo.InvariantCulture) + ".txt";
+        var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
+        if (provider is { CanSave: true })
+        {
+            try
+            {
+                var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+                {
+                    Title = "Save tape as text".Tr(),
+                    SuggestedFileName = suggested,
+                    DefaultExtension = "txt",
+                });
+                if (file is null)
+                    return;
+                await using var stream = await file.OpenWriteAsync();
+                await using var writer = new System.IO.StreamWriter(stream);
+                await writer.WriteAsync(text);
+                return;
+            }
+            catch (Exception ex) when (ex is not System.IO.IOException)
+            {
+                // No dialog service on this desktop: the stand-in path below.
+            }
+        }
+        var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
+        System.IO.Directory.CreateDirectory(folder);
+        var path = System.IO.Path.Combine(folder, suggested);
+        await System.IO.File.WriteAllTextAsync(path, text);
+        vm.PrintStatusText = "Saved to {0}".Tr(path);
+    }
+
+    // ----- row actions (ExpandedTapeView.axaml) -----
+
+    private static ExpandedTapeRowViewModel? RowOf(object? sender) => (sender as Control)?.DataContext as ExpandedTapeRowViewModel;
+
+    /// <summary>Tapping a row (not its buttons or editor) recalls its value into the calculator.</summary>
+    private void OnRowTapped(object? sender, TappedEventArgs e)
+    {
+        if (e.Source is Visual source && (source.FindAncestorOfType<Button>(true) is not null || source.FindAncestorOfType<TextBox>(true) is not null))
+            return;
+        if (RowOf(sender) is { } row)
+            ViewModel?.Recall(row);
+    }
+
+    /// <summary>The inline editor takes the focus each time it shows.</summary>
+    private void OnEditorAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        if (sender is not TextBox editor)
+            return;
+        editor.PropertyChanged += (_, change) =>
+        {
+            if (change.Property == Visual.IsVisibleProperty && editor.IsVisible)
+                Dispatcher.UIThread.Post(() =>
+                {
+                    editor.Focus();
+                    editor.SelectAll();
+                });
+        };
+    }
+
+    private void OnEditorKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (RowOf(sender) is not { } row || ViewModel is not { } vm)
+            return;
+        if (e.Key == Key.Enter)
+            vm.CommitEdit(row);
+        else if (e.Key == Key.Escape)
+            vm.CancelEdit(row);
+        else
+            return;
+        e.Handled = true;
+    }
+
+    private void OnEditRowClick(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is { } row)
+            ViewModel?.BeginEdit(row);
+    }
+
+    private void OnSaveNoteClick(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is { } row)
+            ViewModel?.SaveNote(row);
+        // The note's flyout closes with the save.
+        if (sender is Control button && TopLevel.GetTopLevel(button) is PopupRoot { Parent: Popup popup })
+            popup.Close();
+    }
+
+    private async void OnCopyRowClick(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is { } row && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            await clipboard.SetTextAsync(ExpandedTapeViewModel.RowText(row));
+    }
+
+    private void OnDeleteRowClick(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is { } row)
+            ViewModel?.DeleteRow(row);
     }
 }
