@@ -7,17 +7,16 @@ namespace Meldero.Desktop.Tape;
 
 /// <summary>
 /// Prints the expanded tape on the receipt printer: builds the ESC/POS document (date, lines,
-/// grand total, conversion block) and sends it through the <c>print.escpos</c> connector.
+/// grand total, conversion block) to the printer's width and sends it through the <c>print.escpos</c>
+/// connector, which frames it as one job (initialise, feed, cut).
 /// </summary>
 public sealed class ExpandedTapePrinter
 {
-    private const int Columns = 32;
-    private static readonly byte[] Initialise = [0x1B, 0x40];
+    private const int DefaultColumns = 32;
     private static readonly byte[] AlignCentre = [0x1B, 0x61, 0x01];
     private static readonly byte[] AlignLeft = [0x1B, 0x61, 0x00];
     private static readonly byte[] BoldOn = [0x1B, 0x45, 0x01];
     private static readonly byte[] BoldOff = [0x1B, 0x45, 0x00];
-    private static readonly byte[] FeedAndCut = [0x1B, 0x64, 0x04, 0x1D, 0x56, 0x00];
 
     private readonly EscPosPrintOperator _print;
 
@@ -29,12 +28,14 @@ public sealed class ExpandedTapePrinter
     /// <summary>True when the printer took the document.</summary>
     public async Task<bool> PrintAsync(ExpandedTapeViewModel tape)
     {
-        var result = await _print.PrintAsync(BuildDocument(tape)).ConfigureAwait(false);
+        var probe = await _print.ProbeAsync().ConfigureAwait(false);
+        var columns = probe.IsSuccess ? (int)probe.Value.AsDecimal : DefaultColumns;
+        var result = await _print.PrintAsync(BuildDocument(tape, columns)).ConfigureAwait(false);
         return result.IsSuccess && result.Value.AsBool;
     }
 
     /// <summary>The paper roll of the print preview as ESC/POS bytes.</summary>
-    public static byte[] BuildDocument(ExpandedTapeViewModel tape)
+    public static byte[] BuildDocument(ExpandedTapeViewModel tape, int columns = DefaultColumns)
     {
         ArgumentNullException.ThrowIfNull(tape);
         var doc = new List<byte>();
@@ -42,21 +43,20 @@ public sealed class ExpandedTapePrinter
         void Line(string text) => doc.AddRange(Encoding.UTF8.GetBytes(text + "\n"));
         void Pair(string left, string right)
         {
-            var room = Math.Max(1, Columns - right.Length - 1);
+            var room = Math.Max(1, columns - right.Length - 1);
             left = left.Length > room ? left[..room] : left;
             Line(left.PadRight(room) + " " + right);
         }
 
-        Raw(Initialise);
         Raw(AlignCentre);
         Line(tape.TodayText);
         Raw(AlignLeft);
-        Line(new string('-', Columns));
+        Line(new string('-', columns));
         foreach (var roll in tape.VisibleRolls)
         {
             if (roll.IsTotal)
             {
-                Line(new string('-', Columns));
+                Line(new string('-', columns));
                 Raw(BoldOn);
                 Pair(roll.Label, roll.ValueText);
                 Raw(BoldOff);
@@ -68,12 +68,11 @@ public sealed class ExpandedTapePrinter
         }
         if (tape.Currency is { } currency && tape.ConversionHeaderText is { } header)
         {
-            Line(new string('-', Columns));
+            Line(new string('-', columns));
             Line(header);
             foreach (var target in currency.Targets)
                 Pair(target.CurrencyCode + " " + target.RateText + (target.IsStale ? " *" : string.Empty), target.ConvertedText);
         }
-        Raw(FeedAndCut);
         return doc.ToArray();
     }
 }

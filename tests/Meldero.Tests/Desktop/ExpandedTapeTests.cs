@@ -117,8 +117,10 @@ public sealed class ExpandedTapeTests : IDisposable
 
         await tape.PrintTapeCommand.ExecuteAsync(null);
         var printed = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(program.Connectors.Printer.Path));
-        Assert.Contains("20×4", printed);
-        Assert.Contains("GT", printed);
+        // One job framed by the connector, laid out to the 48 columns the printer's probe answers.
+        Assert.StartsWith("\u001b@\u001ba\u0001", printed);
+        Assert.Contains("\n" + new string('-', 48) + "\n", printed);
+        Assert.Contains("GT" + new string(' ', 44) + "95", printed);
         Assert.Equal("Sent to printer", tape.PrintStatusText);
     }
 
