@@ -14,6 +14,8 @@ using Meldero.Desktop.Settings;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.Views;
+using Meldero.Desktop.Views.Financial;
+using Meldero.Desktop.ViewModels.Financial;
 
 namespace Meldero.Desktop;
 
@@ -31,6 +33,9 @@ public partial class App : Application
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
 
+    /// <summary>The localisation table for the keypads' labels and spoken phrases.</summary>
+    private readonly LocStringProvider _strings = new();
+
     public override void Initialize()
     {
         // The design resources (App.axaml) come first: the styles below look them up.
@@ -46,6 +51,7 @@ public partial class App : Application
             AuthoringStylesPopulator.PopulateButtonStyles, AuthoringStylesPopulator.PopulateChipStyles,
             AuthoringStylesPopulator.BuildKeypadStyles, AuthoringStylesPopulator.BuildOnboardingStyles,
             AuthoringStylesPopulator.Populate, AuthoringStylesPopulator.PopulateStyles10,
+            AuthoringStylesPopulator.PopulateStyles3, AuthoringStylesPopulator.PopulateStyles9,
         ];
         foreach (var populate in populators)
             populate(serviceProvider, styles);
@@ -85,6 +91,18 @@ public partial class App : Application
                     ShowModeTabs = !(calculatorOnly && args.Contains("--fast")),
                 },
             };
+            var mainViewModel = (MainWindowViewModel)desktop.MainWindow.DataContext!;
+            mainViewModel.OpenSettings = () => OpenSettings(store, mainViewModel, desktop.MainWindow);
+            ApplyAppearance(store.Settings);
+            if (store.WasFirstRun && !calculatorOnly)
+                ShowOnboarding(store, mainViewModel, desktop.MainWindow);
+            _ = new StoreReview.StoreReviewPrompt(
+                    new StoreReview.JsonReviewStateStore(Path.Combine(JsonSettingsStore.DefaultFolder, "review-state.json")),
+                    new StoreReview.UnavailableStoreReviewLauncher())
+                .OnLaunchAsync(CancellationToken.None);
+            _ = CheckForUpdateAsync(store.Settings,
+                Updater.UpdateEnvironment.CapabilityFor(Updater.UpdateEnvironment.PackageFormat, store.Settings.UpdateManifestUrl),
+                Version.Parse(Views.Settings.AboutPane.AppVersion), AppContext.BaseDirectory, mainViewModel);
         }
         base.OnFrameworkInitializationCompleted();
     }
@@ -93,7 +111,10 @@ public partial class App : Application
     private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format)
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
-            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, null, _tapeSurfaces.Chrome) },
+            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings, _tapeSurfaces.Chrome) },
+            CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
+            CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
+            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),

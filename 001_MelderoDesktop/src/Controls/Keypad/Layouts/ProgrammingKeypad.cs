@@ -12,7 +12,7 @@ public static class ProgrammingKeypad
     /// <summary>
     /// Six statement keys in a single row at columns 0 to 5, with Row left at its default
     /// throughout. Every key sends a named Function command except RCL, which sends the dedicated
-    /// Recall command. LBL's LabelKey is keypad.label, which differs from its id "lbl".
+    /// Recall command. LBL's GlyphLocalization is keypad.label, which differs from its id "lbl".
     /// </summary>
     public static IReadOnlyList<KeyDef> Strip()
     {
@@ -20,17 +20,17 @@ public static class ProgrammingKeypad
         return new[]
         {
             new KeyDef("prompt", new CalcCommand.Function("prompt"), KeycapVariant.Fn, "PROMPT",
-                LabelKey: "keypad.prompt", AutomationName: "prompt statement"),
+                GlyphLocalization: "keypad.prompt", AutomationName: "prompt statement"),
             new KeyDef("display", new CalcCommand.Function("display"), KeycapVariant.Fn, "DISPLAY", Col: 1,
-                LabelKey: "keypad.display", AutomationName: "display statement"),
+                GlyphLocalization: "keypad.display", AutomationName: "display statement"),
             new KeyDef("print", new CalcCommand.Function("print"), KeycapVariant.Fn, "PRINT", Col: 2,
-                LabelKey: "keypad.print", AutomationName: "print statement"),
+                GlyphLocalization: "keypad.print", AutomationName: "print statement"),
             new KeyDef("sto", new CalcCommand.Function("store"), KeycapVariant.Fn, "STO", Col: 3,
-                LabelKey: "keypad.sto", AutomationName: "store"),
+                GlyphLocalization: "keypad.sto", AutomationName: "store"),
             new KeyDef("rcl", new CalcCommand.Recall(), KeycapVariant.Fn, "RCL", Col: 4,
-                LabelKey: "keypad.rcl", AutomationName: "recall"),
+                GlyphLocalization: "keypad.rcl", AutomationName: "recall"),
             new KeyDef("lbl", new CalcCommand.Function("label"), KeycapVariant.Fn, "LBL", Col: 5,
-                LabelKey: "keypad.label", AutomationName: "label"),
+                GlyphLocalization: "keypad.label", AutomationName: "label"),
         };
     }
 
@@ -40,18 +40,18 @@ public static class ProgrammingKeypad
     public static IReadOnlyList<KeyDef> Sci()
     {
         // Two rows of six, twelve keys, listed row by row in grid order. Only the fraction, root,
-        // square and power keys set GlyphKind. The parentheses take the Digit variant even though
+        // square and power keys set Glyph. The parentheses take the Digit variant even though
         // they sit in this function band.
         return new[]
         {
             new KeyDef("frac", new CalcCommand.Template(TemplateKind.Fraction), KeycapVariant.Fn,
-                "a/b", GlyphKind: KeyGlyph.Fraction, AutomationName: "fraction template"),
+                "a/b", Glyph: KeyGlyph.Fraction, AutomationName: "fraction template"),
             new KeyDef("rootn", new CalcCommand.Template(TemplateKind.Root), KeycapVariant.Fn,
-                "√", Col: 1, GlyphKind: KeyGlyph.SquareRoot, AutomationName: "square root template"),
+                "√", Col: 1, Glyph: KeyGlyph.SquareRoot, AutomationName: "square root template"),
             new KeyDef("sqr", new CalcCommand.Square(), KeycapVariant.Fn,
-                "x²", Col: 2, GlyphKind: KeyGlyph.Square, AutomationName: "square"),
+                "x²", Col: 2, Glyph: KeyGlyph.Square, AutomationName: "square"),
             new KeyDef("pow", new CalcCommand.Template(TemplateKind.Power), KeycapVariant.Fn,
-                "xⁿ", Col: 3, GlyphKind: KeyGlyph.Power, AutomationName: "power template"),
+                "xⁿ", Col: 3, Glyph: KeyGlyph.Power, AutomationName: "power template"),
             new KeyDef("log", new CalcCommand.Function("log"), KeycapVariant.Fn,
                 "log", Col: 4, AutomationName: "log base ten"),
             new KeyDef("ln", new CalcCommand.Function("ln"), KeycapVariant.Fn,
@@ -79,7 +79,7 @@ public static class ProgrammingKeypad
         // Four rows of five, twenty keys, listed row by row in grid order. Keys in the first row
         // leave Row at its default. The parentheses fill row 2, columns 3 and 4, beside the 1–3
         // digits. The SCI band uses the same ids at row 1. The bottom row ends with Ans and EXE,
-        // the only keys here using the Ans and Eq variants and carrying LabelKey entries.
+        // the only keys here using the Ans and Eq variants and carrying GlyphLocalization entries.
         return new[]
         {
             new KeyDef("d7", new CalcCommand.Digit(7), KeycapVariant.Digit, "7"),
@@ -112,9 +112,9 @@ public static class ProgrammingKeypad
             new KeyDef("neg", new CalcCommand.Negate(), KeycapVariant.Digit, "±", Row: 3, Col: 2,
                 AutomationName: "plus minus"),
             new KeyDef("ans", new CalcCommand.Ans(), KeycapVariant.Ans, "Ans", Row: 3, Col: 3,
-                LabelKey: "keypad.ans", AutomationName: "answer"),
+                GlyphLocalization: "keypad.ans", AutomationName: "answer"),
             new KeyDef("exe", new CalcCommand.Equal(), KeycapVariant.Eq, "EXE", Row: 3, Col: 4,
-                LabelKey: "keypad.exe", AutomationName: "execute"),
+                GlyphLocalization: "keypad.exe", AutomationName: "execute"),
         };
     }
 }
