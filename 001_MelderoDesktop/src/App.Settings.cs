@@ -40,6 +40,7 @@ public partial class App : ILiveAppearanceSwitch
             DataContext = CreateSettingsWindowViewModel(store, this, DesktopEntryCalculatorRegistration.ForThisPlatform(), main,
                 () => RefreshSimpleMode(main)),
         };
+        ((SettingsWindowViewModel)_settingsWindow.DataContext!).Settings.TapeProfiles = _tapeSurfaces.Profiles;
         _settingsWindow.Closed += (_, _) => _settingsWindow = null;
         _settingsWindow.Show(owner);
     }

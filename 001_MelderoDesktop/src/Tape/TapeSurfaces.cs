@@ -38,6 +38,9 @@ public sealed class TapeSurfaces
         Chrome = new TapeVisibilityState { ExpandCommand = new RelayCommand(() => OpenExpandedTape()) };
     }
 
+    /// <summary>The tape profiles, as the settings window shows the default one.</summary>
+    public ITapeProfilesStore Profiles => _profiles;
+
     /// <summary>The tape chrome the modes hand to their docked tape.</summary>
     public TapeVisibilityState Chrome { get; }
 

@@ -315,15 +315,19 @@ public sealed partial class SettingsViewModel : ObservableObject
         };
     }
 
-    // Tape profiles: the profile store joins with the expanded tape, so no default profile shows yet.
+    // Tape profiles: the default profile of the tape's profile store, which the program hands on.
 
-    public bool HasDefaultProfile => false;
+    public ITapeProfilesStore? TapeProfiles { get; set; }
 
-    public string DefaultProfileSummary => string.Empty;
+    private TapeProfile? DefaultProfile => TapeProfiles?.GetDefault();
 
-    public string DefaultProfileBadge => string.Empty;
+    public bool HasDefaultProfile => DefaultProfile is not null;
 
-    public string DefaultProfileName => string.Empty;
+    public string DefaultProfileSummary => DefaultProfile is { } p ? Tape.TapeCurrencyViewModel.SummaryFor(p) : string.Empty;
+
+    public string DefaultProfileBadge => DefaultProfile is { } p ? Tape.TapeCurrencyViewModel.BadgeFor(p) : string.Empty;
+
+    public string DefaultProfileName => DefaultProfile?.Name ?? string.Empty;
 
     [ObservableProperty]
     private bool _offlineCurrency;
