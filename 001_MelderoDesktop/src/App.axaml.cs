@@ -30,6 +30,8 @@ public partial class App : Application
     /// <summary>The CAS notebook's .cas open and save pickers, over the main window.</summary>
     private readonly Notebook.CasNotebookStoragePickers _casPickers = new(() =>
         (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+    /// <summary>The expanded tape, the tape profiles and their editor, opened over the mode.</summary>
+    private TapeSurfaces _tapeSurfaces = null!;
 
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
@@ -68,6 +70,11 @@ public partial class App : Application
             store.Load();
             _connectors = new DesktopConnectors(store.Settings, JsonSettingsStore.DefaultFolder);
             _session = new DesktopTapeSession(_connectors.Registry, _connectors.Context);
+            MainWindowViewModel? shell = null;
+            _tapeSurfaces = new TapeSurfaces(_session, store.Settings.NumberFormat,
+                new JsonTapeProfilesStore(JsonSettingsStore.DefaultFolder),
+                new CurrencyRateService(_connectors.Registry, _connectors.Context),
+                new ExpandedTapePrinter(_connectors.Registry, _connectors.Context), () => shell);
             RequestedThemeVariant = store.Settings.Theme switch
             {
                 "light" => ThemeVariant.Light,
@@ -81,7 +88,7 @@ public partial class App : Application
             var calculatorOnly = args.Contains("--calculator-only");
             desktop.MainWindow = new MainWindow
             {
-                DataContext = new MainWindowViewModel(mode => CreateModeView(mode, store.Settings.NumberFormat),
+                DataContext = shell = new MainWindowViewModel(mode => CreateModeView(mode, store.Settings.NumberFormat),
                     timer, verdict, store.Settings, calculatorOnly)
                 {
                     ShowModeTabs = !(calculatorOnly && args.Contains("--fast")),
@@ -107,7 +114,7 @@ public partial class App : Application
     private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format)
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
-            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings) },
+            CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings, _tapeSurfaces.Chrome) },
             CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
             CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },

@@ -26,4 +26,6 @@ public abstract record CalcCommand
     /// <summary>The Engineer keypad's 2nd layer key and its exact/decimal switch (S⇔D).</summary>
     public sealed record Second : CalcCommand;
     public sealed record ToggleExactDec : CalcCommand;
+    /// <summary>Enters a value recalled from the tape as the current entry.</summary>
+    public sealed record RecallValue(decimal Value) : CalcCommand;
 }
