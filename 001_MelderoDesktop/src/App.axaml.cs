@@ -93,6 +93,7 @@ public partial class App : Application
         {
             CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings) },
             CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
+            CalculatorMode.ProgrammingPlus => new ProgrammingPlusView { DataContext = new ViewModels.Programming.ProgrammingPlusViewModel(_connectors.Registry, _connectors.Context) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
             CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
             _ => new TextBlock

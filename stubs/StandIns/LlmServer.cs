@@ -55,6 +55,8 @@ public sealed class LlmServer(int port) : StandInServer(port)
                 ? new JObject { ["type"] = "content_block_delta", ["index"] = 0, ["delta"] = new JObject { ["type"] = "text_delta", ["text"] = line } }
                 : new JObject { ["choices"] = new JArray(new JObject { ["delta"] = new JObject { ["content"] = line } }) };
             await SendEventAsync(context.Response, delta.ToString(Formatting.None));
+            // A pause between lines, so a stream can be watched (and stopped) as it comes in.
+            await Task.Delay(StreamPause);
         }
 
         await SendEventAsync(context.Response, messagesFormat ? "{\"type\":\"message_stop\"}" : "[DONE]");
@@ -67,9 +69,21 @@ public sealed class LlmServer(int port) : StandInServer(port)
         await response.OutputStream.FlushAsync();
     }
 
-    /// <summary>A Church sequence that multiplies its input by the prompt's word count and displays the prompt.</summary>
+    /// <summary>The pause between the lines of a streamed reply.</summary>
+    private static readonly TimeSpan StreamPause = TimeSpan.FromMilliseconds(150);
+
+    /// <summary>
+    /// A request to explain (it starts with "Explain") is answered in words: the program's line count
+    /// and header. Any other prompt gets a Church sequence that multiplies its input by the prompt's
+    /// word count and displays the prompt.
+    /// </summary>
     public static string Reply(string prompt)
     {
+        if (prompt.StartsWith("Explain", StringComparison.OrdinalIgnoreCase))
+        {
+            string[] program = prompt.Split('\n').Skip(1).Where(l => l.Trim().Length > 0).ToArray();
+            return $"This program has {program.Length} lines. It starts with {program.FirstOrDefault()?.Trim() ?? "nothing"}, works out its result step by step and returns it.";
+        }
         string words = string.Concat(prompt.Where(c => char.IsLetterOrDigit(c) || c == ' ')).Trim();
         int count = Math.Max(1, words.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);
         return $"SEQUENCE generated(x)\nx * {count} -> result\nDISPLAY \"{words}\"\nRETURN result";

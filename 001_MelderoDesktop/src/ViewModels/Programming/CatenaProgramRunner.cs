@@ -68,6 +68,13 @@ public sealed class CatenaProgramRunner
         var promptError = Lower(file.Sequence.Body, inputs);
         if (promptError is not null)
             return new CatenaRunResult([], null, promptError.Value.Message, promptError.Value.Line, RunStatus.Faulted);
+        // The sequence's parameters take their values from the inputs, as PROMPT does, before its first line.
+        foreach (var parameter in Enumerable.Reverse(doc.Parameters))
+        {
+            if (InputAssignment(parameter.Name, inputs) is not { } assignment)
+                return new CatenaRunResult([], null, Loc.Get("programming.run.parameterNoInput", parameter.Name), 0, RunStatus.Faulted);
+            file.Sequence.Body.Insert(0, assignment);
+        }
 
         var output = new List<string>();
         var tracker = new StepTracker(debugger);
@@ -120,7 +127,7 @@ public sealed class CatenaProgramRunner
             var statement = body[i];
             IrStatement? lowered = statement switch
             {
-                PromptStatement p => InputAssignment(p, inputs),
+                PromptStatement p => InputAssignment(p.Target.Name, inputs),
                 StoStatement s => new AssignmentStatement { Target = new VariableReference { Name = s.Slot }, Expression = s.Expression },
                 RclStatement { Target: { } target } r => new AssignmentStatement { Target = target, Expression = new VariableReference { Name = r.Slot } },
                 RclStatement r => new ExpressionStatement { Expression = new VariableReference { Name = r.Slot } },
@@ -148,11 +155,11 @@ public sealed class CatenaProgramRunner
         return null;
     }
 
-    private IrStatement? InputAssignment(PromptStatement prompt, IReadOnlyDictionary<string, string> inputs)
+    private IrStatement? InputAssignment(string name, IReadOnlyDictionary<string, string> inputs)
     {
-        if (!inputs.TryGetValue(prompt.Target.Name, out var text) || string.IsNullOrWhiteSpace(text))
+        if (!inputs.TryGetValue(name, out var text) || string.IsNullOrWhiteSpace(text))
             return null;
-        var doc = Parse($"{text} -> {prompt.Target.Name}");
+        var doc = Parse($"{text} -> {name}");
         if (doc.ParseDiagnostics.Any(d => d.IsError) || doc.Body.Count != 1)
             return null;
         return ((CatenaSequenceFile)Church.EmitToObject(doc, new EmitOptions())).Sequence.Body[0];

@@ -218,7 +218,7 @@ public sealed partial class RecorderViewModel : ObservableObject
         var all = CatenaProgramRunner.Flatten(document.Body).Where(s => s is not CommentStmt).ToList();
         for (var i = 0; i < all.Count; i++)
             Steps.Add(Card(i + 1, all[i], IsRecording && i == all.Count - 1));
-        var names = CatenaProgramRunner.PromptNames(document);
+        var names = document.Parameters.Select(p => p.Name).Concat(CatenaProgramRunner.PromptNames(document)).Distinct().ToList();
         foreach (var stale in TestInputs.Where(t => !names.Contains(t.Name)).ToList())
             TestInputs.Remove(stale);
         foreach (var name in names.Where(n => TestInputs.All(t => t.Name != n)))
