@@ -27,6 +27,9 @@ public partial class App : Application
     /// <summary>The connector registry and context, handed to every run context the program builds.</summary>
     private DesktopConnectors _connectors = null!;
 
+    /// <summary>The sequence library, made at start and handed to Programming.</summary>
+    private Library.LibraryService? _library;
+
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
 
@@ -64,6 +67,8 @@ public partial class App : Application
             store.Load();
             _connectors = new DesktopConnectors(store.Settings, JsonSettingsStore.DefaultFolder);
             _session = new DesktopTapeSession(_connectors.Registry, _connectors.Context);
+            _library = new Library.LibraryService(Library.LibraryService.DefaultFolder, new HttpClient { Timeout = TimeSpan.FromSeconds(10) });
+            _library.EnsureDefaultSource();
             RequestedThemeVariant = store.Settings.Theme switch
             {
                 "light" => ThemeVariant.Light,
@@ -92,7 +97,7 @@ public partial class App : Application
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
             CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings) },
-            CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
+            CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context, library: _library) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
             CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
             _ => new TextBlock

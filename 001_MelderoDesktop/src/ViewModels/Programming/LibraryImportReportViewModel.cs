@@ -7,7 +7,7 @@ namespace Meldero.Desktop.ViewModels.Programming;
 /// <summary>
 /// Viewmodel for the import report.
 /// </summary>
-public sealed partial class LibraryImportReportViewModel : ObservableObject
+public sealed partial class LibraryImportReportViewModel : LibraryDialogViewModelBase
 {
     private readonly Action<bool>? _requestClose;
 
@@ -35,7 +35,11 @@ public sealed partial class LibraryImportReportViewModel : ObservableObject
     public string SummaryText => $"{Rows.Count} packs";
 
     [RelayCommand]
-    private void Done() => _requestClose?.Invoke(true);
+    private void Done()
+    {
+        _requestClose?.Invoke(true);
+        RequestClose();
+    }
 }
 
 /// <summary>

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Meldero.Desktop.ViewModels.Programming;
 
-public sealed class LibraryRefusedPackViewModel(string fileName, string reason)
+public sealed class LibraryRefusedPackViewModel(string fileName, string reason) : LibraryDialogViewModelBase
 {
     public string Subtitle => "This pack was refused — check on your end";
 

@@ -3,9 +3,11 @@ using System.ComponentModel;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Meldero.Desktop.Library;
 using Meldero.Desktop.Localisation;
 using Meldero.Engine.Connectors.Registry;
 using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Ir;
 using Meldero.Language.Church;
 using Meldero.Language.Church.Ast;
 
@@ -26,7 +28,7 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
     private int _editIndex;
 
     public ProgrammingViewModel(IConnectorRegistry? connectors, IConnectorContext? connectorContext = null,
-        IStringProvider? strings = null, Action? openSettings = null)
+        IStringProvider? strings = null, Action? openSettings = null, ILibraryService? library = null)
     {
         _openSettings = openSettings;
         Strings = strings;
@@ -36,7 +38,15 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
         Recorder = new RecorderViewModel(this);
         BlockGroups = CatenaBlockBuilder.Palette();
         Listing.PropertyChanged += OnListingChanged;
+        if (library is not null)
+        {
+            Library = new LibraryViewModel(library, OpenInEditor);
+            Library.Dialogs.PropertyChanged += (_, _) => OnPropertyChanged(nameof(ShowLibraryDialogHost));
+        }
     }
+
+    /// <summary>The sequence library; null when the program made none.</summary>
+    public LibraryViewModel? Library { get; }
 
     /// <summary>The monospace face of the listing, console and debugger panes.</summary>
     public static FontFamily MonoFont { get; } = new("Cascadia Mono, Consolas, DejaVu Sans Mono, monospace");
@@ -77,7 +87,7 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
     public bool ShowEditor => IsProgramsSelected && IsBlocksActive;
     public bool ShowListingSidePane => ShowDebugPanes;
     public bool ShowLibrary => IsLibrarySelected;
-    public bool ShowLibraryDialogHost => false;
+    public bool ShowLibraryDialogHost => Library?.Dialogs.IsOpen == true;
 
     /// <summary>True on the Debug surface: the side pane holds the debugger instead of the console.</summary>
     public bool IsCatenaConnected => IsDebugSelected;
@@ -85,11 +95,11 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
     [RelayCommand]
     private void SelectPrograms() => Surface = ProgrammingSurface.Programs;
 
-    /// <summary>The library's surface joins with the library; until then its rail item stays off.</summary>
+    /// <summary>The library's surface; its rail item is off when the program made no library.</summary>
     [RelayCommand(CanExecute = nameof(HasLibrary))]
     private void SelectLibrary() => Surface = ProgrammingSurface.Library;
 
-    protected virtual bool HasLibrary() => false;
+    protected virtual bool HasLibrary() => Library is not null;
 
     /// <summary>Learn has no surface: its rail item stays disabled.</summary>
     [RelayCommand(CanExecute = nameof(HasLearn))]
@@ -126,10 +136,26 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
     [RelayCommand]
     private void ShowBlocks() => EditorView = ProgrammingEditorView.Blocks;
 
-    /// <summary>Saving goes to the library, which joins with its own issue.</summary>
+    /// <summary>Opens Save to Library for the program; a program with an error goes to the console instead.</summary>
     [RelayCommand(CanExecute = nameof(HasLibrary))]
     private void SaveSequence()
     {
+        var doc = Runner.Parse(Listing.Text);
+        if (Runner.FirstError(doc) is { } error)
+        {
+            Debugger.WriteLine(error.Message, DebugConsoleLineKind.StatusFail);
+            Listing.ErrorLine = error.Line;
+            return;
+        }
+        Library!.OpenSave((CatenaSequenceFile)Runner.Church.EmitToObject(doc, new EmitOptions()));
+    }
+
+    /// <summary>A library program replaces the buffer and shows in the listing.</summary>
+    public void OpenInEditor(CatenaSequenceFile file)
+    {
+        Listing.Text = Runner.Church.RenderCatena(file);
+        Surface = ProgrammingSurface.Programs;
+        EditorView = ProgrammingEditorView.Listing;
     }
 
     [RelayCommand]

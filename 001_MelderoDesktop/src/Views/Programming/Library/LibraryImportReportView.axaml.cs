@@ -5,7 +5,7 @@ namespace Meldero.Desktop.Views.Programming.Library;
 /// <summary>
 /// Viewer for the content of a library import report.
 /// </summary>
-public class LibraryImportReportView : UserControl {
+public partial class LibraryImportReportView : UserControl {
     public LibraryImportReportView() {
         // Loads the matching .axaml markup; controls and bindings exist only afterwards.
         InitializeComponent();

@@ -8,7 +8,7 @@ namespace Meldero.Desktop.Views.Programming.Library;
 /// coloured category tiles, a tag-token field, a pill toggle and the footer actions
 /// for a plain save, a name collision, a locked entry and an older entry.
 /// </summary>
-public class LibrarySaveDialogView : UserControl
+public partial class LibrarySaveDialogView : UserControl
 {
     public LibrarySaveDialogView()
     {
