@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -15,7 +16,7 @@ namespace Meldero.Desktop.Views.Programming.Library;
 
 public partial class LibraryBrowserView : UserControl
 {
-    private static class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         public static object BuildLibraryBrowser(IServiceProvider serviceProvider)
         {

@@ -7,12 +7,7 @@ namespace Meldero.Desktop.Views.Programming.Library;
 
 public partial class LibraryBrowserView : UserControl
 {
-    public LibraryBrowserView()
-    {
-        InitializeComponent();
-    }
-
-    private class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         public static object BuildGrid(IServiceProvider serviceProvider)
         {

@@ -16,7 +16,7 @@ namespace Meldero.Desktop.Views.Programming.Library;
 
 public partial class LibraryBrowserView : UserControl
 {
-    private partial class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         /// <summary>Builds one library card: a category bar on top, a footer with category,
         /// version and author avatar, and the name, description and tags in between.</summary>

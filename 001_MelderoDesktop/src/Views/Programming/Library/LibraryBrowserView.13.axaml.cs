@@ -22,7 +22,7 @@ namespace Meldero.Desktop.Views.Programming.Library;
 
 public partial class LibraryBrowserView : UserControl
 {
-    private class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         /* ========================================================
          * SECTION: WRAP ROW

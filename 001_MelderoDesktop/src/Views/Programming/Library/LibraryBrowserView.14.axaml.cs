@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -9,8 +10,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Meldero.Desktop.Localisation;
-using Meldero.Desktop.ViewModels.Programming.Library;
-using Microsoft.Extensions.DependencyInjection;
+using Meldero.Desktop.ViewModels.Programming;
 using System;
 
 namespace Meldero.Desktop.Views.Programming.Library;
@@ -21,7 +21,7 @@ public partial class LibraryBrowserView : UserControl
     /// Builds by code the row and panel templates that the view's markup uses. Each factory is
     /// called with the markup's service provider.
     /// </summary>
-    private class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         /// <summary>
         /// Builds one fresh row control per call. The bindings have no source set, so they resolve

@@ -17,7 +17,7 @@ public partial class LibraryBrowserView : UserControl
     /// Item template for one library source: kind glyph, display name, and on the
     /// right either the item count, a lock, or the offline marker.
     /// </summary>
-    private class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         public static object BuildView(IServiceProvider serviceProvider)
         {

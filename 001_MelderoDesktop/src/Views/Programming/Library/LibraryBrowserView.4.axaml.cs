@@ -8,5 +8,6 @@ public partial class LibraryBrowserView : UserControl
     {
         // Loads the paired markup; without it the control shows nothing.
         InitializeComponent();
+        UseTemplates();
     }
 }

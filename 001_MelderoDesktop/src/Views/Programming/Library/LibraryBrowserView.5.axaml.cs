@@ -1,14 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Meldero.Desktop.Services.UI;
 using Meldero.Desktop.ViewModels.Programming;
 using Meldero.Engine.Leibniz;
-using Meldero.Engine.Leibniz.Library;
 using Avalonia.Media;
 using System;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Meldero.Desktop.Localisation;
@@ -17,14 +16,14 @@ namespace Meldero.Desktop.Views.Programming.Library;
 
 public partial class LibraryBrowserView : UserControl
 {
-    private partial class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         public static object BuildFilterChip(IServiceProvider serviceProvider)
         {
             var chip = new Button();
             chip.Classes.Add("lib-chip");
             chip.Classes.Add("on");
-            chip.Bind(Visual.IsVisibleProperty, new Binding("Selected"));
+            chip.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
             // The item's DataContext is the tag itself, so the toggle command is taken from the
             // enclosing ItemsControl's view model; since the chip only shows while selected, a
             // click toggles the tag off.

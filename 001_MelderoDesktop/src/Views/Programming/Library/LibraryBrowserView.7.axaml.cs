@@ -5,24 +5,17 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Meldero.Desktop.ViewModels.Programming.Library;
-using Meldero.Viewer.ViewModels.Programming.Library;
-using Meldero.Viewer.ViewModels.Programming.Library.PackageBrowser;
+using Meldero.Desktop.ViewModels.Programming;
 
 namespace Meldero.Desktop.Views.Programming.Library;
 
 public partial class LibraryBrowserView : UserControl
 {
-    public LibraryBrowserView()
-    {
-        InitializeComponent();
-    }
-
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
         // Any other DataContext, null included, subscribes nothing.
-        if (DataContext is LibraryBrowserViewModel vm)
+        if (DataContext is LibraryBrowseViewModel vm)
         {
             SubscribeSearchCommands(vm.Search);
         }
@@ -34,11 +27,11 @@ public partial class LibraryBrowserView : UserControl
         {
             // DataContext is read again when a request arrives, so the name goes to the view model
             // current then; otherwise the request is dropped.
-            if (DataContext is LibraryBrowserViewModel vm) vm.GoToPackageByName(name);
+            if (DataContext is LibraryBrowseViewModel vm) vm.GoToPackageByName(name);
         };
     }
 
-    private partial class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         public static object BuildWrapPanel(IServiceProvider serviceProvider)
         {

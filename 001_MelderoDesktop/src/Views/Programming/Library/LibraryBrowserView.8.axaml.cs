@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Meldero.Desktop.Services;
 using Meldero.Desktop.ViewModels.Programming;
 
 namespace Meldero.Desktop.Views.Programming.Library;
@@ -20,17 +19,12 @@ namespace Meldero.Desktop.Views.Programming.Library;
 /// </summary>
 public partial class LibraryBrowserView : UserControl
 {
-    public LibraryBrowserView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one option of the import conflict chooser: a check mark, the option's
     /// name, its meta line and author, and a pill telling whether it can be written.
     /// Clicking it runs the chooser's select command with the option's id.
     /// </summary>
-    private static class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         public static object BuildLibraryItem(IServiceProvider services)
         {

@@ -1,10 +1,9 @@
-using Meldero.Desktop.ViewModels.Programming.Library;
+using Meldero.Desktop.ViewModels.Programming;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Microsoft.Extensions.DependencyInjection;
 using System;
 
 namespace Meldero.Desktop.Views.Programming.Library;
@@ -14,13 +13,8 @@ public partial class LibraryBrowserView : UserControl
     /// <summary>
     /// Throws if DataContext is null or another type.
     /// </summary>
-    private LibraryBrowserViewModel ViewModel
-        => (LibraryBrowserViewModel)DataContext!;
-
-    public LibraryBrowserView()
-    {
-        InitializeComponent();
-    }
+    private LibraryBrowseViewModel ViewModel
+        => (LibraryBrowseViewModel)DataContext!;
 
     // -- Hotkey handling -------------------------------------------------
     protected override void OnKeyDown(KeyEventArgs e)
@@ -50,7 +44,7 @@ public partial class LibraryBrowserView : UserControl
     }
 
     // -- Template content ------------------------------------------------
-    private class LibraryBrowserViewBuilder
+    private static partial class LibraryBrowserViewBuilder
     {
         public static object BuildStackPanel3(IServiceProvider serviceProvider)
         {
