@@ -1,4 +1,5 @@
 using Meldero.Desktop.Connectors;
+using Meldero.Desktop.Library;
 using Meldero.Desktop.Licensing;
 using Meldero.Desktop.Settings;
 using Meldero.Desktop.ViewModels;
@@ -17,10 +18,10 @@ public sealed class ProgrammingPlusTests : IDisposable
 
     public void Dispose() => _llm.Dispose();
 
-    private static ProgrammingPlusViewModel Create(SettingsRoot settings, ISecretStore? secrets = null)
+    private static ProgrammingPlusViewModel Create(SettingsRoot settings, ISecretStore? secrets = null, ILibraryService? library = null)
     {
         var connectors = new DesktopConnectors(settings, Directory.CreateTempSubdirectory("meldero-prgplus").FullName);
-        return new ProgrammingPlusViewModel(connectors.Registry, connectors.Context, secrets: secrets);
+        return new ProgrammingPlusViewModel(connectors.Registry, connectors.Context, library: library, secrets: secrets);
     }
 
     private SettingsRoot AtStandIn()
@@ -111,9 +112,11 @@ public sealed class ProgrammingPlusTests : IDisposable
     }
 
     [Fact]
-    public async Task Explain_answers_in_the_chat_and_insert_and_run_runs_it_with_the_test_input()
+    public async Task Explain_answers_in_the_chat_insert_and_run_runs_it_with_the_test_input_and_save_keeps_it()
     {
-        var vm = await Generated(Create(AtStandIn()), "double a number");
+        var library = new LibraryService(Directory.CreateTempSubdirectory("meldero-prgplus").FullName);
+        library.EnsureDefaultSource();
+        var vm = await Generated(Create(AtStandIn(), library: library), "double a number");
 
         await vm.ExplainCommand.ExecuteAsync(null);
         Assert.True(vm.AiPanel.Messages[^1].IsAssistant);
@@ -131,8 +134,10 @@ public sealed class ProgrammingPlusTests : IDisposable
         Assert.False(vm.Recorder.TestResultIsError);
         Assert.Equal("15", (await vm.CurrentRun!).Value);
 
-        // Saving waits for the library.
-        Assert.False(vm.SaveGenerationCommand.CanExecute(null));
+        vm.SaveGenerationCommand.Execute(null);
+        var save = Assert.IsType<LibrarySaveDialogViewModel>(vm.Library!.Dialogs.Current);
+        await save.SaveAsync();
+        Assert.Equal("x * 3 -> result", vm.Library.Render(library.GetSequenceFile(Assert.Single(library.List(), i => i.Name == "generated").Id)!).Split('\n')[1]);
     }
 
     [Fact]

@@ -1,6 +1,9 @@
 using CommunityToolkit.Mvvm.Input;
 using Meldero.Engine.Connectors.Registry;
+using Meldero.Desktop.Library;
 using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Ir;
+using Meldero.Language.Church;
 
 namespace Meldero.Desktop.ViewModels.Programming;
 
@@ -12,8 +15,8 @@ namespace Meldero.Desktop.ViewModels.Programming;
 public sealed partial class ProgrammingPlusViewModel : ProgrammingViewModel
 {
     public ProgrammingPlusViewModel(IConnectorRegistry? connectors, IConnectorContext? connectorContext = null,
-        IStringProvider? strings = null, Action? openSettings = null, ISecretStore? secrets = null)
-        : base(connectors, connectorContext, strings, openSettings)
+        IStringProvider? strings = null, Action? openSettings = null, ILibraryService? library = null, ISecretStore? secrets = null)
+        : base(connectors, connectorContext, strings, openSettings, library)
     {
         AiPanel = new AiPanelViewModel(connectors, Runner, this, secrets);
     }
@@ -35,10 +38,12 @@ public sealed partial class ProgrammingPlusViewModel : ProgrammingViewModel
         await Recorder.RunTestCommand.ExecuteAsync(null);
     }
 
-    /// <summary>Saving goes to the library, which joins with its own issue.</summary>
+    /// <summary>Opens Save to Library for the generated program.</summary>
     [RelayCommand(CanExecute = nameof(CanSaveGeneration))]
     private void SaveGeneration()
     {
+        if (AiPanel.GeneratedSource is { } source)
+            Library!.OpenSave((CatenaSequenceFile)Runner.Church.EmitToObject(Runner.Parse(source), new EmitOptions()));
     }
 
     private bool CanSaveGeneration() => HasLibrary();
