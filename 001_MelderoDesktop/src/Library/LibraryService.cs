@@ -259,8 +259,8 @@ public sealed class LibraryService : ILibraryService
     private string FreeName(string name)
     {
         for (var n = 2; ; n++)
-            if (!_held.Values.Any(h => h.Entry.Name == name + "_" + n))
-                return name + "_" + n;
+            if (!_held.Values.Any(h => h.Entry.Name == name + n))
+                return name + n;
     }
 
     public async Task<bool> RenameAsync(string id, string newName, CancellationToken ct)

@@ -18,8 +18,9 @@ public sealed class FolderSourceProvider(LibrarySourceKind kind) : ILibrarySourc
 
     public Task<SourceLoadResult> LoadAsync(LibrarySource source, CancellationToken ct)
     {
+        // The local library's folder is made by its first save; any other missing folder is offline.
         if (!Directory.Exists(source.PathOrUrl))
-            return Task.FromResult(new SourceLoadResult([], Offline: true));
+            return Task.FromResult(new SourceLoadResult([], Offline: Kind != LibrarySourceKind.LocalDefault));
         var files = new List<(string, CatenaSequenceFile)>();
         foreach (var path in Directory.EnumerateFiles(source.PathOrUrl).Order(StringComparer.Ordinal))
         {

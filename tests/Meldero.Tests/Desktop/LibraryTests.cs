@@ -61,9 +61,9 @@ public sealed class LibraryTests
         await Save(vm, "DISPLAY 4\n", "double");
         var collision = (LibrarySaveDialogViewModel)vm.Library.Dialogs.Current!;
         Assert.True(collision.IsCollision);
-        Assert.Equal("Save as “double_2”", collision.SaveAsLabel);
+        Assert.Equal("Save as “double2”", collision.SaveAsLabel);
         await collision.SaveAsSuggestedAsync();
-        Assert.Equal(["double", "double_2"], vm.Library.Service.List().Select(i => i.Name));
+        Assert.Equal(["double", "double2"], vm.Library.Service.List().Select(i => i.Name));
     }
 
     [Fact]
@@ -116,13 +116,13 @@ public sealed class LibraryTests
         Assert.True(browser.Entries.Single().IsLockedExpanded);
         await browser.DuplicateAsEditableCommand.ExecuteAsync(gross.Id);
         browser.SelectCategoryCommand.Execute(browser.Categories.Single().Id);
-        var copy = browser.Entries.Single(e => e.Name == "gross_2");
+        var copy = browser.Entries.Single(e => e.Name == "gross2");
         Assert.False(copy.IsLocked);
 
         browser.OpenNoteEditorCommand.Execute(copy.Id);
         browser.NoteDraft = "my copy";
         browser.SaveNoteCommand.Execute(null);
-        Assert.Equal("my copy", library.Service.List().Single(i => i.Name == "gross_2").Notes);
+        Assert.Equal("my copy", library.Service.List().Single(i => i.Name == "gross2").Notes);
 
         browser.SetViewModeCommand.Execute("TwoPane");
         browser.SelectCommand.Execute(copy.Id);

@@ -236,9 +236,9 @@ public sealed partial class LibraryBrowseViewModel : ObservableObject
     {
         var names = Service.List().Select(i => i.Name).ToHashSet();
         var n = 2;
-        while (names.Contains(name + "_" + n))
+        while (names.Contains(name + n))
             n++;
-        return name + "_" + n;
+        return name + n;
     }
 
     [RelayCommand]

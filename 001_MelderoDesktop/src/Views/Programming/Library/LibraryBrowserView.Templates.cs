@@ -65,6 +65,8 @@ public partial class LibraryBrowserView
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Content = new LibraryExportDialog(dialog),
         };
+        // The keys 1-9 reach the dialog once it holds the focus.
+        window.Opened += (_, _) => ((Control)window.Content!).Focus();
         if (!await window.ShowDialog<bool>(owner))
             return null;
         var extension = dialog.Executable ? LibraryPack.ExecutableExtension : LibraryPack.PlainExtension;
