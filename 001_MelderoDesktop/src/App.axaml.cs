@@ -32,6 +32,8 @@ public partial class App : Application
         (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
     /// <summary>The expanded tape, the tape profiles and their editor, opened over the mode.</summary>
     private TapeSurfaces _tapeSurfaces = null!;
+    /// <summary>The sequence library, made at start and handed to Programming.</summary>
+    private Library.LibraryService? _library;
 
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
@@ -75,6 +77,8 @@ public partial class App : Application
                 new JsonTapeProfilesStore(JsonSettingsStore.DefaultFolder),
                 new CurrencyRateService(_connectors.Registry, _connectors.Context),
                 new ExpandedTapePrinter(_connectors.Registry, _connectors.Context), () => shell);
+            _library = new Library.LibraryService(Library.LibraryService.DefaultFolder, new HttpClient { Timeout = TimeSpan.FromSeconds(10) });
+            _library.EnsureDefaultSource();
             RequestedThemeVariant = store.Settings.Theme switch
             {
                 "light" => ThemeVariant.Light,
@@ -115,7 +119,8 @@ public partial class App : Application
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
             CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings, _tapeSurfaces.Chrome) },
-            CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
+            CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context, library: _library) },
+            CalculatorMode.ProgrammingPlus => new ProgrammingPlusView { DataContext = new ViewModels.Programming.ProgrammingPlusViewModel(_connectors.Registry, _connectors.Context, library: _library) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
             CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
             CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format,
