@@ -25,6 +25,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
     private readonly IStringProvider? _strings;
     private readonly Dictionary<SchoolSurfaceKind, object> _surfaces = new();
     private readonly Statistics.StatisticsEngine _statistics = new();
+    private readonly GraphFunctionCompiler _graphs = new();
 
     public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format, IStringProvider? strings = null)
     {
@@ -65,6 +66,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
+        SchoolSurfaceKind.GraphTable => new SchoolGraphViewModel(_graphs),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };
 

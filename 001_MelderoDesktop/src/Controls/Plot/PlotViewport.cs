@@ -48,6 +48,14 @@ public sealed class PlotViewport
         SetWindow(x1, x2, y1, y2);
     }
 
+    /// <summary>Zooms about the window's centre: a factor below 1 zooms in, above 1 out.</summary>
+    public void ZoomBy(double factor)
+    {
+        var (cx, cy) = ((XMin + XMax) / 2, (YMin + YMax) / 2);
+        var (hx, hy) = ((XMax - XMin) / 2 * factor, (YMax - YMin) / 2 * factor);
+        SetWindow(cx - hx, cx + hx, cy - hy, cy + hy);
+    }
+
     /// <summary>A step between grid lines of about a tenth of the range: 1, 2 or 5 times a power of ten.</summary>
     public static double GridStep(double range)
     {
