@@ -67,8 +67,17 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
         SchoolSurfaceKind.GraphTable => new SchoolGraphViewModel(_graphs),
+        SchoolSurfaceKind.Graph3D => Graph3D(),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };
+
+    /// <summary>Graph 3D opens on its seeded scene: z1 = x² − y², a sphere, and rows switched off to try.</summary>
+    private static SchoolGraph3DViewModel Graph3D()
+    {
+        var graph = new SchoolGraph3DViewModel(new GraphSurfaceEngine());
+        graph.SeedOpeningScene();
+        return graph;
+    }
 
     private static SchoolSurfaceItem Item(SchoolSurfaceKind kind)
     {

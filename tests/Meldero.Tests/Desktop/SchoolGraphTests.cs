@@ -1,4 +1,5 @@
 using Meldero.Desktop.Controls.Plot;
+using Meldero.Desktop.Controls.Plot3D;
 using Meldero.Desktop.Input;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
@@ -119,5 +120,108 @@ public sealed class SchoolGraphTests
 
         vm.Functions[2].Expression = string.Empty;
         Assert.False(vm.Functions[2].HasError);
+    }
+
+    /// <summary>Graph 3D as the rail opens it, its canvas attached.</summary>
+    private static (SchoolGraph3DViewModel Vm, Plot3DCanvas Canvas) Graph3D()
+    {
+        var vm = Open<SchoolGraph3DViewModel>(SchoolSurfaceKind.Graph3D);
+        var canvas = new Plot3DCanvas();
+        vm.AttachCanvas(canvas);
+        return (vm, canvas);
+    }
+
+    [Fact]
+    public void The_3d_opening_scene_holds_the_saddle_and_a_sphere()
+    {
+        var (vm, _) = Graph3D();
+        Assert.Equal([Graph3DSceneItemKind.Surface, Graph3DSceneItemKind.Primitive], vm.SceneItems.Select(i => i.Kind));
+        Assert.Equal(Graph3DPrimitiveKind.Sphere, vm.SceneItems[1].PrimitiveKind);
+        Assert.Equal(48 * 48, vm.Scene[0].Faces.Count);
+        Assert.Equal("1/2", vm.SurfaceCountLabel);
+        Assert.Equal(Camera3DPreset.Iso, vm.ActivePreset);
+    }
+
+    [Fact]
+    public void A_surface_is_sampled_over_the_range_and_grid()
+    {
+        var (vm, _) = Graph3D();
+        vm.Surfaces[0].Expression = "x² − y²";
+        vm.XMin = -3;
+        vm.XMax = 3;
+        vm.GridResolution = 6;
+        var mesh = vm.Scene[0];
+        Assert.Equal(36, mesh.Faces.Count);
+        Assert.Equal(new Vec3(-3, -2, 5), mesh.Vertices[0 * 7 + 0]);
+        Assert.Equal(new Vec3(0, 2, -4), mesh.Vertices[3 * 7 + 6]);
+
+        vm.GridResolution = 100;
+        Assert.Equal(64, vm.GridResolution);
+    }
+
+    [Fact]
+    public void Solids_are_added_and_edited()
+    {
+        var (vm, _) = Graph3D();
+        vm.AddPrimitiveCommand.Execute(Graph3DPrimitiveKind.Plane);
+        var plane = vm.Primitives[^1];
+        Assert.Same(plane, vm.SelectedPrimitive);
+        Assert.True(plane.IsSelected);
+        Assert.Equal(3, vm.SceneItems.Count);
+
+        plane.P2Z = 0;
+        Assert.Equal(2, vm.SceneItems.Count);
+        plane.P2X = 1;
+        Assert.Equal(3, vm.SceneItems.Count);
+
+        var sphere = vm.Primitives[0];
+        sphere.Scalar1 = 2;
+        var top = vm.SceneItems.Single(i => i.PrimitiveKind == Graph3DPrimitiveKind.Sphere).Mesh.Vertices[0];
+        Assert.Equal(2.4 + 2, top.Z, 9);
+        vm.RemovePrimitiveCommand.Execute(sphere);
+        Assert.DoesNotContain(vm.SceneItems, i => i.PrimitiveKind == Graph3DPrimitiveKind.Sphere);
+    }
+
+    [Fact]
+    public void Presets_turn_the_canvas_camera_and_the_switches_flip()
+    {
+        var (vm, canvas) = Graph3D();
+        IGraph3DCanvasBridge bridge = canvas;
+        vm.SelectPresetCommand.Execute(Camera3DPreset.Top);
+        Assert.Equal((0, 90), (bridge.Camera.Azimuth, bridge.Camera.Elevation));
+        Assert.Equal(Camera3DPreset.Top, vm.ActivePreset);
+        vm.SelectPresetCommand.Execute(Camera3DPreset.Side);
+        Assert.Equal(90, bridge.Camera.Azimuth);
+        vm.Azimuth = 100;
+        Assert.Null(vm.ActivePreset);
+
+        var (wire, box) = (vm.ShowWireframe, vm.ShowAxisBox);
+        vm.ToggleWireframeCommand.Execute(null);
+        vm.ToggleAxisBoxCommand.Execute(null);
+        Assert.Equal((!wire, !box), (vm.ShowWireframe, vm.ShowAxisBox));
+    }
+
+    [Fact]
+    public void Trace_reads_x_y_and_z_on_a_surface()
+    {
+        var (vm, _) = Graph3D();
+        vm.TraceAt(1, 1.5, 0.5);
+        Assert.True(vm.HasTrace);
+        Assert.Equal(("z1", "1.5", "0.5", "2"), (vm.TraceLabel, vm.TraceX, vm.TraceY, vm.TraceZ));
+    }
+
+    [Fact]
+    public void A_bad_surface_shows_its_error_and_leaves_the_scene()
+    {
+        var (vm, _) = Graph3D();
+        vm.Surfaces[0].Expression = "x^ + y";
+        Assert.True(vm.Surfaces[0].HasError);
+        Assert.DoesNotContain(vm.SceneItems, i => i.Kind == Graph3DSceneItemKind.Surface);
+
+        vm.Surfaces[1].IsEnabled = true;
+        vm.Surfaces[1].Expression = "0.6sin(xy) + t";
+        Assert.Contains("t", vm.Surfaces[1].ErrorMessage);
+        vm.Surfaces[1].Expression = "0.6sin(xy)";
+        Assert.Equal(0.6 * Math.Sin(4), vm.Scene[0].Vertices[0].Z, 9);
     }
 }
