@@ -170,7 +170,12 @@ public sealed partial class SchoolGraphViewModel : SchoolToolViewModel
         entry.Recompile(_compiler.TryCompile(entry.Expression));
         var drawn = Functions.Where(f => f.IsPlottable).ToList();
         if (TraceFunction is null || !TraceFunction.IsPlottable)
+        {
+            // The trace leaves a row that no longer draws.
             TraceFunction = drawn.FirstOrDefault();
+            TraceText = string.Empty;
+            _canvas?.SetTrace(-1, 0);
+        }
         if (SolveFirst is null || !SolveFirst.IsPlottable)
             SolveFirst = drawn.FirstOrDefault();
         if (SolveSecond is null || !SolveSecond.IsPlottable || ReferenceEquals(SolveSecond, SolveFirst))
