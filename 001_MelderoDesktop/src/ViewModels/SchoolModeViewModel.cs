@@ -25,6 +25,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
     private readonly IStringProvider? _strings;
     private readonly Dictionary<SchoolSurfaceKind, object> _surfaces = new();
     private readonly Statistics.StatisticsEngine _statistics = new();
+    private readonly GraphFunctionCompiler _graphs = new();
 
     public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format, IStringProvider? strings = null)
     {
@@ -65,8 +66,18 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
+        SchoolSurfaceKind.GraphTable => new SchoolGraphViewModel(_graphs),
+        SchoolSurfaceKind.Graph3D => Graph3D(),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };
+
+    /// <summary>Graph 3D opens on its seeded scene: z1 = x² − y², a sphere, and rows switched off to try.</summary>
+    private static SchoolGraph3DViewModel Graph3D()
+    {
+        var graph = new SchoolGraph3DViewModel(new GraphSurfaceEngine());
+        graph.SeedOpeningScene();
+        return graph;
+    }
 
     private static SchoolSurfaceItem Item(SchoolSurfaceKind kind)
     {
