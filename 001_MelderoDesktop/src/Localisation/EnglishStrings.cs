@@ -54,6 +54,8 @@ internal static class EnglishStrings
         ["school.calculate.expandWorking"] = "Expand working",
         ["school.calculate.shareWorking"] = "Share working",
         ["school.calculate.workingFooter"] = "Lines: {0}",
+        ["school.equation.linear.lhsEqualsRhs"] = "LHS = RHS",
+        ["school.equation.numeric.itersLabel"] = "iterations",
         ["keypad.toggleSD"] = "S⇔D",
         ["keypad.shift"] = "SHIFT",
         ["keypad.alpha"] = "ALPHA",

@@ -61,6 +61,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
     private object CreateSurface(SchoolSurfaceItem item) => item.Kind switch
     {
         SchoolSurfaceKind.Home => new SchoolHomeViewModel(RailItems.Skip(1).ToArray(), NavigateToCommand),
+        SchoolSurfaceKind.Equation => new ViewModels.School.Equation.SchoolEquationViewModel(),
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };

@@ -10,7 +10,7 @@ namespace Meldero.Engine.Leibniz.Equations;
 /// as a converged value. The residual, the iteration count and the optional Newton trajectory are surfaced.
 /// Surface id <c>equation_numeric</c>.
 /// </summary>
-internal static class NumericEquationSolver
+public static class NumericEquationSolver
 {
     public const string Surface = "equation_numeric";
 

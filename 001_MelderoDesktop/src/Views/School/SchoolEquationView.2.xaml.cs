@@ -115,12 +115,5 @@ public partial class SchoolEquationView : UserControl
             text.FontSize = fontSize;
             BindResource(text, TextBlock.ForegroundProperty, brushKey);
         }
-
-        private static void BindResource(Control control, AvaloniaProperty property, string key)
-        {
-            // The resource observable re-resolves the key as resources change or the control joins
-            // a tree, so brushes and fonts follow the theme.
-            control.Bind(property, control.GetResourceObservable(key));
-        }
     }
 }

@@ -13,7 +13,7 @@ namespace Meldero.Desktop.Views.School;
 
 public partial class SchoolEquationView : UserControl
 {
-    private class EquationViewBuilders
+    private partial class EquationViewBuilders
     {
         public static object BuildEquationRow2(IServiceProvider? serviceProvider)
         {
@@ -130,13 +130,6 @@ public partial class SchoolEquationView : UserControl
             stack.Children.Add(caption);
 
             return chip;
-        }
-
-        private static void BindResource(Control target, AvaloniaProperty property, string key)
-        {
-            // GetResourceObservable follows the key, so the brush or font updates whenever the
-            // resource it resolves to changes, such as on a theme switch.
-            target.Bind(property, target.GetResourceObservable(key));
         }
 
         private static void SetText(TextBlock target, object? value)

@@ -11,8 +11,6 @@ namespace Meldero.Desktop.Views.School;
 /// </summary>
 public partial class SchoolEquationView : UserControl
 {
-    public SchoolEquationView() => InitializeComponent();
-
     private partial class EquationViewBuilders
     {
         public static object BuildContent(IServiceProvider serviceProvider)

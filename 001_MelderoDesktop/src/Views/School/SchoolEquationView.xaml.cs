@@ -6,19 +6,12 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Meldero.Engine.Leibniz.Curl;
-using Meldero.Engine.Leibniz.Curl.Formats;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Meldero.Desktop.Views.School;
 
 public partial class SchoolEquationView : UserControl
 {
-    public SchoolEquationView()
-    {
-        InitializeComponent();
-    }
-
     private partial class EquationViewBuilders
     {
         public static object BuildEquationVerdictView(IServiceProvider serviceProvider)
