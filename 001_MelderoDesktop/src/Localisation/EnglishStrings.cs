@@ -56,6 +56,7 @@ internal static class EnglishStrings
         ["school.calculate.workingFooter"] = "Lines: {0}",
         ["school.equation.linear.lhsEqualsRhs"] = "LHS = RHS",
         ["school.equation.numeric.itersLabel"] = "iterations",
+        ["school.inequality.notation.defaultTag"] = "default",
         ["keypad.toggleSD"] = "S⇔D",
         ["keypad.shift"] = "SHIFT",
         ["keypad.alpha"] = "ALPHA",

@@ -3,6 +3,7 @@ using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.ViewModels.School;
 using Meldero.Desktop.ViewModels.School.Equation;
+using Meldero.Desktop.ViewModels.School.Inequality;
 using Xunit;
 
 namespace Meldero.Tests.Desktop;
@@ -98,5 +99,71 @@ public sealed class SchoolEquationTests
 
         Assert.Equal(["−2", "1"], eq.Roots.Select(r => r.Primary));
         Assert.Equal("×2", eq.Roots[1].MultiplicityBadge);
+    }
+
+    private static SchoolInequalityViewModel Inequality(string text, InequalityMode? mode = null)
+    {
+        var iq = Open<SchoolInequalityViewModel>(SchoolSurfaceKind.Inequality);
+        if (mode is { } m)
+            iq.SelectModeCommand.Execute(m);
+        iq.Input = text;
+        iq.SolveCommand.Execute(null);
+        return iq;
+    }
+
+    [Fact]
+    public void Quadratic_inequality_gives_the_interval_with_its_sign_chart_in_three_notations()
+    {
+        var iq = Inequality("x² − 5x + 6 < 0");
+
+        Assert.Equal(InequalityMode.Quadratic, iq.Mode);
+        Assert.Equal("2 < x < 3", iq.SolutionText);
+        Assert.Equal(["2 < x < 3", "(2, 3)", "{x : 2 < x < 3}"], iq.NotationRows.Select(r => r.Value));
+        var signs = iq.SignCharts.Single().Rows[0].Cells;
+        Assert.Equal(["+", "−", "+"], signs.Select(c => c.Text));
+        Assert.Equal([false, true, false], signs.Select(c => c.Satisfies));
+        Assert.Equal(["x = 2", "x = 3"], iq.CriticalChips.Select(c => c.Label));
+    }
+
+    [Fact]
+    public void Absolute_value_inequality_gives_a_closed_interval()
+    {
+        var iq = Inequality("|x − 1| ≤ 2");
+
+        Assert.Equal(InequalityMode.Absolute, iq.Mode);
+        Assert.Equal("−1 ≤ x ≤ 3", iq.SolutionText);
+    }
+
+    [Fact]
+    public void Compound_or_of_two_linear_inequalities_is_their_union()
+    {
+        var iq = Open<SchoolInequalityViewModel>(SchoolSurfaceKind.Inequality);
+        iq.SelectModeCommand.Execute(InequalityMode.Compound);
+        iq.Input = "2x < −2";
+        iq.SecondInput = "x − 4 > 0";
+        iq.SelectJoinCommand.Execute(CompoundJoin.Or);
+        iq.SolveCommand.Execute(null);
+
+        Assert.Equal("x < −1 or x > 4", iq.SolutionText);
+        Assert.Equal(2, iq.SignCharts.Count);
+    }
+
+    [Fact]
+    public void Rational_inequality_shows_its_pole_outside_the_solution()
+    {
+        var iq = Inequality("(x + 2)/(x − 1) ≤ 0");
+
+        Assert.Equal(InequalityMode.Rational, iq.Mode);
+        Assert.Contains(iq.CriticalChips, c => c.Pole && c.Label.StartsWith("x = 1"));
+        Assert.Equal("−2 ≤ x < 1", iq.SolutionText);
+    }
+
+    [Fact]
+    public void An_inequality_without_its_sign_is_an_error()
+    {
+        var iq = Inequality("x² − 1 = 0");
+
+        Assert.True(iq.HasError);
+        Assert.Empty(iq.NotationRows);
     }
 }

@@ -7,6 +7,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.ViewModels.School.Equation;
+using static Meldero.Desktop.Views.School.SchoolLayout;
 
 namespace Meldero.Desktop.Views.School;
 
@@ -106,60 +107,6 @@ public partial class SchoolEquationView
         return new ScrollViewer { Content = grid };
     }
 
-    private static StackPanel Row(params Control[] children)
-    {
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        row.Children.AddRange(children);
-        return row;
-    }
-
-    /// <summary>A button that runs <paramref name="command"/> with <paramref name="parameter"/>, marked "on" while <paramref name="onPath"/> holds.</summary>
-    private static Button Choice(string text, string command, object parameter, string? onPath)
-    {
-        var button = new Button { Content = text, CommandParameter = parameter };
-        button.Bind(Button.CommandProperty, new ReflectionBinding(command));
-        if (onPath is not null)
-            button.BindClass("accent", new ReflectionBinding(onPath), null);
-        return button;
-    }
-
-    private static Control Field(string path, string watermark)
-    {
-        var box = new TextBox { PlaceholderText = watermark, MinWidth = 120 };
-        box.Bind(TextBox.TextProperty, new ReflectionBinding(path) { Mode = BindingMode.TwoWay });
-        return box;
-    }
-
-    private static TextBlock Heading(string text, string countPath)
-    {
-        var heading = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 6, 0, 0) };
-        heading.Bind(TextBlock.ForegroundProperty, heading.GetResourceObservable("brush.ink.dim"));
-        heading.Bind(IsVisibleProperty, new ReflectionBinding(countPath) { Converter = SchoolLayout.Positive });
-        return heading;
-    }
-
-    private static ItemsControl List(string path, Func<object> build)
-    {
-        var list = new ItemsControl { ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)build()) };
-        list.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding(path));
-        return list;
-    }
-
-    private static Control LabelValue(string labelPath, string valuePath, double size)
-    {
-        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 3) };
-        var label = new TextBlock { FontSize = size };
-        label.Bind(TextBlock.TextProperty, new ReflectionBinding(labelPath));
-        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("brush.ink.dim"));
-        var value = new TextBlock { FontSize = size };
-        value.Bind(TextBlock.TextProperty, new ReflectionBinding(valuePath));
-        value.Bind(TextBlock.ForegroundProperty, value.GetResourceObservable("brush.ink"));
-        Grid.SetColumn(value, 1);
-        row.Children.Add(label);
-        row.Children.Add(value);
-        return row;
-    }
-
     private partial class EquationViewBuilders
     {
         /// <summary>One root row: its label, "=", and the value as a stacked fraction or text, the other form and the multiplicity badge.</summary>
@@ -230,11 +177,66 @@ public partial class SchoolEquationView
     }
 }
 
+/// <summary>The small pieces the School surfaces' code-built layouts share.</summary>
 internal static class SchoolLayout
 {
     /// <summary>A count above zero: a section heading shows only over a list with rows.</summary>
     public static readonly Avalonia.Data.Converters.IValueConverter Positive =
         new Avalonia.Data.Converters.FuncValueConverter<int, bool>(n => n > 0);
+
+    public static StackPanel Row(params Control[] children)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        row.Children.AddRange(children);
+        return row;
+    }
+
+    /// <summary>A button that runs <paramref name="command"/> with <paramref name="parameter"/>, marked "on" while <paramref name="onPath"/> holds.</summary>
+    public static Button Choice(string text, string command, object parameter, string? onPath)
+    {
+        var button = new Button { Content = text, CommandParameter = parameter };
+        button.Bind(Button.CommandProperty, new ReflectionBinding(command));
+        if (onPath is not null)
+            button.BindClass("accent", new ReflectionBinding(onPath), null);
+        return button;
+    }
+
+    public static Control Field(string path, string watermark)
+    {
+        var box = new TextBox { PlaceholderText = watermark, MinWidth = 120 };
+        box.Bind(TextBox.TextProperty, new ReflectionBinding(path) { Mode = BindingMode.TwoWay });
+        return box;
+    }
+
+    public static TextBlock Heading(string text, string countPath)
+    {
+        var heading = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 6, 0, 0) };
+        heading.Bind(TextBlock.ForegroundProperty, heading.GetResourceObservable("brush.ink.dim"));
+        heading.Bind(Visual.IsVisibleProperty, new ReflectionBinding(countPath) { Converter = SchoolLayout.Positive });
+        return heading;
+    }
+
+    public static ItemsControl List(string path, Func<object> build)
+    {
+        var list = new ItemsControl { ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)build()) };
+        list.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding(path));
+        return list;
+    }
+
+    public static Control LabelValue(string labelPath, string valuePath, double size)
+    {
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 3) };
+        var label = new TextBlock { FontSize = size };
+        label.Bind(TextBlock.TextProperty, new ReflectionBinding(labelPath));
+        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("brush.ink.dim"));
+        var value = new TextBlock { FontSize = size };
+        value.Bind(TextBlock.TextProperty, new ReflectionBinding(valuePath));
+        value.Bind(TextBlock.ForegroundProperty, value.GetResourceObservable("brush.ink"));
+        Grid.SetColumn(value, 1);
+        row.Children.Add(label);
+        row.Children.Add(value);
+        return row;
+    }
 
     /// <summary>Applies <paramref name="set"/> to a new control inline and hands it back.</summary>
     public static T With<T>(this T control, Action<T> set)

@@ -21,7 +21,7 @@ public partial class SchoolInequalityView : UserControl
 
     private void InitializeComponent()
     {
-        AvaloniaXamlLoader.Load(this);
+        Populate(this);
     }
 
     /// <summary>

@@ -154,7 +154,7 @@ public partial class SchoolInequalityView : UserControl
 
         public static object BuildTemplateRoot(IServiceProvider serviceProvider)
         {
-            return new FuncDataTemplate(_ => true, (_, _) => (Control)BuildLabelValueGrid(serviceProvider));
+            return new FuncDataTemplate(_ => true, (_, _) => (Control)TemplateBuilders.BuildLabelValueGrid(serviceProvider));
         }
 
         /// <summary>
