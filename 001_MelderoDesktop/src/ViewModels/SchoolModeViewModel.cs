@@ -63,6 +63,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Home => new SchoolHomeViewModel(RailItems.Skip(1).ToArray(), NavigateToCommand),
         SchoolSurfaceKind.Equation => new ViewModels.School.Equation.SchoolEquationViewModel(),
         SchoolSurfaceKind.Inequality => new ViewModels.School.Inequality.SchoolInequalityViewModel(),
+        SchoolSurfaceKind.BaseN => new ViewModels.School.BaseN.SchoolBaseNViewModel(),
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };

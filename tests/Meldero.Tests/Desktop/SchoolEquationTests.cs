@@ -2,6 +2,7 @@ using Meldero.Desktop.Input;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.ViewModels.School;
+using Meldero.Desktop.ViewModels.School.BaseN;
 using Meldero.Desktop.ViewModels.School.Equation;
 using Meldero.Desktop.ViewModels.School.Inequality;
 using Xunit;
@@ -165,5 +166,48 @@ public sealed class SchoolEquationTests
 
         Assert.True(iq.HasError);
         Assert.Empty(iq.NotationRows);
+    }
+
+    [Fact]
+    public void Base_n_shows_45_in_binary_octal_and_hex_and_a_clicked_bit_changes_it()
+    {
+        var bn = Open<SchoolBaseNViewModel>(SchoolSurfaceKind.BaseN);
+        bn.Input = "45";
+
+        Assert.Equal(["101101₂", "55₈", "45₁₀", "2D₁₆"], bn.Conversions.Select(c => c.Value));
+        Assert.True(bn.Bits[0].IsSign);
+
+        bn.ToggleBitCommand.Execute(bn.Bits.Single(b => b.Position == 1));
+        Assert.Equal(47, bn.Value);
+        Assert.Equal("47", bn.Input);
+        Assert.True(bn.Bits.Single(b => b.Position == 1).IsOne);
+    }
+
+    [Fact]
+    public void Base_n_bitwise_and_and_shift_show_their_working()
+    {
+        var bn = Open<SchoolBaseNViewModel>(SchoolSurfaceKind.BaseN);
+        bn.Input = "45";
+        bn.Operand = "15";
+        bn.ApplyCommand.Execute("AND");
+
+        Assert.Equal(13, bn.Value);
+        Assert.Equal(["    0000000000101101", "AND 0000000000001111", "=   0000000000001101"], bn.Working.Select(w => w.Op));
+
+        bn.Operand = "2";
+        bn.ApplyCommand.Execute("SHL");
+        Assert.Equal(52, bn.Value);
+        Assert.Equal("(52)", bn.Working[^1].Value);
+    }
+
+    [Fact]
+    public void Base_n_digit_outside_the_base_is_an_error()
+    {
+        var bn = Open<SchoolBaseNViewModel>(SchoolSurfaceKind.BaseN);
+        bn.SelectBaseCommand.Execute(8);
+        bn.Input = "19";
+
+        Assert.True(bn.HasError);
+        Assert.Equal("'9' is not a digit of base 8.", bn.Error);
     }
 }
