@@ -64,6 +64,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Equation => new ViewModels.School.Equation.SchoolEquationViewModel(),
         SchoolSurfaceKind.Inequality => new ViewModels.School.Inequality.SchoolInequalityViewModel(),
         SchoolSurfaceKind.BaseN => new ViewModels.School.BaseN.SchoolBaseNViewModel(),
+        SchoolSurfaceKind.Recursion => new ViewModels.School.Recursion.SchoolRecursionViewModel(),
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };

@@ -5,6 +5,8 @@ using Meldero.Desktop.ViewModels.School;
 using Meldero.Desktop.ViewModels.School.BaseN;
 using Meldero.Desktop.ViewModels.School.Equation;
 using Meldero.Desktop.ViewModels.School.Inequality;
+using Meldero.Desktop.ViewModels.School.Recursion;
+using Meldero.Engine.Leibniz.Recursion;
 using Xunit;
 
 namespace Meldero.Tests.Desktop;
@@ -209,5 +211,62 @@ public sealed class SchoolEquationTests
 
         Assert.True(bn.HasError);
         Assert.Equal("'9' is not a digit of base 8.", bn.Error);
+    }
+
+    [Fact]
+    public void Recursion_double_plus_one_narrates_each_term_and_diverges()
+    {
+        var rec = Open<SchoolRecursionViewModel>(SchoolSurfaceKind.Recursion);
+        rec.Sequences[0].Rhs = "2U(n) + 1";
+        rec.Sequences[0].Initial0 = "0";
+        rec.TermCount = "5";
+        rec.CalculateCommand.Execute(null);
+
+        Assert.Equal(["0", "1", "3", "7", "15"], rec.Rows.Select(r => r.Cells[0].Text));
+        Assert.Equal("U(4) = 2U(3) + 1", rec.Steps[4].Title);
+        Assert.Equal("= 2 × 7 + 1 = 15", rec.Steps[4].Expression);
+        Assert.Equal(ConvergenceVerdict.Diverged, rec.Verdicts.Single().Kind);
+        Assert.Contains(rec.VarRows, v => v.Name == "L" && v.Value == "−1");
+
+        rec.SelectRowCommand.Execute(rec.Rows[2]);
+        Assert.True(rec.Rows[2].IsSelected);
+        Assert.True(rec.Steps[3].Pending);
+    }
+
+    [Fact]
+    public void Recursion_two_term_rule_and_an_example_from_the_list()
+    {
+        var rec = Open<SchoolRecursionViewModel>(SchoolSurfaceKind.Recursion);
+        rec.ApplyExampleCommand.Execute(rec.Examples.Single(e => e.Title == "Fibonacci"));
+
+        Assert.Equal(2, rec.Sequences[0].Order);
+        Assert.Equal(["0", "1", "1", "2", "3", "5", "8"], rec.Rows.Take(7).Select(r => r.Cells[0].Text));
+
+        rec.TermCount = "30";
+        rec.ApplyExampleCommand.Execute(rec.Examples.Single(e => e.Title == "Towards a limit"));
+        Assert.Equal(ConvergenceVerdict.Converged, rec.Verdicts.Single().Kind);
+    }
+
+    [Fact]
+    public void Recursion_graph_and_cobweb_have_something_to_draw()
+    {
+        var rec = Open<SchoolRecursionViewModel>(SchoolSurfaceKind.Recursion);
+        Assert.Equal(rec.Rows.Count, rec.Plot!.Series.Single().Count);
+
+        rec.SelectVisualCommand.Execute(RecursionVisualMode.Cobweb);
+        Assert.True(rec.Plot!.IsCobweb);
+        Assert.NotEmpty(rec.Plot.Cobweb);
+        Assert.NotEmpty(rec.Plot.Curve);
+    }
+
+    [Fact]
+    public void Recursion_rule_that_does_not_parse_shows_its_error_on_the_sequence()
+    {
+        var rec = Open<SchoolRecursionViewModel>(SchoolSurfaceKind.Recursion);
+        rec.Sequences[0].Rhs = "2U(n) +";
+        rec.CalculateCommand.Execute(null);
+
+        Assert.True(rec.Sequences[0].HasError);
+        Assert.Empty(rec.Rows);
     }
 }

@@ -15,8 +15,6 @@ namespace Meldero.Desktop.Views.School;
 /// </summary>
 public partial class SchoolRecursionView : UserControl
 {
-    public SchoolRecursionView() => AvaloniaXamlLoader.Load(this);
-
     private partial class RecursionViewClosure
     {
         public static WrapPanel BuildRootWrapPanel() => new WrapPanel();
@@ -129,16 +127,6 @@ public partial class SchoolRecursionView : UserControl
             // the other rows.
             panel.Bind(UniformGrid.ColumnsProperty, new ReflectionBinding("Cells.Count"));
             return panel;
-        }
-
-        /// <summary>
-        /// Each hue class is toggled on its own, so an element can carry several at once.
-        /// </summary>
-        private static void BindHues(StyledElement element)
-        {
-            element.BindClass("hueA", new ReflectionBinding("HueA"), null);
-            element.BindClass("hueB", new ReflectionBinding("HueB"), null);
-            element.BindClass("hueC", new ReflectionBinding("HueC"), null);
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace Meldero.Desktop.Views.School;
 
 public partial class SchoolRecursionView : UserControl
 {
-    private class RecursionViewClosure
+    private partial class RecursionViewClosure
     {
         public static object BuildExampleButton(IServiceProvider serviceProvider)
         {

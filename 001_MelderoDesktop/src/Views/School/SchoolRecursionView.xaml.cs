@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Meldero.Desktop.Localisation;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Meldero.Desktop.Views.School {
 
@@ -114,8 +115,8 @@ namespace Meldero.Desktop.Views.School {
 
                 // Symbol palette
                 var palette = new ItemsControl {
-                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildRootWrapPanel(services)),
-                    ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildTokenButton(services))
+                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildRootWrapPanel()),
+                    ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildTokenButton())
                 };
                 palette.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Palette"));
                 body.Children.Add(palette);
