@@ -4,6 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.ViewModels.School.Inequality;
 using static Meldero.Desktop.Views.School.SchoolLayout;
@@ -82,6 +83,13 @@ public partial class SchoolInequalityView
         grid.Children.Add(left);
         Grid.SetColumn(right, 2);
         grid.Children.Add(right);
+        // The classes the builders set (iq-critchip, iq-sc-cell, iq-sc-head) have no style sheet of their own.
+        var soft = new SolidColorBrush(Color.Parse("#33C8553D"));
+        view.Styles.Add(new Style(x => x.OfType<Border>().Class("iq-critchip")) { Setters = { new Setter(Border.PaddingProperty, new Thickness(9, 3)), new Setter(Border.CornerRadiusProperty, new CornerRadius(8)), new Setter(Border.BackgroundProperty, soft) } });
+        view.Styles.Add(new Style(x => x.OfType<Border>().Class("iq-critchip").Class("pole")) { Setters = { new Setter(Border.BackgroundProperty, Brushes.Transparent), new Setter(Border.BorderBrushProperty, new SolidColorBrush(Color.Parse("#C8553D"))), new Setter(Border.BorderThicknessProperty, new Thickness(1)) } });
+        view.Styles.Add(new Style(x => x.OfType<Border>().Class("iq-sc-cell")) { Setters = { new Setter(Border.PaddingProperty, new Thickness(8, 4)), new Setter(Border.MarginProperty, new Thickness(0, 1)) } });
+        view.Styles.Add(new Style(x => x.OfType<Border>().Class("iq-sc-cell").Class("sat")) { Setters = { new Setter(Border.BackgroundProperty, soft) } });
+        view.Styles.Add(new Style(x => x.OfType<Border>().Class("iq-sc-label")) { Setters = { new Setter(Border.PaddingProperty, new Thickness(0, 4)) } });
         view.Content = new ScrollViewer { Content = grid, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
     }
 

@@ -94,6 +94,7 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
             InequalityMode.Compound => "x < −1",
             _ => "sin x > 0.5",
         };
+        Clear();
     }
 
     [RelayCommand]
@@ -110,10 +111,7 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
     [RelayCommand]
     private void Solve()
     {
-        _solution = null;
-        Error = string.Empty;
-        SolutionText = string.Empty;
-        SignCharts.Clear(); CriticalChips.Clear(); NotationRows.Clear(); Variables.Clear(); Working.Clear();
+        Clear();
         try
         {
             var (first, firstMode) = SolveOne(Input);
@@ -136,6 +134,14 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
         {
             Error = e.Message;
         }
+    }
+
+    private void Clear()
+    {
+        _solution = null;
+        Error = string.Empty;
+        SolutionText = string.Empty;
+        SignCharts.Clear(); CriticalChips.Clear(); NotationRows.Clear(); Variables.Clear(); Working.Clear();
     }
 
     /// <summary>One inequality: which of the modes it is, the engine's answer, and its chart, chips and working.</summary>
