@@ -63,6 +63,10 @@ public sealed partial class SchoolModeViewModel : ObservableObject
     private object CreateSurface(SchoolSurfaceItem item) => item.Kind switch
     {
         SchoolSurfaceKind.Home => new SchoolHomeViewModel(RailItems.Skip(1).ToArray(), NavigateToCommand),
+        SchoolSurfaceKind.Equation => new ViewModels.School.Equation.SchoolEquationViewModel(),
+        SchoolSurfaceKind.Inequality => new ViewModels.School.Inequality.SchoolInequalityViewModel(),
+        SchoolSurfaceKind.BaseN => new ViewModels.School.BaseN.SchoolBaseNViewModel(),
+        SchoolSurfaceKind.Recursion => new ViewModels.School.Recursion.SchoolRecursionViewModel(),
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
