@@ -27,6 +27,9 @@ public partial class App : Application
     /// <summary>The connector registry and context, handed to every run context the program builds.</summary>
     private DesktopConnectors _connectors = null!;
 
+    /// <summary>The settings store, handed to the surfaces that keep files beside it.</summary>
+    private ISettingsStore? _settings;
+
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
 
@@ -62,6 +65,7 @@ public partial class App : Application
             var args = desktop.Args ?? [];
             var store = new JsonSettingsStore(JsonSettingsStore.DefaultFolder);
             store.Load();
+            _settings = store;
             _connectors = new DesktopConnectors(store.Settings, JsonSettingsStore.DefaultFolder);
             _session = new DesktopTapeSession(_connectors.Registry, _connectors.Context);
             RequestedThemeVariant = store.Settings.Theme switch
@@ -94,7 +98,7 @@ public partial class App : Application
             CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings) },
             CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
-            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
+            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings, _settings) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),

@@ -48,6 +48,7 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     public JsonSettingsStore(string folder)
     {
+        Folder = folder;
         _settingsPath = Path.Combine(folder, "settings.json");
         _skinPath = Path.Combine(folder, "skin.json");
     }
@@ -57,6 +58,9 @@ public sealed class JsonSettingsStore : ISettingsStore
         => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "Meldero");
+
+    /// <summary>The folder of settings.json, where the program keeps its other data too.</summary>
+    public string Folder { get; }
 
     public SettingsRoot Settings { get; private set; } = new();
     public SkinReference SkinReference { get; private set; } = new();

@@ -3,6 +3,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Meldero.Desktop.Input;
 using Meldero.Desktop.Localisation;
+using Meldero.Desktop.Settings;
+using Meldero.Desktop.Spreadsheet;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels.School;
 using Meldero.Engine.Leibniz;
@@ -25,9 +27,12 @@ public sealed partial class SchoolModeViewModel : ObservableObject
     private readonly IStringProvider? _strings;
     private readonly Dictionary<SchoolSurfaceKind, object> _surfaces = new();
     private readonly Statistics.StatisticsEngine _statistics = new();
+    private readonly ISettingsStore? _settings;
 
-    public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format, IStringProvider? strings = null)
+    public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format, IStringProvider? strings = null,
+        ISettingsStore? settings = null)
     {
+        _settings = settings;
         _strings = strings;
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _format = format ?? throw new ArgumentNullException(nameof(format));
@@ -65,6 +70,8 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
+        SchoolSurfaceKind.Spreadsheet => new School.Spreadsheet.SchoolSpreadsheetViewModel(_session, _format,
+            _settings is null ? null : SpreadsheetFiles.Create(_settings is JsonSettingsStore json ? json.Folder : JsonSettingsStore.DefaultFolder, _settings)),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };
 

@@ -61,7 +61,7 @@ public partial class SchoolSpreadsheetView : UserControl
             // Return keyboard focus to the grid once the open has finished so
             // arrow keys keep driving the grid instead of whatever element
             // ended up under the original click point.
-            this.FindControl<SheetGridControl>("Grid")?.Focus();
+            this.FindControl<SheetGridControl>("SheetGrid")?.Focus();
         }
     }
 

@@ -16,7 +16,7 @@ public partial class SchoolSpreadsheetView : UserControl
     /// Builds item layouts in code. Each builder receives the loader's service provider and returns
     /// the finished control as object.
     /// </summary>
-    private class ConditionalFormatRuleTemplate
+    private partial class ConditionalFormatRuleTemplate
     {
         public static object BuildWrapPanel(IServiceProvider serviceProvider)
         {

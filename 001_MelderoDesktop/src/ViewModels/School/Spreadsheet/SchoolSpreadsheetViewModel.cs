@@ -4,15 +4,10 @@ using System.Globalization;
 using Avalonia.Threading;
 using Meldero.Build;
 using Meldero.Desktop.Controls.Spreadsheet;
-using Meldero.Desktop.Files;
 using Meldero.Desktop.Localisation;
-using Meldero.Desktop.Models.School;
-using Meldero.Desktop.ViewModels.Basic;
-using Meldero.Desktop.ViewModels.Scientific;
 using Meldero.Engine.Spreadsheet;
 using Meldero.Engine.Spreadsheet.Charts;
 using Meldero.Engine.Spreadsheet.Conditional;
-using Meldero.Engine.Spreadsheet.Scripting;
 using Meldero.Engine.Spreadsheet.StoreRecall;
 using Meldero.Language.Church;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -100,8 +95,8 @@ public sealed partial class ConditionalRuleCardViewModel : ObservableObject
         {
             ThresholdComparison.GreaterThan => ">",
             ThresholdComparison.LessThan => "<",
-            ThresholdComparison.GreaterOrEqual => "≥",
-            ThresholdComparison.LessOrEqual => "≤",
+            ThresholdComparison.GreaterThanOrEqual => "≥",
+            ThresholdComparison.LessThanOrEqual => "≤",
             ThresholdComparison.Equal => "=",
             ThresholdComparison.NotEqual => "≠",
             ThresholdComparison.Between => StringTranslate.Tr("between"),

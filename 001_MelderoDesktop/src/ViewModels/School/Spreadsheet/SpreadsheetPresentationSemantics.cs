@@ -227,12 +227,12 @@ public sealed class SheetNumberFormatter
         var formatter = computed ? _fixed : _natural;
         var kind = value.Kind;
         // Rational and Surd values go through the same numeric formatter as plain numbers.
-        if (kind is ValueKind.Number or ValueKind.Rational or ValueKind.Surd)
+        if (kind is ValueKind.Decimal or ValueKind.Rational or ValueKind.BigInteger)
         {
             return formatter.Format(value).Text;
         }
 
-        if (kind == ValueKind.Logical)
+        if (kind == ValueKind.Bool)
         {
             // Logical values always print as upper-case TRUE or FALSE, and are not translated.
             return value.AsBool ? "TRUE" : "FALSE";
@@ -243,7 +243,7 @@ public sealed class SheetNumberFormatter
             return value.AsText;
         }
 
-        if (kind == ValueKind.Empty)
+        if (kind == ValueKind.Missing)
         {
             return string.Empty;
         }
