@@ -87,7 +87,7 @@ internal static class ReferenceRewriter
     /// not tokenize is returned verbatim. <paramref name="currentSheetName"/> names the sheet
     /// the body belongs to; when null, sheet-qualified references pass through verbatim.
     /// </summary>
-    public static string RewriteBody(string body, TransformCell transform, string? currentSheetName = null)
+    public static string RewriteBody(string body, TransformCell transform, string? currentSheetName = null, bool rewriteRanges = true)
     {
         ArgumentNullException.ThrowIfNull(body);
         ArgumentNullException.ThrowIfNull(transform);
@@ -112,7 +112,7 @@ internal static class ReferenceRewriter
         {
             // A null replacement leaves the token's source text in place. Only reference tokens
             // are spliced; everything between them is copied verbatim, whitespace included.
-            string? replacement = RewriteToken(token, transform, currentSheetName);
+            string? replacement = RewriteToken(token, transform, currentSheetName, rewriteRanges);
             if (replacement is null)
             {
                 continue;
@@ -135,9 +135,10 @@ internal static class ReferenceRewriter
         return sb.ToString();
     }
 
-    private static string? RewriteToken(FormulaToken token, TransformCell transform, string? currentSheetName) =>
+    private static string? RewriteToken(FormulaToken token, TransformCell transform, string? currentSheetName, bool rewriteRanges) =>
         token.Kind switch
         {
+            FormulaTokenKind.Range or FormulaTokenKind.QualifiedRange when !rewriteRanges => null,
             FormulaTokenKind.CellRef => RewriteCellToken(token.Text, transform),
             FormulaTokenKind.Range => RewriteRangeToken(token.Text, transform),
             FormulaTokenKind.QualifiedCellRef or FormulaTokenKind.QualifiedRange

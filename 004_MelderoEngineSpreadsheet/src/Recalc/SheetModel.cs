@@ -244,14 +244,14 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
     private string? OffsetRaw(string? raw, int deltaCol, int deltaRow) =>
         RewriteRaw(raw, ReferenceRewriter.Offset(deltaCol, deltaRow, _columns, _rows));
 
-    private string? RewriteRaw(string? raw, ReferenceRewriter.TransformCell transform)
+    private string? RewriteRaw(string? raw, ReferenceRewriter.TransformCell transform, bool rewriteRanges = true)
     {
         // Only text starting with '=' is a formula; empty, text and constants pass through
         // unchanged.
         if (string.IsNullOrEmpty(raw) || raw[0] != '=')
             return raw;
         var body = raw.Substring(1);
-        return "=" + ReferenceRewriter.RewriteBody(body, transform, _name);
+        return "=" + ReferenceRewriter.RewriteBody(body, transform, _name, rewriteRanges);
     }
 
     private void ShiftData(
@@ -400,9 +400,11 @@ public sealed class SheetModel : ICellErrorGrid, ICellGrid
         // Cells that are sources or destinations are left out of the copy; source positions inside
         // the range are refilled by the move loop, and empty sources leave their destination
         // empty.
+        // A range over the permuted block still covers the same cells after the reordering, so
+        // only single-cell references follow their rows.
         foreach (var (key, raw) in layout)
             if (!sources.Contains(key) && !destinations.Contains(key))
-                result[key] = RewriteRaw(raw, follow);
+                result[key] = RewriteRaw(raw, follow, rewriteRanges: false);
 
         foreach (var (from, to) in moveMap)
         {
