@@ -15,6 +15,10 @@ public sealed class AvaloniaSpreadsheetFilePicker : ISpreadsheetFilePicker
         FilePickerFileTypes.All,
     ];
 
+    /// <summary>Opening takes either kind, so a CSV to import shows as readily as a workbook.</summary>
+    private static readonly FilePickerFileType[] OpenTypes =
+        [new("Meldero workbook or CSV") { Patterns = ["*" + WorkbookFileStore.Extension, "*.csv"] }, .. Types];
+
     private static IStorageProvider? Provider
         => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.StorageProvider;
 
@@ -32,7 +36,7 @@ public sealed class AvaloniaSpreadsheetFilePicker : ISpreadsheetFilePicker
     public async Task<string?> PickOpenAsync(CancellationToken ct = default)
     {
         if (Provider is not { } provider) return null;
-        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions { FileTypeFilter = Types });
+        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions { FileTypeFilter = OpenTypes });
         return files.Count > 0 ? files[0].TryGetLocalPath() : null;
     }
 }

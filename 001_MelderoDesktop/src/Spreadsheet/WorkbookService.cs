@@ -1,4 +1,5 @@
 using Meldero.Desktop.ViewModels.School.Spreadsheet;
+using Meldero.Engine.Spreadsheet.Conditional;
 using Meldero.Engine.Spreadsheet.Model;
 using Meldero.Engine.Spreadsheet.Persistence;
 using Meldero.Engine.Spreadsheet.Recalc;
@@ -23,6 +24,7 @@ public static class WorkbookService
                     if (raw is not null) page.Cells.Add(new CellDocument { Col = column, Row = row, Raw = raw });
                 }
             }
+            page.ConditionalRules.AddRange(sheet.ConditionalFormats.Rules.Select(ToDocument));
             document.Sheets.Add(page);
         }
         return document;
@@ -52,6 +54,8 @@ public static class WorkbookService
                 }
                 sheet.SetCell(new CellAddress(cell.Col, cell.Row), cell.Raw);
             }
+            foreach (var rule in document.Sheets[i].ConditionalRules)
+                sheet.ConditionalFormats.AddRule(FromDocument(rule));
         }
         return new WorkbookLoadResult(workbook, warning, document.FormatVersion);
     }
@@ -81,6 +85,40 @@ public static class WorkbookService
         {
             return (WorkbookOpenOutcome.Error, null);
         }
+    }
+
+    private static ConditionalRuleDocument ToDocument(ConditionalRule rule) => new()
+    {
+        Id = rule.Id,
+        Type = rule.Type,
+        Scope = rule.Scope.ToA1(),
+        Priority = rule.Priority,
+        Comparison = rule.Type == ConditionalRuleType.Threshold ? rule.Comparison : null,
+        Value1 = rule.Type == ConditionalRuleType.Threshold ? ToDocument(rule.Value1) : null,
+        Value2 = rule.Value2 is { } second ? ToDocument(second) : null,
+        Format = rule.Type == ConditionalRuleType.Threshold ? rule.Format : null,
+        ScalePoints = rule.ScalePoints?.ToList(),
+        DataBar = rule.DataBar,
+    };
+
+    private static RuleValueDocument ToDocument(RuleValue value) => value.IsCellReference
+        ? new RuleValueDocument { IsCellReference = true, Cell = value.Cell.ToA1() }
+        : new RuleValueDocument { Literal = value.Literal };
+
+    private static RuleValue FromDocument(RuleValueDocument value)
+        => value.IsCellReference ? RuleValue.Reference(value.Cell ?? string.Empty) : RuleValue.Number(value.Literal ?? 0m);
+
+    private static ConditionalRule FromDocument(ConditionalRuleDocument rule)
+    {
+        var scope = CellRange.Parse(rule.Scope);
+        return rule.Type switch
+        {
+            ConditionalRuleType.DataBar => ConditionalRule.DataBarRule(scope, rule.DataBar ?? DataBarConfig.Auto(RgbColor.Green), rule.Priority, rule.Id),
+            ConditionalRuleType.ColorScale => ConditionalRule.ColorScale(scope, rule.ScalePoints ?? [], rule.Priority, rule.Id),
+            _ => ConditionalRule.Threshold(scope, rule.Comparison ?? ThresholdComparison.GreaterThan,
+                FromDocument(rule.Value1 ?? new RuleValueDocument()), rule.Format ?? CellFormat.None,
+                rule.Value2 is { } second ? FromDocument(second) : null, rule.Priority, rule.Id),
+        };
     }
 
     private static string? Raw(CellContent content) => content switch

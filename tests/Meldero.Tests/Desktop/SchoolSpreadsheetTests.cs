@@ -174,7 +174,6 @@ public sealed class SchoolSpreadsheetTests : IDisposable
         Assert.True(vm.IsRegressionGated);
         Assert.Null(vm.Chart.Line);
         vm.UnlockRegressionCommand.Execute(null);
-        vm.SelectChartType(ChartType.Scatter);
         Assert.NotNull(vm.Chart!.Line);
 
         Select(vm, "A1", "A5");
@@ -262,6 +261,8 @@ public sealed class SchoolSpreadsheetTests : IDisposable
     public void A_saved_workbook_opens_again()
     {
         var vm = Scores(Open());
+        Select(vm, "A1", "A5");
+        vm.AddDataBarCommand.Execute(null);
         vm.AddSheetCommand.Execute(null);
         Type(vm, "A1", "=SHEET!A6*2");
         var path = Path.Combine(_folder, "class.mwb");
@@ -272,6 +273,7 @@ public sealed class SchoolSpreadsheetTests : IDisposable
         var again = Open();
         Assert.Equal(WorkbookOpenOutcome.Opened, again.OpenPath(path));
         Assert.Equal("6.0", again.DisplayText("A6"));
+        Assert.Single(again.RuleCards);
         again.SelectSheetCommand.Execute("SHEET2");
         Assert.Equal("12.0", again.DisplayText("A1"));
         Assert.Equal(WorkbookOpenOutcome.Error, again.OpenPath(Path.Combine(_folder, "missing.mwb")));

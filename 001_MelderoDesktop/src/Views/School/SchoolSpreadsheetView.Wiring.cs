@@ -40,6 +40,22 @@ public partial class SchoolSpreadsheetView
         grid.EditStarted += (_, _) => FocusFormulaBar();
         var box = this.FindControl<TextBox>("FormulaBox")!;
         box.AddHandler(KeyDownEvent, OnFormulaKeyDown, RoutingStrategies.Tunnel);
+        DataContextChanged += (_, _) =>
+        {
+            if (Vm is { } vm) vm.PropertyChanged += OnVmPropertyChanged;
+        };
+    }
+
+    /// <summary>A rename starts with its box focused and the old name selected.</summary>
+    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(SchoolSpreadsheetViewModel.RenamingSheetName) || Vm?.RenamingSheetName is null) return;
+        var box = this.FindControl<TextBox>("RenameBox")!;
+        Dispatcher.UIThread.Post(() =>
+        {
+            box.Focus();
+            box.SelectAll();
+        });
     }
 
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);

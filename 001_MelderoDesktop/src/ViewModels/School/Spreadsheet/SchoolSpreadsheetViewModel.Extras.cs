@@ -162,7 +162,11 @@ public sealed partial class SchoolSpreadsheetViewModel
     }
 
     [RelayCommand]
-    private void UnlockRegression() => RegressionGateUnlocked = true;
+    private void UnlockRegression()
+    {
+        RegressionGateUnlocked = true;
+        RebuildChart();
+    }
 
     private void ResetRegressionGate()
     {
@@ -350,14 +354,20 @@ public sealed partial class SchoolSpreadsheetViewModel
         var sheet = ActiveSheet;
         var cell = new CellAddress(ActiveColumn, ActiveRow);
         bool Here(string name) => string.Equals(name, sheet.Name, StringComparison.OrdinalIgnoreCase);
-        var precedents = sheet.GetPrecedents(cell).Where(p => Here(p.Sheet)).Select(p => (p.Address.Column, p.Address.Row)).ToList();
-        var ranges = sheet.GetPrecedentRanges(cell).Where(p => Here(p.Sheet))
+        // A cell read through one of the formula's ranges is shown as part of that range.
+        var readRanges = sheet.GetPrecedentRanges(cell);
+        bool InRange(QualifiedCellReference p) => readRanges.Any(r => string.Equals(r.Sheet, p.Sheet, StringComparison.OrdinalIgnoreCase)
+            && p.Address.Column >= r.Range.Start.Column && p.Address.Column <= r.Range.End.Column
+            && p.Address.Row >= r.Range.Start.Row && p.Address.Row <= r.Range.End.Row);
+        var cells = sheet.GetPrecedents(cell).Where(p => !InRange(p)).ToList();
+        var precedents = cells.Where(p => Here(p.Sheet)).Select(p => (p.Address.Column, p.Address.Row)).ToList();
+        var ranges = readRanges.Where(p => Here(p.Sheet))
             .Select(p => new SheetOverlayRange(p.Range.Start.Column, p.Range.Start.Row, p.Range.End.Column, p.Range.End.Row)).ToList();
         var dependents = sheet.GetDependents(cell).Where(p => Here(p.Sheet)).Select(p => (p.Address.Column, p.Address.Row)).ToList();
         DependencyOverlay = new SheetDependencyOverlay(precedents, ranges, dependents);
-        foreach (var p in sheet.GetPrecedentRanges(cell))
+        foreach (var p in readRanges)
             DependencyLegend.Add(new SheetDependencyLegendRow(SheetDependencyRole.Precedent, StringTranslate.Tr("Precedent"), p.ToText()));
-        foreach (var p in sheet.GetPrecedents(cell))
+        foreach (var p in cells)
             DependencyLegend.Add(new SheetDependencyLegendRow(SheetDependencyRole.Precedent, StringTranslate.Tr("Precedent"), p.ToText()));
         foreach (var d in sheet.GetDependents(cell))
             DependencyLegend.Add(new SheetDependencyLegendRow(SheetDependencyRole.Dependent, StringTranslate.Tr("Dependent"), d.ToText()));
@@ -394,7 +404,7 @@ public sealed partial class SchoolSpreadsheetViewModel
         string Eval(string fn)
         {
             var result = SheetFunctionEvaluation.Evaluate("=" + fn + "(" + a1 + ")", ActiveSheet);
-            return result.IsSuccess ? _formatter.FormatWorking(result.Value) : "—";
+            return !result.IsSuccess ? "—" : fn == "COUNT" ? _formatter.FormatWorking(result.Value) : _formatter.FormatFormulaResult(result.Value);
         }
         var n = Eval("COUNT");
         if (n is "0" or "—") return;

@@ -13,6 +13,20 @@ public static class FormulaRunKindConverters
     public static readonly IValueConverter IsReference = new FuncValueConverter<FormulaRunKind, bool>(k => k == FormulaRunKind.Reference);
 }
 
+/// <summary>A threshold rule's comparison as its symbol.</summary>
+public static class ThresholdComparisonConverters
+{
+    public static readonly IValueConverter Symbol = new FuncValueConverter<Engine.Spreadsheet.Conditional.ThresholdComparison, string>(c => c switch
+    {
+        Engine.Spreadsheet.Conditional.ThresholdComparison.GreaterThan => ">",
+        Engine.Spreadsheet.Conditional.ThresholdComparison.LessThan => "<",
+        Engine.Spreadsheet.Conditional.ThresholdComparison.GreaterThanOrEqual => "≥",
+        Engine.Spreadsheet.Conditional.ThresholdComparison.LessThanOrEqual => "≤",
+        Engine.Spreadsheet.Conditional.ThresholdComparison.Equal => "=",
+        _ => "≠",
+    });
+}
+
 /// <summary>The small icon of a chart-type chip.</summary>
 public sealed class ChartChipIconConverter : IValueConverter
 {
