@@ -486,6 +486,7 @@ internal static class EnglishStrings
         ["school.spreadsheet.store.vector"] = "Vector",
         ["school.spreadsheet.threshold"] = "Highlight",
         ["school.spreadsheet.training"] = "Training",
+        ["school.spreadsheet.working"] = "Working",
         ["keypad.toggleSD"] = "S⇔D",
         ["keypad.shift"] = "SHIFT",
         ["keypad.alpha"] = "ALPHA",

@@ -86,6 +86,11 @@ public sealed class SchoolSpreadsheetTests : IDisposable
         Assert.Equal("#DIV/0", vm.DisplayText("B2"));
         vm.SelectCell(2, 2, false);
         Assert.StartsWith("#DIV/0", vm.StatusText);
+        Assert.Equal("#DIV/0", vm.Working[^1].Value);
+
+        Type(vm, "B3", "=AVERGE(A1)");
+        vm.SelectCell(2, 3, false);
+        Assert.Contains("AVERAGE", vm.StatusText);
     }
 
     private static void Select(SchoolSpreadsheetViewModel vm, string from, string to)

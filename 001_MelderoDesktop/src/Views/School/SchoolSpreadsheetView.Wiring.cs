@@ -32,6 +32,8 @@ public partial class SchoolSpreadsheetView
         chips.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ConditionalFormatRuleTemplate.BuildChartChip(provider));
         this.FindControl<ItemsControl>("RuleList")!.ItemTemplate =
             new FuncDataTemplate<object>((_, _) => (Control)ConditionalFormatRuleTemplate.BuildRuleEditor(provider));
+        this.FindControl<ItemsControl>("WorkingList")!.ItemTemplate =
+            new FuncDataTemplate<object>((_, _) => (Control)ConditionalFormatRuleTemplate.Build(provider));
         var dependencies = this.FindControl<ItemsControl>("DependencyList")!;
         dependencies.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ConditionalFormatRuleTemplate.BuildSpacingPanel(provider));
         dependencies.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ConditionalFormatRuleTemplate.BuildDependencyPanel(provider));

@@ -259,9 +259,21 @@ public sealed partial class SchoolSpreadsheetViewModel
         IsPushedToTape = false;
         var error = ActiveSheet.GetCellError(address);
         StatusText = error is null ? string.Empty : error.Symbol + " · " + StringTranslate.Tr(error.Message);
+        if (error?.Code == CellErrorCode.Name && NameSuggestion(EditText) is { } meant)
+            StatusText += " " + StringTranslate.Tr("Did you mean {0}?", meant);
+        Working.Clear();
+        if (ActiveSheet.GetCellContent(address).Kind == CellContentKind.Formula)
+        {
+            foreach (var step in Engine.Spreadsheet.StepThrough.FormulaStepThrough.ForCell(ActiveSheet, address).Steps)
+                Working.Add(new SheetWorkingRow(step.Substituted, step.ResultText));
+        }
         RefreshDependencyOverlay();
         RefreshExactVsDisplayed();
     }
+
+    /// <summary>The function a misspelt name in the formula most likely meant.</summary>
+    private static string? NameSuggestion(string formula)
+        => Regex.Matches(formula, @"([A-Za-z]+)\s*\(").Select(m => SheetNameSuggestion.Suggest(m.Groups[1].Value)).FirstOrDefault(s => s is not null);
 
     /// <summary>After every edit: dirty, autosaved, redrawn.</summary>
     private void MarkChanged()
