@@ -279,7 +279,8 @@ public sealed partial class SchoolSpreadsheetViewModel
     private void MarkChanged()
     {
         IsDirty = true;
-        _files?.AutoSave.Schedule(_workbook);
+        // While the last session's autosave is still on offer, it is not overwritten.
+        if (RecoveryItems.Count == 0) _files?.AutoSave.Schedule(_workbook);
         Reproject();
     }
 
