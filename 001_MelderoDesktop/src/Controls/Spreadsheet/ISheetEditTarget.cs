@@ -22,4 +22,10 @@ public interface ISheetEditTarget
 
     /// <summary>Clears the selected cells.</summary>
     void ClearSelection();
+
+    /// <summary>Remembers the selection for <see cref="Paste"/> (Ctrl+C).</summary>
+    void Copy();
+
+    /// <summary>Pastes the remembered cells at the active cell (Ctrl+V).</summary>
+    void Paste();
 }

@@ -580,7 +580,7 @@ public sealed partial class SchoolSpreadsheetViewModel
     }
 
     [RelayCommand]
-    private void Copy()
+    public void Copy()
     {
         _copied = SelectedRange();
         OnPropertyChanged(nameof(HasCopied));
@@ -589,7 +589,7 @@ public sealed partial class SchoolSpreadsheetViewModel
     public bool HasCopied => _copied is not null;
 
     [RelayCommand]
-    private void Paste() => PasteSpecial(PasteMode.Normal);
+    public void Paste() => PasteSpecial(PasteMode.Normal);
 
     [RelayCommand]
     private void PasteSpecial(PasteMode mode)
