@@ -34,6 +34,8 @@ public partial class App : Application
     private TapeSurfaces _tapeSurfaces = null!;
     /// <summary>The sequence library, made at start and handed to Programming.</summary>
     private Library.LibraryService? _library;
+    /// <summary>The settings store, handed to the surfaces that keep files beside it.</summary>
+    private ISettingsStore? _settings;
 
     /// <summary>Each mode's view, made once so that a mode keeps its work across tab changes.</summary>
     private readonly Dictionary<CalculatorMode, object?> _views = new();
@@ -70,6 +72,7 @@ public partial class App : Application
             var args = desktop.Args ?? [];
             var store = new JsonSettingsStore(JsonSettingsStore.DefaultFolder);
             store.Load();
+            _settings = store;
             _connectors = new DesktopConnectors(store.Settings, JsonSettingsStore.DefaultFolder);
             _session = new DesktopTapeSession(_connectors.Registry, _connectors.Context);
             MainWindowViewModel? shell = null;
@@ -122,7 +125,7 @@ public partial class App : Application
             CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context, library: _library) },
             CalculatorMode.ProgrammingPlus => new ProgrammingPlusView { DataContext = new ViewModels.Programming.ProgrammingPlusViewModel(_connectors.Registry, _connectors.Context, library: _library) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
-            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings) },
+            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings, _settings) },
             CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format,
                 _casPickers, _casPickers) },
             _ => new TextBlock
