@@ -66,9 +66,12 @@ public sealed class LibraryService : ILibraryService
 
     public async Task RefreshAllAsync(CancellationToken ct)
     {
+        // A web share that is not due shows what it held when last fetched.
         foreach (var source in _sources.GetAll())
-            if (IsDue(source))
+            if (IsDue(source) || source.Kind != LibrarySourceKind.WebShare)
                 await RefreshSourceAsync(source.Id, ct);
+            else if (source.Trusted)
+                LoadCached(source.Id);
     }
 
     public Task RefreshLocalAsync(CancellationToken ct) => RefreshSourceAsync(DefaultSourceId, ct);
@@ -99,9 +102,37 @@ public sealed class LibraryService : ILibraryService
         else
             _offline.Remove(id);
         if (result.Offline || result.NotModified)
+        {
+            if (!_held.Values.Any(h => h.Entry.SourceId == id))
+                LoadCached(id);
             return;
+        }
+        Hold(id, result.Files);
+        if (source.Kind == LibrarySourceKind.WebShare)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(CachePath(id))!);
+            await File.WriteAllBytesAsync(CachePath(id), LibraryPack.Write(result.Files.Select(f => f.File), false), ct);
+        }
+    }
+
+    /// <summary>A web share's last fetched pack, kept beside the library.</summary>
+    private string CachePath(string sourceId)
+        => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_localFolder))!, "Cache", sourceId + LibraryPack.PlainExtension);
+
+    private void LoadCached(string id)
+    {
+        if (!File.Exists(CachePath(id)))
+            return;
+        using var stream = File.OpenRead(CachePath(id));
+        if (LibraryPack.Read(stream) is { } pack)
+            Hold(id, LibraryPack.Sequences(pack).OfType<CatenaSequenceFile>().Select(f => (f.Sequence.Name, f)).ToList());
+    }
+
+    /// <summary>The source's records become the given files.</summary>
+    private void Hold(string id, IEnumerable<(string ProviderId, CatenaSequenceFile File)> files)
+    {
         Drop(id);
-        foreach (var (providerId, file) in result.Files)
+        foreach (var (providerId, file) in files)
         {
             var recordId = id + "/" + providerId;
             var entry = _catalog.Get(recordId);
@@ -162,6 +193,8 @@ public sealed class LibraryService : ILibraryService
             _catalog.Delete(key);
         }
         _offline.Remove(id);
+        if (File.Exists(CachePath(id)))
+            File.Delete(CachePath(id));
         Rebuild();
         return true;
     }

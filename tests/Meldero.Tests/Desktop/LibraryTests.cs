@@ -242,7 +242,8 @@ public sealed class LibraryTests
             }
         });
 
-        var vm = await Create();
+        var folder = Folder();
+        var vm = await Create(folder);
         var manager = vm.Library!.SourceManager;
         manager.WebShareUrl = "not a url";
         Assert.False(manager.AddWebShareCommand.CanExecute(null));
@@ -263,6 +264,8 @@ public sealed class LibraryTests
         await manager.RefreshSourceCommand.ExecuteAsync(web.Id);
         Assert.True(manager.Sources.Single(s => s.IsWeb).IsStale);
         Assert.Contains(vm.Library.Browser.Sources, s => s.Offline);
+        var restarted = await Create(folder);
+        Assert.Equal(2, restarted.Library!.Service.List().Count);
 
         manager.RemoveSourceCommand.Execute(web.Id);
         Assert.DoesNotContain(manager.Sources, s => s.IsWeb);
