@@ -220,6 +220,31 @@ public sealed class LibraryTests
     }
 
     [Fact]
+    public async Task A_name_in_two_sources_is_a_conflict_until_one_is_used()
+    {
+        var team = await Create();
+        await Save(team, "PROMPT -> p\nDISPLAY p * 1.25\n", "gross");
+        var shared = Folder();
+        await File.WriteAllBytesAsync(Path.Combine(shared, "team.catpack"),
+            await team.Library!.Service.ExportBundleAsync(team.Library.Service.List().Select(i => i.Id).ToList(), false, default));
+
+        var vm = await WithPrograms();
+        var library = vm.Library!;
+        await library.SourceManager.AddFolderAsync(new FolderPick(shared, "Team"));
+        await ((LibraryTrustDialogViewModel)library.Dialogs.Current!).TrustCommand.ExecuteAsync(null);
+        var mine = library.Browser.Entries.Single(e => e.Name == "gross" && !e.HasSource);
+        Assert.True(mine.HasConflict && mine.IsExpandable);
+
+        library.Browser.ToggleRowExpanderCommand.Execute(mine.Id);
+        Assert.Equal(2, library.Browser.ConflictOptions.Count);
+        library.Browser.SelectConflictOptionCommand.Execute(library.Browser.ConflictOptions.Single(o => o.SourceId != "local").Id);
+        await library.Browser.ConflictUseMineCommand.ExecuteAsync(null);
+
+        Assert.DoesNotContain(library.Browser.Entries, e => e.HasConflict);
+        Assert.Contains("1.25", library.Render(library.Service.GetSequenceFile(mine.Id)!));
+    }
+
+    [Fact]
     public async Task Web_share_at_a_local_listener_added_refreshed_and_removed()
     {
         var source = await WithPrograms();
