@@ -433,5 +433,16 @@ internal static class EnglishStrings
         ["keypad.allClear"] = "AC",
         ["keypad.ans"] = "Ans",
         ["keypad.exe"] = "EXE",
+        ["school.percents.compare"] = "Compare",
+        ["school.percents.shareOfTotal"] = "Share of total",
+        ["school.percents.whatIf"] = "What if",
+        ["school.percents.trainingMode"] = "Training mode",
+        ["school.percents.values"] = "VALUES",
+        ["school.percents.oneBarAllOfIt"] = "ONE BAR IS ALL OF IT",
+        ["school.percents.hundredGrid"] = "100-GRID",
+        ["school.percents.allFourToScale"] = "ALL FOUR TO SCALE",
+        ["school.percents.benchmarksHeader"] = "BENCHMARKS",
+        ["school.percents.ratioNeedsPositiveValue"] = "This needs another value",
+        ["school.percents.variablesHeader"] = "VARIABLES",
     };
 }

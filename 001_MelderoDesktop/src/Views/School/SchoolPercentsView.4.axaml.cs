@@ -19,7 +19,7 @@ public partial class SchoolPercentsView : UserControl
     /// Code-built counterparts of the screen's templates and panels. Each factory creates new
     /// controls on every call, so no instance is shared between rows or items.
     /// </summary>
-    private class XamlBuilders
+    private partial class XamlBuilders
     {
         /// <summary>
         /// Each of the four hue classes gets its own converter on the same path, and the styles

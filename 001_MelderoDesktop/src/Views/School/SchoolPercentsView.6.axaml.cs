@@ -7,7 +7,7 @@ namespace Meldero.Desktop.Views.School
 {
     public partial class SchoolPercentsView : UserControl
     {
-        private class XamlBuilders
+        private partial class XamlBuilders
         {
             public static object BuildBarWithLabels(IServiceProvider serviceProvider)
             {
