@@ -66,6 +66,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
         SchoolSurfaceKind.Percents => new School.Percents.SchoolPercentsViewModel(),
+        SchoolSurfaceKind.ProbSim => new School.ProbabilitySimulation.SchoolProbabilitySimulationViewModel(),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };
 

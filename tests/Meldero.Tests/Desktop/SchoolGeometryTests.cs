@@ -2,7 +2,9 @@ using Meldero.Desktop.Input;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.ViewModels.School;
+using Meldero.Desktop.Simulation;
 using Meldero.Desktop.ViewModels.School.Percents;
+using Meldero.Desktop.ViewModels.School.ProbabilitySimulation;
 using Meldero.Engine.Leibniz;
 using Xunit;
 
@@ -86,5 +88,83 @@ public sealed class SchoolGeometryTests
 
         Assert.True(vm.ShowErrorBody);
         Assert.False(vm.ShowEmpty);
+    }
+
+    private static SchoolProbabilitySimulationViewModel Probability() => Open<SchoolProbabilitySimulationViewModel>(SchoolSurfaceKind.ProbSim);
+
+    private static decimal Rel(ProbComparisonRowVm row) => decimal.Parse(row.RelativeFrequencyText, System.Globalization.CultureInfo.InvariantCulture);
+
+    [Fact]
+    public void Probability_a_coin_1000_times_shows_frequencies_near_one_half_against_theory()
+    {
+        var vm = Probability();
+        vm.TrialsText = "1000";
+        vm.RunCommand.Execute(null);
+
+        Assert.True(vm.ShowBars);
+        Assert.Equal(["T", "H"], vm.Rows.Select(r => r.Label));
+        Assert.Equal(1000, vm.Rows.Sum(r => r.Count));
+        Assert.All(vm.Rows, r => Assert.InRange(Rel(r), 0.45m, 0.55m));
+        Assert.All(vm.Rows, r => Assert.Equal("0.5000", r.TheoreticalText));
+        Assert.All(vm.Rows, r => Assert.False(r.DeltaIsNull));
+        Assert.Contains(vm.Working, w => w.Op == "P(H)" && w.Value == "1/2");
+    }
+
+    [Fact]
+    public void Probability_a_weighted_spinner_and_a_bag_follow_their_theory()
+    {
+        var vm = Probability();
+        vm.Kind = ExperimentKind.Spinner;
+        vm.TrialsText = "4000";
+        vm.RunCommand.Execute(null);
+        Assert.Equal(["0.7500", "0.2500"], vm.Rows.Select(r => r.TheoreticalText));
+        Assert.InRange(Rel(vm.Rows[0]), 0.72m, 0.78m);
+
+        vm.Kind = ExperimentKind.Bag;
+        vm.RunCommand.Execute(null);
+        Assert.Equal(["Red", "Blue"], vm.Rows.Select(r => r.Label));
+        Assert.Equal(["0.6000", "0.4000"], vm.Rows.Select(r => r.TheoreticalText));
+        Assert.InRange(Rel(vm.Rows[0]), 0.57m, 0.63m);
+    }
+
+    [Fact]
+    public void Probability_the_galton_board_drops_its_balls_into_binomial_slots()
+    {
+        var vm = Probability();
+        vm.Kind = ExperimentKind.Galton;
+        vm.TrialsText = "300";
+        vm.RunCommand.Execute(null);
+
+        Assert.True(vm.ShowGalton);
+        Assert.Equal(300, vm.Galton!.Balls.Count);
+        Assert.Equal(9, vm.Galton.BinomialBins.Count);
+        Assert.Equal(70.0 / 256, vm.Galton.BinomialBins[4], 6);
+    }
+
+    [Fact]
+    public void Probability_sampling_with_n_30_shows_the_histogram_mean_and_standard_error()
+    {
+        var vm = Probability();
+        vm.SelectSurfaceModeCommand.Execute(ProbSurfaceMode.Sampling);
+        vm.SampleSizeText = "30";
+        vm.RunSamplingCommand.Execute(null);
+
+        Assert.True(vm.HasClt);
+        Assert.NotEmpty(vm.CltBars);
+        Assert.InRange(vm.Clt!.Mean, 3.4, 3.6);
+        Assert.InRange(vm.Clt.StandardError, 0.27, 0.36);
+    }
+
+    [Fact]
+    public void Probability_zero_trials_are_refused_as_the_engine_says()
+    {
+        var vm = Probability();
+        vm.TrialsText = "0";
+        vm.RunCommand.Execute(null);
+
+        Assert.False(vm.HasRun);
+        var notice = Assert.Single(vm.Notices);
+        Assert.True(notice.IsWarning);
+        Assert.StartsWith("E3601-SIM-EXTEND-NONPOSITIVE", notice.Body);
     }
 }

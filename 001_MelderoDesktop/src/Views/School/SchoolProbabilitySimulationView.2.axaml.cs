@@ -18,7 +18,7 @@ namespace Meldero.Desktop.Views.School
         // dot, editable name, weight entry, probability bar, probability
         // readout). Name and Weight bind two-way; Swatch and Probability are
         // read only.
-        private static class ViewBuilders
+        private partial class ViewBuilders
         {
             /// <summary>
             /// Based on the default NumericUpDown theme, looked up by type key, so only width,

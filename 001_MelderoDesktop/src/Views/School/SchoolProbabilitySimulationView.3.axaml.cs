@@ -11,7 +11,7 @@ namespace Meldero.Desktop.Views.School;
 
 public partial class SchoolProbabilitySimulationView : UserControl
 {
-    private class ViewBuilders
+    private partial class ViewBuilders
     {
         /// <summary>
         /// Builds one editable outcome row. Every binding path resolves by name on the row's data

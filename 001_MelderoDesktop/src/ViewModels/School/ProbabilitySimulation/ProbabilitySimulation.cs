@@ -89,7 +89,7 @@ public sealed class ProbComparisonRowVm
         // The "sim only" text also appears when Theoretical is null without the flag. IsSimOnly
         // reflects only the flag.
         TheoreticalText = row.TheorySimOnly || row.Theoretical is null
-            ? Tr("— sim only")
+            ? "— sim only".Tr()
             : Fmt4(row.Theoretical.Value);
 
         // The sign is taken from the unrounded delta, so -0.00003 shows as "−0.0000" with
