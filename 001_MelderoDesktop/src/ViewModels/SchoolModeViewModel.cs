@@ -65,6 +65,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
+        SchoolSurfaceKind.Geometry => new School.Geometry.SchoolGeometryViewModel(_session),
         SchoolSurfaceKind.Percents => new School.Percents.SchoolPercentsViewModel(),
         SchoolSurfaceKind.ProbSim => new School.ProbabilitySimulation.SchoolProbabilitySimulationViewModel(),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),

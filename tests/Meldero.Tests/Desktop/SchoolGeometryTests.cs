@@ -2,7 +2,10 @@ using Meldero.Desktop.Input;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
 using Meldero.Desktop.ViewModels.School;
+using Meldero.Desktop.Controls.Geometry;
 using Meldero.Desktop.Simulation;
+using Meldero.Desktop.ViewModels.School.Geometry;
+using Meldero.Engine.Leibniz.Geometry;
 using Meldero.Desktop.ViewModels.School.Percents;
 using Meldero.Desktop.ViewModels.School.ProbabilitySimulation;
 using Meldero.Engine.Leibniz;
@@ -166,5 +169,142 @@ public sealed class SchoolGeometryTests
         var notice = Assert.Single(vm.Notices);
         Assert.True(notice.IsWarning);
         Assert.StartsWith("E3601-SIM-EXTEND-NONPOSITIVE", notice.Body);
+    }
+
+    private static SchoolGeometryViewModel Geometry() => Open<SchoolGeometryViewModel>(SchoolSurfaceKind.Geometry);
+
+    private static void Tool(SchoolGeometryViewModel vm, GeoToolKind kind) =>
+        vm.SelectToolVmCommand.Execute(vm.Groups.SelectMany(g => g.Tools).Single(t => t.Kind == kind));
+
+    private static void Click(SchoolGeometryViewModel vm, decimal x, decimal y) => vm.PointerPressed(new GeoVec2(x, y));
+
+    /// <summary>A(0,0), B(4,0), C(0,3) typed with the Point tool, and the segment BC.</summary>
+    private static SchoolGeometryViewModel Triangle()
+    {
+        var vm = Geometry();
+        Tool(vm, GeoToolKind.Point);
+        foreach (var p in new[] { "0, 0", "4, 0", "0, 3" })
+        {
+            vm.EntryText = p;
+            vm.CommitPendingEntryCommand.Execute(null);
+        }
+        Tool(vm, GeoToolKind.Segment);
+        Click(vm, 4, 0);
+        Click(vm, 0, 3);
+        return vm;
+    }
+
+    private static GeoObjectRowVm Row(SchoolGeometryViewModel vm, string label) => vm.Objects.Single(o => o.Label == label);
+
+    private static string Measure(SchoolGeometryViewModel vm, string label, string field)
+    {
+        vm.SelectObjectRowCommand.Execute(Row(vm, label));
+        var value = vm.Inspector.Single(r => r.Label == field).Value;
+        vm.SelectObjectRowCommand.Execute(Row(vm, label));
+        return value;
+    }
+
+    [Fact]
+    public void Geometry_the_segment_BC_of_A_B_C_measures_5_and_its_midpoint_is_2_1_5()
+    {
+        var vm = Triangle();
+        Assert.Equal(["A", "B", "C", "BC"], vm.Objects.Select(o => o.Label));
+        Assert.Equal("5", Measure(vm, "BC", "length"));
+
+        Tool(vm, GeoToolKind.Midpoint);
+        Click(vm, 4, 0);
+        Click(vm, 0, 3);
+        Assert.Equal("2", Measure(vm, "D", "x"));
+        Assert.Equal("1.5", Measure(vm, "D", "y"));
+    }
+
+    [Fact]
+    public void Geometry_the_circle_through_B_about_A_and_dragging_C_moves_the_measures()
+    {
+        var vm = Triangle();
+        Tool(vm, GeoToolKind.Circle);
+        Click(vm, 0, 0);
+        Click(vm, 4, 0);
+        Assert.Equal("4", Measure(vm, "circle A", "radius"));
+
+        Tool(vm, GeoToolKind.Move);
+        vm.PointerPressed(new GeoVec2(0, 3));
+        vm.PointerMoved(new GeoVec2(0, 5));
+        vm.PointerReleased(new GeoVec2(0, 5));
+        Assert.Equal("6.4031", Measure(vm, "BC", "length"));
+    }
+
+    [Fact]
+    public void Geometry_perpendicular_and_intersection_tools_build_the_foot()
+    {
+        var vm = Triangle();
+        Tool(vm, GeoToolKind.Perpendicular);
+        Click(vm, 0, 0);
+        Click(vm, 2, 1.5m);
+        var perpendicular = vm.Objects.Last();
+        Assert.Equal("⟂ A", perpendicular.Label);
+
+        Tool(vm, GeoToolKind.Intersection);
+        Click(vm, 2, 1.5m);
+        Click(vm, 0.96m, 1.28m);
+        Assert.Equal("1.44", Measure(vm, "D", "x"));
+        Assert.Equal("1.92", Measure(vm, "D", "y"));
+    }
+
+    [Fact]
+    public void Geometry_undo_redo_and_the_object_list_hide_and_delete()
+    {
+        var vm = Triangle();
+        vm.UndoCommand.Execute(null);
+        Assert.DoesNotContain(vm.Objects, o => o.Label == "BC");
+        vm.RedoCommand.Execute(null);
+        Assert.Contains(vm.Objects, o => o.Label == "BC");
+
+        vm.ToggleVisibilityCommand.Execute(Row(vm, "BC"));
+        Assert.False(Row(vm, "BC").IsVisible);
+        Assert.False(vm.StructuralDisplayPassesFilter!(vm.Scene.Objects.Last()));
+
+        vm.SelectObjectRowCommand.Execute(Row(vm, "C"));
+        vm.DeleteSelectedCommand.Execute(null);
+        Assert.Equal(["A", "B"], vm.Objects.Select(o => o.Label));
+    }
+
+    [Fact]
+    public void Geometry_training_says_AB_is_perpendicular_to_AC_with_its_reason()
+    {
+        var vm = Triangle();
+        Tool(vm, GeoToolKind.Segment);
+        Click(vm, 0, 0);
+        Click(vm, 4, 0);
+        Click(vm, 0, 0);
+        Click(vm, 0, 3);
+        vm.TrainingMode = true;
+        vm.SelectObjectRowCommand.Execute(Row(vm, "AB"));
+        vm.SelectObjectRowCommand.Execute(Row(vm, "AC"));
+        vm.CheckRelationCommand.Execute(GeoRelationKind.Perpendicular);
+
+        Assert.True(vm.RelationIsTrue);
+        Assert.Equal("Yes: AB ⟂ AC", vm.RelationText);
+        Assert.Contains("dot product is 0", vm.RelationExplanation);
+
+        vm.CheckRelationCommand.Execute(GeoRelationKind.Parallel);
+        Assert.False(vm.RelationIsTrue);
+    }
+
+    [Fact]
+    public void Geometry_a_typed_value_that_is_not_a_number_shows_the_tools_error()
+    {
+        var vm = Triangle();
+        Tool(vm, GeoToolKind.CircleRadius);
+        Click(vm, 0, 0);
+        Assert.Equal(GeoEntryKind.Radius, vm.PendingEntry);
+        vm.EntryText = "two";
+        vm.CommitPendingEntryCommand.Execute(null);
+        Assert.Contains("“two” is not a number", vm.ToolError);
+
+        vm.EntryText = "2";
+        vm.CommitPendingEntryCommand.Execute(null);
+        Assert.Equal(string.Empty, vm.ToolError);
+        Assert.Equal("2", Measure(vm, "circle A", "radius"));
     }
 }

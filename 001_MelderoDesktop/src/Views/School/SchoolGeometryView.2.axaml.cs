@@ -5,13 +5,12 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.ViewModels.School;
+using Meldero.Desktop.ViewModels.School.Geometry;
 
 namespace Meldero.Desktop.Views.School;
 
 public sealed partial class SchoolGeometryView : UserControl
 {
-    public SchoolGeometryView() => InitializeComponent();
-
     /// <summary>
     /// Chains to the parameterless constructor so the controls exist before the view model is
     /// assigned.
@@ -22,7 +21,7 @@ public sealed partial class SchoolGeometryView : UserControl
     /// Item layouts for the geometry rows, the saved transform cards and the
     /// values pushed to the tape.
     /// </summary>
-    private class SchoolGeometryViewBuilders
+    private partial class SchoolGeometryViewBuilders
     {
         /// <summary>
         /// One geometry row at a fixed 26 units high: the value column takes the width left between

@@ -22,7 +22,7 @@ public sealed partial class SchoolGeometryView : UserControl
             button.Bind(ToolTip.TipProperty, new ReflectionBinding("Tip"));
             // The button's own DataContext is the tool item, so the command is looked up on the
             // nearest enclosing UserControl's DataContext.
-            button.Bind(Button.CommandProperty, new ReflectionBinding("$parent[UserControl].DataContext.SelectToolVmCommand"));
+            button.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.SelectToolVmCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
             // An empty path binds the tool item itself, so the command receives the tool being
             // clicked.
             button.Bind(Button.CommandParameterProperty, new ReflectionBinding());
@@ -47,7 +47,7 @@ public sealed partial class SchoolGeometryView : UserControl
             Grid.SetColumn(glyph, 0);
             // The stroke follows the button's Foreground, so the icon recolours with whatever the
             // button's styles set.
-            glyph.Bind(GeoGlyph.StrokeProperty, new ReflectionBinding("$parent[Button].Foreground"));
+            glyph.Bind(GeoGlyph.StrokeProperty, new ReflectionBinding("Foreground") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Button) } });
             glyph.Bind(GeoGlyph.IconKeyProperty, new ReflectionBinding("IconKey"));
 
             var label = new TextBlock

@@ -11,10 +11,14 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Meldero.Desktop.Controls.Geometry;
+#if PRINT_LEAF
 using Meldero.Desktop.Controls.School;
+#endif
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.ViewModels.School;
+#if PRINT_LEAF
 using Meldero.Desktop.ViewModels.School.Apparatus;
+#endif
 using Meldero.Desktop.ViewModels.School.Geometry;
 using Meldero.Engine.Leibniz.Geometry;
 
@@ -26,6 +30,7 @@ public sealed partial class SchoolGeometryView : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        Styles.Add(GeometryStyles());
     }
 
     /// <summary>
@@ -304,6 +309,7 @@ public sealed partial class SchoolGeometryView : UserControl
         names.Register("EntryBox", entryBox);
         // Enter in the box commits the entry without needing the confirm button.
         entryBox.KeyDown += OnEntryKeyDown;
+        BindPath(entryBox, TextBox.TextProperty, "EntryText");
         var confirm = new Button { Padding = new Thickness(10, 5, 10, 5), CornerRadius = new CornerRadius(4), FontSize = 12 };
         BindResource(confirm, TemplatedControl.BackgroundProperty, "brush.accent");
         BindResource(confirm, TemplatedControl.ForegroundProperty, "brush.on.accent");
@@ -643,6 +649,7 @@ public sealed partial class SchoolGeometryView : UserControl
         if (DataContext is SchoolGeometryViewModel vm) vm.CommitPendingEntryCommand.Execute(null);
     }
 
+#if PRINT_LEAF // The print leaf (PrintLeafEventArgs, the chart copies) is not in this program.
     /// <summary>Opening the leaf print — draw the chart's blank copy of the current object
     /// onto the page canvas. Only when there's something to draw (<c>CanDrawOnChart</c>) and
     /// the copy canvas exists; otherwise the stepper opens plain (its contents still print).</summary>
@@ -672,6 +679,8 @@ public sealed partial class SchoolGeometryView : UserControl
         // The same 14.0 spacing as the plain chart print keeps both leaf layouts alike.
         if (paper.FindControl<Grid>("ChartCopyCell") is { } cell) cell.ColumnSpacing = 14.0;
     }
+
+#endif
 
     /// <summary>
     /// The handler is detached from the old view model before the new one is stored. Otherwise a
