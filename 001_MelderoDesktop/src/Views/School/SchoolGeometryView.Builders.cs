@@ -133,6 +133,8 @@ public sealed partial class SchoolGeometryView
             Look(x => x.OfType<Border>().Class("g-error"), Border.BackgroundProperty, Brushes.White),
             Look(x => x.OfType<Border>().Class("g-prompt"), Border.BackgroundProperty, Brushes.White),
             Look(x => x.OfType<Border>().Class("ghead"), Decorator.PaddingProperty, new Thickness(12, 6, 12, 6)),
+            Look(x => x.OfType<TextBlock>().Class("gexplain-body"), TextBlock.TextWrappingProperty, TextWrapping.Wrap),
+            Look(x => x.OfType<Border>().Class("gtrain-verdict").Descendant().OfType<TextBlock>(), TextBlock.TextWrappingProperty, TextWrapping.Wrap),
             Look(x => x.OfType<TextBlock>().Class("gm-k"), Layoutable.MarginProperty, new Thickness(0, 0, 10, 0)),
             Look(x => x.OfType<TextBlock>().Class("gm-v"), TextBlock.FontWeightProperty, FontWeight.SemiBold),
             Look(x => x.OfType<Border>().Class("g-entry"), Decorator.PaddingProperty, new Thickness(10, 6, 10, 6)),

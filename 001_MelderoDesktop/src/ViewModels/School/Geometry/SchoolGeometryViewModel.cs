@@ -121,6 +121,9 @@ public sealed partial class SchoolGeometryViewModel : ObservableObject, IGeoCanv
         ResetPicks();
     }
 
+    /// <summary>An error shows in the prompt's place.</summary>
+    partial void OnToolErrorChanged(string value) => PromptVisible = value.Length == 0 && _tool.Definition.Steps.Count > 0;
+
     private void ResetPicks()
     {
         _picks.Clear();
@@ -135,7 +138,7 @@ public sealed partial class SchoolGeometryViewModel : ObservableObject, IGeoCanv
     {
         var def = _tool.Definition;
         PromptTitle = _tool.Label;
-        PromptVisible = def.Steps.Count > 0;
+        PromptVisible = def.Steps.Count > 0 && ToolError.Length == 0;
         PromptStep = PendingEntry == GeoEntryKind.Radius ? StringTranslate.Tr("Type the radius")
             : _picks.Count < def.Steps.Count ? StringTranslate.Tr(def.Steps[_picks.Count].Prompt) : string.Empty;
         StatusHint = _armed is not null ? StringTranslate.Tr("Click a point to apply {0}", _armed.Label)
@@ -693,6 +696,8 @@ public sealed partial class SchoolGeometryViewModel : ObservableObject, IGeoCanv
             GeoGenerator.PerpendicularLine => StringTranslate.Tr("through {0}, ⟂ {1}", Name(o.ParentIds[0]), Name(o.ParentIds[1])),
             GeoGenerator.ParallelLine => StringTranslate.Tr("through {0}, ∥ {1}", Name(o.ParentIds[0]), Name(o.ParentIds[1])),
             GeoGenerator.ReflectAcrossLine => StringTranslate.Tr("{0} mirrored in {1}", Name(o.ParentIds[0]), Name(o.ParentIds[1])),
+            GeoGenerator.LineLineIntersection or GeoGenerator.LineCircleIntersection or GeoGenerator.CircleCircleIntersection =>
+                StringTranslate.Tr("meet of {0}", names),
             GeoGenerator.ApplyTransform => StringTranslate.Tr("{0} under {1}", Name(o.ParentIds[0]), Name(o.ParentIds[1])),
             _ => StringTranslate.Tr("{0} of {1}", o.Generator, names),
         };
