@@ -79,6 +79,9 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Graph3D => Graph3D(),
         SchoolSurfaceKind.Spreadsheet => new School.Spreadsheet.SchoolSpreadsheetViewModel(_session, _format,
             _settings is null ? null : SpreadsheetFiles.Create(_settings is JsonSettingsStore json ? json.Folder : JsonSettingsStore.DefaultFolder, _settings)),
+        SchoolSurfaceKind.Geometry => new School.Geometry.SchoolGeometryViewModel(_session),
+        SchoolSurfaceKind.Percents => new School.Percents.SchoolPercentsViewModel(),
+        SchoolSurfaceKind.ProbSim => new School.ProbabilitySimulation.SchoolProbabilitySimulationViewModel(),
         _ => new SchoolSurfacePlaceholderViewModel(item.Kind, item.Label, Loc.Get("school.placeholder.note", item.Label)),
     };
 

@@ -54,7 +54,7 @@ public static class Graph3DConverters
     });
 
     /// <summary>Maps a primitive kind to its editor glyph geometry; one path per kind.</summary>
-    public static readonly IValueConverter PrimitiveKindIcon = new FuncValueConverter<Graph3DPrimitiveKind, Geometry?>(kind => Geometry.Parse(kind switch
+    public static readonly IValueConverter PrimitiveKindIcon = new FuncValueConverter<Graph3DPrimitiveKind, Avalonia.Media.Geometry?>(kind => Avalonia.Media.Geometry.Parse(kind switch
     {
         Graph3DPrimitiveKind.Line => "M4,18 A2,2 0 1 1 8,18 A2,2 0 1 1 4,18 Z M16,6 A2,2 0 1 1 20,6 A2,2 0 1 1 16,6 Z M7.5,16.5 L16.5,7.5",
         Graph3DPrimitiveKind.Plane => "M3,9 L11,5 L21,10 L13,14 Z M16,12 V18 M16,18 L13,16.5 M16,18 L19,16.5",

@@ -32,9 +32,9 @@ public sealed class ChartChipIconConverter : IValueConverter
 {
     public static readonly ChartChipIconConverter Instance = new();
 
-    private static readonly Geometry Histogram = Geometry.Parse("M1,12 V6 H4 V12 M5,12 V2 H8 V12 M9,12 V8 H12 V12");
-    private static readonly Geometry Scatter = Geometry.Parse("M2,10 h1.5 v1.5 h-1.5 Z M5,7 h1.5 v1.5 h-1.5 Z M8,5 h1.5 v1.5 h-1.5 Z M10,2 h1.5 v1.5 h-1.5 Z");
-    private static readonly Geometry Other = Geometry.Parse("M1,11 L5,6 L8,8 L12,2");
+    private static readonly Avalonia.Media.Geometry Histogram = Avalonia.Media.Geometry.Parse("M1,12 V6 H4 V12 M5,12 V2 H8 V12 M9,12 V8 H12 V12");
+    private static readonly Avalonia.Media.Geometry Scatter = Avalonia.Media.Geometry.Parse("M2,10 h1.5 v1.5 h-1.5 Z M5,7 h1.5 v1.5 h-1.5 Z M8,5 h1.5 v1.5 h-1.5 Z M10,2 h1.5 v1.5 h-1.5 Z");
+    private static readonly Avalonia.Media.Geometry Other = Avalonia.Media.Geometry.Parse("M1,11 L5,6 L8,8 L12,2");
 
     public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) => value switch
     {
