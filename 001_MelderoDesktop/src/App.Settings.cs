@@ -18,13 +18,17 @@ public partial class App : ILiveAppearanceSwitch
     /// <summary>The settings window's view model over the store, joined to the main window: shown
     /// modes show and hide its tabs, a number format change calls <paramref name="numberFormatChanged"/>.</summary>
     public static SettingsWindowViewModel CreateSettingsWindowViewModel(ISettingsStore store, ILiveAppearanceSwitch appearance,
-        IDefaultCalculatorRegistration registration, MainWindowViewModel main, Action numberFormatChanged)
+        IDefaultCalculatorRegistration registration, MainWindowViewModel main, Action numberFormatChanged,
+        Connectors.DesktopConnectors? connectors = null)
     {
         var settings = new SettingsViewModel(store, appearance, registration, Updater.UpdateEnvironment.PackageFormat,
             Updater.UpdateEnvironment.CapabilityFor(Updater.UpdateEnvironment.PackageFormat, store.Settings.UpdateManifestUrl));
         settings.ModesShownChanged += (_, _) => main.ShowModes(store.Settings.EnabledModes);
         settings.NumberFormatChanged += (_, _) => numberFormatChanged();
-        return new SettingsWindowViewModel(settings, store, appearance);
+        var window = new SettingsWindowViewModel(settings, store, appearance);
+        if (connectors is not null)
+            window.UseConnectors(connectors);
+        return window;
     }
 
     /// <summary>Opens the settings window over the main window (one at a time).</summary>
@@ -38,7 +42,7 @@ public partial class App : ILiveAppearanceSwitch
         _settingsWindow = new SettingsWindow
         {
             DataContext = CreateSettingsWindowViewModel(store, this, DesktopEntryCalculatorRegistration.ForThisPlatform(), main,
-                () => RefreshSimpleMode(main)),
+                () => RefreshSimpleMode(main), _connectors),
         };
         _settingsWindow.Closed += (_, _) => _settingsWindow = null;
         _settingsWindow.Show(owner);

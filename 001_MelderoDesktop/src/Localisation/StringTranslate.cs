@@ -10,7 +10,7 @@ namespace Meldero.Desktop.Localisation;
 public static class StringTranslate
 {
     /// <summary>Returns the text for the current language, with <paramref name="args"/> formatted in.</summary>
-    public static string Tr(this string english, params object?[] args)
+    public static string Tr(string english, params object?[] args)
         => args.Length == 0 ? english : string.Format(CultureInfo.CurrentCulture, english, args);
 }
 
@@ -22,7 +22,7 @@ public static class Loc
 
     /// <summary>The text for a dotted key, with <paramref name="args"/> formatted in; an unknown key shows as itself.</summary>
     public static string Get(string key, params object?[] args)
-        => EnglishStrings.Table.TryGetValue(key, out var english) ? english.Tr(args) : key;
+        => EnglishStrings.Table.TryGetValue(key, out var english) ? StringTranslate.Tr(english, args) : key;
 }
 
 /// <summary>An ObservableObject whose text properties are read again after a language change.</summary>

@@ -72,6 +72,9 @@ public sealed class SettingsRoot
 
     /// <summary>Linux secret backend: "secret-service" or "file".</summary>
     public string SecretBackend { get; set; } = "secret-service";
+
+    /// <summary>Cached currency rates answer while fresh (the Connectors pane's switch).</summary>
+    public bool CurrencyCache { get; set; } = true;
 }
 
 /// <summary>The skin the user picked, kept in its own file.</summary>

@@ -6,9 +6,10 @@ namespace Meldero.Engine.Connectors.Llm;
 /// <summary>
 /// The provider of the chat-completions wire format, which <c>llm.openai</c> and the compatible
 /// vendors (<c>llm.deepseek</c>, <c>llm.qwen</c>) speak: <c>POST v1/chat/completions</c>, deltas as
-/// <c>data:</c> lines ending with <c>data: [DONE]</c>; health is <c>GET v1/models</c>.
+/// <c>data:</c> lines ending with <c>data: [DONE]</c>; health is <c>GET v1/models</c>. The key the
+/// secret store holds as <c>&lt;provider&gt;.apikey</c> goes as a bearer token.
 /// </summary>
-public sealed class ChatCompletionsLlmProvider(string providerId, IConnectorTransport transport, Uri baseAddress) : LlmProviderBase(transport)
+public sealed class ChatCompletionsLlmProvider(string providerId, IConnectorTransport transport, Uri baseAddress, ISecretStore? secrets = null) : LlmProviderBase(transport)
 {
     private readonly Uri _baseAddress = baseAddress ?? throw new ArgumentNullException(nameof(baseAddress));
 
@@ -23,10 +24,17 @@ public sealed class ChatCompletionsLlmProvider(string providerId, IConnectorTran
         if (req.MaxTokens is { } maxTokens) body["max_tokens"] = maxTokens;
         if (req.Temperature is { } temperature) body["temperature"] = temperature;
         if (req.ReasoningEffort is { } effort) body["reasoning_effort"] = effort;
-        return new HttpRequestMessage(HttpMethod.Post, new Uri(_baseAddress, "v1/chat/completions")) { Content = JsonContent(body) };
+        return Authorized(new HttpRequestMessage(HttpMethod.Post, new Uri(_baseAddress, "v1/chat/completions")) { Content = JsonContent(body) });
     }
 
-    protected override HttpRequestMessage BuildHealthRequest() => new(HttpMethod.Get, new Uri(_baseAddress, "v1/models"));
+    protected override HttpRequestMessage BuildHealthRequest() => Authorized(new(HttpMethod.Get, new Uri(_baseAddress, "v1/models")));
+
+    private HttpRequestMessage Authorized(HttpRequestMessage request)
+    {
+        if (secrets?.ReadAsync(ProviderId + ".apikey", CancellationToken.None).GetAwaiter().GetResult() is { Length: > 0 } key)
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
+        return request;
+    }
 
     protected override LlmCompletion ParseCompletion(string body)
     {

@@ -6,9 +6,10 @@ namespace Meldero.Engine.Connectors.Llm;
 /// <summary>
 /// The provider of the messages wire format (<c>llm.anthropic</c>): <c>POST v1/messages</c>, text
 /// deltas as <c>content_block_delta</c> events ending with <c>message_stop</c>; health is
-/// <c>GET v1/models</c>.
+/// <c>GET v1/models</c>. The key the secret store holds as <c>llm.anthropic.apikey</c> goes in
+/// the <c>x-api-key</c> header.
 /// </summary>
-public sealed class MessagesLlmProvider(IConnectorTransport transport, Uri baseAddress) : LlmProviderBase(transport)
+public sealed class MessagesLlmProvider(IConnectorTransport transport, Uri baseAddress, ISecretStore? secrets = null) : LlmProviderBase(transport)
 {
     private const int DefaultMaxTokens = 4096;
 
@@ -32,10 +33,17 @@ public sealed class MessagesLlmProvider(IConnectorTransport transport, Uri baseA
         if (req.ReasoningEffort is { } effort) body["output_config"] = new { effort };
         var request = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseAddress, "v1/messages")) { Content = JsonContent(body) };
         request.Headers.Add("anthropic-version", "2023-06-01");
-        return request;
+        return Authorized(request);
     }
 
-    protected override HttpRequestMessage BuildHealthRequest() => new(HttpMethod.Get, new Uri(_baseAddress, "v1/models"));
+    protected override HttpRequestMessage BuildHealthRequest() => Authorized(new(HttpMethod.Get, new Uri(_baseAddress, "v1/models")));
+
+    private HttpRequestMessage Authorized(HttpRequestMessage request)
+    {
+        if (secrets?.ReadAsync(ProviderId + ".apikey", CancellationToken.None).GetAwaiter().GetResult() is { Length: > 0 } key)
+            request.Headers.Add("x-api-key", key);
+        return request;
+    }
 
     protected override LlmCompletion ParseCompletion(string body)
     {

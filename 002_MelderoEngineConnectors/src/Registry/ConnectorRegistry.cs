@@ -28,6 +28,16 @@ public sealed class ConnectorRegistry : IConnectorRegistry
 
     public IEnumerable<IConnector> Enumerate() => _entries.Values.Where(e => e.Implementation is not null).Select(e => e.Implementation!).ToList();
 
+    /// <summary>The documents of every connector registered, callable or not.</summary>
+    public IReadOnlyList<ConnectorCapabilityDocument> Capabilities
+    {
+        get
+        {
+            lock (_entries)
+                return _entries.Values.Select(e => e.Capability).ToList();
+        }
+    }
+
     private void Add(ConnectorCapabilityDocument capability, IConnector? implementation)
     {
         lock (_entries)

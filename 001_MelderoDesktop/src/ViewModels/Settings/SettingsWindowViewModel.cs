@@ -31,6 +31,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
             new(SettingsPane.Language, Loc.Get("settings.nav.language"), general),
             new(SettingsPane.Calculation, Loc.Get("settings.nav.calculation"), general),
             new(SettingsPane.System, Loc.Get("settings.nav.system"), general),
+            new(SettingsPane.Connectors, Loc.Get("settings.nav.connectors"), data),
             new(SettingsPane.TapeProfiles, Loc.Get("settings.nav.tapeProfiles"), data),
             new(SettingsPane.Sync, Loc.Get("settings.nav.sync"), data),
             new(SettingsPane.Privacy, Loc.Get("settings.nav.privacy"), app),

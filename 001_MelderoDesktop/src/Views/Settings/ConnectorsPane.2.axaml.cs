@@ -10,16 +10,16 @@ public partial class ConnectorsPane : UserControl
     private static void InitializeComponent2(ConnectorsPane pane)
     {
         // When populateAction is set it builds the pane instead; the return stops
-        // PopulateVisualTree running too.
+        // PopulateLayout running too.
         if (populateAction != null)
         {
             populateAction(pane);
             return;
         }
-        PopulateVisualTree(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), pane);
+        PopulateLayout(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), pane);
     }
 
-    private class ConnectorsPaneBuilder
+    private partial class ConnectorsPaneBuilder
     {
         public static object BuildRoot(IServiceProvider serviceProvider)
         {

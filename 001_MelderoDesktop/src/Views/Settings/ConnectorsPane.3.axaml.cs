@@ -13,11 +13,6 @@ namespace Meldero.Desktop.Views.Settings;
 
 public partial class ConnectorsPane : UserControl
 {
-    public ConnectorsPane()
-    {
-        InitializeComponent();
-    }
-
     private partial class ConnectorsPaneBuilder
     {
         /// <summary>

@@ -5,12 +5,13 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Meldero.Desktop.Views.Settings
 {
     public partial class ConnectorsPane : UserControl
     {
-        private class ConnectorsPaneBuilder
+        private partial class ConnectorsPaneBuilder
         {
             public static object BuildView2(System.IServiceProvider serviceProvider)
             {

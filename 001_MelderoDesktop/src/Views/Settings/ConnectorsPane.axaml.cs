@@ -11,6 +11,7 @@ public partial class ConnectorsPane : UserControl
     {
         // Layout loads during construction, before any caller can use the pane.
         InitializeComponent();
+        AddHandler(Button.ClickEvent, OnPartClick);
     }
 
     private void InitializeComponent()

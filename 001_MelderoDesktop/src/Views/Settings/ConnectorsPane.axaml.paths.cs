@@ -13,6 +13,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Meldero.Desktop.Views.Settings
 {
@@ -60,7 +61,7 @@ namespace Meldero.Desktop.Views.Settings
             editorHost.Bind(Visual.IsVisibleProperty, new Binding("Editor") { Converter = ObjectConverters.IsNotNull });
             // The template applies only when Editor holds a CustomApiEditorViewModel; any other
             // non-null value shows the host but is not rendered by this template.
-            editorHost.ContentTemplate = new FuncDataTemplate<CustomApiEditorViewModel>((_, _) => CreateCustomApiEditor(serviceProvider));
+            editorHost.ContentTemplate = new FuncDataTemplate<CustomApiEditorViewModel>((_, _) => (Control)ConnectorsPaneBuilder.BuildView(serviceProvider));
             page.Children.Add(editorHost);
 
             // The scope is attached to the root and completed only after every section has
@@ -201,8 +202,8 @@ namespace Meldero.Desktop.Views.Settings
             profiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("CustomApis"));
             // The panel and row templates are factories, so each call makes a fresh panel or row
             // rather than sharing one control between items.
-            profiles.ItemsPanel = new FuncTemplate<Panel?>(() => CreateCustomApisItemsPanel(serviceProvider));
-            profiles.ItemTemplate = new FuncDataTemplate<CustomApiProfileRowViewModel>((_, _) => CreateCustomApiRow(serviceProvider));
+            profiles.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ConnectorsPaneBuilder.BuildRoot(serviceProvider));
+            profiles.ItemTemplate = new FuncDataTemplate<CustomApiProfileRowViewModel>((_, _) => (Control)ConnectorsPaneBuilder.BuildCustomApiCard(serviceProvider));
             section.Children.Add(profiles);
 
             var addButton = new Button();
@@ -271,7 +272,7 @@ namespace Meldero.Desktop.Views.Settings
             var providers = new ItemsControl { Name = "PART_LlmProviders" };
             nameScope.Register("PART_LlmProviders", providers);
             providers.Bind(ItemsControl.ItemsSourceProperty, new Binding("Providers"));
-            providers.ItemsPanel = new FuncTemplate<Panel?>(() => CreateLlmProvidersItemsPanel(serviceProvider));
+            providers.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ConnectorsPaneBuilder.BuildStackPanel(serviceProvider));
             providers.ItemTemplate = new FuncDataTemplate<LlmProviderRow>((_, _) => CreateLlmProviderRow(serviceProvider));
             section.Children.Add(providers);
 

@@ -36,6 +36,7 @@ public partial class SettingsWindow : Window
             SettingsPane.Language => new LanguagePane { DataContext = vm.Settings },
             SettingsPane.Calculation => new CalculationPane { DataContext = vm },
             SettingsPane.System => new SystemPane { DataContext = vm.Settings },
+            SettingsPane.Connectors => new ConnectorsPane { DataContext = vm },
             SettingsPane.TapeProfiles => new TapeProfilesPane { DataContext = vm.Settings },
             SettingsPane.Sync => new SyncPane(),
             SettingsPane.Privacy => new PrivacyPane { DataContext = vm },
@@ -44,6 +45,8 @@ public partial class SettingsWindow : Window
         };
         if (vm.SelectedNavItem?.Pane == SettingsPane.System)
             vm.Settings.ReadDefaultCalculator();
+        if (vm.SelectedNavItem?.Pane == SettingsPane.Connectors)
+            _ = vm.RefreshRatesStatusAsync();
         PaneHost.Content = pane;
     }
 }
