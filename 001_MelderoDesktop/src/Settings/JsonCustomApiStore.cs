@@ -15,6 +15,7 @@ public sealed record CustomApiProfile
     /// <summary>The connector name programs call it by (<c>API("name", "function", …)</c>).</summary>
     public string Name { get; init; } = string.Empty;
 
+    [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     public CustomApiAuth Auth { get; init; }
 
     public string BaseUrl { get; init; } = string.Empty;
@@ -22,6 +23,7 @@ public sealed record CustomApiProfile
     /// <summary>The header the key goes in with <see cref="CustomApiAuth.ApiKey"/>.</summary>
     public string KeyHeader { get; init; } = "X-API-Key";
 
+    [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     public CustomApiMethod Method { get; init; }
 
     public IReadOnlyList<CustomApiFunction> Functions { get; init; } = [];

@@ -76,7 +76,7 @@ public sealed partial class LlmSettingsViewModel : ObservableObject
         _store = store;
         Providers = new(store.Settings.LlmHosts.Keys.Select(id => new LlmProviderRow(id, connectors.HasApiKey(id), connectors.Secrets)));
         ReceiptPrinters = connectors.Registry.Capabilities.Where(c => c.ConnectorId.StartsWith("print.", StringComparison.Ordinal))
-            .Select(c => $"{c.DisplayName} ({connectors.Printer.Path})").ToList();
+            .Select(c => $"{c.DisplayName} ({Path.GetFileName(connectors.Printer.Path)})").ToList();
         _selectedReceiptPrinter = ReceiptPrinters.FirstOrDefault();
     }
 

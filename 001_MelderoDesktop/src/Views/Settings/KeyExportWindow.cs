@@ -18,7 +18,11 @@ public sealed class KeyExportWindow : Window
     public KeyExportWindow(SettingsWindowViewModel settings, KeyExportViewModel export)
     {
         Title = Loc.Get("settings.connectors.export.title");
-        Width = 520;
+        Width = 580;
+        Styles.Add(new Avalonia.Markup.Xaml.Styling.StyleInclude(new Uri("avares://Meldero.Desktop/"))
+        {
+            Source = new Uri("avares://Meldero.Desktop/src/Views/Settings/SettingsStyles.axaml"),
+        });
         SizeToContent = SizeToContent.Height;
         DataContext = export;
         var page = new StackPanel { Margin = new Thickness(24), Spacing = 12 };
