@@ -122,8 +122,9 @@ public partial class App : Application
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {
             CalculatorMode.Simple => new SimpleModeView { DataContext = new SimpleModeViewModel(new TapeViewModel(_session), _session, format, _strings, _tapeSurfaces.Chrome) },
-            CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context, library: _library) },
-            CalculatorMode.ProgrammingPlus => new ProgrammingPlusView { DataContext = new ViewModels.Programming.ProgrammingPlusViewModel(_connectors.Registry, _connectors.Context, library: _library) },
+            CalculatorMode.Programming => new ProgrammingView { DataContext = new ViewModels.Programming.ProgrammingViewModel(_connectors.Registry, _connectors.Context, openSettings: OpenSettingsFromMode, library: _library) },
+            CalculatorMode.ProgrammingPlus => new ProgrammingPlusView { DataContext = new ViewModels.Programming.ProgrammingPlusViewModel(_connectors.Registry, _connectors.Context,
+                openSettings: OpenSettingsFromMode, library: _library, secrets: _connectors.Secrets) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
             CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings, _settings) },
             CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format,

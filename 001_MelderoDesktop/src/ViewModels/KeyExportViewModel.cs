@@ -59,6 +59,9 @@ public sealed partial class KeyExportProviderChoice : ObservableObject
 [ReactorObfuscation(Exclude = true)]
 public sealed partial class KeyExportViewModel : ObservableObject
 {
+    /// <summary>The file calls <see cref="StringTranslate.Tr"/> in its static form, which <c>using static</c> does not give an extension method.</summary>
+    private static string Tr(string english, params object?[] args) => english.Tr(args);
+
     private readonly ISecretStore _secrets;
     private readonly IReExportLockStore _locks;
     private readonly KeyPortabilityService _portability;
