@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Numerics;
+using Meldero.Engine.Connectors.Registry;
 using Meldero.Engine.Leibniz.Ir;
 using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Operators;
@@ -195,6 +196,9 @@ public sealed class SequenceRunner : ISequenceRunner
             case CallStatement c:
                 return await RunCallAsync(c, state).ConfigureAwait(false);
 
+            case ApiCallStatement a:
+                return await RunApiCallAsync(a, state).ConfigureAwait(false);
+
             case IfStatement i:
                 return await RunIfAsync(i, state).ConfigureAwait(false);
 
@@ -217,6 +221,55 @@ public sealed class SequenceRunner : ISequenceRunner
                 throw new RunFaultException(RunnerErrors.Malformed(
                     $"statement kind '{statement.Kind}' is not handled by the T14 runner surface"));
         }
+    }
+
+    private static async Task<Flow> RunApiCallAsync(ApiCallStatement statement, RunState state)
+    {
+        // As with convert, the connectors and their context are required before any argument is evaluated.
+        if (state.Context.Connectors is null || state.Context.ConnectorContext is null)
+        {
+            throw new RunFaultException(new EngineError(
+                "E5001-CONNECTOR-NOT-REGISTERED",
+                ErrorSeverity.Error,
+                new Dictionary<string, object?> { ["connector"] = statement.Connector },
+                "leibniz.runner"));
+        }
+
+        var args = new List<ConnectorValue>();
+        foreach (var arg in statement.Args ?? [])
+        {
+            var value = await EvaluateAsync(arg, state, statement).ConfigureAwait(false);
+            args.Add(value.Kind switch
+            {
+                ValueKind.Text => ConnectorValue.Text(value.AsText),
+                ValueKind.Bool => ConnectorValue.Bool(value.AsBool),
+                _ when NumericValues.TryToDecimal(value, out var number) => ConnectorValue.Decimal(number),
+                _ => throw new RunFaultException(RunnerErrors.Domain("API argument", $"expected a number, text or bool, got a {value.Kind}")),
+            });
+        }
+
+        var outcome = await new ApiCallOperator(state.Context.Connectors, state.Context.ConnectorContext)
+            .CallAsync(statement.Connector, statement.Function, args).ConfigureAwait(false);
+        if (!outcome.IsSuccess)
+        {
+            throw new RunFaultException(outcome.Error!);
+        }
+
+        var answer = outcome.Value!;
+        var result = answer.Kind switch
+        {
+            ConnectorValueKind.Decimal => Value.Decimal(answer.AsDecimal()),
+            ConnectorValueKind.Bool => Value.Bool(answer.AsBool()),
+            _ => Value.Text(answer.AsText()),
+        };
+        if (statement.Target is not null)
+        {
+            state.Context.SetVariable(statement.Target.Name, result);
+        }
+
+        state.LastValue = result;
+        state.Context.EmitTape(result, statement.Target?.Name ?? statement.Annotation?.Text);
+        return Flow.Normal();
     }
 
     private static Value WriteBagElement(string targetName, Value index, Value value, RunState state)

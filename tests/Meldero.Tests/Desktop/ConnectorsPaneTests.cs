@@ -103,8 +103,13 @@ public sealed class ConnectorsPaneTests : IDisposable
         Assert.Equal("isAdult, ageInDays", row.FunctionList);
         Assert.False(row.NeedsKey);
         Assert.DoesNotContain(CustomApiServer.Key, File.ReadAllText(Path.Combine(_folder, "customApis.json")));
-        var answer = await connectors.Registry.Get("checkage").InvokeAsync("ageInDays", [ConnectorValue.Decimal(2)], connectors.Context);
-        Assert.Equal(730m, answer.Value!.AsDecimal());
+        // A Church program reaches it by name through the API statement, on the tape session's run context.
+        var session = new Meldero.Desktop.Tape.DesktopTapeSession(connectors.Registry, connectors.Context);
+        var church = new Meldero.Language.Church.Church();
+        var doc = (Meldero.Engine.Leibniz.Ir.CatenaSequenceFile)church.EmitToObject(
+            church.Parse("API(\"checkage\", \"ageInDays\", 2) -> days", new Meldero.Language.Church.ParseOptions()), new Meldero.Language.Church.EmitOptions());
+        Assert.Null((await new Meldero.Engine.Leibniz.SequenceRunner().RunAsync(doc, session.Context, CancellationToken.None)).Error);
+        Assert.Equal(730m, session.Context.ResolveVariable("days")!.Value.AsDecimal);
 
         window.EditCustomApiCommand.Execute(row.Id);
         window.Editor!.SetMethodCommand.Execute(CustomApiMethod.Post);
