@@ -36,7 +36,7 @@ public sealed class SimpleCalculatorMachine : ICalculatorInput
         _formatter = formatter ?? throw new ArgumentNullException(nameof(formatter));
         _angleMode = angleMode;
         // With an outside grand total (the expanded tape's), the items and total come only
-        // through SyncGrandTotal, so a result is not counted twice.
+        // through SyncGrandTotal, so a result is not counted twice and AC leaves them.
         _externalGrandTotal = externalGrandTotal;
         State = BuildState();
     }
@@ -94,6 +94,8 @@ public sealed class SimpleCalculatorMachine : ICalculatorInput
                 _echo = Array.Empty<EchoToken>();
                 _result = null;
                 _error = string.Empty;
+                if (_externalGrandTotal)
+                    break;
                 _grandTotal = 0m;
                 _itemCount = 0;
                 break;

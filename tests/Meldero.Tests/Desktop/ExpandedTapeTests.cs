@@ -28,7 +28,7 @@ public sealed class ExpandedTapeTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private sealed record Program(MainWindowViewModel Shell, TapeSurfaces Surfaces, DesktopConnectors Connectors, DesktopTapeSession Session);
+    private sealed record Program(MainWindowViewModel Shell, TapeSurfaces Surfaces, DesktopConnectors Connectors, DesktopTapeSession Session, SettingsRoot Settings);
 
     /// <summary>App.OnFrameworkInitializationCompleted's composition, with the Simple arm's view model as the mode's view.</summary>
     private Program Start(string? rateHost = null)
@@ -42,12 +42,12 @@ public sealed class ExpandedTapeTests : IDisposable
         MainWindowViewModel? shell = null;
         var surfaces = new TapeSurfaces(session, store.Settings.NumberFormat,
             new JsonTapeProfilesStore(_folder),
-            new CurrencyRateService(connectors.Registry, connectors.Context),
+            new CurrencyRateService(connectors.Registry, connectors.Context, () => store.Settings.OfflineCurrency),
             new ExpandedTapePrinter(connectors.Registry, connectors.Context), () => shell);
         shell = new MainWindowViewModel(
             _ => new SimpleModeViewModel(new TapeViewModel(session), session, store.Settings.NumberFormat, null, surfaces.Chrome),
             _timer, new LicenseVerdict(LicenseTier.Paid), store.Settings);
-        return new Program(shell, surfaces, connectors, session);
+        return new Program(shell, surfaces, connectors, session, store.Settings);
     }
 
     private static void Type(ICalculatorInput machine, string keys)
@@ -88,6 +88,9 @@ public sealed class ExpandedTapeTests : IDisposable
         Type(surface.Machine, "5*2=");
         Assert.Equal(3, tape.ItemsCount);
         Assert.Equal(105m, tape.GrandTotalValue);
+        Assert.Equal(("105", 3), (surface.Machine.State.GrandTotal.Text, surface.Machine.State.ItemCount));
+        // AC clears the entry; the grand total is the tape's and stays.
+        surface.Machine.Execute(new CalcCommand.AllClear());
         Assert.Equal(("105", 3), (surface.Machine.State.GrandTotal.Text, surface.Machine.State.ItemCount));
 
         tape.Recall(tape.Lines[1]);
@@ -181,6 +184,27 @@ public sealed class ExpandedTapeTests : IDisposable
         await tape.RefreshCurrencyAsync();
         Assert.Equal(("1.1000", "$104.50", true), (usd.RateText, usd.ConvertedText, usd.IsStale));
         Assert.Equal(("—", "—"), (tape.Currency.Targets[1].RateText, tape.Currency.Targets[1].ConvertedText));
+    }
+
+    [Fact]
+    public async Task Offline_currency_converts_with_the_cached_rate_without_asking_the_host()
+    {
+        using var rates = new RatesServer(0, RatesServer.DefaultDataFile);
+        var program = Start(rates.Address.ToString());
+        program.Settings.OfflineCurrency = true;
+        new FileCurrencyCacheStore(_folder).Save(new CurrencyCacheEntry
+        {
+            BaseCurrency = "EUR", QuoteCurrency = "USD", Rate = 1.1m, FetchedAt = DateTimeOffset.Now.AddDays(-1),
+        });
+        var tape = Expand(program).Tape;
+        var editor = program.Surfaces.OpenProfileEditor(program.Surfaces.OpenProfileManager(tape), null);
+        editor.AddTarget("USD");
+        editor.AddTarget("GBP");
+        editor.SaveCommand.Execute(null);
+
+        await tape.SelectProfileCommand.ExecuteAsync(tape.Currency!.ProfileMenuItems.Single(m => m.Name == "Untitled profile").Id);
+        Assert.Equal(("1.1000", true), (tape.Currency.Targets[0].RateText, tape.Currency.Targets[0].IsStale));
+        Assert.Equal("—", tape.Currency.Targets[1].RateText);
     }
 
     [Fact]
