@@ -42,15 +42,18 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
 
     private readonly ICasNotebookFilePicker? _openPicker;
     private readonly ICasNotebookSaveLocationPicker? _savePicker;
+    private readonly TapeVisibilityState? _tapeChrome;
 
     public EngineerViewModel(DesktopTapeSession session, DisplayFormatSettings format,
-        ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null)
+        ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null,
+        TapeVisibilityState? tapeChrome = null)
     {
+        _tapeChrome = tapeChrome;
         _openPicker = openPicker;
         _savePicker = savePicker;
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _format = format ?? throw new ArgumentNullException(nameof(format));
-        DockedTape = new DockedTapeViewModel(new DisplayNumberFormatter(format));
+        DockedTape = new DockedTapeViewModel(new DisplayNumberFormatter(format), tapeChrome?.ExpandCommand);
         Surfaces = new ObservableCollection<EngineerSurfaceItem>(
             SurfaceKinds.Select(k => new EngineerSurfaceItem(k, StringTranslate.Tr(k switch
             {
@@ -127,7 +130,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
 
     private EngineerCalculateViewModel CreateCalculate()
     {
-        var calculate = new EngineerCalculateViewModel(_session, _functions, _units, _format);
+        var calculate = new EngineerCalculateViewModel(_session, _functions, _units, _format, tapeChrome: _tapeChrome);
         // Each result also lands on the docked tape beside the calculator.
         calculate.History.CollectionChanged += (_, e) =>
         {
