@@ -255,13 +255,7 @@ public sealed class SequenceRunner : ISequenceRunner
             throw new RunFaultException(outcome.Error!);
         }
 
-        var answer = outcome.Value!;
-        var result = answer.Kind switch
-        {
-            ConnectorValueKind.Decimal => Value.Decimal(answer.AsDecimal()),
-            ConnectorValueKind.Bool => Value.Bool(answer.AsBool()),
-            _ => Value.Text(answer.AsText()),
-        };
+        var result = FromConnectorValue(outcome.Value!);
         if (statement.Target is not null)
         {
             state.Context.SetVariable(statement.Target.Name, result);
@@ -271,6 +265,14 @@ public sealed class SequenceRunner : ISequenceRunner
         state.Context.EmitTape(result, statement.Target?.Name ?? statement.Annotation?.Text);
         return Flow.Normal();
     }
+
+    private static Value FromConnectorValue(ConnectorValue answer) => answer.Kind switch
+    {
+        ConnectorValueKind.Decimal => Value.Decimal(answer.AsDecimal()),
+        ConnectorValueKind.Bool => Value.Bool(answer.AsBool()),
+        ConnectorValueKind.Bag => Value.Bag(answer.AsBag().Select(FromConnectorValue).ToList()),
+        _ => Value.Text(answer.AsText()),
+    };
 
     private static Value WriteBagElement(string targetName, Value index, Value value, RunState state)
     {
