@@ -8,6 +8,9 @@ public sealed class DisplayFormatSettings
     /// <summary>Decimal places in Fix mode.</summary>
     public int FixDigits { get; set; } = 2;
 
+    /// <summary>How the last shown digit is rounded.</summary>
+    public Meldero.Engine.Leibniz.Display.RoundingMode RoundingMode { get; set; } = Meldero.Engine.Leibniz.Display.RoundingMode.HalfUp;
+
     public string DecimalSeparator { get; set; } = ".";
 
     public DigitGrouping Grouping { get; set; } = DigitGrouping.Comma;

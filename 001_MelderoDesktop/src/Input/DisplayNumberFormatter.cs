@@ -21,7 +21,7 @@ public sealed class DisplayNumberFormatter
         _config = new NumberFormatConfig(
             settings.Mode == DisplayNumberMode.Fix ? DisplayMode.Fix : DisplayMode.Norm,
             settings.FixDigits,
-            RoundingMode.HalfUp,
+            settings.RoundingMode,
             string.IsNullOrEmpty(settings.DecimalSeparator) ? '.' : settings.DecimalSeparator[0],
             group,
             settings.GroupingSize > 0 ? settings.GroupingSize : 3,

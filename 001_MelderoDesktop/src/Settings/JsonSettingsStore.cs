@@ -41,8 +41,6 @@ public sealed class SettingsRoot
     /// <summary>"degrees", "radians" or "grads".</summary>
     public string AngleMode { get; set; } = "degrees";
 
-    public Meldero.Engine.Leibniz.Display.RoundingMode RoundingMode { get; set; } = Meldero.Engine.Leibniz.Display.RoundingMode.HalfUp;
-
     /// <summary>Decimal places of School and Engineer mode (Simple's are NumberFormat.FixDigits).</summary>
     public int SchoolPrecision { get; set; } = 10;
 

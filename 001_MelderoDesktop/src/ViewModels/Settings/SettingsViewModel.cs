@@ -48,7 +48,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         _angleMode = s.AngleMode;
         ModeOptions = ModeCatalog.Entries.Select(e => e.Title).ToList();
         _defaultMode = ModeCatalog.Entries.First(e => e.Mode == (ModeCatalog.ModeForId(s.DefaultMode) ?? CalculatorMode.Simple)).Title;
-        _defaultRoundingMode = s.RoundingMode;
+        _defaultRoundingMode = s.NumberFormat.RoundingMode;
         _defaultDisplayMode = s.NumberFormat.Mode;
         _simplePrecision = s.NumberFormat.FixDigits;
         _schoolPrecision = s.SchoolPrecision;
@@ -186,7 +186,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void ApplyGeneral()
     {
         Root.DefaultMode = ModeCatalog.IdFor(ModeCatalog.Entries.FirstOrDefault(e => e.Title == DefaultMode)?.Mode ?? CalculatorMode.Simple);
-        Root.RoundingMode = DefaultRoundingMode;
+        Root.NumberFormat.RoundingMode = DefaultRoundingMode;
         Root.NumberFormat.Mode = DefaultDisplayMode;
         NumberFormatSaved();
     }
