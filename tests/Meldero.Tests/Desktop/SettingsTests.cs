@@ -89,6 +89,7 @@ public sealed class SettingsTests : IDisposable
             window.Settings.DefaultMode = "Financial";
             window.SimplePrecision = 4;
             window.Settings.DefaultDisplayMode = DisplayNumberMode.Fix;
+            window.Settings.DefaultRoundingMode = Meldero.Engine.Leibniz.Display.RoundingMode.Down;
             window.Settings.ApplyGeneralCommand.Execute(null);
         }
 
@@ -102,6 +103,7 @@ public sealed class SettingsTests : IDisposable
         stored.Load();
         Assert.Equal(4, stored.Settings.NumberFormat.FixDigits);
         Assert.Equal(DisplayNumberMode.Fix, stored.Settings.NumberFormat.Mode);
+        Assert.Equal("2.4444", new DisplayNumberFormatter(stored.Settings.NumberFormat).Format(2.44449m).Text);
     }
 
     [Fact]
@@ -189,14 +191,25 @@ public sealed class SettingsTests : IDisposable
         using var timer = new FreeTimerService(Path.Combine(_folder, "ft"), 3600, _ => { });
         var settings = new SettingsRoot { UpdateManifestUrl = fx.Url + "manifest.json" };
         var main = Shell(settings, timer);
+        // MagicWand keeps its backup in the user's data folder under the install folder's name: a name of
+        // this test's own, removed at the end.
+        var install = Directory.CreateDirectory(Path.Combine(fx.Root, "meldero-" + Guid.NewGuid().ToString("N"))).FullName;
+        var backups = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MagicWand", "backups", Path.GetFileName(install));
+        try
+        {
+            var status = await App.CheckForUpdateAsync(settings, UpdateCapability.SelfUpdate, new Version(1, 0, 0), install, main);
 
-        var status = await App.CheckForUpdateAsync(settings, UpdateCapability.SelfUpdate, new Version(1, 0, 0), fx.InstallDir, main);
-
-        Assert.Equal(UpdateCheckStatus.UpdateAvailable, status);
-        Assert.True(main.UpdateNotice!.IsOpen);
-        Assert.Equal("Meldero 2.0.0 is available.", main.UpdateNotice.Title);
-        await main.UpdateNotice.InstallCommand.ExecuteAsync(null);
-        Assert.Equal("v2", File.ReadAllText(Path.Combine(fx.InstallDir, "UPDATE-NOTE.txt")));
+            Assert.Equal(UpdateCheckStatus.UpdateAvailable, status);
+            Assert.True(main.UpdateNotice!.IsOpen);
+            Assert.Equal("Meldero 2.0.0 is available.", main.UpdateNotice.Title);
+            await main.UpdateNotice.InstallCommand.ExecuteAsync(null);
+            Assert.Equal("v2", File.ReadAllText(Path.Combine(install, "UPDATE-NOTE.txt")));
+        }
+        finally
+        {
+            if (Directory.Exists(backups))
+                Directory.Delete(backups, true);
+        }
     }
 
     [Fact]
