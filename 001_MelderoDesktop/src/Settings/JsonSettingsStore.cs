@@ -68,7 +68,7 @@ public sealed class SettingsRoot
     /// <summary>"short" or "verbose".</summary>
     public string TooltipVerbosity { get; set; } = "short";
 
-    /// <summary>Linux secret backend: "secret-service" or "file".</summary>
+    /// <summary>Linux secret backend: "secret-service", the one the secret store reads.</summary>
     public string SecretBackend { get; set; } = "secret-service";
 
     /// <summary>Cached currency rates answer while fresh (the Connectors pane's switch).</summary>

@@ -28,14 +28,11 @@ public sealed partial class PrivacySettingsViewModel : ObservableObject
     [ObservableProperty]
     private string? _secretMigrationStatus;
 
+    /// <summary>The secret store reads the Secret Service only (no other backend is written): the status
+    /// line says so rather than naming a backend that nothing reads.</summary>
     [RelayCommand]
     private void SwitchSecretBackend()
-    {
-        _store.Settings.SecretBackend = _store.Settings.SecretBackend == "file" ? "secret-service" : "file";
-        _store.Save();
-        OnPropertyChanged(nameof(LinuxSecretBackend));
-        SecretMigrationStatus = Loc.Get("settings.privacy.secretBackend.switched", LinuxSecretBackend);
-    }
+        => SecretMigrationStatus = Loc.Get("settings.privacy.secretBackend.only", LinuxSecretBackend);
 
     [ObservableProperty]
     private string _mathVocalisation;
