@@ -30,8 +30,11 @@ public sealed class DesktopEntryCalculatorRegistration : IDefaultCalculatorRegis
         var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         if (string.IsNullOrEmpty(dataHome))
             dataHome = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
-        return new DesktopEntryCalculatorRegistration(Path.Combine(dataHome, "applications"),
-            Environment.ProcessPath ?? "meldero");
+        // Started through the dotnet host (dotnet Meldero.Desktop.dll): the entry starts the program's launcher beside it.
+        var executable = Environment.ProcessPath ?? "meldero";
+        if (Path.GetFileNameWithoutExtension(executable) == "dotnet")
+            executable = Path.Combine(AppContext.BaseDirectory, "Meldero.Desktop");
+        return new DesktopEntryCalculatorRegistration(Path.Combine(dataHome, "applications"), executable);
     }
 
     public bool IsSupported => true;
