@@ -41,8 +41,6 @@ public sealed class SettingsRoot
     /// <summary>"degrees", "radians" or "grads".</summary>
     public string AngleMode { get; set; } = "degrees";
 
-    public Meldero.Engine.Leibniz.Display.RoundingMode RoundingMode { get; set; } = Meldero.Engine.Leibniz.Display.RoundingMode.HalfUp;
-
     /// <summary>Decimal places of School and Engineer mode (Simple's are NumberFormat.FixDigits).</summary>
     public int SchoolPrecision { get; set; } = 10;
 
@@ -70,7 +68,7 @@ public sealed class SettingsRoot
     /// <summary>"short" or "verbose".</summary>
     public string TooltipVerbosity { get; set; } = "short";
 
-    /// <summary>Linux secret backend: "secret-service" or "file".</summary>
+    /// <summary>Linux secret backend: "secret-service", the one the secret store reads.</summary>
     public string SecretBackend { get; set; } = "secret-service";
 
     /// <summary>Cached currency rates answer while fresh (the Connectors pane's switch).</summary>
