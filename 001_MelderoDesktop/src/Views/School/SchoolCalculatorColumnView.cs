@@ -55,18 +55,20 @@ public sealed class SchoolCalculatorColumnView : UserControl
             Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { _degrees, _radians } },
         };
         switcher.Classes.Add("g3-seg");
-        Content = new ScrollViewer
+        // The keypads take the height the display leaves and shrink to it, so a tall result keeps
+        // their bottom row on screen (the column is 660 wide, SchoolCalculateView's first column).
+        var keypads = new Viewbox
         {
-            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
-            Content = new StackPanel
-            {
-                Children =
-                {
-                    new Grid { Children = { display, switcher } },
-                    Keypad(vm, vm.SciKeys),
-                    Keypad(vm, vm.NumKeys),
-                },
-            },
+            Stretch = Avalonia.Media.Stretch.Uniform,
+            StretchDirection = StretchDirection.DownOnly,
+            VerticalAlignment = VerticalAlignment.Top,
+            Child = new StackPanel { Width = 660, Children = { Keypad(vm, vm.SciKeys), Keypad(vm, vm.NumKeys) } },
+        };
+        Grid.SetRow(keypads, 1);
+        Content = new Grid
+        {
+            RowDefinitions = new RowDefinitions("Auto,*"),
+            Children = { new Grid { Children = { display, switcher } }, keypads },
         };
         ShowAngle();
     }
