@@ -1,5 +1,6 @@
 using System.Globalization;
 using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Units;
 
 namespace Meldero.Desktop.Input;
 
@@ -11,8 +12,9 @@ namespace Meldero.Desktop.Input;
 /// </summary>
 public sealed class SchoolCalculatorMachine : ICalculatorInput
 {
-    // π to the engine's decimal precision; the engine has no constant for it.
-    private const string PiSource = "3.1415926535897932384626433833";
+    // π and e from the engine's constants catalogue; its expressions do not resolve constant names.
+    private static readonly string PiSource = ConstantsCatalog.All.First(c => c.Name == "pi").ValueText;
+    private static readonly string ESource = ConstantsCatalog.All.First(c => c.Name == "euler_e").ValueText;
     private const string DegreesPerRadian = "57.295779513082320876798154814";
     private const string RadiansPerDegree = "0.0174532925199432957692369077";
     private static readonly HashSet<string> Trig = new(StringComparer.Ordinal) { "sin", "cos", "tan", "cot" };
@@ -217,7 +219,7 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
                 Insert(new Token(PiSource, EchoTokenKind.Number) { Text = "π", Exact = "pi" });
                 return;
             case "e":
-                Insert(new Token("exp(1)", EchoTokenKind.Number) { Text = "e", Exact = "e" });
+                Insert(new Token(ESource, EchoTokenKind.Number) { Text = "e", Exact = "e" });
                 return;
             case "factorial" when TakeTrailingNumber() is { } number:
                 Insert(new Token("factorial(" + number + ")", EchoTokenKind.Number) { Text = number + "!" });
