@@ -126,7 +126,7 @@ public partial class App : Application
             CalculatorMode.ProgrammingPlus => new ProgrammingPlusView { DataContext = new ViewModels.Programming.ProgrammingPlusViewModel(_connectors.Registry, _connectors.Context,
                 openSettings: OpenSettingsFromMode, library: _library, secrets: _connectors.Secrets) },
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
-            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings, _settings) },
+            CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings, _settings, _tapeSurfaces.Chrome) },
             CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format,
                 _casPickers, _casPickers) },
             _ => new TextBlock

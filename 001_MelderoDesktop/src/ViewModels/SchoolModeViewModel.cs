@@ -29,11 +29,13 @@ public sealed partial class SchoolModeViewModel : ObservableObject
     private readonly Statistics.StatisticsEngine _statistics = new();
     private readonly GraphFunctionCompiler _graphs = new();
     private readonly ISettingsStore? _settings;
+    private readonly TapeVisibilityState? _tapeChrome;
 
     public SchoolModeViewModel(DesktopTapeSession session, DisplayFormatSettings format, IStringProvider? strings = null,
-        ISettingsStore? settings = null)
+        ISettingsStore? settings = null, TapeVisibilityState? tapeChrome = null)
     {
         _settings = settings;
+        _tapeChrome = tapeChrome;
         _strings = strings;
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _format = format ?? throw new ArgumentNullException(nameof(format));
@@ -72,7 +74,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         SchoolSurfaceKind.Inequality => new ViewModels.School.Inequality.SchoolInequalityViewModel(),
         SchoolSurfaceKind.BaseN => new ViewModels.School.BaseN.SchoolBaseNViewModel(),
         SchoolSurfaceKind.Recursion => new ViewModels.School.Recursion.SchoolRecursionViewModel(),
-        SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, new TapeVisibilityState()),
+        SchoolSurfaceKind.Calculate => new SchoolCalculateViewModel(_session, _format, _strings, _tapeChrome ?? new TapeVisibilityState()),
         SchoolSurfaceKind.Statistics => new School.Statistics.SchoolStatisticsViewModel(_statistics),
         SchoolSurfaceKind.Distribution => new School.Distribution.SchoolDistributionViewModel(_statistics),
         SchoolSurfaceKind.GraphTable => new SchoolGraphViewModel(_graphs),
