@@ -50,6 +50,9 @@ public partial class App : ILiveAppearanceSwitch
         };
         ((SettingsWindowViewModel)_settingsWindow.DataContext!).Settings.TapeProfiles = _tapeSurfaces.Profiles;
         _settingsWindow.Closed += (_, _) => _settingsWindow = null;
+        // A key set in Settings → Connectors counts for Programming+'s panel once the window closes.
+        _settingsWindow.Closed += (_, _) => ((_views.GetValueOrDefault(CalculatorMode.ProgrammingPlus) as Control)?.DataContext
+            as ViewModels.Programming.ProgrammingPlusViewModel)?.AiPanel.FindProviderAsync();
         _settingsWindow.Show(owner);
     }
 

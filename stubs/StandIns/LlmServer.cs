@@ -73,8 +73,8 @@ public sealed class LlmServer(int port) : StandInServer(port)
     private static readonly TimeSpan StreamPause = TimeSpan.FromMilliseconds(150);
 
     /// <summary>
-    /// A request to explain (it starts with "Explain") is answered in words: the program's line count
-    /// and header. Any other prompt gets a Church sequence that multiplies its input by the prompt's
+    /// A request to explain (it starts with "Explain") is answered in words: the program's line count,
+    /// first and last line. Any other prompt gets a Church sequence that multiplies its input by the prompt's
     /// word count and displays the prompt.
     /// </summary>
     public static string Reply(string prompt)
@@ -82,7 +82,7 @@ public sealed class LlmServer(int port) : StandInServer(port)
         if (prompt.StartsWith("Explain", StringComparison.OrdinalIgnoreCase))
         {
             string[] program = prompt.Split('\n').Skip(1).Where(l => l.Trim().Length > 0).ToArray();
-            return $"This program has {program.Length} lines. It starts with {program.FirstOrDefault()?.Trim() ?? "nothing"}, works out its result step by step and returns it.";
+            return $"This program has {program.Length} lines. It starts with {program.FirstOrDefault()?.Trim() ?? "nothing"} and ends with {program.LastOrDefault()?.Trim() ?? "nothing"}.";
         }
         string words = string.Concat(prompt.Where(c => char.IsLetterOrDigit(c) || c == ' ')).Trim();
         int count = Math.Max(1, words.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);

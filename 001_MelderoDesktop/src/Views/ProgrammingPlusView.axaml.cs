@@ -25,6 +25,14 @@ public partial class ProgrammingPlusView : UserControl
 
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
+    /// <summary>A key set in Settings → Connectors counts when the panel shows again.</summary>
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        if (DataContext is ProgrammingPlusViewModel vm)
+            _ = vm.AiPanel.FindProviderAsync();
+    }
+
     private void OnInputKeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter) return;

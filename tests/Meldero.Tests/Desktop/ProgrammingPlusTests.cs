@@ -183,7 +183,8 @@ public sealed class ProgrammingPlusTests : IDisposable
         Assert.Empty(vm.AiPanel.Messages);
 
         await keys.WriteAsync("llm.openai.apikey", "k", CancellationToken.None);
-        Assert.True(Create(settings, keys).AiPanel.HasProvider);
+        await vm.AiPanel.FindProviderAsync();
+        Assert.True(vm.AiPanel.HasProvider);
 
         settings.LlmHosts.Clear();
         Assert.False(Create(settings).AiPanel.HasProvider);

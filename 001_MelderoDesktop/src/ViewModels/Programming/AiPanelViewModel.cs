@@ -178,7 +178,7 @@ public sealed partial class AiPanelViewModel : ObservableObject
     private void Note(string text) => Messages.Add(new AiChatMessage(LlmRole.System, text));
 
     /// <summary>The first registered provider that the catalog knows and whose key is set.</summary>
-    private async Task FindProviderAsync()
+    public async Task FindProviderAsync()
     {
         _provider = null;
         foreach (var provider in _connectors?.Enumerate().OfType<ILlmProvider>() ?? [])
