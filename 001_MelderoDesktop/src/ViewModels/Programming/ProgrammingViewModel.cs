@@ -95,9 +95,16 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
     [RelayCommand]
     private void SelectPrograms() => Surface = ProgrammingSurface.Programs;
 
-    /// <summary>The library's surface; its rail item is off when the program made no library.</summary>
+    /// <summary>
+    /// The library's surface, listed afresh (Programming+ saves into the same library); its rail item is
+    /// off when the program made no library.
+    /// </summary>
     [RelayCommand(CanExecute = nameof(HasLibrary))]
-    private void SelectLibrary() => Surface = ProgrammingSurface.Library;
+    private void SelectLibrary()
+    {
+        Surface = ProgrammingSurface.Library;
+        Library!.Reload();
+    }
 
     protected virtual bool HasLibrary() => Library is not null;
 
