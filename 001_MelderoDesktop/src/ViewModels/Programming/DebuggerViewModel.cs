@@ -9,7 +9,11 @@ using Meldero.Language.Church.Ast;
 namespace Meldero.Desktop.ViewModels.Programming;
 
 /// <summary>One line of the console pane.</summary>
-public sealed record DebugConsoleLine(string Text, DebugConsoleLineKind Kind);
+public sealed record DebugConsoleLine(string Text, DebugConsoleLineKind Kind)
+{
+    /// <summary>A failure shows in the console's <c>stderr</c> style.</summary>
+    public bool IsFailure => Kind == DebugConsoleLineKind.StatusFail;
+}
 
 /// <summary>One variable the paused program holds.</summary>
 public sealed record DebugVariableRow(string Name, string Value, string Type);
