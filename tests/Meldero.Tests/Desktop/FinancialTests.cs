@@ -229,9 +229,9 @@ public sealed class FinancialTests : IDisposable
         Assert.True(tax.TaxRatesHasError);
 
         tax.RestorePresetsCommand.Execute(null);
-        Assert.Equal(3, tax.Rows.Count);
+        Assert.Empty(tax.Rows);
         Assert.False(tax.TaxRatesHasError);
-        Assert.Contains("Standard", tax.ActiveSummary);
+        Assert.Null(tax.Active);
     }
 
     [Fact]

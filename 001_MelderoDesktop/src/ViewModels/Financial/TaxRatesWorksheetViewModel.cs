@@ -17,13 +17,11 @@ public sealed partial class TaxRateRowViewModel : ObservableObject
 }
 
 /// <summary>
-/// Named tax rates, one of them active: add, delete, activate, and restore the presets. The active
+/// Named tax rates, one of them active: add, delete, activate, and restore the presets (none ship). The active
 /// rate's summary shows the engine's tax on 100.
 /// </summary>
 public sealed partial class TaxRatesWorksheetViewModel : FinancialWorksheetViewModel
 {
-    private static readonly (string Name, string Rate)[] Presets = [("Standard", "20"), ("Reduced", "5"), ("Zero", "0")];
-
     public TaxRatesWorksheetViewModel(FinancialFunctionRegistry functions) : base(functions)
     {
         RestorePresets();
@@ -72,10 +70,9 @@ public sealed partial class TaxRatesWorksheetViewModel : FinancialWorksheetViewM
     [RelayCommand]
     public void RestorePresets()
     {
+        // No preset rates ship with the program (the engine's jurisdiction rate table behind tax_rate is
+        // not wired), so the list restores empty.
         Rows.Clear();
-        foreach (var (name, rate) in Presets)
-            Add(name, rate);
-        Rows[0].IsActive = true;
         Compute();
     }
 
