@@ -123,7 +123,7 @@ public sealed partial class EngineerUnitsViewModel : ObservableObject
     private void Swap()
     {
         _loading = true;
-        (FromUnit, ToUnit) = (ToUnits.FirstOrDefault(u => u.Symbol == ToUnit?.Symbol), FromUnits.FirstOrDefault(u => u.Symbol == FromUnit?.Symbol));
+        (FromUnit, ToUnit) = (FromUnits.FirstOrDefault(u => u.Symbol == ToUnit?.Symbol), ToUnits.FirstOrDefault(u => u.Symbol == FromUnit?.Symbol));
         _loading = false;
         Convert();
     }
