@@ -299,11 +299,14 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
         {
             var (mantissa, exponent) = NumberFormatter.NormaliseToEng(Math.Abs(value.AsDecimal));
             var negative = value.AsDecimal < 0;
+            mantissa = Math.Round(mantissa, 9);
+            if (mantissa >= 1000m)
+                (mantissa, exponent) = (mantissa / 1000m, exponent + 3);
             var head = (negative ? NumberFormatter.MinusGlyph.ToString() : string.Empty)
-                + Math.Round(mantissa, 9).ToString("0.#########", CultureInfo.InvariantCulture).Replace(".", _formatter.Settings.DecimalSeparator)
+                + mantissa.ToString("0.#########", CultureInfo.InvariantCulture).Replace(".", _formatter.Settings.DecimalSeparator)
                 + "×10";
             var exp = exponent.ToString(CultureInfo.InvariantCulture);
-            var runs = new[] { new FormattedRun(head, negative, false), new FormattedRun(exp, false, true) };
+            var runs = new[] { new FormattedRun(head, negative, true), new FormattedRun(exp, false, false) };
             return new DisplayNumber(runs, head + "^" + exp, negative);
         }
         return _formatter.Format(value);

@@ -1,5 +1,8 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Meldero.Desktop.Tape;
 using Meldero.Engine.Leibniz;
+using Meldero.Engine.Leibniz.Units;
 using Meldero.Engine.Tape.Computation;
 
 namespace Meldero.Desktop.Input;
@@ -34,7 +37,11 @@ public sealed class EngineerEvaluator : ICalcEvaluator
         return new EngineerEvaluator(session, functions, units, angleMode);
     }
 
-    public CalcEvalResult Evaluate(string linearSource) => _calc.Evaluate(linearSource);
+    /// <summary>A physical constant's catalogue name (what the Constants surface inserts) is given its value.</summary>
+    public CalcEvalResult Evaluate(string linearSource) => _calc.Evaluate(ConstantName.Replace(linearSource, m =>
+        ConstantsCatalog.TryGet(m.Value, out var c) && !c.IsMathematical ? "(" + c.ToDecimal().ToString(CultureInfo.InvariantCulture) + ")" : m.Value));
+
+    private static readonly Regex ConstantName = new(@"(?<![\w.]|->\s*)[A-Za-z_]\w*\b(?!\s*\()", RegexOptions.Compiled);
 
     /// <summary>Ignored: the local values are always the live session's.</summary>
     public void ReplaceRecoveredEntry(Meldero.Engine.Tape.Session.TapeEntryId id, decimal value, string display)

@@ -89,6 +89,8 @@ public sealed class EngineerTests
         constants.InsertCommand.Execute(card);
         Assert.Equal(EngineerSurfaceKind.Calculate, shell.ActiveKind);
         Assert.Equal(card.InsertToken, shell.Calculate.Machine.Input);
+        Press(shell.Calculate, "exe");
+        Assert.Equal("299,792,458", Result(shell.Calculate));
     }
 
     private static MatrixOperation Op(EngineerMatrixViewModel vm, string function) =>
@@ -179,6 +181,8 @@ public sealed class EngineerTests
         Assert.StartsWith("37.77", vm.ToText);
         vm.SwapCommand.Execute(null);
         Assert.Equal("°C", vm.FromUnit!.Symbol);
+        Assert.Contains(vm.FromUnit, vm.FromUnits);
+        Assert.Contains(vm.ToUnit!, vm.ToUnits);
         Assert.Equal("212", vm.ToText);
     }
 
