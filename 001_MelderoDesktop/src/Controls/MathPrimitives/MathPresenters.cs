@@ -93,10 +93,20 @@ public sealed class MatrixPresenter : MathPrimitive
     public static readonly StyledProperty<IReadOnlyList<IReadOnlyList<string>>?> CellsProperty =
         AvaloniaProperty.Register<MatrixPresenter, IReadOnlyList<IReadOnlyList<string>>?>(nameof(Cells));
 
-    static MatrixPresenter() => AffectsMeasure<MatrixPresenter>(CellsProperty);
+    public static readonly StyledProperty<bool> IsAccentProperty =
+        AvaloniaProperty.Register<MatrixPresenter, bool>(nameof(IsAccent));
+
+    static MatrixPresenter()
+    {
+        AffectsMeasure<MatrixPresenter>(CellsProperty);
+        AffectsRender<MatrixPresenter>(IsAccentProperty);
+    }
 
     /// <summary>The rows, each a list of cells; short rows leave their last cells empty.</summary>
     public IReadOnlyList<IReadOnlyList<string>>? Cells { get => GetValue(CellsProperty); set => SetValue(CellsProperty, value); }
+
+    /// <summary>Draws the matrix in the accent ink (the Engineer's newest result).</summary>
+    public bool IsAccent { get => GetValue(IsAccentProperty); set => SetValue(IsAccentProperty, value); }
 
     protected override Size Layout(DrawingContext? context)
     {
@@ -109,7 +119,8 @@ public sealed class MatrixPresenter : MathPrimitive
         var height = Math.Max(rowHeight, rows.Length * rowHeight) + 4;
         if (context is not null)
         {
-            var pen = new Pen(Ink, 1.2);
+            var ink = IsAccent && this.TryFindResource("brush.accent", ActualThemeVariant, out var accent) && accent is IBrush brush ? brush : Ink;
+            var pen = new Pen(ink, 1.2);
             foreach (var (x, inward) in new[] { (0.5, bracket), (width - 0.5, -bracket) })
             {
                 context.DrawLine(pen, new Point(x + inward, 0.5), new Point(x, 0.5));
@@ -122,7 +133,10 @@ public sealed class MatrixPresenter : MathPrimitive
                 for (var c = 0; c < columns; c++)
                 {
                     if (c < rows[r].Length)
+                    {
+                        rows[r][c].SetForegroundBrush(ink);
                         context.DrawText(rows[r][c], new Point(x + widths[c] - rows[r][c].Width, 2 + r * rowHeight));
+                    }
                     x += widths[c] + CellGap;
                 }
             }

@@ -46,10 +46,10 @@ public partial class EngineerMatrixView : UserControl
             scalar.TextWrapping = TextWrapping.Wrap;
             scalar.MaxWidth = 420;
 
-            var matrix = new BracketedMatrixPresenter();
+            var matrix = new MatrixPresenter();
             content.Children.Add(matrix);
-            matrix.Bind(BracketedMatrixPresenter.CellsProperty, new Binding("MatrixCells"));
-            matrix.Bind(BracketedMatrixPresenter.IsAccentProperty, new Binding("IsNewest"));
+            matrix.Bind(MatrixPresenter.CellsProperty, new Binding("MatrixCells"));
+            matrix.Bind(MatrixPresenter.IsAccentProperty, new Binding("IsNewest"));
             matrix.FontSize = 20;
             matrix.Margin = new Thickness(0, 8, 0, 0);
             matrix.Bind(Visual.IsVisibleProperty, new Binding("IsMatrix"));
