@@ -876,6 +876,8 @@ internal static class EnglishStrings
         ["engineer.cas.reran"] = "re-ran",
         ["engineer.cas.recovery.recover"] = "Recover",
         ["engineer.cas.recovery.discard"] = "Discard",
+        ["engineer.cas.recovery.designation"] = "Unsaved notebook of {0}",
+        ["engineer.cas.recovery.measure"] = "{0} cells",
         ["engineer.plot.title"] = "Plot",
         ["engineer.plot.trace"] = "Trace",
         ["engineer.plot.zoom"] = "Zoom box",

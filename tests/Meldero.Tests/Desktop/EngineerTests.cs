@@ -204,6 +204,36 @@ public sealed class EngineerTests
         Assert.False(string.IsNullOrEmpty(vm.Status));
     }
 
+    [Fact]
+    public void Cas_unsaved_notebook_is_listed_by_the_next_session_and_recovered()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), $"cas-recovery-{Guid.NewGuid():N}");
+        try
+        {
+            var (_, session) = Create();
+            var engineer = new EngineerViewModel(session, new DisplayFormatSettings(), casRecoveryFolder: folder);
+            var vm = Assert.IsType<EngineerCasViewModel>(engineer.Surface(EngineerSurfaceKind.Cas));
+            Cell(vm, "x^2 - 1", CasOperation.Factor);
+
+            var next = new EngineerCasViewModel(recoveryFolder: folder);
+            var item = Assert.Single(next.Recoveries);
+            Assert.Contains("1", item.Measure);
+            item.RecoverCommand.Execute(null);
+            Assert.Equal("(x − 1)(x + 1)", Out(Assert.Single(next.Cells)));
+            Assert.Null(next.FilePath);
+            Assert.Empty(next.Recoveries);
+            Assert.False(File.Exists(item.Path));
+
+            var third = new EngineerCasViewModel(recoveryFolder: folder);
+            third.Recoveries.Single().DiscardBackupCommand.Execute(null);
+            Assert.Empty(new EngineerCasViewModel(recoveryFolder: folder).Recoveries);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
     private static CasCellViewModel Cell(EngineerCasViewModel vm, string input, CasOperation operation)
     {
         vm.InputText = input;

@@ -21,13 +21,25 @@ public sealed partial class EngineerCasViewModel : ObservableObject
     private readonly ICasNotebookFilePicker? _openPicker;
     private readonly ICasNotebookSaveLocationPicker? _savePicker;
     private CasCellViewModel? _editing;
+    private readonly string? _backupPath;
 
-    public EngineerCasViewModel(ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null)
+    public EngineerCasViewModel(ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null, string? recoveryFolder = null)
     {
         _openPicker = openPicker;
         _savePicker = savePicker;
         Sections = CasPaletteCatalog.Sections();
+        if (recoveryFolder is null)
+            return;
+        Directory.CreateDirectory(recoveryFolder);
+        foreach (var path in Directory.GetFiles(recoveryFolder, "*.cas").OrderByDescending(File.GetLastWriteTimeUtc))
+            Recoveries.Add(new CasRecoveryItemViewModel(this, path, Loc.Get("engineer.cas.recovery.designation", File.GetLastWriteTime(path).ToString("yyyy-MM-dd HH:mm")),
+                Loc.Get("engineer.cas.recovery.measure", CellCount(path))));
+        _backupPath = Path.Combine(recoveryFolder, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.cas");
+        Cells.CollectionChanged += (_, _) => Backup();
     }
+
+    /// <summary>Unsaved notebooks of earlier sessions, kept as backups until recovered or discarded.</summary>
+    public ObservableCollection<CasRecoveryItemViewModel> Recoveries { get; } = new();
 
     public ObservableCollection<CasCellViewModel> Cells { get; } = new();
     public IReadOnlyList<CasPaletteSectionViewModel> Sections { get; }
@@ -86,6 +98,7 @@ public sealed partial class EngineerCasViewModel : ObservableObject
         var variable = cell.Parameters.Variable ?? free.FirstOrDefault() ?? "x";
         cell.InputNodes = _evaluator.InputNodes(cell.InputText);
         cell.ApplyResult(_evaluator.Evaluate(cell.Operation, cell.InputText, cell.Parameters, variable), variable, free, SignificantDigits);
+        Backup();
     }
 
     public void Activate(CasCellViewModel? cell)
@@ -314,8 +327,9 @@ public sealed partial class EngineerCasViewModel : ObservableObject
 
     public void SaveTo(string path)
     {
-        var file = new NotebookFile(1, Cells.Select(c => new CellFile(c.Operation.ToString(), c.InputText, c.Parameters)).ToList());
-        File.WriteAllText(path, JsonSerializer.Serialize(file, new JsonSerializerOptions { WriteIndented = true }));
+        Write(path);
+        if (_backupPath is not null)
+            File.Delete(_backupPath);
         FilePath = path;
         Remember(path);
         Status = StringTranslate.Tr("Saved.");
@@ -326,7 +340,7 @@ public sealed partial class EngineerCasViewModel : ObservableObject
         NotebookFile? file;
         try
         {
-            file = JsonSerializer.Deserialize<NotebookFile>(File.ReadAllText(path));
+            file = Read(path);
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {
@@ -354,6 +368,54 @@ public sealed partial class EngineerCasViewModel : ObservableObject
         Status = string.Empty;
     }
 
+    private void Write(string path)
+    {
+        var file = new NotebookFile(1, Cells.Select(c => new CellFile(c.Operation.ToString(), c.InputText, c.Parameters)).ToList());
+        File.WriteAllText(path, JsonSerializer.Serialize(file, new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    private static NotebookFile? Read(string path) => JsonSerializer.Deserialize<NotebookFile>(File.ReadAllText(path));
+
+    private static int CellCount(string path)
+    {
+        try
+        {
+            return Read(path)?.Cells?.Count ?? 0;
+        }
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
+        {
+            return 0;
+        }
+    }
+
+    /// <summary>Keeps this session's notebook as a backup while it has cells; Save drops it.</summary>
+    private void Backup()
+    {
+        if (_backupPath is null)
+            return;
+        if (Cells.Count == 0)
+            File.Delete(_backupPath);
+        else
+            Write(_backupPath);
+    }
+
+    /// <summary>Opens an earlier session's backup as this notebook, unsaved, and drops it from the list.</summary>
+    public void Recover(CasRecoveryItemViewModel item)
+    {
+        Load(item.Path);
+        if (Files.FirstOrDefault(f => f.Path == item.Path) is { } remembered)
+            Files.Remove(remembered);
+        FilePath = null;
+        Discard(item);
+        Backup();
+    }
+
+    public void Discard(CasRecoveryItemViewModel item)
+    {
+        File.Delete(item.Path);
+        Recoveries.Remove(item);
+    }
+
     private void Remember(string path)
     {
         if (Files.FirstOrDefault(f => f.Path == path) is not { } item)
@@ -367,4 +429,18 @@ public sealed partial class EngineerCasViewModel : ObservableObject
         for (var i = 0; i < Cells.Count; i++)
             Cells[i].CellNumber = i + 1;
     }
+}
+
+/// <summary>An unsaved notebook of an earlier session, as the recovery card shows it.</summary>
+public sealed partial class CasRecoveryItemViewModel(EngineerCasViewModel notebook, string path, string designation, string measure)
+{
+    public string Path { get; } = path;
+    public string Designation { get; } = designation;
+    public string Measure { get; } = measure;
+
+    [RelayCommand]
+    private void Recover() => notebook.Recover(this);
+
+    [RelayCommand]
+    private void DiscardBackup() => notebook.Discard(this);
 }

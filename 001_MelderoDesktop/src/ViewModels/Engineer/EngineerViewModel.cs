@@ -42,10 +42,12 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
 
     private readonly ICasNotebookFilePicker? _openPicker;
     private readonly ICasNotebookSaveLocationPicker? _savePicker;
+    private readonly string? _casRecoveryFolder;
 
     public EngineerViewModel(DesktopTapeSession session, DisplayFormatSettings format,
-        ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null)
+        ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null, string? casRecoveryFolder = null)
     {
+        _casRecoveryFolder = casRecoveryFolder;
         _openPicker = openPicker;
         _savePicker = savePicker;
         _session = session ?? throw new ArgumentNullException(nameof(session));
@@ -112,7 +114,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
         surface = kind switch
         {
             EngineerSurfaceKind.Calculate => CreateCalculate(),
-            EngineerSurfaceKind.Cas => new EngineerCasViewModel(_openPicker, _savePicker),
+            EngineerSurfaceKind.Cas => new EngineerCasViewModel(_openPicker, _savePicker, _casRecoveryFolder),
             EngineerSurfaceKind.Matrix => new EngineerMatrixViewModel(),
             EngineerSurfaceKind.Vector => new EngineerVectorViewModel(),
             EngineerSurfaceKind.Units => new EngineerUnitsViewModel(_units),

@@ -114,6 +114,16 @@ public partial class EngineerCasView
         pop.Child = popBody;
         root.Children.Add(pop);
 
+        // Unsaved notebooks of earlier sessions, to recover or discard.
+        var recoveries = new ItemsControl
+        {
+            Margin = new Thickness(0, 0, 24, 0),
+            ItemTemplate = new FuncDataTemplate<CasRecoveryItemViewModel>((_, _) => (Control)MenuItemBuilders.BuildRecoveryCard(sp)),
+        };
+        recoveries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Recoveries"));
+        DockPanel.SetDock(recoveries, Dock.Top);
+        root.Children.Add(recoveries);
+
         // The cells.
         var cells = new ItemsControl
         {
