@@ -89,6 +89,8 @@ public sealed class EngineerTests
         constants.InsertCommand.Execute(card);
         Assert.Equal(EngineerSurfaceKind.Calculate, shell.ActiveKind);
         Assert.Equal(card.InsertToken, shell.Calculate.Machine.Input);
+        Press(shell.Calculate, "exe");
+        Assert.Equal("299,792,458", Result(shell.Calculate));
     }
 
     private static MatrixOperation Op(EngineerMatrixViewModel vm, string function) =>
@@ -179,6 +181,8 @@ public sealed class EngineerTests
         Assert.StartsWith("37.77", vm.ToText);
         vm.SwapCommand.Execute(null);
         Assert.Equal("°C", vm.FromUnit!.Symbol);
+        Assert.Contains(vm.FromUnit, vm.FromUnits);
+        Assert.Contains(vm.ToUnit!, vm.ToUnits);
         Assert.Equal("212", vm.ToText);
     }
 
@@ -198,6 +202,36 @@ public sealed class EngineerTests
         vm.SolveCommand.Execute(null);
         Assert.False(vm.HasResult);
         Assert.False(string.IsNullOrEmpty(vm.Status));
+    }
+
+    [Fact]
+    public void Cas_unsaved_notebook_is_listed_by_the_next_session_and_recovered()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), $"cas-recovery-{Guid.NewGuid():N}");
+        try
+        {
+            var (_, session) = Create();
+            var engineer = new EngineerViewModel(session, new DisplayFormatSettings(), casRecoveryFolder: folder);
+            var vm = Assert.IsType<EngineerCasViewModel>(engineer.Surface(EngineerSurfaceKind.Cas));
+            Cell(vm, "x^2 - 1", CasOperation.Factor);
+
+            var next = new EngineerCasViewModel(recoveryFolder: folder);
+            var item = Assert.Single(next.Recoveries);
+            Assert.Contains("1", item.Measure);
+            item.RecoverCommand.Execute(null);
+            Assert.Equal("(x − 1)(x + 1)", Out(Assert.Single(next.Cells)));
+            Assert.Null(next.FilePath);
+            Assert.Empty(next.Recoveries);
+            Assert.False(File.Exists(item.Path));
+
+            var third = new EngineerCasViewModel(recoveryFolder: folder);
+            third.Recoveries.Single().DiscardBackupCommand.Execute(null);
+            Assert.Empty(new EngineerCasViewModel(recoveryFolder: folder).Recoveries);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 
     private static CasCellViewModel Cell(EngineerCasViewModel vm, string input, CasOperation operation)

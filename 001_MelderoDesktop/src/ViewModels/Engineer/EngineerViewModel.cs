@@ -43,12 +43,14 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
     private readonly ICasNotebookFilePicker? _openPicker;
     private readonly ICasNotebookSaveLocationPicker? _savePicker;
     private readonly TapeVisibilityState? _tapeChrome;
+    private readonly string? _casRecoveryFolder;
 
     public EngineerViewModel(DesktopTapeSession session, DisplayFormatSettings format,
         ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null,
-        TapeVisibilityState? tapeChrome = null)
+        TapeVisibilityState? tapeChrome = null, string? casRecoveryFolder = null)
     {
         _tapeChrome = tapeChrome;
+        _casRecoveryFolder = casRecoveryFolder;
         _openPicker = openPicker;
         _savePicker = savePicker;
         _session = session ?? throw new ArgumentNullException(nameof(session));
@@ -115,7 +117,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
         surface = kind switch
         {
             EngineerSurfaceKind.Calculate => CreateCalculate(),
-            EngineerSurfaceKind.Cas => new EngineerCasViewModel(_openPicker, _savePicker),
+            EngineerSurfaceKind.Cas => new EngineerCasViewModel(_openPicker, _savePicker, _casRecoveryFolder),
             EngineerSurfaceKind.Matrix => new EngineerMatrixViewModel(),
             EngineerSurfaceKind.Vector => new EngineerVectorViewModel(),
             EngineerSurfaceKind.Units => new EngineerUnitsViewModel(_units),
