@@ -168,6 +168,7 @@ public sealed partial class SchoolGeometryViewModel : ObservableObject, IGeoCanv
             Refresh();
             return;
         }
+        if (_picks.Count == def.Steps.Count) return; // every pick is made: the typed radius is awaited
         var step = def.Steps[_picks.Count];
         int? pick = step.Pick switch
         {
