@@ -162,10 +162,12 @@ public sealed class SchoolGeometryTests
     public void Probability_zero_trials_are_refused_as_the_engine_says()
     {
         var vm = Probability();
+        vm.RunCommand.Execute(null);
         vm.TrialsText = "0";
         vm.RunCommand.Execute(null);
 
         Assert.False(vm.HasRun);
+        Assert.Empty(vm.Rows);
         var notice = Assert.Single(vm.Notices);
         Assert.True(notice.IsWarning);
         Assert.StartsWith("E3601-SIM-EXTEND-NONPOSITIVE", notice.Body);

@@ -211,7 +211,7 @@ public sealed partial class SchoolProbabilitySimulationViewModel : ObservableObj
         var extended = SimulationEngine.Extend(_run!, n);
         if (!extended.IsSuccess)
         {
-            if (_run!.Trials == 0) _run = null;
+            if (_run!.Trials == 0) OnKindChanged(Kind); // no run: the last run's table, milestones and working go too
             Refuse(extended.Error!);
             Raise(nameof(HasRun), nameof(ShowBars), nameof(ShowConvergence), nameof(ShowGalton));
             return;
