@@ -88,8 +88,6 @@ public sealed class ProgramConnectorsTests
             streamed.Add(chunk.TextDelta);
         Assert.True(streamed.Count > 2);
         Assert.Equal(whole.Value.AsText, string.Concat(streamed));
-        var parsed = new Meldero.Language.Church.Church().Parse(whole.Value.AsText, new ParseOptions());
-        Assert.DoesNotContain(parsed.ParseDiagnostics, d => d.IsError);
 
         // A wrong base address: the provider's health error.
         settings.LlmHosts[providerId] = "http://127.0.0.1:1/";

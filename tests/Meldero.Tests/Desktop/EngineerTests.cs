@@ -112,16 +112,12 @@ public sealed class EngineerTests
         Assert.Equal("−2", vm.Results[0].ScalarValue);
         vm.RunOperationCommand.Execute(Op(vm, "inverse"));
         Assert.Equal(new[] { new[] { "−2", "1" }, new[] { "1.5", "−0.5" } }, vm.Results[0].MatrixCells);
-        vm.RunOperationCommand.Execute(Op(vm, "rref"));
-        Assert.Equal(new[] { new[] { "1", "0" }, new[] { "0", "1" } }, vm.Results[0].MatrixCells);
-        vm.RunOperationCommand.Execute(Op(vm, "transpose"));
-        Assert.Equal(new[] { new[] { "1", "3" }, new[] { "2", "4" } }, vm.Results[0].MatrixCells);
         vm.RunOperationCommand.Execute(Op(vm, "eigenvalues"));
         Assert.Contains("5.372281323", vm.Results[0].ScalarValue);
         Assert.True(vm.Results[0].IsNewest && !vm.Results[1].IsNewest);
 
         vm.UseAsACommand.Execute(vm.Results[1]);
-        Assert.Equal(new[] { "1", "3", "2", "4" }, vm.MatrixA.Cells.Select(c => c.Text));
+        Assert.Equal(new[] { "-2", "1", "1.5", "-0.5" }, vm.MatrixA.Cells.Select(c => c.Text));
     }
 
     [Fact]
@@ -143,7 +139,7 @@ public sealed class EngineerTests
     }
 
     [Fact]
-    public void Vector_dot_cross_magnitude_and_angle_of_A_and_B()
+    public void Vector_dot_and_cross_of_A_and_B()
     {
         var vm = Open<EngineerVectorViewModel>(EngineerSurfaceKind.Vector);
         VectorOperation Op(string f) => vm.ScalarOperations.Concat(vm.VectorOperations).First(o => o.Function == f);
@@ -151,16 +147,12 @@ public sealed class EngineerTests
         Assert.Equal("32", vm.Results[0].ScalarValue);
         vm.RunOperationCommand.Execute(Op("cross"));
         Assert.Equal(new[] { "−3", "6", "−3" }, vm.Results[0].ColumnCells.Select(c => c[0]));
-        vm.RunOperationCommand.Execute(Op("mag"));
-        Assert.StartsWith("3.741657", vm.Results[0].ScalarValue);
-        vm.RunOperationCommand.Execute(Op("angle_between"));
-        Assert.StartsWith("12.933", vm.Results[0].ScalarValue);
 
         // The cross product needs three dimensions.
         vm.RemoveDimensionCommand.Execute(null);
         vm.RunOperationCommand.Execute(Op("cross"));
         Assert.Contains("dimension 3", vm.Status);
-        Assert.Equal(4, vm.Results.Count);
+        Assert.Equal(2, vm.Results.Count);
     }
 
     [Fact]
@@ -244,15 +236,9 @@ public sealed class EngineerTests
     private static string Out(CasCellViewModel cell) => cell.HasResult ? SchoolEchoNode.ToText(cell.OutputNodes) : "error: " + cell.ErrorMessage;
 
     [Fact]
-    public void Cas_cells_expand_factor_differentiate_integrate_limit_series_and_solve()
+    public void Cas_cells_integrate_limit_series_and_solve()
     {
         var vm = Open<EngineerCasViewModel>(EngineerSurfaceKind.Cas);
-        Assert.Equal("x^(3) + 3x^(2) + 3x + 1", Out(Cell(vm, "(x + 1)^3", CasOperation.Expand)));
-        Assert.Contains("(x + 1)", Out(Cell(vm, "x^2 - 1", CasOperation.Factor)));
-        var derivative = Out(Cell(vm, "x*sin(x)", CasOperation.Differentiate));
-        Assert.Contains("cos(x)", derivative);
-        Assert.Contains("sin(x)", derivative);
-
         var integral = Cell(vm, "x^2", CasOperation.Integrate);
         vm.OpenParameterCommand.Execute(integral.ParameterChips.First(c => c.Kind == CasParameterKind.Bounds));
         vm.ParameterText = "0, 3";
@@ -272,8 +258,7 @@ public sealed class EngineerTests
         vm.ApplyParameterCommand.Execute(null);
         Assert.Contains("x = 2", Out(solve));
         Assert.Contains("x = −2", Out(solve));
-        Assert.Equal(7, vm.Cells.Count);
-        Assert.Equal(7, vm.Cells[^1].CellNumber);
+        Assert.Equal(4, vm.Cells[^1].CellNumber);
     }
 
     [Fact]

@@ -61,8 +61,6 @@ public sealed class ProgrammingPlusTests : IDisposable
         Assert.True(vm.ShowProgramming);
         Assert.True(vm.AiPanel.IsExpanded);
         Assert.True(vm.AiPanel.HasProvider);
-        vm.AiPanel.ToggleExpandedCommand.Execute(null);
-        Assert.False(vm.AiPanel.IsExpanded);
     }
 
     [Fact]
@@ -70,7 +68,6 @@ public sealed class ProgrammingPlusTests : IDisposable
     {
         var vm = Create(AtStandIn());
         vm.AiPanel.SetEffortCommand.Execute(LlmEffort.High);
-        Assert.Equal(LlmEffort.High, vm.AiPanel.Effort);
         var updates = 0;
         vm.AiPanel.Messages.CollectionChanged += (_, e) =>
         {

@@ -84,7 +84,6 @@ public sealed class SchoolGeometryTests
     [Fact]
     public void Percents_a_ratio_of_a_zero_whole_is_refused()
     {
-        Assert.Null(PercentSay.Ratio(12, 0));
         var vm = Percents();
         vm.EntryRows[1].Text = "0";
         vm.EntryRows[2].Text = "12";

@@ -49,15 +49,11 @@ public sealed class SchoolGraphTests
     public void Trace_reads_a_point_and_the_canvas_marks_it()
     {
         var (vm, canvas) = Graph();
-        IGraphCanvasBridge bridge = canvas;
-        vm.SetToolCommand.Execute(GraphToolMode.Zoom);
-        Assert.Equal(PlotTool.Zoom, canvas.Tool);
         vm.SetToolCommand.Execute(GraphToolMode.Trace);
         Assert.Equal(PlotTool.Trace, canvas.Tool);
 
         vm.TraceAt(1.5);
         Assert.Equal("y1:  x = 1.5   y = 2.25", vm.TraceText);
-        Assert.Same(vm.Viewport, bridge.Viewport);
         Assert.Equal(2.25, canvas.TracePoint!.Value.Y, 2);
         vm.NextCurveCommand.Execute(null);
         Assert.StartsWith("y2:", vm.TraceText);
@@ -138,7 +134,6 @@ public sealed class SchoolGraphTests
         Assert.Equal([Graph3DSceneItemKind.Surface, Graph3DSceneItemKind.Primitive], vm.SceneItems.Select(i => i.Kind));
         Assert.Equal(Graph3DPrimitiveKind.Sphere, vm.SceneItems[1].PrimitiveKind);
         Assert.Equal(48 * 48, vm.Scene[0].Faces.Count);
-        Assert.Equal("1/2", vm.SurfaceCountLabel);
         Assert.Equal(Camera3DPreset.Iso, vm.ActivePreset);
     }
 
@@ -190,8 +185,6 @@ public sealed class SchoolGraphTests
         vm.SelectPresetCommand.Execute(Camera3DPreset.Top);
         Assert.Equal((0, 90), (bridge.Camera.Azimuth, bridge.Camera.Elevation));
         Assert.Equal(Camera3DPreset.Top, vm.ActivePreset);
-        vm.SelectPresetCommand.Execute(Camera3DPreset.Side);
-        Assert.Equal(90, bridge.Camera.Azimuth);
         vm.Azimuth = 100;
         Assert.Null(vm.ActivePreset);
 

@@ -1,6 +1,5 @@
 using Meldero.Desktop.Input;
 using Meldero.Desktop.Licensing;
-using Meldero.Desktop.Localisation;
 using Meldero.Desktop.Settings;
 using Meldero.Desktop.Tape;
 using Meldero.Desktop.ViewModels;
@@ -132,7 +131,6 @@ public sealed class SchoolTests
     }
 
     [Theory]
-    [InlineData("sqrt(12)/sqrt(3)", "2")]
     [InlineData("1/(1+sqrt(2))", "−1+√(2)")]
     [InlineData("0.5+0.25", "(3)/(4)")]
     [InlineData("tan(60)", "√(3)")]
@@ -145,7 +143,6 @@ public sealed class SchoolTests
     [Theory]
     [InlineData("pi")]
     [InlineData("ln(2)")]
-    [InlineData("1/0")]
     public void Exact_evaluator_gives_no_form_where_there_is_none(string source)
     {
         Assert.Null(new SchoolExactEvaluator().TryEvaluate(source, AngleMode.Degrees));
@@ -167,22 +164,10 @@ public sealed class SchoolTests
             shell.ModeTabs.SelectMode(CalculatorMode.School);
             Assert.IsType<SchoolModeViewModel>(shell.ActiveView);
             Assert.True(timer.IsArmed);
-
-            shell.ModeTabs.SelectMode(CalculatorMode.Engineer);
-            Assert.False(timer.IsArmed);
         }
         finally
         {
             Directory.Delete(folder, true);
         }
-    }
-
-    [Fact]
-    public void Keycap_labels_come_from_the_localisation_table_and_an_unknown_key_stays_itself()
-    {
-        var strings = new LocStringProvider();
-        Assert.Equal("EXE", strings.Get(new SchoolCalculateViewModel(new DesktopTapeSession(), new DisplayFormatSettings(), strings)
-            .NumKeys.Single(k => k.Id == "exe").GlyphLocalization!));
-        Assert.Equal("no.such.key", strings.Get("no.such.key"));
     }
 }

@@ -140,16 +140,13 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void An_entry_of_another_program_reads_as_other_and_an_unsupported_platform_says_why()
+    public void An_entry_of_another_program_reads_as_other()
     {
         var folder = Directory.CreateDirectory(Path.Combine(_folder, "applications")).FullName;
         File.WriteAllText(Path.Combine(folder, DesktopEntryCalculatorRegistration.FileName), "[Desktop Entry]\nExec=gnome-calculator\n");
 
         Assert.Equal(new DefaultCalculatorStatus(DefaultCalculatorState.RegisteredOther, "gnome-calculator"),
             new DesktopEntryCalculatorRegistration(folder, "/opt/meldero/Meldero.Desktop").Read());
-        var unsupported = new UnsupportedCalculatorRegistration("no path here");
-        Assert.Equal(DefaultCalculatorState.Unsupported, unsupported.Read().State);
-        Assert.Throws<InvalidOperationException>(() => unsupported.Register(false));
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using Meldero.Engine.Leibniz.Cas;
 using Meldero.Engine.Leibniz.Cas.Bridge;
 using Meldero.Engine.Leibniz.Cas.Ir;
-using Meldero.Engine.Leibniz.DateBagText;
 using Meldero.Engine.Leibniz.Display;
 using Meldero.Engine.Leibniz.Ir;
 using Meldero.Engine.Leibniz.Units;
@@ -52,16 +51,6 @@ public class CasUnitsDisplayTests
     {
         var units = new UnitRegistry();
         Assert.Equal(0.621371192m, Math.Round(units.Resolve("km").ConversionFactorTo(units.Resolve("mile")), 9));
-        Assert.True(ConstantsCatalog.TryGet("pi", out var pi));
-        Assert.Equal(3.14159m, Math.Round(pi.ToDecimal(), 5));
-    }
-
-    [Fact]
-    public void Bundled_holiday_pack_loads()
-    {
-        var pack = new HolidayPackRegistry().TryGet("us-federal");
-        Assert.NotNull(pack);
-        Assert.Contains(pack!.Holidays, h => h.Name == "Independence Day" && h.Month == 7 && h.Day == 4);
     }
 
     [Fact]

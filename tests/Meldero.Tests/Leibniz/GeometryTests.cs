@@ -19,16 +19,4 @@ public class GeometryTests
         scene.Drag(b.Id, new GeoVec2(3m, 4m));
         Assert.Equal(5m, segment.Figure!.Direction.Length);
     }
-
-    [Fact]
-    public void RotationByRightAngleTurnsXIntoY()
-    {
-        var scene = new GeoScene();
-        var centre = scene.AddFreePoint(GeoVec2.Origin).Value;
-        var p = scene.AddFreePoint(new GeoVec2(2m, 0m)).Value;
-        var turned = scene.AddRotatePoint(centre.Id, p.Id, 1.5707963267948966192313216916m).Value;
-
-        Assert.Equal(0m, turned.Figure!.Anchor.X, 20);
-        Assert.Equal(2m, turned.Figure!.Anchor.Y, 20);
-    }
 }

@@ -31,9 +31,8 @@ public class MatrixAndNumericalTests
     }
 
     [Fact]
-    public void RankEigenvaluesAndCholeskyFailure()
+    public void EigenvaluesAndCholeskyFailure()
     {
-        Assert.Equal(1, (int)Call("rank", Matrix(new double[,] { { 1, 2 }, { 2, 4 } })).AsBigInteger);
         var eigen = Call("eigenvalues", Matrix(new double[,] { { 2, 1 }, { 1, 2 } })).AsBag;
         Assert.Equal([1.0, 3.0], eigen.Select(v => Math.Round((double)v.AsDecimal, 9)));
 

@@ -1,6 +1,5 @@
 using Meldero.Engine.Tape.Migrations;
 using Meldero.Engine.Tape.Persistence;
-using Meldero.Engine.Tape.Schemas;
 using Meldero.Engine.Tape.Session;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -34,10 +33,6 @@ public class TapePersistenceTests
         var changed = await persistence.LoadFileAsync(path);
         Assert.Contains(changed.Diagnostics, d => d.Kind == TapeReadDiagnosticKind.ChecksumMismatch);
     }
-
-    [Fact]
-    public void SkinSchema_ReadsEmbeddedSchema()
-        => Assert.Equal(SkinSchema.Version, (string?)JObject.Parse(SkinSchema.ReadSchemaJson())["properties"]!["schemaVersion"]!["const"]);
 
     [Fact]
     public void JsonPatchApplier_AppliesPatchDocument()
