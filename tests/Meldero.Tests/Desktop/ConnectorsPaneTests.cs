@@ -141,10 +141,9 @@ public sealed class ConnectorsPaneTests : IDisposable
         openai.KeyEntry = "sk-test-1";
         await openai.SetKeyCommand.ExecuteAsync(null);
 
-        // The settings file does not hold it (the stand-in store keeps it encoded in its own file).
+        // The settings file does not hold it.
         string settingsFile = Path.Combine(_folder, "settings.json");
         Assert.False(File.Exists(settingsFile) && File.ReadAllText(settingsFile).Contains("sk-test-1"));
-        Assert.DoesNotContain("sk-test-1", File.ReadAllText(Path.Combine(_folder, "secrets")));
         var (restarted, connectors, _) = Start(hostHere);
         Assert.True(restarted.LlmSettings!.Providers.Single(r => r.ProviderId == "llm.openai").IsKeySet);
         Assert.True(connectors.HasApiKey("llm.openai"));

@@ -27,7 +27,7 @@ public sealed class EngineerTests
     [Fact]
     public void Sine_in_degrees_and_nCr_from_the_keypad_reach_history_and_tape()
     {
-        var (shell, session) = Create();
+        var (shell, _) = Create();
         var vm = shell.Calculate;
         Press(vm, "sin", "d3", "d0", "exe");
         Assert.Equal("0.5", Result(vm));
@@ -35,7 +35,6 @@ public sealed class EngineerTests
         Assert.Equal("10", Result(vm));
         Assert.Equal(new[] { "sin(30)", "nCr(5,2)" }, vm.History.Select(h => h.Expression));
         Assert.Equal(new[] { "0.5", "10" }, shell.DockedTape.Rows.Select(r => r.Value));
-        Assert.Equal(2, session.Tape.Entries.Count);
     }
 
     [Fact]

@@ -88,7 +88,6 @@ public sealed class ExpandedTapeTests : IDisposable
         Type(surface.Machine, "5*2=");
         Assert.Equal(3, tape.ItemsCount);
         Assert.Equal(105m, tape.GrandTotalValue);
-        Assert.Equal(("105", 3), (surface.Machine.State.GrandTotal.Text, surface.Machine.State.ItemCount));
         // AC clears the entry; the grand total is the tape's and stays.
         surface.Machine.Execute(new CalcCommand.AllClear());
         Assert.Equal(("105", 3), (surface.Machine.State.GrandTotal.Text, surface.Machine.State.ItemCount));

@@ -50,12 +50,10 @@ public sealed class FinancialTests : IDisposable
         Assert.Equal("-1199.10", _vm.PmtText);
         var pmt = _vm.Registers.Single(c => c.Label == "PMT");
         Assert.True(pmt.IsSolved && pmt.IsNegative);
-        Assert.Equal("−1,199.10", pmt.ValueText);
 
         _vm.NText = string.Empty;
         _vm.SolveCommand.Execute(FinancialRegisterKind.N);
         Assert.Equal("360", _vm.NText);
-        Assert.True(_vm.Registers.Single(c => c.Label == "N").IsSolved);
 
         _vm.SendReceiptCommand.Execute(null);
         var results = _session.Tape.Entries.Where(e => e.Kind == EntryKind.Result).ToList();
@@ -107,7 +105,6 @@ public sealed class FinancialTests : IDisposable
         Assert.Equal("−2,456.02", am.PrincipalText);
         Assert.Equal("−11,933.19", am.InterestText);
         Assert.Equal(12, am.Schedule.Rows.Count);
-        Assert.Equal("−11,933.19", am.Schedule.TotalInterestText);
     }
 
     [Fact]

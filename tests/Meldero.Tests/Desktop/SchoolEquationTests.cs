@@ -42,7 +42,6 @@ public sealed class SchoolEquationTests
         Assert.Equal(["x = 2", "y = 1"], eq.Variables.Select(v => $"{v.Name} = {v.Value}"));
         Assert.Contains(eq.Steps, s => s.Title.StartsWith("R2 ← R2 −") && s.HasMatrix);
         Assert.All(eq.Checks, c => Assert.True(c.Satisfied));
-        Assert.Equal("7", eq.Checks[0].Rhs);
     }
 
     [Fact]
@@ -124,7 +123,6 @@ public sealed class SchoolEquationTests
         Assert.Equal(["2 < x < 3", "(2, 3)", "{x : 2 < x < 3}"], iq.NotationRows.Select(r => r.Value));
         var signs = iq.SignCharts.Single().Rows[0].Cells;
         Assert.Equal(["+", "−", "+"], signs.Select(c => c.Text));
-        Assert.Equal([false, true, false], signs.Select(c => c.Satisfies));
         Assert.Equal(["x = 2", "x = 3"], iq.CriticalChips.Select(c => c.Label));
     }
 

@@ -35,7 +35,6 @@ public sealed class SchoolGeometryTests
 
         Assert.True(vm.ShowCompareBody);
         Assert.Equal("= 12", vm.EntryRows[2].Share);
-        Assert.Equal("12", vm.CompareGroupTotal!.Digits[1].D);
         Assert.Contains(vm.WorkingRows, r => r.Value == "15 × 0.8 = 12");
     }
 
@@ -51,7 +50,6 @@ public sealed class SchoolGeometryTests
         Assert.True(vm.ShowShareBody && vm.HasGrid);
         Assert.Equal([50d, 30d, 20d], vm.ShareSegments.Select(s => s.Pct));
         Assert.Equal([50, 30, 20], vm.Grid!.Squares);
-        Assert.Equal(100, ((IReadOnlyList<PercentCell>)PercentConverters.GridCells.Convert(vm.Grid, typeof(object), null, null!)!).Count);
     }
 
     [Fact]

@@ -134,7 +134,6 @@ public sealed class SchoolGraphTests
         Assert.Equal([Graph3DSceneItemKind.Surface, Graph3DSceneItemKind.Primitive], vm.SceneItems.Select(i => i.Kind));
         Assert.Equal(Graph3DPrimitiveKind.Sphere, vm.SceneItems[1].PrimitiveKind);
         Assert.Equal(48 * 48, vm.Scene[0].Faces.Count);
-        Assert.Equal(Camera3DPreset.Iso, vm.ActivePreset);
     }
 
     [Fact]

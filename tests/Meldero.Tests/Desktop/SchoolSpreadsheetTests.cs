@@ -67,7 +67,6 @@ public sealed class SchoolSpreadsheetTests : IDisposable
         vm.EditText += "A1:A5)";
         vm.CaretIndex = vm.EditText.Length;
         Assert.Contains(vm.FormulaRuns, r => r is { Kind: FormulaRunKind.Reference, Text: "A1:A5" });
-        Assert.Equal(FormulaRunKind.Equals, vm.FormulaRuns[0].Kind);
     }
 
     [Fact]

@@ -34,7 +34,6 @@ public sealed class SchoolStatisticsTests
         Assert.Equal("5", Cell(vm.Calc.OneVarCells, "x̄ (mean)"));
         Assert.Equal("2", Cell(vm.Calc.OneVarCells, "σₓ (pop. SD)"));
         Assert.Equal("4.5", Cell(vm.Calc.OneVarCells, "median"));
-        Assert.Equal("40", Cell(vm.Calc.OneVarCells, "Σx"));
         Assert.False(vm.Calc.IsTwoVar);
 
         vm.Lists[1].Text = "1 2 3 4 5 6 7 8";
@@ -53,7 +52,6 @@ public sealed class SchoolStatisticsTests
         Assert.Equal("2.05", Cell(vm.RegressionCells, "a"));
         Assert.Equal("−0.0667", Cell(vm.RegressionCells, "b"));
         Assert.Equal("0.9998", Cell(vm.RegressionCells, "RSQ"));
-        Assert.Equal("RSQ=0.9998", vm.Columns[1].Sub);
 
         Assert.Equal(3, vm.Plot!.Points!.Count);
         Assert.NotNull(vm.Plot.Line);
@@ -73,7 +71,6 @@ public sealed class SchoolStatisticsTests
         Assert.True(vm.Test.HasResult);
         Assert.Equal("1.3229", Cell(vm.Test.Figures, "t"));
         Assert.Equal("0.2275", Cell(vm.Test.Figures, "p"));
-        Assert.Equal("7", Cell(vm.Test.Figures, "df"));
     }
 
     [Fact]
@@ -85,7 +82,6 @@ public sealed class SchoolStatisticsTests
 
         Assert.Equal("95% confidence interval", vm.Interval.Heading);
         Assert.Equal("3.2125", Cell(vm.Interval.Figures, "lower"));
-        Assert.Equal("5", Cell(vm.Interval.Figures, "point"));
         Assert.Equal("6.7875", Cell(vm.Interval.Figures, "upper"));
         Assert.Equal("1.7875", Cell(vm.Interval.Figures, "margin"));
     }

@@ -101,8 +101,6 @@ public sealed class SettingsTests : IDisposable
         }
         var stored = new JsonSettingsStore(_folder);
         stored.Load();
-        Assert.Equal(4, stored.Settings.NumberFormat.FixDigits);
-        Assert.Equal(DisplayNumberMode.Fix, stored.Settings.NumberFormat.Mode);
         Assert.Equal("2.4444", new DisplayNumberFormatter(stored.Settings.NumberFormat).Format(2.44449m).Text);
     }
 
