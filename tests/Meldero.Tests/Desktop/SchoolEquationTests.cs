@@ -251,6 +251,8 @@ public sealed class SchoolEquationTests
     public void Recursion_graph_and_cobweb_have_something_to_draw()
     {
         var rec = Open<SchoolRecursionViewModel>(SchoolSurfaceKind.Recursion);
+        rec.Sequences[0].Rhs = "2U(n) + 1";
+        rec.CalculateCommand.Execute(null);
         Assert.Equal(rec.Rows.Count, rec.Plot!.Series.Single().Count);
 
         rec.SelectVisualCommand.Execute(RecursionVisualMode.Cobweb);

@@ -36,11 +36,11 @@ public sealed partial class SchoolBaseNViewModel : SchoolToolViewModel
     private int _inputBase = 10;
 
     [ObservableProperty]
-    private string _input = "45";
+    private string _input = "0";
 
     /// <summary>The second operand of AND, OR and XOR, or the shift count, in the input's base.</summary>
     [ObservableProperty]
-    private string _operand = "15";
+    private string _operand = string.Empty;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Is8), nameof(Is16), nameof(Is32))]

@@ -23,9 +23,9 @@ public sealed partial class SchoolEquationViewModel : SchoolToolViewModel
     public SchoolEquationViewModel()
         : base(SchoolSurfaceKind.Equation)
     {
-        TypedLines.Add(new LinearTypedLineVm("2x + 3y = 7") { Ordinal = 1 });
-        TypedLines.Add(new LinearTypedLineVm("x − y = 1") { Ordinal = 2 });
-        FillGrid(2, [[2, 3, 7], [1, -1, 1]]);
+        TypedLines.Add(new LinearTypedLineVm(string.Empty) { Ordinal = 1 });
+        TypedLines.Add(new LinearTypedLineVm(string.Empty) { Ordinal = 2 });
+        FillGrid(2, []);
     }
 
     [ObservableProperty]
@@ -41,7 +41,7 @@ public sealed partial class SchoolEquationViewModel : SchoolToolViewModel
 
     /// <summary>The single equation of the Quadratic, Polynomial and Numeric tabs.</summary>
     [ObservableProperty]
-    private string _equationText = "x² − 5x + 6 = 0";
+    private string _equationText = string.Empty;
 
     /// <summary>The equation(s) last solved, written out.</summary>
     [ObservableProperty]
@@ -102,13 +102,6 @@ public sealed partial class SchoolEquationViewModel : SchoolToolViewModel
     private void SelectTab(EquationTab tab)
     {
         Tab = tab;
-        EquationText = tab switch
-        {
-            EquationTab.Quadratic => "x² − 5x + 6 = 0",
-            EquationTab.Polynomial => "x³ − 6x² + 11x − 6 = 0",
-            EquationTab.Numeric => "cos x = x",
-            _ => EquationText,
-        };
         Expression = string.Empty;
         Clear();
     }

@@ -29,11 +29,11 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
     private InequalityMode _mode = InequalityMode.Quadratic;
 
     [ObservableProperty]
-    private string _input = "x² − 5x + 6 < 0";
+    private string _input = string.Empty;
 
     /// <summary>The compound's second inequality.</summary>
     [ObservableProperty]
-    private string _secondInput = "x > 4";
+    private string _secondInput = string.Empty;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAnd), nameof(IsOr))]
@@ -84,16 +84,6 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
     private void SelectMode(InequalityMode mode)
     {
         Mode = mode;
-        Input = mode switch
-        {
-            InequalityMode.Linear => "3x − 2 ≥ 7",
-            InequalityMode.Quadratic => "x² − 5x + 6 < 0",
-            InequalityMode.Polynomial => "x³ − x > 0",
-            InequalityMode.Rational => "(x + 2)/(x − 1) ≤ 0",
-            InequalityMode.Absolute => "|x − 1| ≤ 2",
-            InequalityMode.Compound => "x < −1",
-            _ => "sin x > 0.5",
-        };
         Clear();
     }
 

@@ -38,8 +38,6 @@ public sealed partial class SchoolRecursionViewModel : SchoolToolViewModel
         Examples.Add(new RecursionExampleVm("Back and forth".Tr(), "U(n+1) = 1 − U(n)", 1, "1 − U(n)", [0m]));
         Examples.Add(new RecursionExampleVm("Logistic".Tr(), "U(n+1) = 2.8U(n)(1 − U(n))", 1, "2.8U(n)(1 − U(n))", [0.2m]));
         AddSequence();
-        Sequences[0].Rhs = "2U(n) + 1";
-        Calculate();
     }
 
     public ObservableCollection<SequenceSlotViewModel> Sequences { get; } = new();

@@ -52,9 +52,9 @@ public sealed partial class SchoolSpreadsheetViewModel
     [ObservableProperty] private bool _isContextMenuOpen;
     [ObservableProperty] private string? _sequenceExpression = "n";
     [ObservableProperty] private string? _sequenceVariable = "n";
-    [ObservableProperty] private string? _sequenceStart = "1";
-    [ObservableProperty] private string? _sequenceEnd = "9";
-    [ObservableProperty] private string? _sequenceStep = "2";
+    [ObservableProperty] private string? _sequenceStart;
+    [ObservableProperty] private string? _sequenceEnd;
+    [ObservableProperty] private string? _sequenceStep;
     [ObservableProperty] private string? _sequenceAnchor = "A1";
     [ObservableProperty] private string _sequencePreview = string.Empty;
     [ObservableProperty] private StoreShape _storeShape = StoreShape.List;
