@@ -103,7 +103,7 @@ public sealed class EngineerTests
         var (shell, _) = Create();
         shell.Select(EngineerSurfaceKind.Matrix);
         var vm = Assert.IsType<EngineerMatrixViewModel>(shell.ActiveSurface);
-        Assert.Equal(new[] { "1", "2", "3", "4" }, vm.MatrixA.Cells.Select(c => c.Text));
+        vm.MatrixA.Fill((r, c) => (r * 2 + c + 1).ToString());
         vm.SeedIdentityCommand.Execute(vm.MatrixB);
 
         vm.RunOperationCommand.Execute(Op(vm, "matrix_mul"));
@@ -147,6 +147,8 @@ public sealed class EngineerTests
     {
         var vm = Open<EngineerVectorViewModel>(EngineerSurfaceKind.Vector);
         VectorOperation Op(string f) => vm.ScalarOperations.Concat(vm.VectorOperations).First(o => o.Function == f);
+        for (var i = 0; i < 3; i++)
+            (vm.Vectors[0].Components[i].Text, vm.Vectors[1].Components[i].Text) = ($"{i + 1}", $"{i + 4}");
         vm.RunOperationCommand.Execute(Op("dot"));
         Assert.Equal("32", vm.Results[0].ScalarValue);
         vm.RunOperationCommand.Execute(Op("cross"));
@@ -333,6 +335,7 @@ public sealed class EngineerTests
     public void Plot_draws_sine_traces_zooms_to_a_box_and_g_solves_a_root()
     {
         var vm = Open<EngineerPlotViewModel>(EngineerSurfaceKind.Plot);
+        vm.Expression1 = "sin(x)";
         var curve = Assert.Single(vm.Series);
         Assert.Equal(Math.Sin(curve.Points[10].X), curve.Points[10].Y, 9);
 

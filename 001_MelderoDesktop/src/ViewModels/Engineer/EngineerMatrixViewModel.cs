@@ -165,8 +165,6 @@ public sealed partial class EngineerMatrixViewModel : ObservableObject
     {
         MatrixA = new MatrixInputViewModel("A", 2, 2);
         MatrixB = new MatrixInputViewModel("B", 2, 2);
-        MatrixA.Fill((r, c) => (r * 2 + c + 1).ToString(CultureInfo.InvariantCulture));
-        MatrixB.Fill((r, c) => r == c ? "1" : "0");
     }
 
     public MatrixInputViewModel MatrixA { get; }

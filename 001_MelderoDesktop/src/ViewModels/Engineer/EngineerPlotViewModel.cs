@@ -42,7 +42,7 @@ public sealed partial class EngineerPlotViewModel : ObservableObject
     public PlotViewport Viewport { get; } = new();
 
     [ObservableProperty]
-    private string _expression1 = "sin(x)";
+    private string _expression1 = string.Empty;
 
     [ObservableProperty]
     private string _expression2 = string.Empty;

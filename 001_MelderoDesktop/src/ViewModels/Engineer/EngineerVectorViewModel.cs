@@ -84,8 +84,8 @@ public sealed partial class EngineerVectorViewModel : ObservableObject
     {
         Vectors =
         [
-            new VectorInputViewModel("A", "1", "2", "3"),
-            new VectorInputViewModel("B", "4", "5", "6"),
+            new VectorInputViewModel("A", "0", "0", "0"),
+            new VectorInputViewModel("B", "0", "0", "0"),
             new VectorInputViewModel("C", "0", "0", "1"),
         ];
     }
