@@ -26,7 +26,7 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsLinear), nameof(IsQuadratic), nameof(IsPolynomial), nameof(IsRational),
         nameof(IsAbsolute), nameof(IsCompound), nameof(IsNumeric))]
-    private InequalityMode _mode = InequalityMode.Quadratic;
+    private InequalityMode _mode;
 
     [ObservableProperty]
     private string _input = string.Empty;
@@ -37,7 +37,7 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAnd), nameof(IsOr))]
-    private CompoundJoin _join = CompoundJoin.Or;
+    private CompoundJoin _join;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsUk), nameof(IsUs))]
