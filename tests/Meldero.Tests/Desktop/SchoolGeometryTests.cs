@@ -118,12 +118,18 @@ public sealed class SchoolGeometryTests
     {
         var vm = Probability();
         vm.Kind = ExperimentKind.Spinner;
+        vm.AddSectorCommand.Execute(null);
+        vm.AddSectorCommand.Execute(null);
+        (vm.Sectors[0].Name, vm.Sectors[0].Weight) = ("Red", 3);
         vm.TrialsText = "4000";
         vm.RunCommand.Execute(null);
         Assert.Equal(["0.7500", "0.2500"], vm.Rows.Select(r => r.TheoreticalText));
         Assert.InRange(Rel(vm.Rows[0]), 0.72m, 0.78m);
 
         vm.Kind = ExperimentKind.Bag;
+        vm.AddBagItemCommand.Execute(null);
+        vm.AddBagItemCommand.Execute(null);
+        (vm.BagItems[0].Name, vm.BagItems[0].Count, vm.BagItems[1].Name, vm.BagItems[1].Count) = ("Red", 3, "Blue", 2);
         vm.RunCommand.Execute(null);
         Assert.Equal(["Red", "Blue"], vm.Rows.Select(r => r.Label));
         Assert.Equal(["0.6000", "0.4000"], vm.Rows.Select(r => r.TheoreticalText));

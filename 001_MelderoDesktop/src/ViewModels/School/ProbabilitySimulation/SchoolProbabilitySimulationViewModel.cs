@@ -59,11 +59,6 @@ public sealed partial class SchoolProbabilitySimulationViewModel : ObservableObj
 
     public SchoolProbabilitySimulationViewModel()
     {
-        Sectors.Add(new ProbSectorVm("Red", 3, 0));
-        Sectors.Add(new ProbSectorVm("Blue", 1, 1));
-        BagItems.Add(new ProbBagItemVm("Red", 3, 0));
-        BagItems.Add(new ProbBagItemVm("Blue", 2, 1));
-        foreach (var s in Sectors) s.PropertyChanged += (_, _) => SectorsChanged();
         SectorsChanged();
         Steps = BuildSteps(0);
     }
