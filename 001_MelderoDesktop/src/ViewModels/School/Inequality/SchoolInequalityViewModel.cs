@@ -26,18 +26,18 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsLinear), nameof(IsQuadratic), nameof(IsPolynomial), nameof(IsRational),
         nameof(IsAbsolute), nameof(IsCompound), nameof(IsNumeric))]
-    private InequalityMode _mode = InequalityMode.Quadratic;
+    private InequalityMode _mode;
 
     [ObservableProperty]
-    private string _input = "x² − 5x + 6 < 0";
+    private string _input = string.Empty;
 
     /// <summary>The compound's second inequality.</summary>
     [ObservableProperty]
-    private string _secondInput = "x > 4";
+    private string _secondInput = string.Empty;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAnd), nameof(IsOr))]
-    private CompoundJoin _join = CompoundJoin.Or;
+    private CompoundJoin _join;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsUk), nameof(IsUs))]
@@ -84,16 +84,6 @@ public sealed partial class SchoolInequalityViewModel : SchoolToolViewModel
     private void SelectMode(InequalityMode mode)
     {
         Mode = mode;
-        Input = mode switch
-        {
-            InequalityMode.Linear => "3x − 2 ≥ 7",
-            InequalityMode.Quadratic => "x² − 5x + 6 < 0",
-            InequalityMode.Polynomial => "x³ − x > 0",
-            InequalityMode.Rational => "(x + 2)/(x − 1) ≤ 0",
-            InequalityMode.Absolute => "|x − 1| ≤ 2",
-            InequalityMode.Compound => "x < −1",
-            _ => "sin x > 0.5",
-        };
         Clear();
     }
 
