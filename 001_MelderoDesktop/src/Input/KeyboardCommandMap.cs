@@ -27,4 +27,16 @@ public static class KeyboardCommandMap
             _ => null,
         };
     }
+
+    /// <summary>
+    /// Sends a typed key to <paramref name="sink"/> where it maps to a command and marks it handled;
+    /// a key typed into a text box stays there.
+    /// </summary>
+    public static void Route(KeyEventArgs e, ICalculatorInput? sink)
+    {
+        if (sink is null || e.Source is Avalonia.Controls.TextBox || Map(e.Key, e.KeyModifiers) is not { } command)
+            return;
+        sink.Execute(command);
+        e.Handled = true;
+    }
 }

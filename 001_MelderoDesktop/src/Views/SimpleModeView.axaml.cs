@@ -24,13 +24,5 @@ public partial class SimpleModeView : UserControl
     }
 
     private void OnSurfaceKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (DataContext is not SimpleModeViewModel vm || e.Source is TextBox)
-            return;
-        var command = KeyboardCommandMap.Map(e.Key, e.KeyModifiers);
-        if (command is null)
-            return;
-        vm.Machine.Execute(command);
-        e.Handled = true;
-    }
+        => KeyboardCommandMap.Route(e, (DataContext as SimpleModeViewModel)?.Machine);
 }

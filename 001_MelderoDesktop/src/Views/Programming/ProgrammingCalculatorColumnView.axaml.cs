@@ -101,10 +101,6 @@ public partial class ProgrammingCalculatorColumnView : UserControl
             return;
         }
         // Keys typed into a text box are never sent to the machine.
-        if (e.Source is TextBox) return;
-        var command = KeyboardCommandMap.Map(e.Key, e.KeyModifiers);
-        if (command is null) return;
-        recorder.Machine.Execute(command);
-        e.Handled = true;
+        KeyboardCommandMap.Route(e, recorder.Machine);
     }
 }

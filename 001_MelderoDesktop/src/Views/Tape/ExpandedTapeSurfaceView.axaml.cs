@@ -23,13 +23,5 @@ public partial class ExpandedTapeSurfaceView : UserControl
     }
 
     private void OnSurfaceKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (DataContext is not ExpandedTapeSurfaceViewModel vm || e.Source is TextBox)
-            return;
-        var command = KeyboardCommandMap.Map(e.Key, e.KeyModifiers);
-        if (command is null)
-            return;
-        vm.Machine.Execute(command);
-        e.Handled = true;
-    }
+        => KeyboardCommandMap.Route(e, (DataContext as ExpandedTapeSurfaceViewModel)?.Machine);
 }
