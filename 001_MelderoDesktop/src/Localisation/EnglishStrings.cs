@@ -92,6 +92,7 @@ internal static class EnglishStrings
         ["programming.debugger.frame"] = "{0} · line {1}",
         ["programming.listing.toggleBreakpoint"] = "Toggle breakpoint (F9)",
         ["programming.run.done"] = "Done.",
+        ["programming.run.returned"] = "Done. Returned {0}.",
         ["programming.run.stopped"] = "Stopped.",
         ["programming.run.errorAtLine"] = "Line {0}: {1}",
         ["programming.run.promptNoInput"] = "Line {0}: PROMPT {1} has no value; enter one under TEST.",

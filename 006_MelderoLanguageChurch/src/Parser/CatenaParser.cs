@@ -28,7 +28,11 @@ public sealed class CatenaParser
         // A header is recognised only when SEQUENCE is the first token after leading blank lines.
         bool isSeq = CheckKeyword("SEQUENCE");
         if (isSeq)
-            ParseSequenceHeader(doc);
+        {
+            // A header error is reported like a statement's, and parsing goes on at the next line.
+            try { ParseSequenceHeader(doc); }
+            catch (ParseException ex) { _diagnostics.Add(ex.Diagnostic); SynchronizeToNewline(); }
+        }
 
         // END ends the top-level block only for sequence files. Elsewhere, a stray top-level END
         // reaches ParseStatement and is reported there.
@@ -67,7 +71,7 @@ public sealed class CatenaParser
                     string pname = ExpectIdentifierName();
                     string? ptype = null;
                     // The parameter type is optional. It must be a known type name, or the header
-                    // throws.
+                    // reports an error.
                     if (MatchKeyword("AS")) ptype = ExpectTypeName();
                     doc.Parameters.Add(new CalcParameter { Name = pname, AsType = ptype });
                 } while (Match(TokenKind.Comma));

@@ -62,6 +62,16 @@ public class ChurchTests
     }
 
     [Fact]
+    public void Parse_HalfTypedHeader_GivesADocumentWithAnErrorDiagnostic()
+    {
+        foreach (var typed in new[] { "SEQUENCE ", "SEQUENCE sumsq(", "SEQUENCE sumsq(N AS" })
+        {
+            var doc = _church.Parse(typed, new ParseOptions());
+            Assert.Contains(doc.ParseDiagnostics, d => d.IsError && d.Span.Line == 1);
+        }
+    }
+
+    [Fact]
     public void RoundTripAndRenderCatena_GiveSourceOfTheSameProgram()
     {
         var doc = _church.Parse(Compound, new ParseOptions());

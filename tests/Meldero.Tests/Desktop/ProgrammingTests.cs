@@ -146,6 +146,18 @@ public sealed class ProgrammingTests
     }
 
     [Fact]
+    public async Task A_returned_value_shows_on_the_success_line()
+    {
+        var vm = Create();
+        vm.Listing.Text = "SEQUENCE triple(x)\nRETURN x * 3\nEND\n";
+        vm.Recorder.TestInputs.Single(t => t.Name == "x").Text = "2.5";
+
+        await vm.RunCommand.ExecuteAsync(null);
+
+        Assert.Equal("Done. Returned 7.5.", vm.Debugger.VisibleConsoleLines.Last(l => l.Kind == DebugConsoleLineKind.StatusOk).Text);
+    }
+
+    [Fact]
     public async Task Sto_rcl_and_label_statements_run_as_the_assignments_they_stand_for()
     {
         var vm = Create();

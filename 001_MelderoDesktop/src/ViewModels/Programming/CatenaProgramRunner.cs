@@ -10,8 +10,8 @@ using Meldero.Language.Church.Ast;
 
 namespace Meldero.Desktop.ViewModels.Programming;
 
-/// <summary>What one run of a program gave: its output lines, its last value and its error, if any.</summary>
-public sealed record CatenaRunResult(IReadOnlyList<string> Output, string? Value, string? Error, int ErrorLine, RunStatus Status)
+/// <summary>What one run of a program gave: its output lines, its last value (Returned when RETURN gave it) and its error, if any.</summary>
+public sealed record CatenaRunResult(IReadOnlyList<string> Output, string? Value, string? Error, int ErrorLine, RunStatus Status, bool Returned = false)
 {
     public bool Failed => Error is not null;
 }
@@ -88,7 +88,7 @@ public sealed class CatenaProgramRunner
             watch.Attach(context, doc);
         var outcome = await Task.Run(() => new SequenceRunner().RunAsync(file, context, ct), CancellationToken.None);
         if (outcome.Status == RunStatus.Completed)
-            return new CatenaRunResult(output, outcome.Result is { } v ? Format(v) : null, null, 0, outcome.Status);
+            return new CatenaRunResult(output, outcome.Result is { } v ? Format(v) : null, null, 0, outcome.Status, outcome.Returned);
         var line = tracker.Current?.SourceLine ?? 0;
         var message = outcome.Status == RunStatus.Cancelled
             ? Loc.Get("programming.run.stopped")

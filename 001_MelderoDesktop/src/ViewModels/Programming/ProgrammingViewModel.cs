@@ -194,6 +194,8 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
         var result = await run;
         foreach (var line in result.Output)
             Debugger.WriteLine(line, DebugConsoleLineKind.Output);
+        // A value that RETURN gave shows on the success line.
+        var done = result.Returned ? Loc.Get("programming.run.returned", result.Value!) : Loc.Get("programming.run.done");
         if (result.Failed)
         {
             Debugger.WriteLine(result.Error!, DebugConsoleLineKind.StatusFail);
@@ -201,9 +203,9 @@ public partial class ProgrammingViewModel : ObservableObject, IBlockActions
         }
         else
         {
-            Debugger.WriteLine(Loc.Get("programming.run.done"), DebugConsoleLineKind.StatusOk);
+            Debugger.WriteLine(done, DebugConsoleLineKind.StatusOk);
         }
-        Debugger.End(result.Failed ? result.Error! : Loc.Get("programming.run.done"));
+        Debugger.End(result.Failed ? result.Error! : done);
         return result;
     }
 
