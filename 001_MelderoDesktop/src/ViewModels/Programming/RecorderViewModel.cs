@@ -129,7 +129,7 @@ public sealed partial class RecorderViewModel : ObservableObject
     {
         var result = await _owner.RunProgramAsync(debug: false);
         TestResultIsError = result.Failed;
-        TestResult = result.Error ?? result.Output.LastOrDefault() ?? result.Value ?? string.Empty;
+        TestResult = result.Error ?? (result.Returned ? result.Value : result.Output.LastOrDefault() ?? result.Value) ?? string.Empty;
     }
 
     [RelayCommand]
