@@ -341,20 +341,25 @@ public sealed class TapeService : ITapeService, IDisposable
                && truth.AsBool;
     }
 
-    // A line with a connector call (convert, exchange_rate) is run through the sequence runner,
-    // which answers the call over the run context's connectors.
+    // A line with a connector call (convert, exchange_rate) or a callable function (integrate, diff,
+    // solve_root) is run through the sequence runner, which answers the call over the run context.
     private EngineResult<Value> EvaluateExpression(Leibniz.Ir.IrExpression expr)
     {
         try
         {
-            return _evaluator.Evaluate(expr, _evalContext);
+            var result = _evaluator.Evaluate(expr, _evalContext);
+            // The evaluator fails a callable function with an error that names it.
+            if (_evalContext is not IRunContext || result.Error?.Slots.GetValueOrDefault("function") is not string name
+                || (_evaluator as ExpressionEvaluator)?.Functions.IsCallable(name) != true)
+                return result;
         }
-        catch (ConnectorRequiredException) when (_evalContext is IRunContext run)
+        catch (ConnectorRequiredException) when (_evalContext is IRunContext)
         {
-            var doc = new Leibniz.Ir.CatenaSequenceFile { Sequence = new Leibniz.Ir.SequenceDefinition { Body = [new Leibniz.Ir.ExpressionStatement { Expression = expr }] } };
-            var outcome = Task.Run(() => new SequenceRunner().RunAsync(doc, run, CancellationToken.None)).GetAwaiter().GetResult();
-            return outcome.Error is null ? EngineResult<Value>.Ok(outcome.Result!.Value) : EngineResult<Value>.Fail(outcome.Error);
         }
+
+        var doc = new Leibniz.Ir.CatenaSequenceFile { Sequence = new Leibniz.Ir.SequenceDefinition { Body = [new Leibniz.Ir.ExpressionStatement { Expression = expr }] } };
+        var outcome = Task.Run(() => new SequenceRunner().RunAsync(doc, (IRunContext)_evalContext, CancellationToken.None)).GetAwaiter().GetResult();
+        return outcome.Error is null ? EngineResult<Value>.Ok(outcome.Result!.Value) : EngineResult<Value>.Fail(outcome.Error);
     }
 
     private void Evaluate(TapeEntry entry)

@@ -78,6 +78,15 @@ public sealed class EngineerTests
     }
 
     [Fact]
+    public void Integrate_line_is_answered_by_the_tape_session()
+    {
+        var (shell, session) = Create();
+        shell.Calculate.Machine.Input = "integrate(x^2, 0, 3)";
+        Press(shell.Calculate, "exe");
+        Assert.Equal(9m, decimal.Round(session.Tape.Entries[^1].Value!.Value.AsDecimal, 10));
+    }
+
+    [Fact]
     public void Constants_search_light_and_insert_c_into_the_calculator()
     {
         var (shell, _) = Create();
