@@ -25,7 +25,8 @@ public sealed class DesktopConnectors
         Secrets = secrets ?? KeychainSecretStore.ForThisPlatform();
         Registry.Register(CurrencyRateConnector.Capability,
             new CurrencyRateConnector(new Uri(settings.CurrencyRateHost),
-                new SwitchableCurrencyCacheStore(new FileCurrencyCacheStore(dataFolder), () => settings.CurrencyCache)));
+                new SwitchableCurrencyCacheStore(new FileCurrencyCacheStore(dataFolder), () => settings.CurrencyCache),
+                () => settings.OfflineCurrency));
         Printer = new FilePrinterTransport(Path.Combine(dataFolder, "Printer", "receipts.escpos"));
         Registry.Register(EscPosPrinterConnector.Capability, new EscPosPrinterConnector(Printer));
         // One provider per LLM host the settings name; the messages format is llm.anthropic's, the others speak chat completions.

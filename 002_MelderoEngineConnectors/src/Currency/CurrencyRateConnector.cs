@@ -10,9 +10,9 @@ namespace Meldero.Engine.Connectors.Currency;
 /// in the cache answers at once; otherwise the rate host is asked over the context's transport
 /// (<c>GET rates?base=EUR&amp;quote=USD[&amp;date=yyyy-MM-dd]</c>, answering <c>{"rate": 1.08}</c>)
 /// and its answer is cached. When the host cannot answer, the cached rate answers, marked stale;
-/// with no cached rate the call fails with E7003.
+/// with no cached rate the call fails with E7003. While <c>offline</c> answers true, no host is asked.
 /// </summary>
-public sealed class CurrencyRateConnector(Uri rateHost, ICurrencyCacheStore store) : IConnector
+public sealed class CurrencyRateConnector(Uri rateHost, ICurrencyCacheStore store, Func<bool>? offline = null) : IConnector
 {
     public const string ConnectorId = "currency.cbi";
     public const string ConvertFunction = "convert";
@@ -99,6 +99,8 @@ public sealed class CurrencyRateConnector(Uri rateHost, ICurrencyCacheStore stor
 
     private async Task<decimal> FetchAsync(string from, string to, DateOnly? asof, IConnectorContext context)
     {
+        if (offline?.Invoke() == true)
+            throw new HttpRequestException("Offline currency is on.");
         string query = $"rates?base={Uri.EscapeDataString(from)}&quote={Uri.EscapeDataString(to)}"
             + (asof is { } day ? "&date=" + day.ToString(DateFormat, CultureInfo.InvariantCulture) : string.Empty);
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_rateHost, query));

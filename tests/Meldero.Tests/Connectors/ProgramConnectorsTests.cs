@@ -54,6 +54,15 @@ public sealed class ProgramConnectorsTests
     }
 
     [Fact]
+    public void Offline_currency_line_asks_no_rate_host()
+    {
+        using var rates = new RatesServer(0, RatesServer.DefaultDataFile);
+        var settings = new SettingsRoot { CurrencyRateHost = rates.Address.ToString(), OfflineCurrency = true };
+        var entry = Session(settings, DataFolder()).Tape.AppendInput("convert(10, \"EUR\", \"GBP\")");
+        Assert.Equal("E7003-CURRENCY-NO-RATE", entry.DisplayString);
+    }
+
+    [Fact]
     public async Task Church_PRINT_leaves_its_escpos_bytes_in_the_printer_file()
     {
         var connectors = new DesktopConnectors(new SettingsRoot(), DataFolder());
