@@ -511,7 +511,8 @@ public sealed partial class SchoolGeometryView : UserControl
             Margin = new Thickness(60, 0, 0, 0),
             ZIndex = 10,
             VerticalAlignment = VerticalAlignment.Stretch,
-            Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = groups },
+            // No background, so clicks beside the open group fall through to the canvas.
+            Child = new ScrollViewer { Background = null, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = groups },
         };
         // The "!" prefix negates TrainingMode, so the flyout shows only when the training panel
         // (bound to TrainingMode at 146) is hidden. The two are never visible together.
