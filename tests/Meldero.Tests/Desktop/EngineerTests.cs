@@ -227,6 +227,31 @@ public sealed class EngineerTests
         }
     }
 
+    [Fact]
+    public void Cas_opened_notebook_leaves_no_backup_until_edited()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), $"cas-recovery-{Guid.NewGuid():N}");
+        var path = Path.Combine(Path.GetTempPath(), $"engineer-{Guid.NewGuid():N}.cas");
+        try
+        {
+            var (_, session) = Create();
+            var vm = Assert.IsType<EngineerCasViewModel>(new EngineerViewModel(session, new DisplayFormatSettings(), casRecoveryFolder: folder).Surface(EngineerSurfaceKind.Cas));
+            Cell(vm, "x^2 - 1", CasOperation.Factor);
+            vm.SaveTo(path);
+
+            var opened = new EngineerCasViewModel(recoveryFolder: folder);
+            opened.Load(path);
+            Assert.Empty(new EngineerCasViewModel(recoveryFolder: folder).Recoveries);
+            Cell(opened, "x^2", CasOperation.Expand);
+            Assert.Single(new EngineerCasViewModel(recoveryFolder: folder).Recoveries);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+            File.Delete(path);
+        }
+    }
+
     private static CasCellViewModel Cell(EngineerCasViewModel vm, string input, CasOperation operation)
     {
         vm.InputText = input;

@@ -362,6 +362,8 @@ public sealed partial class EngineerCasViewModel : ObservableObject
             Cells.Add(cell);
             Run(cell);
         }
+        if (_backupPath is not null)
+            File.Delete(_backupPath);
         Renumber();
         FilePath = path;
         Remember(path);
@@ -388,7 +390,7 @@ public sealed partial class EngineerCasViewModel : ObservableObject
         }
     }
 
-    /// <summary>Keeps this session's notebook as a backup while it has cells; Save drops it.</summary>
+    /// <summary>Keeps this session's notebook as a backup while it has cells; Save and Open drop it.</summary>
     private void Backup()
     {
         if (_backupPath is null)
