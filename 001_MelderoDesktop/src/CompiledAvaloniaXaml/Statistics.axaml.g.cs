@@ -159,6 +159,16 @@ namespace CompiledAvaloniaXaml
 
             obj.Add(new Style
             {
+                Selector = Selectors.OfType(null, typeof(TextBox)).Class("error")
+                    .Template().OfType(typeof(Border)).Name("PART_BorderElement"),
+                Setters =
+                {
+                    new Setter { Property = Border.BorderBrushProperty, Value = new DynamicResourceExtension("brush.semantic.negative") }
+                }
+            });
+
+            obj.Add(new Style
+            {
                 Selector = Selectors.OfType(null, typeof(Button)).Class("stat-distitem"),
                 Setters =
                 {
