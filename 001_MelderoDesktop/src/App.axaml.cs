@@ -78,7 +78,7 @@ public partial class App : Application
             MainWindowViewModel? shell = null;
             _tapeSurfaces = new TapeSurfaces(_session, store.Settings.NumberFormat,
                 new JsonTapeProfilesStore(JsonSettingsStore.DefaultFolder),
-                new CurrencyRateService(_connectors.Registry, _connectors.Context, () => store.Settings.OfflineCurrency),
+                new CurrencyRateService(_connectors.Registry, _connectors.Context),
                 new ExpandedTapePrinter(_connectors.Registry, _connectors.Context), () => shell);
             _library = new Library.LibraryService(Library.LibraryService.DefaultFolder, new HttpClient { Timeout = TimeSpan.FromSeconds(10) });
             _library.EnsureDefaultSource();

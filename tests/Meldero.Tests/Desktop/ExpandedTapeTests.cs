@@ -42,7 +42,7 @@ public sealed class ExpandedTapeTests : IDisposable
         MainWindowViewModel? shell = null;
         var surfaces = new TapeSurfaces(session, store.Settings.NumberFormat,
             new JsonTapeProfilesStore(_folder),
-            new CurrencyRateService(connectors.Registry, connectors.Context, () => store.Settings.OfflineCurrency),
+            new CurrencyRateService(connectors.Registry, connectors.Context),
             new ExpandedTapePrinter(connectors.Registry, connectors.Context), () => shell);
         shell = new MainWindowViewModel(
             _ => new SimpleModeViewModel(new TapeViewModel(session), session, store.Settings.NumberFormat, null, surfaces.Chrome),
