@@ -83,7 +83,7 @@ public sealed class FunctionDispatcher
         new(StringComparer.Ordinal)
         {
             "solve_root", "diff", "diff_central", "diff2", "diff_n", "solve_ode",
-            "integrate", "fit_nonlinear", "minimize_1d", "minimize_nd",
+            "integrate", "sum", "fit_nonlinear", "minimize_1d", "minimize_nd",
         };
 
     /// <summary>

@@ -25,6 +25,7 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
     private readonly DisplayNumberFormatter _formatter;
     private readonly SchoolExactEvaluator _exact;
     private string _input = string.Empty;
+    private int _caret;
     private string _echo = string.Empty;
     private Value? _result;
     private ExactValue? _exactResult;
@@ -67,9 +68,18 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
             if (_input == (value ?? string.Empty))
                 return;
             _input = value ?? string.Empty;
+            _caret = Math.Min(_caret, _input.Length);
             _error = string.Empty;
-            Raise();
+            // Typing moves the line box's caret itself, after its text.
+            Raise(caret: false);
         }
+    }
+
+    /// <summary>Where keys write in the line: the line box's caret.</summary>
+    public int Caret
+    {
+        get => _caret;
+        set => _caret = Math.Clamp(value, 0, _input.Length);
     }
 
     /// <summary>The last result's text as shown, empty before the first result.</summary>
@@ -88,7 +98,7 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
             case CalcCommand.Operator op:
                 // An operator on an empty line carries on from the last result.
                 if (_input.Length == 0 && _ans is not null)
-                    _input = "Ans";
+                    Append("Ans");
                 Append(op.Kind switch
                 {
                     OperatorKind.Add => "+",
@@ -139,11 +149,12 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
                 break;
             case CalcCommand.Backspace:
                 _error = string.Empty;
-                if (_input.Length > 0)
-                    _input = _input[..^1];
+                if (_caret > 0)
+                    _input = _input.Remove(--_caret, 1);
                 break;
             case CalcCommand.AllClear:
                 _input = string.Empty;
+                _caret = 0;
                 _echo = string.Empty;
                 _result = null;
                 _error = string.Empty;
@@ -188,31 +199,43 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
     private void WrapOperand(string head, string tail)
     {
         if (_input.Length == 0 && _ans is not null)
-            _input = "Ans";
-        var match = TrailingOperand.Match(_input);
-        _input = match.Success
-            ? _input[..match.Index] + head + match.Value + tail
-            : _input + head;
+            Append("Ans");
+        var before = _input[.._caret];
+        var match = TrailingOperand.Match(before);
+        var wrapped = match.Success
+            ? before[..match.Index] + head + match.Value + tail
+            : before + head;
+        _input = wrapped + _input[_caret..];
+        _caret = wrapped.Length;
         _error = string.Empty;
     }
 
+    /// <summary>Writes at the caret and puts the caret after the text.</summary>
     private void Append(string text)
     {
         _error = string.Empty;
-        _input += text;
+        _input = _input.Insert(_caret, text);
+        _caret += text.Length;
     }
 
     private int OpenBrackets() => _input.Count(c => c == '(') - _input.Count(c => c == ')');
 
     private void Navigate(NavigateDirection direction)
     {
-        // Up and down walk the history; the line takes the recalled expression.
-        if (History.Count == 0 || direction is NavigateDirection.Left or NavigateDirection.Right)
+        // Left and right move the caret; up and down walk the history, and the line takes the
+        // recalled expression.
+        if (direction is NavigateDirection.Left or NavigateDirection.Right)
+        {
+            Caret = _caret + (direction == NavigateDirection.Left ? -1 : 1);
+            return;
+        }
+        if (History.Count == 0)
             return;
         _historyCursor = direction == NavigateDirection.Up
             ? Math.Min(_historyCursor + 1, History.Count - 1)
             : Math.Max(_historyCursor - 1, 0);
         _input = History[History.Count - 1 - _historyCursor].Expression;
+        _caret = _input.Length;
     }
 
     private void Evaluate()
@@ -234,6 +257,7 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
         }
 
         _input = string.Empty;
+        _caret = 0;
         _error = string.Empty;
         _result = value;
         _exactResult = _exact.TryEvaluate(source, _evaluator.AngleMode);
@@ -253,6 +277,7 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
     {
         ArgumentNullException.ThrowIfNull(entry);
         _input = entry.Expression;
+        _caret = _input.Length;
         _error = string.Empty;
         Raise();
     }
@@ -321,11 +346,13 @@ public sealed class EngineerCalculatorMachine : ICalculatorInput, System.Compone
         _ => SchoolEchoNode.ToText(exact.ToEchoNodes()).Replace('-', '−'),
     };
 
-    private void Raise()
+    private void Raise(bool caret = true)
     {
         State = BuildState();
         Changed?.Invoke(this, new CalcInputChanged(State));
         PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Input)));
+        if (caret)
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Caret)));
     }
 
     private CalcInputState BuildState()

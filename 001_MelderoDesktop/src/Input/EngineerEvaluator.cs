@@ -37,9 +37,12 @@ public sealed class EngineerEvaluator : ICalcEvaluator
         return new EngineerEvaluator(session, functions, units, angleMode);
     }
 
-    /// <summary>A physical constant's catalogue name (what the Constants surface inserts) is given its value.</summary>
+    /// <summary>
+    /// A constant's catalogue name (what the Constants surface inserts, and the π key's pi) is given
+    /// its value; the e key's e is the catalogue's euler_e.
+    /// </summary>
     public CalcEvalResult Evaluate(string linearSource) => _calc.Evaluate(ConstantName.Replace(linearSource, m =>
-        ConstantsCatalog.TryGet(m.Value, out var c) && !c.IsMathematical ? "(" + c.ToDecimal().ToString(CultureInfo.InvariantCulture) + ")" : m.Value));
+        ConstantsCatalog.TryGet(m.Value == "e" ? "euler_e" : m.Value, out var c) ? "(" + c.ToDecimal().ToString(CultureInfo.InvariantCulture) + ")" : m.Value));
 
     private static readonly Regex ConstantName = new(@"(?<![\w.]|->\s*)[A-Za-z_]\w*\b(?!\s*\()", RegexOptions.Compiled);
 

@@ -195,6 +195,19 @@ internal static class CallableFunctions
         return r.Converged ? NumericalMethodsValues.Scalar(r.Value, "integrate") : Convergence("integrate", 0);
     }
 
+    /// <summary>
+    /// Capability <c>callable_numerics</c>, NativeFunction <c>sum</c>, the Σ key's summation. <paramref name="rest"/> is
+    /// <c>(from, to)</c>: whole-number bounds; the callable's free variable runs over the whole numbers from..to.
+    /// </summary>
+    public static EngineResult<Value> Sum(
+        CallableBridge bridge, IrExpression callable, IReadOnlyList<Value> rest, CancellationToken ct)
+    {
+        if (!TryScalarVariable(bridge, callable, "sum", out string variable, out EngineResult<Value> error)) return error;
+        if (!NumericValues.TryToInteger(rest[0], out BigInteger from) || !NumericValues.TryToInteger(rest[1], out BigInteger to))
+            return Domain("sum", "bounds from, to must be whole numbers");
+        return NumericalMethodsValues.Scalar(Summation.Sum(bridge.BindScalar(callable, variable), from, to, ct), "sum");
+    }
+
     // ---- cap=callable_numerics: curve fitting + optimization -----------------------------------
 
     /// <summary>

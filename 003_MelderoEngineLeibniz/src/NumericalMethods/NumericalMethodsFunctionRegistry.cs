@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 /// Entries are split by callability: data-only functions have a cancellation-aware body that
 /// takes the already-evaluated arguments; the callback-receiving functions (<c>solve_root</c>,
 /// <c>diff</c>, <c>diff_n</c>, <c>diff_central</c>, <c>diff2</c>, <c>solve_ode</c>,
-/// <c>integrate</c>, <c>fit_nonlinear</c>, <c>minimize_1d</c>, <c>minimize_nd</c>) are held-callable
+/// <c>integrate</c>, <c>sum</c>, <c>fit_nonlinear</c>, <c>minimize_1d</c>, <c>minimize_nd</c>) are held-callable
 /// entries (<see cref="CallableFunctions"/>) that reach their callback through
 /// <see cref="CallableBridge"/>.
 /// </para>
@@ -213,7 +213,7 @@ public sealed class NumericalMethodsFunctionRegistry : IFunctionRegistry
     /// <summary>
     /// Reports whether <paramref name="name"/> is a held-callable numerical-methods entry:
     /// <c>solve_root</c>, <c>diff</c>, <c>diff_n</c>, <c>diff_central</c>, <c>diff2</c>,
-    /// <c>solve_ode</c>, <c>integrate</c>, <c>fit_nonlinear</c>, <c>minimize_1d</c>, <c>minimize_nd</c>.
+    /// <c>solve_ode</c>, <c>integrate</c>, <c>sum</c>, <c>fit_nonlinear</c>, <c>minimize_1d</c>, <c>minimize_nd</c>.
     /// </summary>
     /// <param name="name">The exact registered name.</param>
     /// <returns><c>true</c> for a held-callable entry.</returns>
@@ -286,6 +286,9 @@ public sealed class NumericalMethodsFunctionRegistry : IFunctionRegistry
 
         // Quadrature.
         AddCallable("integrate", 3, 4, "numerical.quadrature", CallableFunctions.Integrate);
+
+        // Summation over the whole numbers of a range.
+        AddCallable("sum", 3, 3, "numerical.summation", CallableFunctions.Sum);
 
         // Interpolation.
         AddCancellable("interp", 3, 4, "numerical.interpolation", DataFunctions.Interp);

@@ -87,6 +87,45 @@ public sealed class EngineerTests
     }
 
     [Fact]
+    public void Pi_and_e_keys_and_the_e_card_give_their_values()
+    {
+        var (shell, _) = Create();
+        Press(shell.Calculate, "d2", "mul", "pi", "exe");
+        Assert.StartsWith("6.283185307179", Result(shell.Calculate));
+        Press(shell.Calculate, "e", "pow", "d2", "exe");
+        Assert.Equal("7.38905609893065", Result(shell.Calculate));
+        shell.Select(EngineerSurfaceKind.Const);
+        var constants = Assert.IsType<EngineerConstantsViewModel>(shell.ActiveSurface);
+        constants.InsertCommand.Execute(constants.Constants.First(c => c.InsertToken == "euler_e"));
+        Press(shell.Calculate, "exe");
+        Assert.StartsWith("2.718281828459", Result(shell.Calculate));
+    }
+
+    [Fact]
+    public void Sigma_sums_over_whole_numbers_and_refuses_a_fractional_bound()
+    {
+        var vm = Create().Shell.Calculate;
+        Press(vm, "sigma");
+        vm.Machine.Input += "x^2, 1, 4)";
+        Press(vm, "exe");
+        Assert.Equal("30", Result(vm));
+        vm.Machine.Input = "sum(x, 5, 1)";
+        Press(vm, "exe");
+        Assert.Equal("0", Result(vm));
+        vm.Machine.Input = "sum(x, 1, 2.5)";
+        Press(vm, "exe");
+        Assert.StartsWith("E3006", vm.Display.ErrorText);
+    }
+
+    [Fact]
+    public void Keys_write_at_the_caret_that_left_moves()
+    {
+        var vm = Create().Shell.Calculate;
+        Press(vm, "d1", "add", "d2", "d4.nav", "d9", "exe");
+        Assert.Equal("93", Result(vm));
+    }
+
+    [Fact]
     public void Constants_search_light_and_insert_c_into_the_calculator()
     {
         var (shell, _) = Create();
