@@ -79,6 +79,9 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
         // A modifier lasts for one key.
         var (shift, alpha, third) = (_shift, _alpha, _third);
         _shift = _alpha = _third = false;
+        if (_hasResult && command is CalcCommand.Operator or CalcCommand.Square or CalcCommand.Template { Kind: TemplateKind.Power }
+            or CalcCommand.Function { Name: "factorial" })
+            ContinueFromAns();
         switch (command)
         {
             case CalcCommand.Shift:
@@ -100,8 +103,6 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
                 Insert(new Token("-", EchoTokenKind.Operator) { Text = "−", IsOperator = true });
                 break;
             case CalcCommand.Operator op:
-                if (_hasResult)
-                    ContinueFromAns();
                 var (source, glyph) = op.Kind switch
                 {
                     OperatorKind.Add => ("+", "+"),
@@ -180,7 +181,7 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
         _error = string.Empty;
     }
 
-    /// <summary>After a result, an operator carries on from Ans.</summary>
+    /// <summary>After a result, an operator, x², xⁿ or x! carries on from Ans.</summary>
     private void ContinueFromAns()
     {
         StartNewLine();
@@ -224,6 +225,10 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
             case "factorial" when TakeTrailingNumber() is { } number:
                 Insert(new Token("factorial(" + number + ")", EchoTokenKind.Number) { Text = number + "!" });
                 return;
+            case "factorial" when TakeTrailingOperand() is { } operand:
+                Insert(new Token("factorial(" + Source(operand, exact: false) + ")", EchoTokenKind.Number)
+                    { Text = SchoolEchoNode.ToText(Nodes(operand, caret: false)) + "!", Exact = "factorial(" + Source(operand, exact: true) + ")" });
+                return;
             case "exp10":
                 Insert(new Token("*10", EchoTokenKind.Operator) { Text = "×10", IsOperator = true });
                 InsertTemplate(TemplateKind.Power);
@@ -254,6 +259,26 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
         _slot.RemoveRange(start, _pos - start);
         _pos = start;
         return number;
+    }
+
+    /// <summary>Removes the bracket or the constant (π, Ans, 3!) just before the cursor and returns it, or null when there is none.</summary>
+    private List<Piece>? TakeTrailingOperand()
+    {
+        if (_pos == 0 || _slot[_pos - 1] is not Token { IsDigit: false, IsOperator: false, Opens: false })
+            return null;
+        var start = _pos - 1;
+        for (var depth = 0; start >= 0; start--)
+        {
+            depth += _slot[start] is Token { Closes: true } ? 1 : _slot[start] is Token { Opens: true } ? -1 : 0;
+            if (depth == 0)
+                break;
+        }
+        if (start < 0)
+            return null;
+        var operand = _slot.GetRange(start, _pos - start);
+        _slot.RemoveRange(start, _pos - start);
+        _pos = start;
+        return operand;
     }
 
     private void InsertTemplate(TemplateKind kind)

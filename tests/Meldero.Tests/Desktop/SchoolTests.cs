@@ -100,6 +100,36 @@ public sealed class SchoolTests
     }
 
     [Fact]
+    public void Square_and_power_right_after_a_result_carry_on_from_Ans()
+    {
+        var calc = OpenCalculate(StartSchool());
+
+        Press(calc, "d3", "exe", "sqr", "exe");
+        Assert.Equal("9", calc.Display.DecimalHeadline);
+
+        Press(calc, "d2", "exe", "pow", "d3", "exe");
+        Assert.Equal("8", calc.Display.DecimalHeadline);
+    }
+
+    [Fact]
+    public void Factorial_takes_the_bracket_or_the_factorial_before_it()
+    {
+        var calc = OpenCalculate(StartSchool());
+
+        // The keypad sends ( and ) with their side, as KeypadControl does.
+        calc.Machine.Execute(new CalcCommand.Paren(ParenSide.Open));
+        Press(calc, "d2", "add", "d1");
+        calc.Machine.Execute(new CalcCommand.Paren(ParenSide.Close));
+        Press(calc, "fact", "exe");
+        Assert.Equal("(2+1)!", Text(calc.Display.EchoNodes));
+        Assert.Equal("6", calc.Display.DecimalHeadline);
+
+        Press(calc, "d3", "fact", "fact", "exe");
+        Assert.Equal("3!!", Text(calc.Display.EchoNodes));
+        Assert.Equal("720", calc.Display.DecimalHeadline);
+    }
+
+    [Fact]
     public void Working_lists_each_line_the_tape_gets_each_result_and_one_over_zero_shows_the_error()
     {
         var session = new DesktopTapeSession();
