@@ -128,7 +128,7 @@ public partial class App : Application
             CalculatorMode.Financial => new FinancialView { DataContext = new FinancialViewModel(_session, _connectors.Registry, _connectors.Context) },
             CalculatorMode.School => new Views.School.SchoolShellView { DataContext = new SchoolModeViewModel(_session, format, _strings, _settings, _tapeSurfaces.Chrome) },
             CalculatorMode.Engineer => new Views.Engineer.EngineerView { DataContext = new ViewModels.Engineer.EngineerViewModel(_session, format,
-                _casPickers, _casPickers, _tapeSurfaces.Chrome, Path.Combine(JsonSettingsStore.DefaultFolder, "CasRecovery")) },
+                _casPickers, _casPickers, _tapeSurfaces.Chrome, Path.Combine(JsonSettingsStore.DefaultFolder, "CasRecovery"), _settings?.Settings) },
             _ => new TextBlock
             {
                 Text = Loc.Get("shell.mode.later", ModeCatalog.Entries.First(e => e.Mode == mode).Title),

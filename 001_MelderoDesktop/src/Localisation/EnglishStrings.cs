@@ -621,7 +621,7 @@ internal static class EnglishStrings
         ["settings.calculation.schoolMode.label"] = "School mode",
         ["settings.calculation.schoolMode.desc"] = "Decimal places of decimal answers.",
         ["settings.calculation.engineerMode.label"] = "Engineer mode",
-        ["settings.calculation.engineerMode.desc"] = "Decimal places of decimal answers.",
+        ["settings.calculation.engineerMode.desc"] = "Significant digits of the CAS notebook's decimal readings.",
         ["settings.calculation.precisionFootnote"] = "Meldero calculates with full precision; these settings only change how many decimals are shown.",
         ["settings.calculation.inputGroup"] = "INPUT",
         ["settings.calculation.pasteAsExpression.label"] = "Paste as expression",

@@ -41,7 +41,7 @@ public sealed class SettingsRoot
     /// <summary>"degrees", "radians" or "grads".</summary>
     public string AngleMode { get; set; } = "degrees";
 
-    /// <summary>Decimal places of School and Engineer mode (Simple's are NumberFormat.FixDigits).</summary>
+    /// <summary>Decimal places of School mode; significant digits of Engineer mode's CAS decimal readings (Simple's are NumberFormat.FixDigits).</summary>
     public int SchoolPrecision { get; set; } = 10;
 
     public int EngineerPrecision { get; set; } = 10;

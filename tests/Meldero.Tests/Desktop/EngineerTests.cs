@@ -378,4 +378,15 @@ public sealed class EngineerTests
         vm.Expression1 = "sin(x y)";
         Assert.False(string.IsNullOrEmpty(vm.Status));
     }
+
+    [Fact]
+    public void Cas_decimal_reading_takes_the_engineer_precision_setting()
+    {
+        var settings = new Meldero.Desktop.Settings.SettingsRoot { EngineerPrecision = 4 };
+        var engineer = new EngineerViewModel(new DesktopTapeSession(), new DisplayFormatSettings(), settings: settings);
+        var vm = Assert.IsType<EngineerCasViewModel>(engineer.Surface(EngineerSurfaceKind.Cas));
+        Assert.Equal("≈ 0.5833", Cell(vm, "7/12", CasOperation.Simplify).DecimalReading);
+        settings.EngineerPrecision = 10;
+        Assert.Equal("≈ 0.5833333333", Cell(vm, "7/12", CasOperation.Simplify).DecimalReading);
+    }
 }

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using Meldero.Desktop.Input;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.Notebook;
+using Meldero.Desktop.Settings;
 using Meldero.Engine.Leibniz.Cas.Operations;
 
 namespace Meldero.Desktop.ViewModels.Engineer;
@@ -16,15 +17,16 @@ namespace Meldero.Desktop.ViewModels.Engineer;
 /// </summary>
 public sealed partial class EngineerCasViewModel : ObservableObject
 {
-    private const int SignificantDigits = 12;
+    private readonly SettingsRoot _settings;
     private readonly CasNotebookEvaluator _evaluator = new();
     private readonly ICasNotebookFilePicker? _openPicker;
     private readonly ICasNotebookSaveLocationPicker? _savePicker;
     private CasCellViewModel? _editing;
     private readonly string? _backupPath;
 
-    public EngineerCasViewModel(ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null, string? recoveryFolder = null)
+    public EngineerCasViewModel(ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null, string? recoveryFolder = null, SettingsRoot? settings = null)
     {
+        _settings = settings ?? new SettingsRoot();
         _openPicker = openPicker;
         _savePicker = savePicker;
         Sections = CasPaletteCatalog.Sections();
@@ -97,7 +99,7 @@ public sealed partial class EngineerCasViewModel : ObservableObject
         var free = _evaluator.FreeVariables(cell.InputText);
         var variable = cell.Parameters.Variable ?? free.FirstOrDefault() ?? "x";
         cell.InputNodes = _evaluator.InputNodes(cell.InputText);
-        cell.ApplyResult(_evaluator.Evaluate(cell.Operation, cell.InputText, cell.Parameters, variable), variable, free, SignificantDigits);
+        cell.ApplyResult(_evaluator.Evaluate(cell.Operation, cell.InputText, cell.Parameters, variable), variable, free, _settings.EngineerPrecision);
         Backup();
     }
 

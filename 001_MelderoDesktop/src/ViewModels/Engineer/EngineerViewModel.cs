@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Meldero.Desktop.Input;
 using Meldero.Desktop.Localisation;
 using Meldero.Desktop.Notebook;
+using Meldero.Desktop.Settings;
 using Meldero.Desktop.Tape;
 using Meldero.Engine.Leibniz.Numeric;
 using Meldero.Engine.Leibniz.Units;
@@ -44,11 +45,13 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
     private readonly ICasNotebookSaveLocationPicker? _savePicker;
     private readonly TapeVisibilityState? _tapeChrome;
     private readonly string? _casRecoveryFolder;
+    private readonly SettingsRoot? _settings;
 
     public EngineerViewModel(DesktopTapeSession session, DisplayFormatSettings format,
         ICasNotebookFilePicker? openPicker = null, ICasNotebookSaveLocationPicker? savePicker = null,
-        TapeVisibilityState? tapeChrome = null, string? casRecoveryFolder = null)
+        TapeVisibilityState? tapeChrome = null, string? casRecoveryFolder = null, SettingsRoot? settings = null)
     {
+        _settings = settings;
         _tapeChrome = tapeChrome;
         _casRecoveryFolder = casRecoveryFolder;
         _openPicker = openPicker;
@@ -117,7 +120,7 @@ public sealed partial class EngineerViewModel : ObservableObject, IDisposable
         surface = kind switch
         {
             EngineerSurfaceKind.Calculate => CreateCalculate(),
-            EngineerSurfaceKind.Cas => new EngineerCasViewModel(_openPicker, _savePicker, _casRecoveryFolder),
+            EngineerSurfaceKind.Cas => new EngineerCasViewModel(_openPicker, _savePicker, _casRecoveryFolder, _settings),
             EngineerSurfaceKind.Matrix => new EngineerMatrixViewModel(),
             EngineerSurfaceKind.Vector => new EngineerVectorViewModel(),
             EngineerSurfaceKind.Units => new EngineerUnitsViewModel(_units),
