@@ -140,9 +140,9 @@ internal static class NumericValues
         {
             return EngineResult<Value>.Fail(NumericErrors.InfiniteResult(expression));
         }
-        // The limit is decimal.MaxValue as a double; past it the decimal cast would throw. Very
+        // The limit is decimal.MaxValue as a double, which rounds up to 2^96; at it or past it the decimal cast would throw. Very
         // small magnitudes convert to 0 instead of failing.
-        return value > 7.922816251426434e28 || value < -7.922816251426434e28
+        return value >= 7.922816251426434e28 || value <= -7.922816251426434e28
             ? EngineResult<Value>.Fail(NumericErrors.DecimalOverflowError(expression))
             : EngineResult<Value>.Ok(Value.Decimal((decimal)value));
     }

@@ -181,4 +181,31 @@ public sealed class ProgrammingTests
         Assert.StartsWith("Line 2: ", result.Error);
         Assert.Contains(vm.Debugger.VisibleConsoleLines, l => l.Kind == DebugConsoleLineKind.StatusFail);
     }
+
+    [Fact]
+    public async Task Times_ten_to_the_power_after_a_number_multiplies_it()
+    {
+        var vm = Create();
+        Keys(vm, new CalcCommand.Digit(2), new CalcCommand.Function("exp10"), new CalcCommand.Digit(3), new CalcCommand.Equal());
+        await Until(() => vm.Recorder.DisplayResult == "2000");
+    }
+
+    [Fact]
+    public async Task A_failed_calculation_shows_its_error_on_the_display()
+    {
+        var vm = Create();
+        Keys(vm, new CalcCommand.Digit(1), new CalcCommand.Operator(OperatorKind.Divide), new CalcCommand.Digit(0), new CalcCommand.Equal());
+        await Until(() => vm.Recorder.DisplayResult == "E3005-DIV-BY-ZERO");
+    }
+
+    [Fact]
+    public async Task A_recorded_power_past_the_decimal_range_tests_to_the_overflow_error()
+    {
+        var vm = Create();
+        vm.Recorder.StartRecordingCommand.Execute(null);
+        Keys(vm, new CalcCommand.Digit(2), new CalcCommand.Template(TemplateKind.Power), new CalcCommand.Digit(9), new CalcCommand.Digit(6), new CalcCommand.Equal());
+        await vm.Recorder.RunTestCommand.ExecuteAsync(null);
+        Assert.True(vm.Recorder.TestResultIsError);
+        Assert.Equal("Line 1: E3002-DECIMAL-OVERFLOW: 2 ^ 96", vm.Recorder.TestResult);
+    }
 }

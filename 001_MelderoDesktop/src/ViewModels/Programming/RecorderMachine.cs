@@ -78,6 +78,8 @@ public sealed class RecorderMachine : ICalculatorInput
             case CalcCommand.Function f:
                 if (Enum.TryParse<RecorderPendingKind>(f.Name, ignoreCase: true, out var statement))
                     _recorder.OpenPending(statement);
+                else if (f.Name == "exp10" && _tokens.Count > 0 && _tokens[^1].Kind == EchoTokenKind.Number)
+                    Append(" * exp10(", EchoTokenKind.Function);
                 else
                     Append(f.Name + "(", EchoTokenKind.Function);
                 break;
