@@ -243,8 +243,8 @@ public sealed partial class RecorderViewModel : ObservableObject
         var inputs = TestInputs.ToDictionary(t => t.Name, t => t.Text);
         var prompts = string.Concat(inputs.Where(i => i.Value.Length > 0).Select(i => $"PROMPT -> {i.Key}\n"));
         var result = await _owner.Runner.RunAsync(prompts + "DISPLAY " + expression, inputs, null, CancellationToken.None);
-        // A failed run shows its error where the value would, as the other calculators do: the part after the console's "Line N: ".
-        DisplayResult = result.Error?.Split(": ")[1] ?? result.Output.LastOrDefault() ?? string.Empty;
+        // A failed run shows its error where the value would, as the other calculators do: the code after the console's "Line N: ".
+        DisplayResult = result.Error?.Split(": ") is [_, var code, ..] ? code : result.Error ?? result.Output.LastOrDefault() ?? string.Empty;
     }
 
     private static RecorderStepViewModel Card(int index, CalcStatement statement, bool isNew)
