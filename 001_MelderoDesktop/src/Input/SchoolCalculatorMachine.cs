@@ -226,8 +226,10 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
                 Insert(new Token("factorial(" + number + ")", EchoTokenKind.Number) { Text = number + "!" });
                 return;
             case "factorial" when TakeTrailingOperand() is { } operand:
+                // A figure is shown in brackets: 2^(2)! would read as 2 to the power 2!.
+                var shown = SchoolEchoNode.ToText(Nodes(operand, caret: false));
                 Insert(new Token("factorial(" + Source(operand, exact: false) + ")", EchoTokenKind.Number)
-                    { Text = SchoolEchoNode.ToText(Nodes(operand, caret: false)) + "!", Exact = "factorial(" + Source(operand, exact: true) + ")" });
+                    { Text = (operand.Any(p => p is Figure) ? "(" + shown + ")" : shown) + "!", Exact = "factorial(" + Source(operand, exact: true) + ")" });
                 return;
             case "exp10":
                 Insert(new Token("*10", EchoTokenKind.Operator) { Text = "×10", IsOperator = true });
@@ -261,24 +263,43 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
         return number;
     }
 
-    /// <summary>Removes the bracket or the constant (π, Ans, 3!) just before the cursor and returns it, or null when there is none.</summary>
+    /// <summary>Removes the bracket, the constant (π, Ans, 3!) or the figure (a power with its base) just before the cursor and returns it, or null when there is none.</summary>
     private List<Piece>? TakeTrailingOperand()
     {
-        if (_pos == 0 || _slot[_pos - 1] is not Token { IsDigit: false, IsOperator: false, Opens: false })
-            return null;
-        var start = _pos - 1;
-        for (var depth = 0; start >= 0; start--)
-        {
-            depth += _slot[start] is Token { Closes: true } ? 1 : _slot[start] is Token { Opens: true } ? -1 : 0;
-            if (depth == 0)
-                break;
-        }
+        var start = OperandStart(_pos);
         if (start < 0)
             return null;
         var operand = _slot.GetRange(start, _pos - start);
         _slot.RemoveRange(start, _pos - start);
         _pos = start;
         return operand;
+    }
+
+    /// <summary>Where the operand that ends at <paramref name="end"/> of the slot starts, or -1 when none ends there.</summary>
+    private int OperandStart(int end)
+    {
+        switch (end > 0 ? _slot[end - 1] : null)
+        {
+            case Figure { Kind: TemplateKind.Power }:
+                return OperandStart(end - 1);
+            case Figure:
+                return end - 1;
+            case Token { IsDigit: true }:
+                while (end > 0 && _slot[end - 1] is Token { IsDigit: true })
+                    end--;
+                return end;
+            case Token { IsOperator: false, Opens: false }:
+                var start = end - 1;
+                for (var depth = 0; start >= 0; start--)
+                {
+                    depth += _slot[start] is Token { Closes: true } ? 1 : _slot[start] is Token { Opens: true } ? -1 : 0;
+                    if (depth == 0)
+                        break;
+                }
+                return start;
+            default:
+                return -1;
+        }
     }
 
     private void InsertTemplate(TemplateKind kind)

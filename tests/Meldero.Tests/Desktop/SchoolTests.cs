@@ -112,7 +112,7 @@ public sealed class SchoolTests
     }
 
     [Fact]
-    public void Factorial_takes_the_bracket_or_the_factorial_before_it()
+    public void Factorial_takes_the_bracket_the_figure_or_the_factorial_before_it()
     {
         var calc = OpenCalculate(StartSchool());
 
@@ -127,6 +127,15 @@ public sealed class SchoolTests
         Press(calc, "d3", "fact", "fact", "exe");
         Assert.Equal("3!!", Text(calc.Display.EchoNodes));
         Assert.Equal("720", calc.Display.DecimalHeadline);
+
+        // A power takes its base along; ▶ leaves a figure, as CTRL 6 does.
+        Press(calc, "d2", "sqr", "fact", "exe");
+        Assert.Equal("(2^(2))!", Text(calc.Display.EchoNodes));
+        Assert.Equal("24", calc.Display.DecimalHeadline);
+        Press(calc, "rootn", "d9");
+        calc.Machine.Execute(new CalcCommand.Navigate(NavigateDirection.Right));
+        Press(calc, "fact", "exe");
+        Assert.Equal("6", calc.Display.DecimalHeadline);
     }
 
     [Fact]

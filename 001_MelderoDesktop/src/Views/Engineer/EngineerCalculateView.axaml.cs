@@ -13,6 +13,14 @@ public partial class EngineerCalculateView : UserControl
         InitializeComponent();
     }
 
+    /// <summary>Leaving the surface empties the line box: its caret binding goes first, so that it writes no 0 back to the machine.</summary>
+    protected override void OnDataContextChanged(System.EventArgs e)
+    {
+        if (DataContext is null)
+            Avalonia.Data.BindingOperations.GetBindingExpressionBase(LineBox, TextBox.CaretIndexProperty)?.Dispose();
+        base.OnDataContextChanged(e);
+    }
+
     /// <summary>Enter evaluates the typed line, as EXE does.</summary>
     private void OnLineKeyDown(object? sender, KeyEventArgs e)
     {
