@@ -252,9 +252,7 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
     {
         if (_hasResult)
             return null;
-        var start = _pos;
-        while (start > 0 && _slot[start - 1] is Token { IsDigit: true })
-            start--;
+        var start = DigitsStart(_pos);
         if (start == _pos)
             return null;
         var number = string.Concat(_slot.Skip(start).Take(_pos - start).Cast<Token>().Select(t => t.Source));
@@ -275,6 +273,14 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
         return operand;
     }
 
+    /// <summary>Where the digits that end at <paramref name="end"/> of the slot start: <paramref name="end"/> itself when there are none.</summary>
+    private int DigitsStart(int end)
+    {
+        while (end > 0 && _slot[end - 1] is Token { IsDigit: true })
+            end--;
+        return end;
+    }
+
     /// <summary>Where the operand that ends at <paramref name="end"/> of the slot starts, or -1 when none ends there.</summary>
     private int OperandStart(int end)
     {
@@ -285,9 +291,7 @@ public sealed class SchoolCalculatorMachine : ICalculatorInput
             case Figure:
                 return end - 1;
             case Token { IsDigit: true }:
-                while (end > 0 && _slot[end - 1] is Token { IsDigit: true })
-                    end--;
-                return end;
+                return DigitsStart(end);
             case Token { IsOperator: false, Opens: false }:
                 var start = end - 1;
                 for (var depth = 0; start >= 0; start--)
