@@ -174,6 +174,8 @@ public sealed class SchoolGraphTests
         Assert.Equal(2.4 + 2, top.Z, 9);
         vm.RemovePrimitiveCommand.Execute(sphere);
         Assert.DoesNotContain(vm.SceneItems, i => i.PrimitiveKind == Graph3DPrimitiveKind.Sphere);
+        // The selected plane, renumbered by the removal, stays the one selected.
+        Assert.Same(vm.Primitives[^1], vm.SelectedPrimitive);
     }
 
     [Fact]

@@ -446,6 +446,8 @@ public sealed partial class SchoolGraph3DViewModel : ObservableObject
                 IsSelected = old.IsSelected,
             };
             Surfaces[i] = renumbered;
+            if (ReferenceEquals(SelectedSurface, old))
+                SelectedSurface = renumbered;
         }
     }
 
@@ -454,7 +456,10 @@ public sealed partial class SchoolGraph3DViewModel : ObservableObject
         for (int i = 0; i < Primitives.Count; i++)
         {
             if (Primitives[i].Index == i + 1) continue;
-            Primitives[i] = Primitives[i].WithIndex(i + 1);
+            Graph3DPrimitiveEntry old = Primitives[i];
+            Primitives[i] = old.WithIndex(i + 1);
+            if (ReferenceEquals(SelectedPrimitive, old))
+                SelectedPrimitive = Primitives[i];
         }
     }
 
