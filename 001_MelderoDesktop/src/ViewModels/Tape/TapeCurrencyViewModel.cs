@@ -252,6 +252,7 @@ public sealed partial class TapeCurrencyViewModel : ObservableObject
         OnPropertyChanged(nameof(HasCurrencyPair));
         OnPropertyChanged(nameof(CurrencyPairLabel));
         OnPropertyChanged(nameof(HasConversions));
+        OnPropertyChanged(nameof(ConvertedHeaderText));
     }
 
     public bool HasConversions => Targets.Count > 0;
@@ -319,6 +320,7 @@ public sealed partial class TapeCurrencyViewModel : ObservableObject
                 _lastRates.Remove(row);
             }
         }
+        OnPropertyChanged(nameof(ConvertedHeaderText));
     }
 
     private void ApplyRate(TapeConversionRowViewModel row, decimal rate, bool stale)
@@ -328,6 +330,7 @@ public sealed partial class TapeCurrencyViewModel : ObservableObject
         row.RateText = rate.ToString("0.0000", CultureInfo.InvariantCulture);
         row.IsStale = stale;
         row.ConvertedText = FormatMoney(row.Symbol, _grandTotal * rate);
+        OnPropertyChanged(nameof(ConvertedHeaderText));
     }
 
     public string? ConvertedHeaderText
