@@ -225,6 +225,15 @@ public sealed class ExpandedTapeTests : IDisposable
         var row = manager.Rows.Single();
         Assert.Equal(("Travel", "USD → EUR", "Manual rates", 3), (row.Name, row.Summary, row.RateChipText, row.Profile.Decimals));
         Assert.Equal(0.92m, row.Profile.Targets[0].ManualRate);
+        // Whole-number display is offered, and a rate of more than four places survives a later edit.
+        editor = program.Surfaces.OpenProfileEditor(manager, row.Profile);
+        editor.Targets[0].ManualRateText = "0.923456";
+        editor.SaveCommand.Execute(null);
+        editor = program.Surfaces.OpenProfileEditor(manager, manager.Rows.Single().Profile);
+        editor.Decimals = 0;
+        editor.SaveCommand.Execute(null);
+        row = manager.Rows.Single();
+        Assert.Equal((0, 0.923456m), (row.Profile.Decimals, row.Profile.Targets[0].ManualRate));
 
         manager.DuplicateRowCommand.Execute(row);
         manager.SetDefaultRowCommand.Execute(manager.Rows[1]);

@@ -197,8 +197,8 @@ public sealed partial class TapeCurrencyViewModel : ObservableObject
         _activeProfileId = profile.Id;
         ActiveProfileName = profile.Name;
         ShowSymbol = profile.ShowSymbol;
-        // A stored value of 0 or less becomes 2, so a profile cannot select whole-number display.
-        Decimals = profile.Decimals > 0 ? profile.Decimals : 2;
+        // A negative stored value becomes 2; 0 is whole-number display.
+        Decimals = profile.Decimals >= 0 ? profile.Decimals : 2;
         // The base is set before the rows are rebuilt, so the pair label raised here still sees
         // the old targets; NotifyTargetsChanged below raises it again once the new rows exist.
         BaseCurrencyCode = string.IsNullOrEmpty(profile.BaseCurrency) ? "EUR" : profile.BaseCurrency;

@@ -45,8 +45,8 @@ public sealed partial class TapeProfileEditorViewModel : ObservableObject
             Title = "Edit tape profile";
             Name = existing.Name;
             BaseCurrencyCode = string.IsNullOrEmpty(existing.BaseCurrency) ? "EUR" : existing.BaseCurrency;
-            // Zero or negative stored decimals fall back to 2.
-            Decimals = existing.Decimals > 0 ? existing.Decimals : 2;
+            // Negative stored decimals fall back to 2.
+            Decimals = existing.Decimals >= 0 ? existing.Decimals : 2;
             ShowSymbol = existing.ShowSymbol;
             // The screen-wide manual toggle turns on if any target is manual. It only sets the
             // source for rows added later; each loaded row keeps its own source.
@@ -123,7 +123,7 @@ public sealed partial class TapeProfileEditorViewModel : ObservableObject
             Name = string.IsNullOrWhiteSpace(Name) ? "Untitled profile" : Name.Trim(),
             BaseCurrency = BaseCurrencyCode,
             ShowSymbol = ShowSymbol,
-            Decimals = Decimals > 0 ? Decimals : 2,
+            Decimals = Decimals >= 0 ? Decimals : 2,
             LastUsedNote = _lastUsedNote,
             Targets = Targets.Select(t => new TapeConversionTarget
             {
@@ -149,8 +149,8 @@ public sealed partial class TapeTargetEditorRow : ObservableObject
         DisplayName = CurrencyCatalog.NameFor(currencyCode) + " (" + currencyCode + ")";
         IsManual = source == TapeRateSource.Manual;
         // Invariant format so ParseManualRate reads it back: 2 shows "2.0", 1.5 shows "1.5",
-        // 0.123456 shows "0.1235".
-        ManualRateText = manualRate?.ToString("0.0###", CultureInfo.InvariantCulture) ?? string.Empty;
+        // 0.123456 shows "0.123456".
+        ManualRateText = manualRate?.ToString("0.0###########################", CultureInfo.InvariantCulture) ?? string.Empty;
     }
 
     public string CurrencyCode { get; }
