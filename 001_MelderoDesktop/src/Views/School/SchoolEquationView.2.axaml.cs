@@ -35,7 +35,7 @@ public partial class SchoolEquationView : UserControl
             card.Bind(Visual.OpacityProperty,
                 new ReflectionBinding("Pending") { Converter = EquationConverters.PendingOpacity });
 
-            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
             card.Child = row;
 
             // Top alignment keeps the step badge beside the title when the body grows tall.
@@ -46,7 +46,8 @@ public partial class SchoolEquationView : UserControl
             indexText.Bind(TextBlock.TextProperty, new ReflectionBinding("Index"));
             stepNumber.Child = indexText;
 
-            var body = new StackPanel { Spacing = 8 };
+            var body = new StackPanel { Spacing = 8, Margin = new Thickness(12, 0, 0, 0) };
+            Grid.SetColumn(body, 1);
             row.Children.Add(body);
 
             var title = new TextBlock
