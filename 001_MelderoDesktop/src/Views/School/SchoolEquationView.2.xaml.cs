@@ -18,8 +18,13 @@ public partial class SchoolEquationView : UserControl
     {
         InitializeComponent();
         // Posting keeps the assignment on the UI thread whatever thread raises the event. Clearing
-        // DataContext leaves every binding below without a source until something sets it again.
-        Loc.CultureChanged += (_, _) => Dispatcher.UIThread.Post(() => DataContext = null);
+        // and restoring DataContext makes every binding below read its source again.
+        Loc.CultureChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+        {
+            var context = DataContext;
+            DataContext = null;
+            DataContext = context;
+        });
     }
 
     private partial class EquationViewBuilders
