@@ -659,10 +659,9 @@ public sealed partial class SchoolGeometryView : UserControl
         // Only print-leaf events are acted on. Any other routed args leave the print untouched.
         if (e is not PrintLeafEventArgs leaf) return;
         // The chart copy is drawn only when the view model says there is something to draw. The
-        // canvas is looked up in this view's name scope, while the cell is looked up on the leaf's
-        // paper.
+        // canvas and the cell are both looked up on the leaf's paper.
         if (DataContext is not SchoolGeometryViewModel { CanDrawOnChart: true } vm) return;
-        if (this.FindControl<GeometryCanvas>("ChartCopyCanvas") is { } copy)
+        if (leaf.Paper.FindControl<GeometryCanvas>("ChartCopyCanvas") is { } copy)
             copy.ApplyPrintSkin(vm.DocumentScene.ToPrintCopy(), vm.CopyBrushes());
         // The column spacing is set whether or not the copy canvas was found, so the cell layout
         // is the same in both cases.
