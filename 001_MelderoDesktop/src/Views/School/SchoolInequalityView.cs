@@ -7,7 +7,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Meldero.Desktop.Views.School;
 
-public class SchoolInequalityView : UserControl
+public partial class SchoolInequalityView : UserControl
 {
     public SchoolInequalityView()
     {
