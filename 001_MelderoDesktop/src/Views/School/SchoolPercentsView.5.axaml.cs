@@ -12,7 +12,7 @@ namespace Meldero.Desktop.Views.School;
 /// tab host assigned before InitializeComponent. InlineText renders through the XAML-styleable
 /// PercentInlines.RunsProperty, which the view binds per-operation.
 /// </summary>
-public class SchoolPercentsView : UserControl
+public partial class SchoolPercentsView : UserControl
 {
     /// <summary>
     /// DataContext must already hold a PercentsViewModel here; if it is null or another type, the
