@@ -32,6 +32,8 @@ internal static class Arithmetic {
                 return EngineResult<Value>.Ok(Value.Decimal(-v.AsDecimal));
             case ValueKind.BigInteger:
                 return EngineResult<Value>.Ok(NumericValues.FromBigInteger(-v.AsBigInteger));
+            case ValueKind.Rational:
+                return EngineResult<Value>.Ok(Value.Rational(-v.AsRational));
             case ValueKind.Bag: {
                 var items = new List<Value>(v.AsBag.Count);
                 // The first item that cannot be negated fails the whole Bag.

@@ -113,4 +113,15 @@ public class IrEvaluationTests
         Assert.Equal(json, IrJson.Serialize(back));
         Assert.IsType<CallStatement>(back.Sequence.Body[1]);
     }
+
+    [Fact]
+    public void Negating_a_rational_literal_stays_exact()
+    {
+        var third = new NumberLiteral { Value = "1/3", Type = "BigRational" };
+
+        var result = Evaluate(new UnaryOperator { Op = "-", Operand = third }, NewContext());
+
+        Assert.True(result.IsSuccess, result.Error?.Code);
+        Assert.Equal(new System.Numerics.BigRational(-1, 3), result.Value.AsRational);
+    }
 }
