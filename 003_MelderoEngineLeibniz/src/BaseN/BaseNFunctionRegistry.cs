@@ -205,7 +205,13 @@ internal static class BaseNValues
             error = BaseNErrors.CrossDomainCoercion("a fractional Num", "Int", $"{function} ({role})");
             return false;
         }
-        // No word-size check happens here; out-of-word values are narrowed later by Truncate.
+        if (d < long.MinValue || d > long.MaxValue)
+        {
+            value = 0;
+            error = BaseNErrors.CrossDomainCoercion("an out-of-range Num", "Int", $"{function} ({role})");
+            return false;
+        }
+        // No word-size check happens here; out-of-word values within 64 bits are narrowed later by Truncate.
         value = (long)d;
         error = null;
         return true;

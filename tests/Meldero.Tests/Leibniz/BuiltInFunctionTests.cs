@@ -71,4 +71,11 @@ public class BuiltInFunctionTests
         Assert.Equal(-10m, Math.Round(rows[0].Interest, 6));
         Assert.Equal(-90m, Math.Round(rows[0].Principal, 6));
     }
+
+    [Fact]
+    public void BaseN_value_beyond_64_bits_fails_with_a_coercion_error()
+    {
+        Assert.True(Dispatcher.TryInvoke("to_bin", [N(100000000000000000000m)], NumericEvalOptions.Default, default, out var result));
+        Assert.Equal("E2001-CROSS-DOMAIN-COERCION", result.Error?.Code);
+    }
 }
