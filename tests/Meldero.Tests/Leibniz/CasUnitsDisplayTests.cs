@@ -62,4 +62,11 @@ public class CasUnitsDisplayTests
         Assert.Equal(new[] { "1.2345", " × 10", "4" }, sci.Select(r => r.Text));
         Assert.True(sci[1].IsExponent);
     }
+
+    [Fact]
+    public void Cas_negated_symbolic_power_cancels_against_its_reciprocal()
+    {
+        var n = B.Symbol("n");
+        Assert.Equal(B.Integer(-1), B.Product(B.Negate(B.Power(X, n)), B.Power(X, B.Negate(n))));
+    }
 }

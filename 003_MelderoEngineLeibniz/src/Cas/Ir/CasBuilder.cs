@@ -203,6 +203,8 @@ public static class CasBuilder {
                                            new Dictionary<CasExpression, CasExpression>(p.Factors)),
             CasSum s        => ScaleSum(coefficient, s),
             CasUndefined    => e,           // A scaled undefined stays undefined.
+            CasPower pw     => MakeProduct(coefficient,
+                                           new Dictionary<CasExpression, CasExpression> { [pw.Base] = pw.Exponent }),
             _               => new CasProduct(coefficient,
                                               new Dictionary<CasExpression, CasExpression> { [e] = CasRational.One })
         };
