@@ -1,6 +1,7 @@
 using Meldero.Engine.Leibniz.Cas;
 using Meldero.Engine.Leibniz.Cas.Bridge;
 using Meldero.Engine.Leibniz.Cas.Ir;
+using Meldero.Engine.Leibniz.Cas.Operations;
 using Meldero.Engine.Leibniz.Display;
 using Meldero.Engine.Leibniz.Ir;
 using Meldero.Engine.Leibniz.Units;
@@ -68,5 +69,12 @@ public class CasUnitsDisplayTests
     {
         var n = B.Symbol("n");
         Assert.Equal(B.Integer(-1), B.Product(B.Negate(B.Power(X, n)), B.Power(X, B.Negate(n))));
+    }
+
+    [Fact]
+    public void Cas_limit_of_zero_over_a_symbolic_constant_is_zero()
+    {
+        var overXPlusA = B.Product(X, B.Power(B.Sum(X, B.Symbol("a")), B.Integer(-1)));
+        Assert.Equal(B.Integer(0), CasOperations.Limit(overXPlusA, "x", new CasLimit.Target.Finite(B.Integer(0))));
     }
 }

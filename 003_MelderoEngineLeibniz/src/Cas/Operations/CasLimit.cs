@@ -81,6 +81,14 @@ public static class CasLimit
                 : CasUndefined.Instance;
         }
 
+        // A zero numerator over a nonzero symbolic constant denominator is simply zero.
+        if (numerAtPoint is CasRational { IsZero: true } &&
+            denomAtPoint is not (CasRational or CasUndefined) &&
+            !CasSeries.ContainsVariable(denomAtPoint, variable))
+        {
+            return CasRational.Zero;
+        }
+
         // This is the 0/0 case, so L'Hôpital applies: f/g has the same limit as f'/g'.
         if (numerAtPoint is CasRational { IsZero: true })
         {
