@@ -77,4 +77,12 @@ public class CasUnitsDisplayTests
         var overXPlusA = B.Product(X, B.Power(B.Sum(X, B.Symbol("a")), B.Integer(-1)));
         Assert.Equal(B.Integer(0), CasOperations.Limit(overXPlusA, "x", new CasLimit.Target.Finite(B.Integer(0))));
     }
+
+    [Fact]
+    public void Cas_solve_finds_roots_when_a_middle_coefficient_has_its_own_denominator()
+    {
+        // x^2 - 5/2·x + 1 = (x - 2)(x - 1/2)
+        var poly = B.Sum(B.Power(X, B.Integer(2)), B.Scale(new System.Numerics.BigRational(-5, 2), X), B.Integer(1));
+        Assert.Equal(new CasExpression[] { B.Rational(new System.Numerics.BigRational(1, 2)), B.Integer(2) }, CasOperations.Solve(poly, "x"));
+    }
 }

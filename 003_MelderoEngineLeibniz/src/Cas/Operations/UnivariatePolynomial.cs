@@ -171,10 +171,13 @@ internal sealed class UnivariatePolynomial {
             return true;
         }
 
-        // Multiplying across denominators turns the test into one on integer coefficients; e.g.
-        // constant 3/2 with leading 5/4 gives p = |3·4| = 12 and q = |5·2| = 10.
-        BigInteger p = BigInteger.Abs(constant.Numerator * leading.Denominator);
-        BigInteger q = BigInteger.Abs(leading.Numerator * constant.Denominator);
+        // Scaling by the LCM of all coefficient denominators turns the test into one on integer
+        // coefficients; e.g. constant 3/2 with leading 5/4 (LCM 4) gives p = |3·2| = 6 and q = |5·1| = 5.
+        BigInteger lcm = BigInteger.One;
+        foreach (BigRational coef in Coefficients)
+            lcm = lcm / BigInteger.GreatestCommonDivisor(lcm, coef.Denominator) * coef.Denominator;
+        BigInteger p = BigInteger.Abs(constant.Numerator * (lcm / constant.Denominator));
+        BigInteger q = BigInteger.Abs(leading.Numerator * (lcm / leading.Denominator));
         // The trial-division loop costs about sqrt(n) steps, so anything over 10^15 gives up and
         // returns false instead of running for a very long time.
         if (p > RationalRootSearchLimit || q > RationalRootSearchLimit) return false;
