@@ -152,6 +152,7 @@ internal static class BagOps
         if (items[0].Kind == ValueKind.Date)
         {
             // oe16 #23: all-Date MIN compares the timezone-aware instants (canonical UTC axis).
+            if (items.Any(v => v.Kind != ValueKind.Date)) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_min", "a mixed-kind element (bag.MIN requires all-numeric or all-Date elements)"));
             var min = items.Select(v => v.AsDate).Min();
             return EngineResult<Value>.Ok(DateBagTextValues.DateValue(min));
         }
@@ -174,6 +175,7 @@ internal static class BagOps
         if (items.Any(DateBagTextValues.IsMissing)) return EngineResult<Value>.Ok(DateBagTextValues.Missing());
         if (items[0].Kind == ValueKind.Date)
         {
+            if (items.Any(v => v.Kind != ValueKind.Date)) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_max", "a mixed-kind element (bag.MAX requires all-numeric or all-Date elements)"));
             var max = items.Select(v => v.AsDate).Max();
             return EngineResult<Value>.Ok(DateBagTextValues.DateValue(max));
         }
@@ -192,6 +194,8 @@ internal static class BagOps
         if (!DateBagTextValues.TryReadBag(args[0], "bag_median", "bag", out var items, out var err)) return EngineResult<Value>.Fail(err!);
         if (items.Count == 0) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_median", "no elements"));
         if (items.Any(DateBagTextValues.IsMissing)) return EngineResult<Value>.Ok(DateBagTextValues.Missing());
+        foreach (var item in items)
+            if (item.Kind != ValueKind.Decimal) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_median", $"a {item.Kind} element (bag.MEDIAN requires all-numeric elements)"));
         var sorted = items.Select(v => v.AsDecimal).OrderBy(x => x).ToArray();
         var n = sorted.Length;
         // With an odd count the middle index is n / 2. For n = 5 that is index 2, the third
@@ -214,6 +218,8 @@ internal static class BagOps
         // GroupBy keeps groups in order of each value's first appearance and OrderByDescending is
         // a stable sort, so among equally frequent values the one seen earliest wins. For [2, 3,
         // 3, 2] both values occur twice and the result is 2.
+        foreach (var item in items)
+            if (item.Kind != ValueKind.Decimal) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_mode", $"a {item.Kind} element (bag.MODE requires all-numeric elements)"));
         var groups = items.Select(v => v.AsDecimal).GroupBy(x => x).OrderByDescending(g => g.Count()).First();
         return EngineResult<Value>.Ok(DateBagTextValues.DecimalValue(groups.Key));
     }
@@ -228,6 +234,8 @@ internal static class BagOps
         if (items.Any(DateBagTextValues.IsMissing)) return EngineResult<Value>.Ok(DateBagTextValues.Missing());
         // The values go through double because Math.Sqrt works on double. The result is converted
         // back to decimal, so it carries double precision, not decimal precision.
+        foreach (var item in items)
+            if (item.Kind != ValueKind.Decimal) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_stddev_s", $"a {item.Kind} element (bag.STDDEV_S requires all-numeric elements)"));
         var xs = items.Select(v => (double)v.AsDecimal).ToArray();
         var mean = xs.Average();
         // This uses the sample form with an N−1 divisor. For [2, 4] the mean is 3, the squared
@@ -242,6 +250,8 @@ internal static class BagOps
         if (!DateBagTextValues.TryReadBag(args[0], "bag_stddev_p", "bag", out var items, out var err)) return EngineResult<Value>.Fail(err!);
         if (items.Count == 0) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_stddev_p", "no elements"));
         if (items.Any(DateBagTextValues.IsMissing)) return EngineResult<Value>.Ok(DateBagTextValues.Missing());
+        foreach (var item in items)
+            if (item.Kind != ValueKind.Decimal) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_stddev_p", $"a {item.Kind} element (bag.STDDEV_P requires all-numeric elements)"));
         var xs = items.Select(v => (double)v.AsDecimal).ToArray();
         var mean = xs.Average();
         // This uses the population form with an N divisor. For [2, 4], 2 / 2 = 1 and the result is
@@ -374,7 +384,13 @@ internal static class BagOps
         if (items.Count == 0) return EngineResult<Value>.Ok(Value.Bag(Array.Empty<Value>()));
         var lead = items[0];
         // The kind of the first element picks the ordering for the whole bag.
-        if (lead.Kind == ValueKind.Date) return EngineResult<Value>.Ok(Value.Bag(items.OrderBy(v => v.AsDate).ToArray()));
+        if (lead.Kind == ValueKind.Date)
+        {
+            foreach (var item in items)
+                if (item.Kind != ValueKind.Date && !DateBagTextValues.IsMissing(item))
+                    return EngineResult<Value>.Fail(DateBagTextErrors.CrossDomainCoercion("Date", item.Kind.ToString(), "bag.SORT"));
+            return EngineResult<Value>.Ok(Value.Bag(items.OrderBy(v => DateBagTextValues.IsMissing(v)).ThenBy(v => DateBagTextValues.IsMissing(v) ? default : v.AsDate).ToArray()));
+        }
         if (lead.Kind == ValueKind.Decimal)
         {
             foreach (var item in items)
@@ -384,7 +400,13 @@ internal static class BagOps
             // after every number. OrderBy is stable, so equal keys keep their input order.
             return EngineResult<Value>.Ok(Value.Bag(items.OrderBy(v => DateBagTextValues.IsMissing(v) ? decimal.MaxValue : v.AsDecimal).ToArray()));
         }
-        if (lead.Kind == ValueKind.Text) return EngineResult<Value>.Ok(Value.Bag(items.OrderBy(v => v.AsText, StringComparer.Ordinal).ToArray()));
+        if (lead.Kind == ValueKind.Text)
+        {
+            foreach (var item in items)
+                if (item.Kind != ValueKind.Text && !DateBagTextValues.IsMissing(item))
+                    return EngineResult<Value>.Fail(DateBagTextErrors.CrossDomainCoercion("Text", item.Kind.ToString(), "bag.SORT"));
+            return EngineResult<Value>.Ok(Value.Bag(items.OrderBy(v => DateBagTextValues.IsMissing(v)).ThenBy(v => DateBagTextValues.IsMissing(v) ? "" : v.AsText, StringComparer.Ordinal).ToArray()));
+        }
         return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_sort", $"a {lead.Kind} element (bag.SORT supports Num, Date, or Text elements)"));
     }
 

@@ -78,4 +78,19 @@ public class BuiltInFunctionTests
         Assert.True(Dispatcher.TryInvoke("to_bin", [N(100000000000000000000m)], NumericEvalOptions.Default, default, out var result));
         Assert.Equal("E2001-CROSS-DOMAIN-COERCION", result.Error?.Code);
     }
+
+    [Fact]
+    public void DateBagText_mixed_kind_bags_fail_or_sort_without_throwing()
+    {
+        var day = Value.Date(new DateTimeOffset(2024, 2, 29, 10, 0, 0, TimeSpan.Zero));
+        var dayBefore = Value.Date(new DateTimeOffset(2024, 2, 28, 10, 0, 0, TimeSpan.Zero));
+        Assert.True(Dispatcher.TryInvoke("bag_min", [Value.Bag([day, N(5)])], NumericEvalOptions.Default, default, out var min));
+        Assert.Equal("E3006-DOMAIN-ERROR", min.Error?.Code);
+        Assert.True(Dispatcher.TryInvoke("bag_median", [Value.Bag([Value.Text("a"), N(5)])], NumericEvalOptions.Default, default, out var median));
+        Assert.Equal("E3006-DOMAIN-ERROR", median.Error?.Code);
+
+        var sorted = Call("bag_sort", Value.Bag([day, Value.Missing(), dayBefore])).AsBag;
+        Assert.Equal(new[] { dayBefore.AsDate, day.AsDate }, sorted.Take(2).Select(v => v.AsDate));
+        Assert.Equal(ValueKind.Missing, sorted[2].Kind);
+    }
 }
