@@ -351,12 +351,12 @@ public static class NumberFormatter
         decimal abs = negative ? -value : value;
         decimal scale = PowerOf10(decimals);
 
-        decimal scaled = abs * scale;
+        decimal scaled = (abs - decimal.Truncate(abs)) * scale;
         decimal floored = Math.Floor(scaled);
         decimal fraction = scaled - floored;
 
         // Strict > 0.5 only — exact .5 rounds toward zero.
-        decimal roundedAbs = (fraction > 0.5m ? floored + 1m : floored) / scale;
+        decimal roundedAbs = decimal.Truncate(abs) + (fraction > 0.5m ? floored + 1m : floored) / scale;
         return negative ? -roundedAbs : roundedAbs;
     }
 
@@ -371,11 +371,11 @@ public static class NumberFormatter
         decimal abs = negative ? -value : value;
         decimal scale = PowerOf10(decimals);
 
-        decimal scaled = abs * scale;
+        decimal scaled = (abs - decimal.Truncate(abs)) * scale;
         decimal floored = Math.Floor(scaled);
         // An exact value is returned unchanged. Anything with a remainder moves away from zero;
         // for example, 2.21 at 1 decimal becomes 2.3, and -2.21 becomes -2.3.
-        decimal roundedAbs = (scaled == floored ? abs : (floored + 1m) / scale);
+        decimal roundedAbs = (scaled == floored ? abs : decimal.Truncate(abs) + (floored + 1m) / scale);
 
         return negative ? -roundedAbs : roundedAbs;
     }

@@ -85,4 +85,13 @@ public class CasUnitsDisplayTests
         var poly = B.Sum(B.Power(X, B.Integer(2)), B.Scale(new System.Numerics.BigRational(-5, 2), X), B.Integer(1));
         Assert.Equal(new CasExpression[] { B.Rational(new System.Numerics.BigRational(1, 2)), B.Integer(2) }, CasOperations.Solve(poly, "x"));
     }
+
+    [Fact]
+    public void NumberFormatter_fix_half_down_and_up_at_the_top_of_the_decimal_range()
+    {
+        var fix = new NumberFormatConfig(DisplayMode.Fix, 2, RoundingMode.HalfDown, '.', ',', 3, true);
+        const string max = "79,228,162,514,264,337,593,543,950,335.00";
+        Assert.Equal(max, NumberFormatter.Format(decimal.MaxValue, fix));
+        Assert.Equal(max, NumberFormatter.Format(decimal.MaxValue, fix with { Rounding = RoundingMode.Up }));
+    }
 }
