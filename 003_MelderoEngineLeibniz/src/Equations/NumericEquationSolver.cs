@@ -70,12 +70,18 @@ public static class NumericEquationSolver
 
         // trace lambda (if present): record the coordinate and residual of each iteration.
         var trace = new List<NewtonIterationStep>();
+        bool traceOverflow = false;
         Action<int,double,double>? traceAction = withTrace
-            ? (i, xx, ffx) => trace.Add(new NewtonIterationStep(i, (decimal)xx, (decimal)ffx))
+            ? (i, xx, ffx) =>
+            {
+                if (Math.Abs(xx) < (double)decimal.MaxValue && Math.Abs(ffx) < (double)decimal.MaxValue)
+                    trace.Add(new NewtonIterationStep(i, (decimal)xx, (decimal)ffx));
+                else traceOverflow = true;
+            }
             : null;
 
         var res = RootFinding.Newton(f, x, rtol: 1e-9, atol: 1e-12, maxIter: 1000, traceAction, ct);
-        if (!res.Converged)
+        if (!res.Converged || traceOverflow)
             return EngineResult<NumericSolution>.Fail(EquationErrors.Convergence(Surface, res.Iterations));
         var residual = (decimal)f(res.Root);
         return EngineResult<NumericSolution>.Ok(new NumericSolution(

@@ -85,6 +85,19 @@ public sealed class SchoolEquationTests
     }
 
     [Fact]
+    public void Numeric_newton_whose_values_outgrow_a_decimal_finds_no_root()
+    {
+        var eq = Open<SchoolEquationViewModel>(SchoolSurfaceKind.Equation);
+        eq.SelectTabCommand.Execute(EquationTab.Numeric);
+        eq.EquationText = "2^x = 0";
+        eq.Guess = "200";
+        eq.SolveCommand.Execute(null);
+
+        Assert.True(eq.Verdict!.IsWarn);
+        Assert.Empty(eq.Roots);
+    }
+
+    [Fact]
     public void An_equation_that_does_not_parse_shows_its_error()
     {
         var eq = Equation(EquationTab.Quadratic, "x² + = 3");
