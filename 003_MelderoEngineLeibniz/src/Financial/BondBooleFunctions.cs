@@ -111,8 +111,8 @@ namespace Meldero.Engine.Leibniz.Financial
                 return (y2 - y1) * 360.0 + (m2 - m1) * 30.0 + (d2 - d1);
             }
 
-            // ACT/360 and ACT/365 produce the same count as ACT/ACT. The year basis never enters
-            // this code, because every count is used only as a ratio to the period length E.
+            // ACT/360 and ACT/365 produce the same count as ACT/ACT. Their year basis enters
+            // through the period length E, which TryComputePeriodTerms sets to basis / m.
             return to.DayNumber - from.DayNumber; // ACT, ACT/360, ACT/365: actual days
         }
 
@@ -200,7 +200,9 @@ namespace Meldero.Engine.Leibniz.Financial
                 if (prev <= settlement)
                 {
                     System.DateOnly previousCoupon = prev;
-                    double e = DayCount(previousCoupon, cursor, convention);
+                    double e = convention == Convention.Act360 ? 360.0 / m
+                        : convention == Convention.Act365 ? 365.0 / m
+                        : DayCount(previousCoupon, cursor, convention);
                     double ed = DayCount(previousCoupon, settlement, convention);
                     double dsc = DayCount(settlement, cursor, convention);
                     double dsr = DayCount(settlement, redemption, convention);

@@ -121,6 +121,10 @@ public sealed class FinancialTests : IDisposable
         var clean = decimal.Parse(bond.PriceText, System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(clean, 95m, 97m);
         Assert.Equal("0.8149", bond.AccruedInterestText);
+
+        bond.SelectedDayCount = "ACT/360";
+        bond.ComputeCommand.Execute(null);
+        Assert.Equal("0.8194", bond.AccruedInterestText);
     }
 
     [Fact]
