@@ -88,12 +88,12 @@ public sealed class AngleLock : IGeoConstraint
             length = decimal.One;
         }
 
-        var rotation = TargetRadians;
+        var rotation = System.Math.Abs(TargetRadians);
         // Only arm 2's side decides the turn direction; at zero length TryNormalize fails and the
         // positive rotation is kept.
         if (arm2Dir.TryNormalize(out var currentUnit) && refUnit.Cross(currentUnit) < decimal.Zero)
         {
-            rotation = -TargetRadians;
+            rotation = -rotation;
         }
 
         var cos = GeoMath.Cos(rotation);
