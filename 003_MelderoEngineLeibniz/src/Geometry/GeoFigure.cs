@@ -275,8 +275,19 @@ public sealed record GeoFigure
                 return (point - A).Dot(direction) / lengthSquared;
             }
         case GeoFigureKind.Circle:
-        case GeoFigureKind.Arc:
             return GeoMath.Atan2(point.Y - A.Y, point.X - A.X);
+        case GeoFigureKind.Arc:
+            {
+                decimal startAngle = GeoMath.Atan2(B.Y - A.Y, B.X - A.X);
+                decimal sweep = NormalizeSweep(GeoMath.Atan2(C.Y - A.Y, C.X - A.X) - startAngle, Ccw);
+                decimal offset = NormalizeSweep(GeoMath.Atan2(point.Y - A.Y, point.X - A.X) - startAngle, Ccw);
+                // The start point maps to 0 rather than to a full turn.
+                if (offset == TwoPi || offset == -TwoPi)
+                {
+                    offset = decimal.Zero;
+                }
+                return offset / sweep;
+            }
         default:
             return decimal.Zero;
         }
