@@ -407,11 +407,12 @@ public sealed class GeoScene
         => AddCore(GeoGenerator.CircleCompass, new[] { centerId, endpointAId, endpointBId }, GeoParams.Empty, style);
 
     /// <summary>
-    /// This evaluates in creation order and assumes every object comes after its parents in _order.
+    /// This evaluates in dependency order, so an object redefined onto a later one still comes
+    /// after its parents.
     /// </summary>
     public void RecomputeAll()
     {
-        foreach (var node in _order)
+        foreach (var node in TopologicalOrder(_order.Select(o => o.Id).ToHashSet()))
             EvaluateNode(node);
     }
 
@@ -568,9 +569,9 @@ public sealed class GeoScene
         }
         descOfDriver.IntersectWith(descOfPath);
 
-        // The sweep re-evaluates in creation order rather than calling TopologicalOrder. Each
-        // object here therefore relies on its in-set parents appearing earlier in _order.
-        var order = _order.Where(n => descOfDriver.Contains(n.Id)).ToList();
+        // The sweep re-evaluates in dependency order via TopologicalOrder, so each object here
+        // is evaluated after its in-set parents.
+        var order = TopologicalOrder(descOfDriver);
         // This is checked again here even though AddLocus checked it, because Redefine can later
         // cut the link between driver and traced point.
         if (!descOfDriver.Contains(traced.Id))

@@ -19,4 +19,23 @@ public class GeometryTests
         scene.Drag(b.Id, new GeoVec2(3m, 4m));
         Assert.Equal(5m, segment.Figure!.Direction.Length);
     }
+
+    [Fact]
+    public void LocusAndLoadFollowARedefinitionOntoALaterPoint()
+    {
+        var scene = new GeoScene();
+        var o = scene.AddFreePoint(new GeoVec2(0m, 0m)).Value;
+        var e = scene.AddFreePoint(new GeoVec2(2m, 0m)).Value;
+        var path = scene.AddSegment(o.Id, e.Id).Value;
+        var driver = scene.AddPointOnObject(path.Id, 0.5m).Value;
+        var mid = scene.AddMidpoint(driver.Id, o.Id).Value;
+        var lifted = scene.AddTranslateByDelta(driver.Id, new GeoVec2(0m, 2m)).Value;
+        Assert.True(scene.Redefine(mid.Id, GeoGenerator.Midpoint, [lifted.Id, o.Id]).IsSuccess);
+
+        var locus = scene.AddLocus(driver.Id, mid.Id, 2).Value;
+
+        Assert.Equal([new GeoVec2(0m, 1m), new GeoVec2(1m, 1m)], locus.Figure!.Vertices);
+        var loaded = GeoSerialization.Deserialize(GeoSerialization.Serialize(scene)).Value;
+        Assert.Equal(new GeoVec2(0.5m, 1m), loaded.Find(mid.Id)!.Figure!.Anchor);
+    }
 }
