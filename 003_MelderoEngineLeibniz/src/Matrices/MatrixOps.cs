@@ -107,7 +107,7 @@ internal static class MatrixOps
         int r = (int)rNat - 1;
         int c = (int)cNat - 1;
 
-        return EngineResult<Value>.Ok(Value.Decimal((decimal)m[r, c]));
+        return MatrixValues.Scalar(m[r, c], "access");
     }
 
     /// <summary>DIM(matrix) — the two-element list [rows, cols].</summary>
@@ -785,7 +785,13 @@ internal static class MatrixOps
         var elements = new List<Value>(m.RowCount);
         for (int r = 0; r < m.RowCount; r++)
         {
-            elements.Add(Value.Decimal((decimal)m[r, c]));
+            var element = MatrixValues.Scalar(m[r, c], "mat_to_list");
+            if (!element.IsSuccess)
+            {
+                return element;
+            }
+
+            elements.Add(element.Value);
         }
 
         return EngineResult<Value>.Ok(Value.Bag(elements));

@@ -42,6 +42,17 @@ public class MatrixAndNumericalTests
     }
 
     [Fact]
+    public void AccessAndColumnOfAnInfiniteCellFailWithoutThrowing()
+    {
+        var m = Matrix(new double[,] { { 1, double.PositiveInfinity } });
+
+        Assert.True(Functions.TryInvoke("access", [m, Value.Decimal(1m), Value.Decimal(2m)], NumericEvalOptions.Default, default, out var cell));
+        Assert.False(cell.IsSuccess);
+        Assert.True(Functions.TryInvoke("mat_to_list", [m, Value.Decimal(2m)], NumericEvalOptions.Default, default, out var column));
+        Assert.False(column.IsSuccess);
+    }
+
+    [Fact]
     public void RootAndIntegralOfCallables()
     {
         var x = new VariableReference { Name = "x" };
