@@ -299,7 +299,7 @@ internal static class Trig
         => Complex.Log(z + Complex.Sqrt((z * z) + Complex.One));
 
     private static Complex ComplexAcosh(Complex z)
-        => Complex.Log(z + Complex.Sqrt((z * z) - Complex.One));
+        => Complex.Log(z + (Complex.Sqrt(z + Complex.One) * Complex.Sqrt(z - Complex.One)));
 
     /// <summary>
     /// Undefined at z = 1, where the denominator is zero.

@@ -35,6 +35,14 @@ public class BuiltInFunctionTests
     }
 
     [Fact]
+    public void Complex_acosh_of_minus_two_is_the_principal_value()
+    {
+        var z = Call("acosh", Value.Complex(new System.Numerics.Complex(-2, 0))).AsComplex;
+        Assert.Equal(Math.Acosh(2), z.Real, 12);
+        Assert.Equal(Math.PI, z.Imaginary, 12);
+    }
+
+    [Fact]
     public void Statistics_mean_and_linear_regression()
     {
         Assert.Equal(2.5, D(Call("mean", Bag(1, 2, 3, 4))), 12);
