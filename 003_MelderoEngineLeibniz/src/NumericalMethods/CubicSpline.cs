@@ -77,6 +77,7 @@ internal sealed class CubicSpline
 
         // Linear extrapolation of the slopes. With a single interval, index 3 is itself
         // extrapolated from index 2, so all four equal that slope.
+        if (intervals == 1) slopeMap[3] = slopeMap[2];
         slopeMap[1] = 2.0 * slopeMap[2] - slopeMap[3];
         slopeMap[0] = 2.0 * slopeMap[1] - slopeMap[2];
         slopeMap[intervals + 2] = 2.0 * slopeMap[intervals + 1] - slopeMap[intervals];

@@ -53,6 +53,14 @@ public class MatrixAndNumericalTests
     }
 
     [Fact]
+    public void AkimaSplineThroughTwoPointsIsTheStraightLine()
+    {
+        Value Bag(params decimal[] items) => Value.Bag(items.Select(i => Value.Decimal(i)).ToArray());
+
+        Assert.Equal(0.5, (double)Call("spline_akima", Bag(0, 1), Bag(0, 2), Value.Decimal(0.25m)).AsDecimal, 12);
+    }
+
+    [Fact]
     public void RootAndIntegralOfCallables()
     {
         var x = new VariableReference { Name = "x" };
