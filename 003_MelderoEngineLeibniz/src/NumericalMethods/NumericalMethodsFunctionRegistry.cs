@@ -105,7 +105,7 @@ public sealed class NumericalMethodsFunctionRegistry : IFunctionRegistry
     /// <param name="dispatcher">The owning evaluation's background-work dispatcher.</param>
     /// <param name="ct">Cooperative work-cancellation token.</param>
     /// <param name="result">Receives the dispatched task when this registry owns <paramref name="name"/>.</param>
-    /// <returns><c>true</c> for a registered name; otherwise <c>false</c>.</returns>
+    /// <returns><c>true</c> for a registered name that is not a callable entry; otherwise <c>false</c>.</returns>
     public bool TryInvokeAsync(
         string name,
         IReadOnlyList<Value> args,
@@ -117,10 +117,9 @@ public sealed class NumericalMethodsFunctionRegistry : IFunctionRegistry
         ArgumentNullException.ThrowIfNull(args);
         ArgumentNullException.ThrowIfNull(dispatcher);
 
-        // Callable entries are also found by this lookup. With a null CancellableBody and a null
-        // Body they reach the plain-body dispatch below, so callers must route callable names
-        // through TryInvokeCallable.
-        if (!_entries.TryGetValue(name, out var entry))
+        // Callable entries are also found by this lookup. They are declined here, so callers must
+        // route callable names through TryInvokeCallable.
+        if (!_entries.TryGetValue(name, out var entry) || entry.CallableBody is not null)
         {
             result = null!;
             return false;
