@@ -156,6 +156,7 @@ internal static class Quadrature
         var halfWidth = 0.5 * (b - a);
         // NaN marks "no previous estimate yet", so level 0 cannot pass the convergence test.
         var prev = double.NaN;
+        var lastGap = double.NaN;
         var h = 0.5;
         const double tMax = 3.5;
         double estimate = double.NaN;
@@ -179,6 +180,7 @@ internal static class Quadrature
             if (level > 0 && !double.IsNaN(prev))
             {
                 var target = Math.Max(atol, rtol * Math.Abs(estimate));
+                lastGap = Math.Abs(estimate - prev);
                 if (Math.Abs(estimate - prev) <= target) return new QuadratureResult(true, estimate, Math.Abs(estimate - prev));
             }
             prev = estimate;
@@ -186,7 +188,7 @@ internal static class Quadrature
         }
         // Non-converged result: error is the gap between the last two levels, or NaN if no
         // comparison was made.
-        return new QuadratureResult(false, estimate, double.IsNaN(prev) ? double.NaN : Math.Abs(estimate - prev));
+        return new QuadratureResult(false, estimate, lastGap);
     }
 
     private static double TanhSinhSum(Func<double, double> f, double centre, double halfWidth, double h, double tMax, CancellationToken ct)
