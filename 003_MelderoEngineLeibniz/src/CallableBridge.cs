@@ -21,6 +21,9 @@ public sealed class CallableBridge
             evaluator.CancellationToken);
     }
 
+    internal void UseResolvedCalls(IReadOnlyDictionary<FunctionCall, Value>? resolved) =>
+        _evaluator.SetResolvedConnectorCalls(resolved);
+
     public IReadOnlyList<string> FreeVariables(IrExpression callable)
     {
         List<string> names = new();

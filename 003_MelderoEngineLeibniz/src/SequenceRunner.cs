@@ -724,6 +724,9 @@ public sealed class SequenceRunner : ISequenceRunner
         }
 
         var bridge = new CallableBridge(state.Evaluator, state.Context);
+        // The bridge runs the closure on its own evaluator, so the calls resolved so far are handed
+        // to it; a nested convert or exchange_rate inside the closure then binds.
+        bridge.UseResolvedCalls(resolvedSoFar);
         // With no dispatcher in the context the callable runs inline.
         var dispatcher = state.Context.Dispatcher ?? InlineEngineDispatcher.Instance;
         // A false return means the name is not a known callable to the numerical methods layer,

@@ -54,6 +54,15 @@ public sealed class ProgramConnectorsTests
     }
 
     [Fact]
+    public void Tape_integrates_a_closure_holding_a_convert()
+    {
+        using var rates = new RatesServer(0, RatesServer.DefaultDataFile);
+        var settings = new SettingsRoot { CurrencyRateHost = rates.Address.ToString() };
+        var entry = Session(settings, DataFolder()).Tape.AppendInput("integrate(x * convert(1, \"EUR\", \"USD\"), 0, 2)");
+        Assert.Equal(2.169m, Math.Round(entry.Value!.Value.AsDecimal, 9));
+    }
+
+    [Fact]
     public void Offline_currency_line_asks_no_rate_host()
     {
         using var rates = new RatesServer(0, RatesServer.DefaultDataFile);
