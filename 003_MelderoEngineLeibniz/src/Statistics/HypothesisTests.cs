@@ -374,8 +374,8 @@ internal static class HypothesisTests
 
         double diff = mean1 - mean2;
         double t = diff / se;
-        double p = TwoTailedT(t, df);
-        double tCrit = TCritical(alpha, df);
+        double p = double.IsNaN(df) ? double.NaN : TwoTailedT(t, df);
+        double tCrit = double.IsNaN(df) ? double.NaN : TCritical(alpha, df);
         double lower = diff - (tCrit * se);
         double upper = diff + (tCrit * se);
 
@@ -1097,7 +1097,7 @@ internal static class HypothesisTests
         }
 
         // With Welch's method df is usually fractional, and the t quantile accepts non-integer df.
-        double margin = TCritical(alpha, df) * se;
+        double margin = se == 0.0 ? 0.0 : TCritical(alpha, df) * se;
 
         return Ci(diff - margin, diff + margin, diff, alpha, margin);
     }

@@ -52,6 +52,15 @@ public class BuiltInFunctionTests
     }
 
     [Fact]
+    public void Statistics_welch_test_and_interval_on_constant_bags()
+    {
+        var test = Call("t_test_2samp", Bag(1, 1, 1), Bag(2, 2, 2)).AsBag;
+        Assert.Equal(ValueKind.Missing, test[2].Kind);
+        var ci = Call("ci_t_2samp", Bag(1, 1, 1), Bag(2, 2, 2)).AsBag;
+        Assert.Equal((-1d, -1d), (D(ci[0]), D(ci[1])));
+    }
+
+    [Fact]
     public void BaseN_to_bin_and_bit_and()
     {
         Assert.Equal("1010", Call("to_bin", N(10)).AsText);
