@@ -129,7 +129,7 @@ internal static class TimeSeries
     }
 
     /// <summary>Brown's linear (double) method: s_1 = s'_1 = x_1, then s_t = α·x_t + (1−α)·s_{t−1},
-    /// s'_t = α·s_t + (1−α)·s'_{t−1}; pred_t = 2·s_t − s'_t, pred_{t+1} = 2·s_T − s'_T.</summary>
+    /// s'_t = α·s_t + (1−α)·s'_{t−1}; pred_t = 2·s_t − s'_t, pred_{t+1} = 2·s_T − s'_T + α/(1−α)·(s_T − s'_T).</summary>
     public static EngineResult<Value> EsDouble(IReadOnlyList<Value> args)
     {
         if (!StatisticsValues.TryReadBag(args[0], "es_double", out var values, out var error))
@@ -153,9 +153,9 @@ internal static class TimeSeries
             predicted.Add(StatisticsValues.Real(2 * s - sp));
         }
 
-        var nextPredicted = 2 * s - sp;
         // Alpha is strictly below 1, so this division is always finite.
         var slope = alpha / (1 - alpha) * (s - sp);
+        var nextPredicted = 2 * s - sp + slope;
         return EngineResult<Value>.Ok(Value.Bag(new List<Value>
             { Value.Bag(predicted), StatisticsValues.Real(nextPredicted), StatisticsValues.Real(slope) }));
     }

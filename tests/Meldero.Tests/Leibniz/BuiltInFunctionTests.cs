@@ -61,6 +61,13 @@ public class BuiltInFunctionTests
     }
 
     [Fact]
+    public void Statistics_es_double_next_forecast_adds_the_trend()
+    {
+        var smoothed = Call("es_double", Bag(1, 2, 3, 4), N(0.5m)).AsBag;
+        Assert.Equal(4.5, D(smoothed[1]), 12);
+    }
+
+    [Fact]
     public void BaseN_to_bin_and_bit_and()
     {
         Assert.Equal("1010", Call("to_bin", N(10)).AsText);
