@@ -70,7 +70,7 @@ internal static class TwoVariable
             }
         }
 
-        var pairs = n * (n - 1) / 2.0;
+        var pairs = (double)n * (n - 1) / 2.0;
         var tiedX = TiedPairs(x);
         var tiedY = TiedPairs(y);
         // Tie correction subtracts tied pairs per column. For n = 4 with one tied pair in x, the x
@@ -159,7 +159,7 @@ internal static class TwoVariable
             counts[v] = counts.TryGetValue(v, out var c) ? c + 1 : 1;
         double tied = 0;
         foreach (var c in counts.Values)
-            tied += c * (c - 1) / 2.0;
+            tied += (double)c * (c - 1) / 2.0;
         return tied;
     }
 

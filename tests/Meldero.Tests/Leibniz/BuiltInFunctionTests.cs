@@ -68,6 +68,13 @@ public class BuiltInFunctionTests
     }
 
     [Fact]
+    public void Statistics_kendall_tau_of_a_long_identical_pair_is_one()
+    {
+        var values = Bag(Enumerable.Range(0, 46342).Select(i => (decimal)i).ToArray());
+        Assert.Equal(1d, D(Call("kendall_tau", values, values)), 12);
+    }
+
+    [Fact]
     public void BaseN_to_bin_and_bit_and()
     {
         Assert.Equal("1010", Call("to_bin", N(10)).AsText);
