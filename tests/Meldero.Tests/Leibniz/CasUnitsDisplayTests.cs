@@ -55,6 +55,13 @@ public class CasUnitsDisplayTests
     }
 
     [Fact]
+    public void Units_milli_prefix_on_a_unit_after_metre()
+    {
+        var units = new UnitRegistry();
+        Assert.Equal(0.001m, units.Resolve("ms").ConversionFactorTo(units.Resolve("s")));
+    }
+
+    [Fact]
     public void NumberFormatter_fixed_and_scientific()
     {
         var fix = new NumberFormatConfig(DisplayMode.Fix, 2, RoundingMode.HalfUp, '.', ',', 3, true);

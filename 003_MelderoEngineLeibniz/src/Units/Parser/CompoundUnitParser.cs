@@ -188,7 +188,8 @@ internal static class CompoundUnitParser
     }
 
     /// <summary>
-    /// <c>unit-atom</c>: the longest catalog symbol at the cursor; failing that, a
+    /// <c>unit-atom</c>: the longest catalog symbol at the cursor; failing that, or when a
+    /// prefix split covers more characters, a
     /// single-character prefix from <see cref="SiPrefix.Factors"/> followed by the
     /// longest catalog symbol, with the prefix factor multiplied into the result's
     /// <see cref="Unit.ScaleFactor"/>. A run of characters that matches neither
@@ -202,13 +203,20 @@ internal static class CompoundUnitParser
             throw Malformed(s.Original);
         }
 
-        // The whole symbol is tried before any prefix split, so "min" is minutes and "m" + "in" is
-        // never considered when "min" is in the catalog.
+        // The whole symbol wins unless a prefix split covers more characters, so "min" is minutes
+        // ("m" + "in" is no longer) while "ms" is milli + second rather than "m" with "s" left over.
         if (TryMatchAtomLength(s, out int atomLength))
         {
-            string spelling = s.Slice(atomLength);
-            s.Advance(atomLength);
-            return ResolveSpelling(spelling, s.Original);
+            var split = s.Clone();
+            split.Advance(1);
+            if (!(SiPrefix.Factors.ContainsKey(s.Peek().ToString())
+                && TryMatchAtomLength(split, out int splitLength)
+                && 1 + splitLength > atomLength))
+            {
+                string spelling = s.Slice(atomLength);
+                s.Advance(atomLength);
+                return ResolveSpelling(spelling, s.Original);
+            }
         }
 
         char prefixChar = s.Peek();
