@@ -217,6 +217,16 @@ internal static class ReferenceRewriter
 
         CellAddress s = start.Address;
         CellAddress e = end.Address;
+        if (end.IsInDeletedBand)
+        {
+            // An end endpoint in the band steps back to the last surviving row or column before it.
+            RewriteResult above = e.Row > 1
+                ? transform(new CellAddress(e.Column, e.Row - 1, e.ColumnAbsolute, e.RowAbsolute))
+                : RewriteResult.Dead;
+            e = !above.IsReferenceError && !above.IsInDeletedBand
+                ? above.Address
+                : new CellAddress(e.Column - 1, e.Row, e.ColumnAbsolute, e.RowAbsolute);
+        }
 
         // The surviving endpoints form the rewritten range.
         var rewrittenRange = new CellRange(s, e);

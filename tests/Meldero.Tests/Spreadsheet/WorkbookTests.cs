@@ -77,4 +77,17 @@ public class WorkbookTests
         Assert.Equal("C3+$A$1", Raw(sheet, "D3"));
         Assert.Equal(10m, Num(sheet, "D3"));
     }
+
+    [Fact]
+    public void DeletingRowsAtTheEndOfASummedRangeLeavesTheRowBelowOut()
+    {
+        var sheet = new SheetModel(5, 10);
+        sheet.SetCell("A1", "3");
+        sheet.SetCell("A2", "1");
+        sheet.SetCell("A3", "2");
+        sheet.SetCell("A4", "5");
+        sheet.SetCell("B1", "=SUM(A1:A3)");
+        sheet.DeleteRows(2, 2);
+        Assert.Equal(3m, Num(sheet, "B1"));
+    }
 }
