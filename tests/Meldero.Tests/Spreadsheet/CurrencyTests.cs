@@ -20,6 +20,10 @@ public class CurrencyTests
             Assert.Equal(108.5m, converted.Value.AsDecimal);
             Assert.True(source.TryInvoke("RATE", [Value.Text("EUR"), Value.Text("GBP")], default, out var missing));
             Assert.False(missing.IsSuccess);
+            // Day-first text is refused rather than read month-first as 3 December.
+            store.Save(new CurrencyCacheEntry { BaseCurrency = "EUR", QuoteCurrency = "USD", Rate = 1.2m, FetchedAt = DateTimeOffset.Now }, new DateOnly(2025, 12, 3));
+            Assert.True(source.TryInvoke("RATE", [Value.Text("EUR"), Value.Text("USD"), Value.Text("12/03/2025")], default, out var dayFirst));
+            Assert.False(dayFirst.IsSuccess);
         }
         finally
         {

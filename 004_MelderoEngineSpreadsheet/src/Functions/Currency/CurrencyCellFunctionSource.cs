@@ -247,8 +247,9 @@ public sealed class CurrencyCellFunctionSource : ILeibnizFunctionSource
 
             case ValueKind.Text:
                 // Invariant culture makes the accepted text the same on every host.
-                if (DateOnly.TryParse(
+                if (DateOnly.TryParseExact(
                         unwrapped.AsText,
+                        "yyyy-MM-dd",
                         System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None,
                         out var parsed))
