@@ -520,9 +520,16 @@ public sealed class SpreadsheetFunctionSource : ILeibnizFunctionSource, IFunctio
             decimal acc = 1;
             // The magnitude is used here and a negative exponent is inverted after the loop.
             // Example: POWER(2, -3) multiplies to 8 and then returns 1/8 = 0.125.
-            for (var i = 0; i < (int)Math.Abs(e); i++)
+            try
             {
-                acc *= x;
+                for (var i = 0; i < (int)Math.Abs(e); i++)
+                {
+                    acc *= x;
+                }
+            }
+            catch (OverflowException)
+            {
+                return EngineResult<Value>.Fail(SpreadsheetFunctionErrors.NonRealResult("POWER", "result is out of range"));
             }
 
             if (e < 0)

@@ -39,4 +39,10 @@ public class FormulaTests
         Value third = SheetFunctionEvaluation.Evaluate(parse, Grid()).Value;
         Assert.Equal("1/3", new ExactFractionProjector().TryProject(parse.Expression, third)?.Text);
     }
+
+    [Fact]
+    public void PowerBeyondTheDecimalRangeFailsInsteadOfThrowing()
+    {
+        Assert.False(SheetFunctionEvaluation.Evaluate("=POWER(10, 30)", Grid()).IsSuccess);
+    }
 }
