@@ -77,9 +77,9 @@ internal sealed class StepExpressionRenderer
         // Right side raised by one: for 1-(2-3) the inner '-' is precedence 2, below 3, so it
         // keeps parentheses; for (1-2)-3 the left passes 2 and stays bare as 1-2-3.
         var rightAssoc = op.Op == "^";
-        // The left operand takes the same precedence even for '^', so (2^3)^4 renders with no
-        // parentheses and reads back as 2^(3^4).
-        var left = Render(op.Left, precedence);
+        // The left operand of '^' is raised by one, so (2^3)^4 keeps its parentheses and does
+        // not read back as 2^(3^4).
+        var left = Render(op.Left, rightAssoc ? precedence + 1 : precedence);
         // Left-associative operators parenthesise their right side at the same precedence
         // (1-(2-3)); '^' is right-associative (2^3^4 stays bare on the right).
         var right = Render(op.Right, rightAssoc ? precedence : precedence + 1);

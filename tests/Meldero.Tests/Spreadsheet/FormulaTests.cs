@@ -34,6 +34,7 @@ public class FormulaTests
         FormulaStepThroughResult steps = FormulaStepThrough.ForFormula("=SUM(A1:A3)*(A2+1)", Grid());
         Assert.True(steps.Steps.Count > 2);
         Assert.Equal("27", steps.Steps[^1].ResultText);
+        Assert.Equal("(2^3)^2", FormulaStepThrough.ForFormula("=(2^3)^2", Grid()).Steps[^1].Expression);
 
         FormulaParseResult parse = FormulaParser.Parse("=1/3");
         Value third = SheetFunctionEvaluation.Evaluate(parse, Grid()).Value;
