@@ -102,6 +102,13 @@ public sealed class ReactiveGraph
         // settled and is picked up by a Check with no name.
         var role = ruleName is null ? ReactiveNodeRole.Always : ReactiveNodeRole.Rule;
         var node = GetOrCreate(id, role);
+        if (node.Role == ReactiveNodeRole.Entry)
+        {
+            // An id first seen as an entry node takes on the rule role; its edge sets are kept.
+            node = new ReactiveNode(id, null, role);
+            _nodes[id] = node;
+        }
+
         node.Expression = condition;
         node.Action = action;
         node.RuleName = ruleName;
@@ -131,7 +138,7 @@ public sealed class ReactiveGraph
             return false;
         }
 
-        if (node.RuleName is not null)
+        if (node.RuleName is not null && _rulesByName.TryGetValue(node.RuleName, out var mappedId) && mappedId == id)
         {
             _rulesByName.Remove(node.RuleName);
         }

@@ -70,6 +70,18 @@ public class TapeSessionTests
     }
 
     [Fact]
+    public void Check_ByName_StillFiresTheLaterRuleAfterTheEarlierOneIsRemoved()
+    {
+        var tape = NewTape();
+        tape.AppendInput("1 -> x");
+        var first = tape.AppendInput("WHEN x > 0 AS RULE r\nEND");
+        var second = tape.AppendInput("WHEN x > 0 AS RULE r\nEND");
+        tape.RemoveEntry(first.Id);
+
+        Assert.Equal(new[] { second.Id }, tape.Check("r").RecomputedInOrder);
+    }
+
+    [Fact]
     public void CalcEvaluator_EvaluatesLinearLines()
     {
         var calc = new CalcEvaluator(NewTape());
