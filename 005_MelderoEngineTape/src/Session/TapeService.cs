@@ -189,12 +189,24 @@ public sealed class TapeService : ITapeService, IDisposable
         entry.Kind = EntryKind.Input;
         entry.Ir = parsed.Expression;
 
+        if (_targetsById.TryGetValue(id, out var oldTarget)
+            && oldTarget != parsed.AssignmentTarget
+            && _definitions.TryGetValue(oldTarget, out var oldDefId)
+            && oldDefId == id)
+        {
+            _definitions.Remove(oldTarget);
+        }
+
         var deps = ResolveDependencies(parsed.Dependencies);
         _graph.AddNode(id, parsed.Expression, deps);
         if (parsed.AssignmentTarget != null)
         {
             _definitions[parsed.AssignmentTarget] = id;
             _targetsById[id] = parsed.AssignmentTarget;
+        }
+        else
+        {
+            _targetsById.Remove(id);
         }
 
         Evaluate(entry);
