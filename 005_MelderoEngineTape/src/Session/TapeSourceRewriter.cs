@@ -18,6 +18,16 @@ internal static class TapeSourceRewriter
         // Tokens are rewritten in place, so every removal shifts later indices and the search
         // restarts from the front each pass.
         List<string> tokens = Tokenize(body);
+        // Calls that are empty in the source are joined into one operand token, so only groups
+        // emptied by removal are collapsed later.
+        for (int i = tokens.Count - 2; i >= 1; i--)
+        {
+            if (tokens[i] == "(" && tokens[i + 1] == ")" && IsIdentifier(tokens[i - 1]))
+            {
+                tokens[i - 1] += "()";
+                tokens.RemoveRange(i, 2);
+            }
+        }
         int removed = 0;
         while (true)
         {
@@ -167,9 +177,10 @@ internal static class TapeSourceRewriter
         bool binaryBefore = signedBefore && start - 2 >= 0 && IsOperandEnd(tokens[start - 2]);
         if (after is not null && IsMultiplicative(after))
         {
-            // A following multiplicative operator is removed with the term: "x * 3" with {x}
-            // leaves "3".
-            tokens.RemoveRange(start, end - start + 2);
+            // A following "*" is removed with the term: "x * 3" with {x} leaves "3". Before "/",
+            // "%" or "^" the term becomes "1": "x / 3" with {x} leaves "1 / 3".
+            if (after == "*") { tokens.RemoveRange(start, end - start + 2); }
+            else { tokens.RemoveRange(start, end - start + 1); tokens.Insert(start, "1"); }
         }
         else if (signedBefore && binaryBefore && IsMultiplicative(before!))
         {

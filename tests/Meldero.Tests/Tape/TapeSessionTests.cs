@@ -82,6 +82,20 @@ public class TapeSessionTests
     }
 
     [Fact]
+    public void RemoveEntry_RewritesADividedTermAndKeepsAnEmptyCall()
+    {
+        var tape = NewTape();
+        var x = tape.AppendInput("6 -> x");
+        var divided = tape.AppendInput("x / 4");
+        var call = tape.AppendInput("random() + x");
+
+        tape.RemoveEntry(x.Id);
+
+        Assert.Equal("1 / 4", divided.SourceText);
+        Assert.Equal("random()", call.SourceText);
+    }
+
+    [Fact]
     public void CalcEvaluator_EvaluatesLinearLines()
     {
         var calc = new CalcEvaluator(NewTape());
