@@ -132,13 +132,12 @@ public sealed class ChurchErrorMessageProvider
     /// </summary>
     private static IEnumerable<string> CandidateCodes(string code)
     {
-        // A code without a dash, such as "E1001", yields only itself, because dash must be greater
-        // than zero before a family lookup happens.
+        // A code without a dash, such as "E1001", is looked up as its own numeric family.
         yield return code;
         var dash = code.IndexOf('-');
-        if (dash > 0)
+        if (dash != 0)
         {
-            var numeric = code[..dash];
+            var numeric = dash > 0 ? code[..dash] : code;
             // The canonical code itself is not yielded twice.
             if (FamilyByNumeric.TryGetValue(numeric, out var family) && !string.Equals(family, code, StringComparison.Ordinal))
             {
