@@ -73,9 +73,9 @@ internal sealed class HelperLauncher : IHelperLauncher
 			? "MagicWand.Core.NativeHelper.win-x64.exe"
 			: "MagicWand.Core.NativeHelper.linux-x64";
 
-		// A fixed shared folder, so each launch overwrites the helper binary left by an earlier
-		// run.
-		string helperDir = Path.Combine( Path.GetTempPath(), "MagicWand", "helper" );
+		// A fresh folder with an unpredictable name for each launch, so no earlier content is
+		// reused.
+		string helperDir = Path.Combine( Path.GetTempPath(), $"MagicWand-helper-{Guid.NewGuid():N}" );
 		Directory.CreateDirectory( helperDir );
 
 		// Platform file name, such as an .exe suffix on Windows, so the OS can run the extracted
