@@ -96,8 +96,8 @@ public sealed class MagicWandBuilder
     /// </summary>
     public MagicWandBuilder WithHttpClient( HttpClient client )
     {
-        // This client is only stored; Build never registers or passes it on, so it is not used by
-        // the built client.
+        // Build registers a client factory that hands out this client, so downloads and manifest
+        // fetches go through it.
         _httpClient = client;
         return this;
     }
@@ -206,10 +206,17 @@ public sealed class MagicWandBuilder
             services.AddSingleton(_preferencesStore);
         if (_versionComparer is not null)
             services.AddSingleton(_versionComparer);
+        if (_httpClient is not null)
+            services.AddSingleton<IHttpClientFactory>(new SuppliedHttpClientFactory(_httpClient));
 
         // The provider is never disposed here and lives as long as the returned client; disposable
         // singletons it creates are released only when the provider is disposed.
         var provider = services.BuildServiceProvider();
         return provider.GetRequiredService<IMagicWand>();
+    }
+
+    private sealed class SuppliedHttpClientFactory(HttpClient client) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => client;
     }
 }
