@@ -584,7 +584,7 @@ public sealed class MagicWandUpdater : IMagicWand
         CancellationToken ct)
     {
         var source = update.Source;
-        var archiveExtension = Path.GetExtension(source.Url);
+        var archiveExtension = Path.GetExtension(source.Url.Split('?', '#')[0]);
         var localPath = Path.Combine(tempDir, $"update-{Guid.NewGuid():N}{archiveExtension}");
 
         _logger.LogInformation("Downloading update archive from {Url} to {LocalPath}", source.Url, localPath);
