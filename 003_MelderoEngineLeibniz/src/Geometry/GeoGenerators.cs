@@ -685,12 +685,12 @@ internal static class GeoGenerators
             }
             case GeoGenerator.DilatePoint:
             {
-                GeoVec2 point6 = parents[0].Figure.Anchor;
-                GeoVec2 center = parents[1].Figure.Anchor;
+                GeoVec2 center = parents[0].Figure.Anchor;
+                GeoVec2 point6 = parents[1].Figure.Anchor;
                 decimal? scale = self.Params.Scale;
                 // A missing Scale reads as 1.
                 decimal k = ((scale != null) ? scale.GetValueOrDefault() : 1m);
-                return GeoEval.Ok(GeoFigure.Point(point6 + (k * (center - point6))));
+                return GeoEval.Ok(GeoFigure.Point(center + (k * (point6 - center))));
             }
             case GeoGenerator.CreateRotationTransform:
             {
