@@ -36,9 +36,9 @@ public static class GeoOps
 
     public static GeoVec2 Midpoint(GeoVec2 a, GeoVec2 b) => (a + b) * 0.5m;
 
-    // --- constructions (M2..M4) ---
+    // --- constructions ---
 
-    /// <summary>Line through <paramref name="point"/> perpendicular to the line defined by <paramref name="direction"/> (M3).</summary>
+    /// <summary>Line through <paramref name="point"/> perpendicular to the line defined by <paramref name="direction"/>.</summary>
     public static bool TryPerpendicularLine(GeoVec2 point, GeoVec2 direction, out GeoFigure line)
     {
         // A zero direction cannot be normalised, so the method reports failure instead of building
@@ -48,7 +48,7 @@ public static class GeoOps
         return true;
     }
 
-    /// <summary>Line through <paramref name="point"/> parallel to direction (M2).</summary>
+    /// <summary>Line through <paramref name="point"/> parallel to direction.</summary>
     public static bool TryParallelLine(GeoVec2 point, GeoVec2 direction, out GeoFigure line)
     {
         if (!direction.TryNormalize(out var d)) { line = null!; return false; }
@@ -56,7 +56,7 @@ public static class GeoOps
         return true;
     }
 
-    /// <summary>Perpendicular bisector of segment <paramref name="a"/>-<paramref name="b"/> (M4).</summary>
+    /// <summary>Perpendicular bisector of segment <paramref name="a"/>-<paramref name="b"/>.</summary>
     public static bool TryPerpendicularBisector(GeoVec2 a, GeoVec2 b, out GeoFigure line)
     {
         GeoVec2 d = b - a;
@@ -67,7 +67,7 @@ public static class GeoOps
         return true;
     }
 
-    /// <summary>Foot of perpendicular from <paramref name="point"/> onto the infinite line through <paramref name="lineA"/>, <paramref name="lineB"/> (needed by M57/M58).</summary>
+    /// <summary>Foot of perpendicular from <paramref name="point"/> onto the infinite line through <paramref name="lineA"/>, <paramref name="lineB"/>.</summary>
     public static bool TryFootOfPerpendicular(GeoVec2 point, GeoVec2 lineA, GeoVec2 lineB, GeoTolerance tol, out GeoVec2 foot)
     {
         ArgumentNullException.ThrowIfNull(tol);
@@ -92,7 +92,7 @@ public static class GeoOps
         return true;
     }
 
-    /// <summary>Angle at <paramref name="vertex"/> formed by <paramref name="a"/>-<paramref name="vertex"/>-<paramref name="b"/>, in radians, [0, π] (M16/M17).</summary>
+    /// <summary>Angle at <paramref name="vertex"/> formed by <paramref name="a"/>-<paramref name="vertex"/>-<paramref name="b"/>, in radians, [0, π].</summary>
     public static bool TryAngleAtVertex(GeoVec2 a, GeoVec2 vertex, GeoVec2 b, GeoTolerance tol, out decimal radians)
     {
         GeoVec2 u = a - vertex, w = b - vertex;
@@ -106,14 +106,14 @@ public static class GeoOps
         return true;
     }
 
-    /// <summary>π − θ in radians, the supplement of <paramref name="radians"/> (M16).</summary>
+    /// <summary>π − θ in radians, the supplement of <paramref name="radians"/>.</summary>
     public static decimal Supplementary(decimal radians) => 3.1415926535897932384626433833m - radians;
 
-    /// <summary>True when <paramref name="point"/> lies on the infinite line through <paramref name="lineA"/>, <paramref name="lineB"/> (T6: defined vs undefined between incidence theorems).</summary>
+    /// <summary>True when <paramref name="point"/> lies on the infinite line through <paramref name="lineA"/>, <paramref name="lineB"/> (defined vs undefined between incidence theorems).</summary>
     public static bool IncidentOnLine(GeoVec2 point, GeoVec2 lineA, GeoVec2 lineB, GeoTolerance tol) =>
         tol.Collinear(lineA, lineB, point);
 
-    /// <summary>True when <paramref name="point"/> lies on the circle boundary through <paramref name="center"/> with radius <paramref name="radius"/> (T4/T9: incidence with a curve).</summary>
+    /// <summary>True when <paramref name="point"/> lies on the circle boundary through <paramref name="center"/> with radius <paramref name="radius"/> (incidence with a curve).</summary>
     public static bool IncidentOnCircle(GeoVec2 point, GeoVec2 center, decimal radius, GeoTolerance tol)
     {
         // The radius joins the scale so that a large circle around points near the origin still
@@ -122,7 +122,7 @@ public static class GeoOps
         return tol.Sign(point.DistanceTo(center) - radius, scale) == 0;
     }
 
-    // --- intersections (M19, M20, M63, M62/M64 reuse these) ---
+    // --- intersections ---
     public static LineLineResult IntersectLines(GeoVec2 a1, GeoVec2 b1, GeoVec2 a2, GeoVec2 b2, GeoTolerance tol)
     {
         GeoVec2 d1 = b1 - a1, d2 = b2 - a2;

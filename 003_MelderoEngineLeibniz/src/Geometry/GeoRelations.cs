@@ -1,9 +1,9 @@
 namespace Meldero.Engine.Leibniz.Geometry;
 
-/// <summary>Exact predicates (M14, M31, M38, M63, M15, M4-M6). Each one returns a hard verdict; the prover never falls back to a numeric guess here.</summary>
+/// <summary>Exact predicates. Each one returns a hard verdict; the prover never falls back to a numeric guess here.</summary>
 public static class GeoRelations
 {
-    /// <summary>M14 collinear-point epithet.</summary>
+    /// <summary>Collinear points.</summary>
     public static bool AreCollinear(GeoFigure a, GeoFigure b, GeoFigure c, GeoTolerance tol)
     {
         ArgumentNullException.ThrowIfNull(a); ArgumentNullException.ThrowIfNull(b); ArgumentNullException.ThrowIfNull(c); ArgumentNullException.ThrowIfNull(tol);
@@ -11,7 +11,7 @@ public static class GeoRelations
         return tol.Collinear(a.A, b.A, c.A);
     }
 
-    /// <summary>M38 parallel (lines share a direction).</summary>
+    /// <summary>Parallel (lines share a direction).</summary>
     public static bool AreParallel(GeoFigure l1, GeoFigure l2, GeoTolerance tol)
     {
         ArgumentNullException.ThrowIfNull(l1); ArgumentNullException.ThrowIfNull(l2); ArgumentNullException.ThrowIfNull(tol);
@@ -23,7 +23,7 @@ public static class GeoRelations
         return tol.Sign(cross, scale * scale) == 0;
     }
 
-    /// <summary>M31 perpendicular.</summary>
+    /// <summary>Perpendicular.</summary>
     public static bool ArePerpendicular(GeoFigure l1, GeoFigure l2, GeoTolerance tol)
     {
         ArgumentNullException.ThrowIfNull(l1); ArgumentNullException.ThrowIfNull(l2); ArgumentNullException.ThrowIfNull(tol);
@@ -34,7 +34,7 @@ public static class GeoRelations
         return tol.Sign(dot, scale * scale) == 0;
     }
 
-    /// <summary>M63 concurrent lines through the same point, defined-but-unsatisfied otherwise (caller tracks satisfiability).</summary>
+    /// <summary>Concurrent lines through the same point, defined-but-unsatisfied otherwise (caller tracks satisfiability).</summary>
     public static bool AreConcurrent(GeoFigure l1, GeoFigure l2, GeoFigure l3, GeoTolerance tol)
     {
         ArgumentNullException.ThrowIfNull(l1); ArgumentNullException.ThrowIfNull(l2); ArgumentNullException.ThrowIfNull(l3); ArgumentNullException.ThrowIfNull(tol);
@@ -46,7 +46,7 @@ public static class GeoRelations
         return GeoOps.IncidentOnLine(hit.Point, l3.A, l3.B, tol);
     }
 
-    /// <summary>M15 equal-length (segment<->segment). Zero-length pair is "defined" as long as both endpoints line up — callers wanting uniqueness check and ignore the degenerate case.</summary>
+    /// <summary>Equal length (segment<->segment). Zero-length pair is "defined" as long as both endpoints line up — callers wanting uniqueness check and ignore the degenerate case.</summary>
     public static bool AreEqualLength(GeoFigure s1, GeoFigure s2, GeoTolerance tol)
     {
         ArgumentNullException.ThrowIfNull(s1); ArgumentNullException.ThrowIfNull(s2); ArgumentNullException.ThrowIfNull(tol);
@@ -56,18 +56,18 @@ public static class GeoRelations
         decimal scale = Math.Max(l1, l2);
         // With both lengths at zero a scale of 1 keeps the comparison defined, and the result is
         // true.
-        if (scale == 0m) scale = 1m; // both degenerate single points; T8 territory, not M15's
+        if (scale == 0m) scale = 1m; // both degenerate single points
         return tol.Sign(l1 - l2, scale) == 0;
     }
 
-    /// <summary>M4 a point lies on a linear — alias of <see cref="GeoOps.IncidentOnLine"/> for premise wiring.</summary>
+    /// <summary>A point lies on a linear — alias of <see cref="GeoOps.IncidentOnLine"/> for premise wiring.</summary>
     public static bool IsOnLinear(GeoFigure point, GeoFigure linear, GeoTolerance tol)
     {
         ArgumentNullException.ThrowIfNull(point); ArgumentNullException.ThrowIfNull(linear); ArgumentNullException.ThrowIfNull(tol);
         return GeoOps.IncidentOnLine(point.A, linear.A, linear.B, tol);
     }
 
-    /// <summary>M5 a point lies on a circle boundary.</summary>
+    /// <summary>A point lies on a circle boundary.</summary>
     public static bool IsOnCircle(GeoFigure point, GeoFigure circle, GeoTolerance tol)
     {
         ArgumentNullException.ThrowIfNull(point); ArgumentNullException.ThrowIfNull(circle); ArgumentNullException.ThrowIfNull(tol);
