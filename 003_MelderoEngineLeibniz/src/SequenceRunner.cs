@@ -9,7 +9,7 @@ using Meldero.Engine.Leibniz.Operators;
 namespace Meldero.Engine.Leibniz;
 
 /// <summary>
-/// Populated catena execution control (T14). Runs a
+/// Populated catena execution control. Runs a
 /// <see cref="CatenaSequenceFile"/> natively: control-flow opcodes (<c>LOOP</c>,
 /// <c>IF</c>/<c>ELSE</c>, <c>REPEAT</c>/<c>UNTIL</c>), the convert/exchange-rate
 /// operators through the injected connectors, <c>CALL</c> dispatched through the
@@ -484,7 +484,7 @@ public sealed class SequenceRunner : ISequenceRunner
 
     private static async Task<Value> EvaluateAsync(IrExpression expr, RunState state, IrStatement origin)
     {
-        // T15/T16 — swap in this evaluation's resolved calls (connector +
+        // Swap in this evaluation's resolved calls (connector +
         // callable) so the synchronous evaluator binds without a sync-over-async
         // bridge, and always restore the previous map (the evaluator is shared
         // and re-entrant, so a nested CALL's own evaluation must not see stale
@@ -511,8 +511,8 @@ public sealed class SequenceRunner : ISequenceRunner
     }
 
     /// <summary>
-    /// Builds the connector call map (T15) together with the user-level callable
-    /// functions this evaluation resolves along the way (T16). Nested expression
+    /// Builds the connector call map together with the user-level callable
+    /// functions this evaluation resolves along the way. Nested expression
     /// trees are walked so a callable or connector call buried in an enclosing
     /// expression still binds.
     /// </summary>
@@ -582,7 +582,7 @@ public sealed class SequenceRunner : ISequenceRunner
     }
 
     /// <summary>
-    /// Resolves one special call (T15 connector or T16 callable): connector
+    /// Resolves one special call (a connector or a callable): connector
     /// calls resolve directly against the injected connector; a callable call
     /// passes its first argument as an expression closure and applies it via the
     /// callable's generic bridge, against any values already resolved in this

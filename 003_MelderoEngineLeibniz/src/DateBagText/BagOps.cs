@@ -4,7 +4,7 @@ namespace Meldero.Engine.Leibniz.DateBagText;
 
 /// <summary>
 /// Pure bag-level evaluators (FEAT-005.2 §14.10 `bag.*` functions):
-/// navigation/selection, aggregation (oracle-validated oe16), element-wise Num×Num columns
+/// navigation/selection, aggregation (oracle-validated), element-wise Num×Num columns
 /// (SD-OQ-005.2.6 `missing + 5 → missing` propagation), structural/comparison ops, text
 /// rendering. Every input is already evaluated pure data (no host / no await), matching the
 /// leibniz/datetime pure-evaluator style so this unit tests directly with no engine.
@@ -83,7 +83,7 @@ internal static class BagOps
         return EngineResult<Value>.Ok(items[^1]);
     }
 
-    // ----- aggregation (oracle-validated oe16 #25-33) --------------------------------------------
+    // ----- aggregation (oracle-validated) --------------------------------------------------------
 
     /// <summary>bag.SUM(bag) — numeric sum; empty → 0; missing → MISSING; non-num → E3104.</summary>
     public static EngineResult<Value> BagSum(IReadOnlyList<Value> args)
@@ -120,8 +120,8 @@ internal static class BagOps
     }
 
     /// <summary>
-    /// bag.MEAN(bag) — arithmetic mean. The reducers fold in `decimal` — except all-Date MIN/MAX
-    /// (oe16 #23/#24), which compare in the canonical-UTC instant axis. Empty: SUM→0, PRODUCT→1,
+    /// bag.MEAN(bag) — arithmetic mean. The reducers fold in `decimal` — except all-Date MIN/MAX,
+    /// which compare in the canonical-UTC instant axis. Empty: SUM→0, PRODUCT→1,
     /// MEAN/MIN/MAX/MEDIAN/MODE/STDDEV→E3004. STDDEV is sample (E3004 at N<2) / population
     /// (E3004 at N<1).
     /// </summary>
@@ -151,7 +151,7 @@ internal static class BagOps
         // from items[0], not from a scan of every element.
         if (items[0].Kind == ValueKind.Date)
         {
-            // oe16 #23: all-Date MIN compares the timezone-aware instants (canonical UTC axis).
+            // All-Date MIN compares the timezone-aware instants (canonical UTC axis).
             if (items.Any(v => v.Kind != ValueKind.Date)) return EngineResult<Value>.Fail(DateBagTextErrors.Domain("bag_min", "a mixed-kind element (bag.MIN requires all-numeric or all-Date elements)"));
             var min = items.Select(v => v.AsDate).Min();
             return EngineResult<Value>.Ok(DateBagTextValues.DateValue(min));

@@ -13,14 +13,14 @@ namespace Meldero.Engine.Leibniz.NumericalMethods;
 /// go through so the engine evaluates the full parameter-bound expression tree (resolving <c>@N</c> references
 /// and re-entering <c>Evaluate</c>) on each call (field language requirements [R-EvaluateExpression]). Methods
 /// whose callable input is a vector of parameters go through <c>CallNumericalVector</c> so the engine supplies
-/// the <c>Vector&lt;Real&gt;</c> argument the method expects (decisions.md #69).
+/// the <c>Vector&lt;Real&gt;</c> argument the method expects.
 /// </summary>
 /// <remarks>
 /// <para>Every function here is a pure dispatcher: it decodes the engine references and scalar arguments, binds
 /// a <see cref="CallableBridge"/> closure, invokes the corresponding procedural method routine, and wraps the
 /// result in a typed output Value. ALL arithmetic lives in the methods; this layer carries no arithmetic beyond
 /// the errors raised when its own input is degenerate (a root not bracketed). Resource-limit / memory pre-checks
-/// for the arena are deferred (decisions.md #46).</para>
+/// for the arena are deferred.</para>
 /// </remarks>
 internal static class CallableFunctions
 {
@@ -317,7 +317,7 @@ internal static class CallableFunctions
     }
 
     /// <summary>
-    /// Read a Value as a real scalar double (promotion = required, decisions.md #31). Returns false for a non-scalar
+    /// Read a Value as a real scalar double (promotion = required). Returns false for a non-scalar
     /// or non-real argument; the caller fails with a domain error naming the failure.
     /// </summary>
     private static bool ReadReal(Value v, out double value)

@@ -7,16 +7,16 @@ using MathNet.Numerics.LinearAlgebra.Factorization;
 namespace Meldero.Engine.Leibniz.NumericalMethods;
 
 /// <summary>
-/// The curve-fitting methods of the numerical-methods engine (design spec potential.md #19 §5.9; field
+/// The curve-fitting methods of the numerical-methods engine (design spec §5.9; field
 /// language §1.5.5; 05-references.md §4): linear and polynomial least-squares fitting, and the
 /// Levenberg–Marquardt nonlinear fit. The polynomial fit is a port of its <c>polynomial_regression.m</c>
-/// counterpart. The nonlinear fit returns the structured numerical failure condition (potential.md #19, #31)
+/// counterpart. The nonlinear fit returns the structured numerical failure condition
 /// rather than throwing, so the function wrapper raises the matching Meldero structured error.
 /// </summary>
 internal static class CurveFitting
 {
     /// <summary>
-    /// Linear least-squares fit (potential.md #19 §5.9). Equivalent to <see cref="FitPolynomial"/> at degree 1
+    /// Linear least-squares fit. Equivalent to <see cref="FitPolynomial"/> at degree 1
     /// (design spec §1.5.5, polynomial_regression.m 48–85); the coefficient vector is <c>[slope, intercept]</c>.
     /// </summary>
     /// <param name="x">Independent values.</param>
@@ -31,7 +31,7 @@ internal static class CurveFitting
     }
 
     /// <summary>
-    /// Polynomial least-squares fit (potential.md #19 §5.9). Builds the Vandermonde matrix for <c>degree</c>,
+    /// Polynomial least-squares fit. Builds the Vandermonde matrix for <c>degree</c>,
     /// decomposes it by SVD, tests its condition number against <paramref name="conditionThreshold"/>, and solves
     /// the system with the SVD pseudo-inverse when the matrix is ill-conditioned (otherwise thin QR —
     /// polynomial_regression.m 118–145, 163–171).
@@ -127,15 +127,15 @@ internal static class CurveFitting
 
     // ---- Nonlinear curve fitting -- Levenberg–Marquardt ---------------------------------------
 
-    /// <summary>The LM initial dampening factor λ (design spec potential.md #19 §5, 05-references.md §3.2 ).</summary>
+    /// <summary>The LM initial dampening factor λ.</summary>
     private const double LmInitialLambda = 1e-3;
     /// <summary>The dampening increase on a rejected step and decrease on an accepted one (R-3.3; the Nielsen/Madsen-style factor-of-10 pair).</summary>
     private const double LmLambdaUp = 10.0, LmLambdaDown = 10.0;
-    /// <summary>The relative step-change convergence tolerance (potential.md #19 §5, 05-references.md §3.3 ).</summary>
+    /// <summary>The relative step-change convergence tolerance.</summary>
     private const double LmParameterTolerance = 1e-9;
-    /// <summary>The relative gradient tolerance (potential.md #19 §5, 05-references.md §3.4 ).</summary>
+    /// <summary>The relative gradient tolerance.</summary>
     private const double LmGradientTolerance = 1e-9;
-    /// <summary>The relative step for forward-difference Jacobian columns (potential.md #19 §5).</summary>
+    /// <summary>The relative step for forward-difference Jacobian columns.</summary>
     private const double LmJacobianStep = 1e-7;
 
     /// <summary>

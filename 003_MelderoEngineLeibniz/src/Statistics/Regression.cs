@@ -2,7 +2,7 @@ namespace Meldero.Engine.Leibniz.Statistics;
 
 using System.Linq;
 
-/// <summary>Regression functions (DESIGN §5.3, statistics plan M3): linear (CASL ordering),
+/// <summary>Regression functions: linear (CASL ordering),
 /// the Tukey three-group median fit, the polynomial family and transcendental linearizations, the
 /// general nonlinear Levenberg–Marquardt fit, and <c>predict</c>. Each fit returns a model Bag
 /// whose tail carries a model tag so <c>predict</c> can evaluate it; transforms report r² (and MSE,

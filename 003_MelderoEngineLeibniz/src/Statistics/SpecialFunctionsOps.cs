@@ -2,7 +2,7 @@ namespace Meldero.Engine.Leibniz.Statistics;
 
 using MathNet.Numerics;
 
-/// <summary>Special functions (DESIGN §5.3, statistics plan M4): γ, ln γ, β and erf/erfc
+/// <summary>Special functions: γ, ln γ, β and erf/erfc
 /// (MathNet.Numerics) with CASL-compatible domain diagnostics — non-positive-integer pole for Γ,
 /// x ≤ 0 for ln Γ, a,b ≤ 0 for β.</summary>
 internal static class SpecialFunctionsOps
