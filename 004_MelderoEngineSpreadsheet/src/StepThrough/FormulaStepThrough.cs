@@ -9,8 +9,7 @@ namespace Meldero.Engine.Spreadsheet.StepThrough;
 
 /// <summary>
 /// Produces a <see cref="FormulaStepThroughResult"/> — the bottom-up sequence of sub-expressions a
-/// formula cell's value is assembled from — for one of a sheet's formula cells (epic #528, story
-/// #532).
+/// formula cell's value is assembled from — for one of a sheet's formula cells.
 /// <para>
 /// This deliberately reuses the machinery a recalc pass evaluates with: the cell's
 /// already-parsed <see cref="FormulaParseResult"/> (no re-parse), the shared

@@ -3,7 +3,7 @@ using Meldero.Engine.Spreadsheet.Model;
 namespace Meldero.Engine.Spreadsheet.StepThrough;
 
 /// <summary>
-/// The result of stepping through one spreadsheet formula cell (epic #528, story #532) —
+/// The result of stepping through one spreadsheet formula cell —
 /// the bottom-up sequence of sub-expressions the cell's value is assembled from, plus the
 /// cell's error state. Produced on demand by <see cref="FormulaStepThrough.ForCell"/>; a
 /// pure, ephemeral artifact (nothing persisted).

@@ -5,7 +5,7 @@ using Meldero.Engine.Tape.Session;
 namespace Meldero.Engine.Tape.Reactive;
 
 /// <summary>
-/// Source-agnostic reactive graph contract (Stage 6.2, per PatchableThing interface.md §1).
+/// Source-agnostic reactive graph contract.
 /// <para>
 /// <b>Scope.</b> Covers the two concerns that any PatchableThing-shaped host can share verbatim:
 /// (a) structural cycle detection under the `addEdges`-then-`DetectCycle` discipline that
@@ -19,7 +19,7 @@ namespace Meldero.Engine.Tape.Reactive;
 /// per-mutation oplog emission (host owns its own oplog family). Meldero-Framework's particle
 /// cells, Arity's records, Classificer's classifier nodes, and the shared
 /// <c>Meldero.Engine.Tape.Reactive.ReactiveGraph</c> used by Meldero-Orbit each plug in via this
-/// interface; reshuffling them onto the unified graph is a follow-up RPI.
+/// interface; reshuffling them onto the unified graph is not done here.
 /// </para>
 /// </summary>
 public interface IReactiveGraph
@@ -47,7 +47,7 @@ public interface IReactiveGraph
     /// <see cref="IrStatement"/>s that fires when the condition turns truthy. The graph still
     /// participates in cycle detection and topological propagation; the action firing is the
     /// host's concern (Arity's runtime executes the action statements via its sequence
-    /// evaluator). Stage 6.2's unification of <c>ArityGraph</c> per Thing-interface.md §1.
+    /// evaluator).
     /// </summary>
     CycleDetectionResult AddRule(
         TapeEntryId id,

@@ -7,8 +7,8 @@ using Meldero.Engine.Tape.Session;
 namespace Meldero.Engine.Tape.Reactive;
 
 /// <summary>
-/// Reactive cell graph with three-colour cycle detection and topological delta propagation
-/// (PatchableThing §6.1, RPI 19 / Phase 2). The graph holds the dependency edges; a per-node
+/// Reactive cell graph with three-colour cycle detection and topological delta propagation.
+/// The graph holds the dependency edges; a per-node
 /// evaluator (supplied externally, typically by an Arity-Tape-equivalent context) recomputes
 /// values.
 /// <para>
@@ -289,7 +289,7 @@ public sealed class ReactiveGraph
         var cycle = CycleDetectionResult.None;
         foreach (var rule in rulesToCheck)
         {
-            // arity.md §7 step 3: assume false, set true for the recomputation, evaluate, restore.
+            // Assume false, set true for the recomputation, evaluate, restore.
             // We do not bother with explicit restore here because the value is overwritten on the
             // next Propagate / Check; the host's RuleActionDispatcher is what actually fires the
             // action statements on a truthy result.
