@@ -117,7 +117,7 @@ public partial class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    /// <summary>The view of a mode; modes that join in later issues show a plain placeholder.</summary>
+    /// <summary>The view of a mode; modes without a view yet show a plain placeholder.</summary>
     private object? CreateModeView(CalculatorMode mode, DisplayFormatSettings format)
         => _views.TryGetValue(mode, out var view) ? view : _views[mode] = mode switch
         {

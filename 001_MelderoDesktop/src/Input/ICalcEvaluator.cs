@@ -9,7 +9,7 @@ namespace Meldero.Desktop.Input;
 /// (architecture §6, §4.3).
 ///
 /// One implementation evaluates locally through Church (<c>Meldero.Engine.Tape.CalcEvaluator</c>);
-/// Session 7f adds a decorator that first tries the driver and falls through to Church on a
+/// A decorator first tries the driver and falls through to Church on a
 /// driver reject (§14.3), so the fallback is structural and nothing upstream changes. The
 /// interface carries the recovery hook (post-addendum A item 1) - replacing a recovered entry's
 /// result - which the local implementation ignores: its values are always a live session's.
@@ -23,12 +23,12 @@ public interface ICalcEvaluator
     /// space-split convention is irrelevant here because both the TypeScript and Avalonia drivers
     /// forward the evaluate line verbatim, splitting on <c>=</c>, <c>(</c> and the operators
     /// themselves): the host owns every decision of grammar; <c>evaluateForLinearCalc</c> owns
-    /// evaluation alone (DECISION_7f_HOST_SURFACE Q4, CalcEvalClient.ts:11-12).
+    /// evaluation alone (CalcEvalClient.ts:11-12).
     /// </summary>
     CalcEvalResult Evaluate(string linearSource);
 
     /// <summary>
-    /// Session 7d-iii: replaces the local evaluator's stored value for a recovered entry on the closed
+    /// Replaces the local evaluator's stored value for a recovered entry on the closed
     /// operand path (<see cref="Pipeline.TapeLog.Evaluate"/>, <see cref="Pipeline.TapeLog.EvaluateDescriptor"/>);
     /// a later float line referencing the entry then computes from the restored normalized number.
     /// </summary>

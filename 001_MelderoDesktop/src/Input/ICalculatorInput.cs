@@ -17,7 +17,7 @@ public interface ICalculatorInput
 
     /// <summary>
     /// Raised after every state change - including a state-preserving rejection, in which the
-    /// preserved state is reported as changed (mirrors the driver's onChange; DECISION §Q5),
+    /// preserved state is reported as changed (mirrors the driver's onChange),
     /// so re-projection and the polite typed/clear announcements have a single hook.
     /// </summary>
     event EventHandler<CalcInputChanged>? Changed;

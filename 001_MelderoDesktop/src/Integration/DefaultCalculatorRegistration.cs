@@ -6,7 +6,7 @@ namespace Meldero.Desktop.Integration;
 /// Which flavour a platform registration step wrote, reduced to what the Preferences
 /// control must distinguish: Meldero itself (normal or fast mode) is "the default",
 /// anything else is owned by a different program and a "set" click amounts to taking it -
-/// hence the different button wording (Decision O, Q4).
+/// hence the different button wording.
 /// </summary>
 public enum DefaultCalculatorState
 {
@@ -31,12 +31,12 @@ public enum DefaultCalculatorState
 }
 
 /// <summary>
-/// Platform registration of Meldero as the system's default calculator (Decision O).
+/// Platform registration of Meldero as the system's default calculator.
 /// Held behind an interface so the Settings control's state machine is testable
 /// cross-platform against a fake - the real backings can only be exercised on the
-/// one OS they target (DECISION_ETA.md §5.2.2 names exactly that testability gap).
+/// one OS they target.
 ///
-/// Contract (Q4): <see cref="Register"/> always writes the fresh flat argv for the asked
+/// Contract: <see cref="Register"/> always writes the fresh flat argv for the asked
 /// mode and REPLACES whatever is there (the honest failure, e.g. "choose Meldero in
 /// Settings", is the backing's business, not the caller's check-then-write); it throws on
 /// denial or platform failure and its caller surfaces that. <see cref="Unregister"/>

@@ -55,9 +55,9 @@ public interface ILibraryService
     Task<bool> DuplicateAsEditableAsync(string id, CancellationToken ct);
 
     /// <summary>Inspects a .castexec without installing anything: the trust verdict for the
-    /// consent prompt plus every export it would install (architecture §2.4 step 3). A separate
+    /// consent prompt plus every export it would install. A separate
     /// step from InstallExecutablePackAsync so the prompt sees the verdict from this sentence's
-    /// chain instead of recomputing crypto (DECISION_7g_LIBRARY_UX Q3).</summary>
+    /// chain instead of recomputing crypto.</summary>
     Task<ExecPackInfo> InspectBundleAsync(Stream bundle, string fileName, CancellationToken ct);
 
     /// <summary>

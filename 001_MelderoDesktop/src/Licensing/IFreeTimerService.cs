@@ -3,8 +3,8 @@ using Meldero.Build;
 namespace Meldero.Desktop.Licensing;
 
 /// <summary>
-/// Drives the free-tier expiry mechanism (LICENSING.md §2.2,
-/// DECISION_THETA_LICENSING.md §Q3 item 5): arms a countdown while the
+/// Drives the free-tier expiry mechanism (LICENSING.md §2.2):
+/// arms a countdown while the
 /// calculator is in a free-allowed mode typed by a free-tier-verdict user,
 /// and exits with code 3 when it reaches zero. NoConnectors launches no
 /// connectors at all, so the timer belongs to the desktop host, not the
@@ -36,14 +36,13 @@ public interface IFreeTimerService : IDisposable
     /// until the final hour's first minute, zero in its final minute).
     /// The host shows a tray notification for the first instance of the
     /// main process only - helpers never notify (LICENSING.md §2.2
-    /// notifications, DECISION_THETA_LICENSING.md §Q3 item 2).
+    /// notifications).
     /// </summary>
     event EventHandler<int>? WarningRaised;
 }
 
-/// <summary>The host's licence verdict indicator (DECISION_THETA_LICENSING.md §Q3
-/// item 1): free or paid. Expired must be unreachable from user input in a
-/// command-line-launched host (4f item 5 review reservation); the value is
+/// <summary>The host's licence verdict indicator: free or paid. Expired must be
+/// unreachable from user input in a command-line-launched host; the value is
 /// referenced only for an exhaustive switch over the verdict returned by
 /// <see cref="ILicenseVerdictReader"/>.</summary>
 public enum LicenseTier

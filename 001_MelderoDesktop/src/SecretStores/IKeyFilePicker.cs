@@ -1,7 +1,7 @@
 namespace Meldero.Desktop.SecretStores;
 
-/// <summary>File-picker seams for the key mover (store = a .castkeys file, updatekey.md
-/// Q12): one seam per verb because the platform pickers differ in shape (Avalonia's
+/// <summary>File-picker seams for the key mover (store = a .castkeys file):
+/// one seam per verb because the platform pickers differ in shape (Avalonia's
 /// SaveFilePickerAsync/OpenFilePickerAsync on both platforms; WinUI's FileSavePicker and
 /// FileOpenPicker). Import returns the file's bytes directly - the envelope carries no
 /// filesystem path behind it.</summary>

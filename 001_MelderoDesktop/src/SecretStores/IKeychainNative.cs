@@ -1,8 +1,8 @@
 namespace Meldero.Desktop.SecretStores;
 
 /// <summary>macOS Keychain seam: every argv channel in this path is CFArgV'd UTF-8
-/// (LIFECYCLE.md §9.6 Q4; architecture §4.2b) - a string in argv is non-secret
-/// configuration only. Shell commands shown per Codex's provider-shape suggestion (a);
+/// - a string in argv is non-secret
+/// configuration only. The shell commands are shown per member;
 /// §12.8 verifies each.</summary>
 public interface IKeychainNative
 {
@@ -12,7 +12,7 @@ public interface IKeychainNative
 
     /// <summary>Add-or-replace (<c>security add-generic-password -s &lt;service&gt; -a &lt;account&gt; -U -w</c>).
     /// <paramref name="secret"/> relayed via stdin; a CFArgV'd argument on either channel is
-    /// a non-conformance, not a code defect (§9.6 Q4).</summary>
+    /// a non-conformance, not a code defect.</summary>
     Task UpsertAsync(string service, string account, string secret, CancellationToken ct);
 
     /// <summary>
@@ -24,15 +24,15 @@ public interface IKeychainNative
 
     /// <returns>Every account under <paramref name="service"/>
     /// (<c>security find-generic-password -s &lt;service&gt;</c>): the platform-enumerable
-    /// availability evidence updatekey.md Q6 names for Mac - a Keychain item the platform
+    /// availability evidence for Mac - a Keychain item the platform
     /// can list is the probe's availability answer, so a probed account that comes back
     /// <i>absent</i> from the listing is not probed again.</returns>
     Task<IReadOnlyList<string>> EnumerateAccountsAsync(string service, CancellationToken ct);
 }
 
-/// <summary>Linux libsecret seam: secret-tool lookup is an argv channel per LIFECYCLE.md
-/// §9.6 Q4 - the <c>application</c> attribute's <see cref="HandoffSchema.WireMembershipAttribute"/>
-/// value rules HANDOFF.md §4.4/§5.4 and updatekey.md Q2 govern cast-ui-managed rows, so the
+/// <summary>Linux libsecret seam: secret-tool lookup is an argv channel
+/// - the <c>application</c> attribute's <see cref="HandoffSchema.WireMembershipAttribute"/>
+/// value rules govern cast-ui-managed rows, so the
 /// secret is NOT argv-exempt there (§9.0's non-conformance diagnostic catches CastID/CastGate
 /// rows).</summary>
 public interface ILibSecretNative
@@ -53,11 +53,11 @@ public interface ILibSecretNative
     Task ClearAsync(string key, CancellationToken ct);
 
     /// <returns>Every applicable item key under the <c>cast-ui</c> group
-    /// (<c>secret-tool search application cast-ui</c>): updatekey.md Q6's change-event
+    /// (<c>secret-tool search application cast-ui</c>): the change-event
     /// availability evidence for the custom-key families (replacing
     /// LIFECYCLE.md §9.7.3.1's credential-dialog test, which the approved update model
     /// retires). The principal installed alongside the executable seeds the first such
-    /// item, so even an untouched install lists one (updatekey.md Q7). Empty when
+    /// item, so even an untouched install lists one. Empty when
     /// libsecret is unavailable - callers map that to the no-store class exactly as a
     /// failed lookup does.</returns>
     Task<IReadOnlyList<string>> SearchKeysAsync(CancellationToken ct);

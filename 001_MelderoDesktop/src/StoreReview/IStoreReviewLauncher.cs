@@ -2,7 +2,7 @@ namespace Meldero.Desktop.StoreReview;
 
 /// <summary>
 /// The immersive review request surface for the Microsoft Store channel
-/// (SessionReviewPromptStore.win.ts, Session 7c Commit 3): availability is
+/// (SessionReviewPromptStore.win.ts): availability is
 /// whether the call can be made at all (a store build on a machine without
 /// the Store), granted/denied are the platform's own answer. Never throws
 /// out of <see cref="RequestReviewAsync"/> - a host-API call failure is

@@ -1,8 +1,8 @@
 namespace Meldero.Desktop.Updater;
 
 /// <summary>
-/// What this build still does about an update (OPENING_1H_DECISION.md
-/// §Q7/Q3): self-update where UpdaterProtocolClient still owns it (Mac
+/// What this build still does about an update:
+/// self-update where UpdaterProtocolClient still owns it (Mac
 /// signed-feed, Linux native/tar.gz until flip timeguard), notify-only on
 /// Flatpak/Mac-App-Store/WindowsReactor/Microsoft Store, none where nothing
 /// applies (Flatpak exec-mode regardless of a captured helper; non-store

@@ -4,9 +4,9 @@ namespace Meldero.Desktop.Updater;
 
 /// <summary>
 /// Which kind of download the notice's resolution implies once it stops
-/// self-updating (Debian's listed five only, OPENING_1H_DECISION.md §Q7).
+/// self-updating (Debian's listed five only).
 /// MagicWand 2.1.0 defines no format enum, so GetFeed.PackageFormat stays
-/// its <c>string</c> field untouched (§Q7 guard).
+/// its <c>string</c> field untouched.
 /// </summary>
 public enum UpdatePackageFormat
 {

@@ -66,7 +66,7 @@ public sealed partial class SchoolModeViewModel : ObservableObject
         ActiveSurfaceContent = surface;
     }
 
-    /// <summary>The surface of a rail item; each surface's issue adds its arm.</summary>
+    /// <summary>The surface of a rail item; a surface without an arm shows the placeholder.</summary>
     private object CreateSurface(SchoolSurfaceItem item) => item.Kind switch
     {
         SchoolSurfaceKind.Home => new SchoolHomeViewModel(RailItems.Skip(1).ToArray(), NavigateToCommand),

@@ -4,8 +4,8 @@ public enum CasParameterKind { Variable, Order, Bounds, LimitTarget, Direction, 
 
 /// <summary>
 /// Path geometry for EngineerSurfaceCard.cs. Same 24x24 / 1.8-stroke language
-/// as UtilityCardView's calculator neighbours (CALC_MATRIX_CONSTANTS
-/// DECISION §Q6: reuse the design tokens, not a new surface).
+/// as UtilityCardView's calculator neighbours
+/// (reuse the design tokens, not a new surface).
 /// </summary>
 internal static class EngineerIcons
 {

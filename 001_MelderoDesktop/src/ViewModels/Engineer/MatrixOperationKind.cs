@@ -4,8 +4,8 @@ namespace Meldero.Desktop.ViewModels.Engineer;
 public enum MatrixResultKind { Scalar, Matrix }
 
 /// <summary>
-/// One of the four power-surface (Advanced) grids (Phase 4i-pre PRECISE §E /
-/// CALC_MATRIX_CONSTANTS §Q9): whether the operation takes the store's single
+/// One of the four power-surface (Advanced) grids: whether the operation takes
+/// the store's single
 /// matrix alone, the store's and the right operand's, or adds a scalar, an
 /// integer exponent or a reshape on top (A+sB/A-sB, shift, rcond, regularize).
 /// </summary>

@@ -1,11 +1,10 @@
 namespace Meldero.Desktop.ViewModels.Engineer;
 
 /// <summary>
-/// The plot card's three pointer modes (PRECISE §F.2): a trace reads the f(t)
+/// The plot card's three pointer modes: a trace reads the f(t)
 /// curves at one parameter, a zoom box window-draws the picture, and gSolve
 /// intersects two curves inside one window - two grids become a zero. Each
-/// mode dispatches to PlotViewport (Phase 4f-2 Codex-approved file, consumed
-/// unedited).
+/// mode dispatches to PlotViewport (consumed unedited).
 /// </summary>
 public enum PlotToolMode
 {

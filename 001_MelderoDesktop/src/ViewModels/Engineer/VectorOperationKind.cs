@@ -1,24 +1,24 @@
 namespace Meldero.Desktop.ViewModels.Engineer;
 
 /// <summary>
-/// How each slot's operand enters the marshalled call (LINEAR_ALGEBRA
-/// Decision Q3/Q8, Phase 4i-2 PRECISE §B.12): A alone, A and B, the store's
+/// How each slot's operand enters the marshalled call:
+/// A alone, A and B, the store's
 /// three banks in fixed A,B,C order, or A alone with one scalar (proj t /
 /// scale k).
 /// </summary>
 public enum VectorOperandKind { Single, Pair, Triple, AWithScalar }
 
 /// <summary>
-/// What a successful evaluation shows (LINEAR_ALGEBRA Decision Q7): a
+/// What a successful evaluation shows: a
 /// scalar's formatted value inside a progressive region the matrix card's
 /// own token family draws, or the common successor by default. Spectrum
 /// kinds hold nine palette entries indexed by the bilinear trace's i*3+j
-/// order (Decision Q4); angle and metric bases carry their own SPLAIN.
+/// order; angle and metric bases carry their own SPLAIN.
 /// </summary>
 public enum VectorOpKind { Scalar, Vector, Spectrum }
 
 /// <summary>
-/// The per-bank dimension an op expects (PRECISE §B.12 items 1-2): Any is the
+/// The per-bank dimension an op expects: Any is the
 /// engine form's native dimensionality, Only3/Only2 meta-ops throw
 /// synchronously off their dimension.
 /// </summary>

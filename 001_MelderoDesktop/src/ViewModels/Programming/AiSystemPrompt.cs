@@ -1,10 +1,10 @@
 namespace Meldero.Desktop.ViewModels.Programming;
 
 /// <summary>
-/// The fixed system prompt the assistant surface always sends (Session 4c-1,
-/// DECISION §Q6/4c-2 note 1): English instructions, small, stable across
-/// conversation turns (a leading fixed prompt caches well on the prefix, §Q8
-/// item 20), the output contract (Catena source in the "```catena" language
+/// The fixed system prompt the assistant surface always sends: English
+/// instructions, small, stable across conversation turns (a leading fixed
+/// prompt caches well on the prefix),
+/// the output contract (Catena source in the "```catena" language
 /// tag the fenced-block extractor reads; prose only when explicitly asked to
 /// explain), and the Catena language rules the validator checks against. Any
 /// edit here: a new constant, prompt-hash bump logged in the handoff update
@@ -24,12 +24,12 @@ public static class AiSystemPrompt
 
     // Version history: the blocks version is ai.prompt.version in
     // BlocksSettings; E2E/logs lines pair that value with Endpoint.SelectedModelId.
-    //   1.0 - 4c-2's five-line contract as approved.
-    //   1.1 - 4d's remediation pass: the header rule before any body line is
-    //   enforced (DECISION §Q5.1), and plain-ASCII output - the validator's
+    //   1.0 - the five-line contract as approved.
+    //   1.1 - a remediation pass: the header rule before any body line is
+    //   enforced, and plain-ASCII output - the validator's
     //   line-precise Code.Exception diagnostic is the verification backstop
     //   (driver pin: errorPositions.ts:308, internals/test/diagnostics-contract.mjs).
-    //   1.2 - the 4d dry run's root cause (DECISION ?Q5.2): the model wrote
+    //   1.2 - a dry run's root cause: the model wrote
     //   2026-05-31 raw instead of date(2026, 5, 31), and every error stack
     //   then blamed the program, not the prompt. A date-literal rule, the
     //   headerless full-program example replaced, and absence stated explicitly.

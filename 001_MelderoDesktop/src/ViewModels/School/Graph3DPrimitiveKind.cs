@@ -1,8 +1,8 @@
 namespace Meldero.Desktop.ViewModels.School;
 
 /// <summary>
-/// The four reachable-from-plottable3d object kinds (DECISION §Q5, PG-1,
-/// Graph3D.PRIMITIVE_KEY graph.js:400): sphere is the one dependency=graph3d
+/// The four reachable-from-plottable3d object kinds
+/// (Graph3D.PRIMITIVE_KEY graph.js:400): sphere is the one dependency=graph3d
 /// member; line/plane/cylinder are shell callables the same object constructor
 /// dispatches to without being gated behind it.
 /// </summary>

@@ -2,7 +2,7 @@ namespace Meldero.Desktop.ViewModels.School;
 
 /// <summary>
 /// The graph surface's pointer-tool modes (architecture section 11.3): switching
-/// dispatches to viewPlotterCore.mjs (Session 6g-A's PlotViewport) - a
+/// dispatches to viewPlotterCore.mjs (PlotViewport) - a
 /// window-specification for Zoom, a two-grid intersection for GSolve, a printed
 /// parameter-value table for Trace, and a pointer-drawn window for Table
 /// (gui_specification section 11.9) - not a new display path.

@@ -696,7 +696,7 @@ public sealed partial class SchoolGeometryView : UserControl
     }
 
     // Apply a narrowing display filter: the canvas dims every object the filter rejects (the
-    // model's "no issue" gate). ViewModels/School stays Avalonia-free (EXE-ARCH-006).
+    // model's "no issue" gate). ViewModels/School stays Avalonia-free.
     private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Every other property change is ignored. Only the filter value change re-applies dimming,
