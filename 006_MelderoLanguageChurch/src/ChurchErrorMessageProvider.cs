@@ -187,9 +187,8 @@ public sealed class ChurchErrorMessageProvider
         using var reader = new StreamReader(stream);
         string json = reader.ReadToEnd();
         // JSON "null" deserializes to null, so it is replaced with an empty bundle.
-        var parsed = JsonConvert.DeserializeObject<Dictionary<string, string>>(json)
-                     ?? new Dictionary<string, string>(0);
-        return parsed;
+        return JsonConvert.DeserializeObject<Dictionary<string, string>>(json)
+               ?? new Dictionary<string, string>(0);
     }
 
     /// <summary>

@@ -245,8 +245,7 @@ internal static class Tvm
             return 0d;
         // Interest is negated so that, subtracted in BalanceWalk, it raises the balance in the
         // PV's sign.
-        double interest = -i * previousBalance;
-        return interest;
+        return -i * previousBalance;
     }
 
     /// <summary>

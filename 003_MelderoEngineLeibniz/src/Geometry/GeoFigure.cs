@@ -186,9 +186,7 @@ public sealed record GeoFigure
     {
         get
         {
-            GeoFigureKind a = Kind;
-            bool b = a is GeoFigureKind.Segment or GeoFigureKind.Ray or GeoFigureKind.Line or GeoFigureKind.Vector;
-            return b;
+            return Kind is GeoFigureKind.Segment or GeoFigureKind.Ray or GeoFigureKind.Line or GeoFigureKind.Vector;
         }
     }
 

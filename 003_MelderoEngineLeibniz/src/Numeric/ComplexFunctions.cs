@@ -52,7 +52,6 @@ internal static class ComplexFunctions
         var c = NumericValues.ToComplex(args[0]);
         var r = c.Real;
         var theta = AngleModeSettings.ToRadians(c.Imaginary, options.AngleMode);
-        var cart = NumericValues.FromComplex(Complex.FromPolarCoordinates(r, theta), "to_rect");
-        return cart;
+        return NumericValues.FromComplex(Complex.FromPolarCoordinates(r, theta), "to_rect");
     }
 }
