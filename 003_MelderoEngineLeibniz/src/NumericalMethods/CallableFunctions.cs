@@ -59,7 +59,8 @@ internal static class CallableFunctions
                 return Domain("solve_root", $"f(a) and f(b) must have opposite signs. f({a}) = {fa}, f({b}) = {fb}");
             // The tolerance pair 1e-9 / 1e-12 and the 1000-iteration cap are shared with the
             // Newton, minimize_1d and ODE calls in this file.
-            var brented = RootFinding.Brent(fn, a, b, 1e-9, 1e-12, 1000, ct);
+            var brented = RootFinding.Brent(fn, a, b,
+                NumericalMethodsOps.RelativeTolerance, NumericalMethodsOps.AbsoluteTolerance, NumericalMethodsOps.MaxIterations, ct);
             return brented.Converged
                 ? NumericalMethodsValues.Scalar(brented.Root, "solve_root")
                 : Convergence("solve_root", brented.Iterations);
@@ -69,7 +70,8 @@ internal static class CallableFunctions
             // Newton mode does no bracket or finiteness pre-check; a divergent or non-finite run
             // comes back as a convergence error carrying its iteration count.
             if (!ReadReal(rest[0], out double x0)) return Domain("solve_root", "initial guess x0 must be a real scalar");
-            var newton = RootFinding.Newton(fn, x0, 1e-9, 1e-12, 1000, ct);
+            var newton = RootFinding.Newton(fn, x0,
+                NumericalMethodsOps.RelativeTolerance, NumericalMethodsOps.AbsoluteTolerance, NumericalMethodsOps.MaxIterations, ct);
             return newton.Converged
                 ? NumericalMethodsValues.Scalar(newton.Root, "solve_root")
                 : Convergence("solve_root", newton.Iterations);
@@ -164,7 +166,7 @@ internal static class CallableFunctions
         // The scalar state is lifted to a one-element vector for the system integrator, and
         // element 0 is unwrapped from each point below.
         var r = Ode.SolveRk45((t, y) => [rhs(t, y[0])], tSpan[0], tSpan[1], [y0],
-            1e-9, 1e-12, 1000, ct);
+            NumericalMethodsOps.RelativeTolerance, NumericalMethodsOps.AbsoluteTolerance, NumericalMethodsOps.MaxOdeSteps, ct);
         if (!r.Converged) return Convergence("solve_ode", r.Steps);
 
         var pairs = new List<Value>(r.Points.Count);
@@ -190,7 +192,7 @@ internal static class CallableFunctions
         if (rest.Count == 3 && !TryParseQuadratureMethod(rest[2], out method))
             return Domain("integrate", "unknown quadrature method (valid: GaussKronrod, TanhSinh)");
         var r = Quadrature.Integrate(bridge.BindScalar(callable, variable), a, b, method,
-            1e-9, 1e-12, ct);
+            NumericalMethodsOps.RelativeTolerance, NumericalMethodsOps.AbsoluteTolerance, ct);
         // Quadrature reports no iteration count, so the convergence error carries 0.
         return r.Converged ? NumericalMethodsValues.Scalar(r.Value, "integrate") : Convergence("integrate", 0);
     }
@@ -255,7 +257,7 @@ internal static class CallableFunctions
         if (!ReadReal(rest[0], out double a) || !ReadReal(rest[1], out double b))
             return Domain("minimize_1d", "bracket bounds a, b must be real scalars");
         var r = Optimization.Minimize1d(bridge.BindScalar(callable, variable), a, b,
-            1e-9, 1e-12, 1000, ct);
+            NumericalMethodsOps.RelativeTolerance, NumericalMethodsOps.AbsoluteTolerance, NumericalMethodsOps.MaxIterations, ct);
         return r.Converged
             ? EngineResult<Value>.Ok(NumericalMethodsValues.ResultBag([Value.Decimal((decimal)r.MinimumX, null), Value.Decimal((decimal)r.MinimumValue, null)]))
             : Convergence("minimize_1d", r.Iterations);
