@@ -51,14 +51,14 @@ public partial class App : Application
         var styles = new Styles();
         Action<IServiceProvider, Styles>[] populators =
         [
-            AuthoringStylesPopulator.PopulateStyles, AuthoringStylesPopulator.PopulateStyles2,
-            AuthoringStylesPopulator.PopulateStyles4, AuthoringStylesPopulator.PopulateStyles6,
-            AuthoringStylesPopulator.PopulateStyles8, AuthoringStylesPopulator.Populate2,
-            AuthoringStylesPopulator.Populate3, AuthoringStylesPopulator.Populate4, AuthoringStylesPopulator.Populate5,
+            AuthoringStylesPopulator.PopulateTapeStyles, AuthoringStylesPopulator.PopulateCardStyles,
+            AuthoringStylesPopulator.PopulateEquationStyles, AuthoringStylesPopulator.PopulateRecursionStyles,
+            AuthoringStylesPopulator.PopulateEngineerMatrixStyles, AuthoringStylesPopulator.PopulateGraphStyles,
+            AuthoringStylesPopulator.PopulateStatisticsStyles, AuthoringStylesPopulator.PopulateDistributionStyles, AuthoringStylesPopulator.PopulateTapeExpandedStyles,
             AuthoringStylesPopulator.PopulateButtonStyles, AuthoringStylesPopulator.PopulateChipStyles,
             AuthoringStylesPopulator.BuildKeypadStyles, AuthoringStylesPopulator.BuildOnboardingStyles,
-            AuthoringStylesPopulator.Populate, AuthoringStylesPopulator.PopulateStyles10,
-            AuthoringStylesPopulator.PopulateStyles3, AuthoringStylesPopulator.PopulateStyles9,
+            AuthoringStylesPopulator.PopulateKeycapStyles, AuthoringStylesPopulator.PopulateDisplayStyles,
+            AuthoringStylesPopulator.PopulateGraph3DStyles, AuthoringStylesPopulator.PopulateMathPrimitiveStyles,
         ];
         foreach (var populate in populators)
             populate(serviceProvider, styles);

@@ -24,7 +24,7 @@ namespace CompiledAvaloniaXaml {
         /// set the same property, the one added later wins. That is why each hover, selected and
         /// disabled style is added after the base style it overrides.
         /// </summary>
-        public static void PopulateStyles2(global::System.IServiceProvider serviceProvider,
+        public static void PopulateCardStyles(global::System.IServiceProvider serviceProvider,
         global::Avalonia.Styling.Styles styles) {
             // The context carries the service provider and the resource URI that the
             // dynamic-resource extensions and name scope resolve against. Every setter built below

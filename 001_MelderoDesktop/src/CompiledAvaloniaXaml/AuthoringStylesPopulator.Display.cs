@@ -14,14 +14,14 @@ namespace CompiledAvaloniaXaml
     public partial class AuthoringStylesPopulator
     {
         /// <summary>
-        /// Returns a new collection on every call, filled by Populate. Callers never share an
+        /// Returns a new collection on every call, filled by PopulateKeycapStyles. Callers never share an
         /// instance.
         /// </summary>
         public static global::Avalonia.Styling.Styles CreateStyles2 (global::System.IServiceProvider sp)
         {
             var resolver = sp;
             var rv = new global::Avalonia.Styling.Styles();
-            Populate(resolver, rv);
+            PopulateKeycapStyles(resolver, rv);
             return rv;
         }
         /// <summary>
@@ -29,7 +29,7 @@ namespace CompiledAvaloniaXaml
         /// never cleared, so populating a collection that already holds them adds a second copy.
         /// Their order decides which style wins.
         /// </summary>
-        public static void PopulateStyles10 (global::System.IServiceProvider sp, global::Avalonia.Styling.Styles styles)
+        public static void PopulateDisplayStyles (global::System.IServiceProvider sp, global::Avalonia.Styling.Styles styles)
         {
             var resolver = sp;
             // The context carries the service provider and the resource URI of this style set.
@@ -433,7 +433,7 @@ namespace CompiledAvaloniaXaml
         {
             var resolver = sp;
             var rv = new global::Avalonia.Styling.Styles();
-            PopulateStyles10(resolver, rv);
+            PopulateDisplayStyles(resolver, rv);
             return rv;
         }
     }

@@ -14,7 +14,7 @@ namespace CompiledAvaloniaXaml
     public partial class AuthoringStylesPopulator
     {
         // Styles of Resources/Components/Distribution.axaml
-        public static void Populate4(IServiceProvider serviceProvider, Styles styles)
+        public static void PopulateDistributionStyles(IServiceProvider serviceProvider, Styles styles)
         {
             // Passing a null previous selector starts a new chain, so each style's selector is
             // rooted at the given control type.

@@ -19,7 +19,7 @@ namespace CompiledAvaloniaXaml
         /// same control, the later one wins, so keep pseudo-class rules after the rules they
         /// refine.
         /// </summary>
-        public static void PopulateStyles8(IServiceProvider root, Styles rootInstance)
+        public static void PopulateEngineerMatrixStyles(IServiceProvider root, Styles rootInstance)
         {
             // Each call makes a dynamic resource reference instead of reading the value once. When
             // the theme swaps its shared resources, every setter that uses it updates. A key

@@ -15,7 +15,7 @@ namespace CompiledAvaloniaXaml
 {
     public partial class AuthoringStylesPopulator
     {
-        public static void PopulateStyles4(IServiceProvider serviceProvider, Styles rootInstance)
+        public static void PopulateEquationStyles(IServiceProvider serviceProvider, Styles rootInstance)
         {
             var context = new XamlIlContext.Context<Styles>(serviceProvider, new object[] { NamespaceInfoProvider.Singleton }, "avares://Meldero.Desktop/Resources/Components/Equation.axaml");
             context.RootObject = rootInstance;

@@ -15,7 +15,7 @@ namespace CompiledAvaloniaXaml
 {
   public partial class AuthoringStylesPopulator
   {
-    public static void Populate2(IServiceProvider serviceProvider, Styles styles)
+    public static void PopulateGraphStyles(IServiceProvider serviceProvider, Styles styles)
     {
       // Fixed values are assigned once when the style is built and never follow a theme change.
       Setter Fixed(AvaloniaProperty property, object value) => new Setter { Property = property, Value = value };

@@ -14,7 +14,7 @@ namespace CompiledAvaloniaXaml
 {
     public partial class AuthoringStylesPopulator
     {
-        public static void PopulateStyles3(IServiceProvider serviceProvider, Styles rootInstance)
+        public static void PopulateGraph3DStyles(IServiceProvider serviceProvider, Styles rootInstance)
         {
             // Alpha byte 00 makes this brush fully invisible. Unlike a null Background, a
             // transparent brush still lets the control receive pointer input across its whole

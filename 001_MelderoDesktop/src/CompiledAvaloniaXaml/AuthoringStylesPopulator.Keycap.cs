@@ -28,7 +28,7 @@ namespace CompiledAvaloniaXaml
         /// general keycap and state rules come first, so class-specific rules such as "mem" or "eq"
         /// override them. Moving a rule earlier can let a base rule hide it.
         /// </summary>
-        public static void Populate(IServiceProvider serviceProvider, Styles styles)
+        public static void PopulateKeycapStyles(IServiceProvider serviceProvider, Styles styles)
         {
             // Each resource setter resolves its key through the theme at runtime, so a theme
             // switch recolours the keys without rebuilding the styles.

@@ -24,7 +24,7 @@ namespace CompiledAvaloniaXaml {
             typeof(MatrixPresenter)
         };
 
-        public static void PopulateStyles9(IServiceProvider serviceProvider, Styles styles) {
+        public static void PopulateMathPrimitiveStyles(IServiceProvider serviceProvider, Styles styles) {
             // FracPresenter, RootPresenter, SupSubPresenter, IntegralPresenter, BigOpPresenter, MatrixPresenter
             var presenterStyle = new Style
             {
@@ -58,7 +58,7 @@ namespace CompiledAvaloniaXaml {
 
         public static Styles CreateStyles(IServiceProvider serviceProvider) {
             var styles = new Styles();
-            PopulateStyles9(serviceProvider, styles);
+            PopulateMathPrimitiveStyles(serviceProvider, styles);
             return styles;
         }
     }

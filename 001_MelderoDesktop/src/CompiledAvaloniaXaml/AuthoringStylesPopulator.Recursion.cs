@@ -12,7 +12,7 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml {
     public partial class AuthoringStylesPopulator {
-        public static void PopulateStyles6(IServiceProvider prov, Styles rootInstance) {
+        public static void PopulateRecursionStyles(IServiceProvider prov, Styles rootInstance) {
             // Builds one Style from a selector and setters. Setters are added in the order given.
             // Order within one rule does not matter, because each sets a different property.
             static Style Rule(Func<Selector?, Selector> selector, params SetterBase[] setters) {

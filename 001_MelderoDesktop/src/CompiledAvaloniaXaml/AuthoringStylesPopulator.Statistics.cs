@@ -15,7 +15,7 @@ namespace CompiledAvaloniaXaml
 {
     public partial class AuthoringStylesPopulator
     {
-        public static void Populate3(IServiceProvider serviceProvider, Styles obj)
+        public static void PopulateStatisticsStyles(IServiceProvider serviceProvider, Styles obj)
         {
             obj.Add(new Style
             {

@@ -15,7 +15,7 @@ namespace CompiledAvaloniaXaml
     public partial class AuthoringStylesPopulator
     {
         // Styles of "avares://Meldero.Desktop/Resources/Components/TapeExpanded.axaml".
-        public static void Populate5(IServiceProvider serviceProvider, Styles root)
+        public static void PopulateTapeExpandedStyles(IServiceProvider serviceProvider, Styles root)
         {
             // A dynamic resource is looked up again when the theme dictionaries change. Every
             // brush and font here therefore follows a theme switch without rebuilding these

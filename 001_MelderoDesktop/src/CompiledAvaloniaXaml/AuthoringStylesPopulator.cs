@@ -5,7 +5,7 @@ namespace CompiledAvaloniaXaml
     [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
     public partial class AuthoringStylesPopulator
     {
-        public static unsafe void PopulateStyles(global::System.IServiceProvider serviceProvider, global::Avalonia.Styling.Styles rootInstance)
+        public static unsafe void PopulateTapeStyles(global::System.IServiceProvider serviceProvider, global::Avalonia.Styling.Styles rootInstance)
         {
             var __avaloniaXamlIlContext = new XamlIlContext.Context<global::Avalonia.Styling.Styles>(serviceProvider, new object[] {global::CompiledAvaloniaXaml.AuthoringStylesPopulator.NamespaceInfoProvider.Singleton}, "avares://Meldero.Desktop/Resources/Components/Tape.axaml");
             __avaloniaXamlIlContext.RootObject = rootInstance;
