@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Meldero.Desktop.ViewModels.Programming;
 
-// The save dialog's category and tag options, as LibrarySaveDialogViewModel.2.cs declares them (that
+// The save dialog's category and tag options, as LibrarySaveDialogViewModel.FlagVariant.cs declares them (that
 // file is out of the build: its dialog class is a rival of LibrarySaveDialogViewModel.cs); the
 // two-argument constructor is the one the dialog calls.
 
