@@ -7,7 +7,7 @@ namespace Meldero.Desktop.Views.Engineer;
 public partial class EngineerMatrixView
 {
     /// <summary>
-    /// The deferred builders the code-built tree (.2) names as Avalonia's XAML compiler numbered
+    /// The deferred builders the code-built tree (EngineerMatrixView.Tree.cs) names as Avalonia's XAML compiler numbered
     /// them, pointed at the hand-kept builders: the editor template, each operation group's panel
     /// and button, and the result cards.
     /// </summary>
@@ -28,7 +28,7 @@ public partial class EngineerMatrixView
         public static object Build_15(IServiceProvider sp) => EngineerMatrixViewBuilders.BuildViewTree(sp);
     }
 
-    /// <summary>The properties the compiled bindings of the cell and operation builders (.4) name.</summary>
+    /// <summary>The properties the compiled bindings of the cell and operation builders (EngineerMatrixView.OperationGroups.cs) name.</summary>
     private static class XamlIlHelpers
     {
         public static IPropertyInfo MatrixCellTextInfo() => Info<MatrixCellViewModel, string>(nameof(MatrixCellViewModel.Text), c => c.Text, (c, v) => c.Text = v);

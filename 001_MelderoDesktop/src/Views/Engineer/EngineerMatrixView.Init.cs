@@ -10,7 +10,7 @@ namespace Meldero.Desktop.Views.Engineer;
 
 public partial class EngineerMatrixView : UserControl
 {
-    /// <summary>There is no AXAML: the tree is built in code (.2).</summary>
+    /// <summary>There is no AXAML: the tree is built in code (EngineerMatrixView.Tree.cs).</summary>
     private void InitializeComponent() => InitializeComponent(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), this);
 
     private partial class EngineerMatrixViewBuilders
