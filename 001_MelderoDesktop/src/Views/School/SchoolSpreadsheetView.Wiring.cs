@@ -12,7 +12,7 @@ using Meldero.Engine.Spreadsheet.Charts;
 namespace Meldero.Desktop.Views.School;
 
 /// <summary>
-/// Loads the layout of <c>SchoolSpreadsheetView.3.axaml</c>, hands the code-built item templates
+/// Loads the layout of <c>SchoolSpreadsheetView.Sheet.axaml</c>, hands the code-built item templates
 /// (formula runs, autocomplete rows, chart chips, rule cards, precedent rows) to their lists, and
 /// moves focus between the grid and the formula bar.
 /// </summary>

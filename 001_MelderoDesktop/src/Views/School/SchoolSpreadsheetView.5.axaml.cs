@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Meldero.Desktop.Views.School;
-
-public partial class SchoolSpreadsheetView : UserControl
-{
-}
