@@ -167,12 +167,12 @@ public partial class ConnectorsPane : UserControl
             functionHeader.Child = headerColumns;
             functionRows.Children.Add(functionHeader);
 
-            // Each function row view is built from BuildView2 with the same service provider. If
-            // BuildView2 does not return a Control, the cast gives null.
+            // Each function row view is built from BuildFunctionRow with the same service provider. If
+            // BuildFunctionRow does not return a Control, the cast gives null.
             var functions = new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<CustomApiFunctionRowViewModel>(
-                    (_, _) => BuildView2(serviceProvider) as Control),
+                    (_, _) => BuildFunctionRow(serviceProvider) as Control),
             };
             functions.Bind(ItemsControl.ItemsSourceProperty, Bound(XamlIlHelpers.CustomApiEditorFunctionsInfo()));
             functionRows.Children.Add(functions);

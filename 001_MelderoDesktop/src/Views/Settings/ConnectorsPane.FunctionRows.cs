@@ -13,7 +13,7 @@ namespace Meldero.Desktop.Views.Settings
     {
         private partial class ConnectorsPaneBuilder
         {
-            public static object BuildView2(System.IServiceProvider serviceProvider)
+            public static object BuildFunctionRow(System.IServiceProvider serviceProvider)
             {
                 Border border = new Border();
                 // Each built row gets its own scope, so every row can reuse the same button name

@@ -7,7 +7,7 @@ namespace Meldero.Desktop.Views.Settings;
 
 public partial class ConnectorsPane : UserControl
 {
-    private static void InitializeComponent2(ConnectorsPane pane)
+    private static void PopulatePane(ConnectorsPane pane)
     {
         // When populateAction is set it builds the pane instead; the return stops
         // PopulateLayout running too.

@@ -16,6 +16,6 @@ public partial class ConnectorsPane : UserControl
 
     private void InitializeComponent()
     {
-        InitializeComponent2(this);
+        PopulatePane(this);
     }
 }
