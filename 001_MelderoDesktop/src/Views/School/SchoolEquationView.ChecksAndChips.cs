@@ -15,7 +15,7 @@ public partial class SchoolEquationView : UserControl
 {
     private partial class EquationViewBuilders
     {
-        public static object BuildEquationRow2(IServiceProvider? serviceProvider)
+        public static object BuildCheckRow(IServiceProvider? serviceProvider)
         {
             var row = new Border
             {

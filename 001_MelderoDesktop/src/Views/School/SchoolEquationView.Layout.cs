@@ -94,7 +94,7 @@ public partial class SchoolEquationView
         right.Children.Add(Heading("Iterations".Tr(), "IterationRows.Count"));
         right.Children.Add(List("IterationRows", () => EquationViewBuilders.BuildContent(services!)));
         right.Children.Add(Heading("Checks".Tr(), "Checks.Count"));
-        right.Children.Add(List("Checks", () => EquationViewBuilders.BuildEquationRow2(services)));
+        right.Children.Add(List("Checks", () => EquationViewBuilders.BuildCheckRow(services)));
         right.Children.Add(Heading("Variables".Tr(), "Variables.Count"));
         right.Children.Add(List("Variables", () => LabelValue("Name", "Value", 14)));
         right.Children.Add(Heading("Working".Tr(), "Working.Count"));
