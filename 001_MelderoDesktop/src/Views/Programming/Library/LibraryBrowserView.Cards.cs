@@ -181,7 +181,7 @@ public partial class LibraryBrowserView : UserControl
             body.Children.Add(tags);
             tags.Bind(ItemsControl.ItemsSourceProperty, RowBinding("Tags"));
             tags.Bind(Visual.IsVisibleProperty, RowBinding("HasTags"));
-            tags.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildWrapPanel2(serviceProvider));
+            tags.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildCardTagPanel(serviceProvider));
             // The tag string is not passed to the builder; the built border receives it as its
             // DataContext.
             tags.ItemTemplate = new FuncDataTemplate<string>(

@@ -28,7 +28,7 @@ public partial class LibraryBrowserView : UserControl
          * SECTION: WRAP ROW
          * ======================================================== */
 
-        public static object BuildWrapPanel2(IServiceProvider serviceProvider)
+        public static object BuildCardTagPanel(IServiceProvider serviceProvider)
         {
             WrapPanel panel = new WrapPanel();
             // Template priority lets a local value set on this panel still replace the horizontal
