@@ -112,7 +112,7 @@ public partial class ProgrammingView : UserControl
             // Children use the same BlockTemplate resource, so nested blocks are drawn by this
             // builder again at every depth.
             children.ItemTemplate = root?.Resources["BlockTemplate"] as IDataTemplate;
-            children.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildCompactStack2(serviceProvider));
+            children.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildNestedBlockStack(serviceProvider));
             nest.Child = children;
             panel.Children.Add(nest);
 

@@ -26,7 +26,7 @@ Resources["BlockTemplate"] = new Avalonia.Controls.Templates.FuncDataTemplate<Me
 
     private partial class XamlViewBuilders
     {
-        public static object BuildCompactStack2(IServiceProvider serviceProvider)
+        public static object BuildNestedBlockStack(IServiceProvider serviceProvider)
         {
             return new StackPanel { Spacing = 8d };
         }
