@@ -17,7 +17,7 @@ namespace CompiledAvaloniaXaml
         /// Returns a new collection on every call, filled by PopulateKeycapStyles. Callers never share an
         /// instance.
         /// </summary>
-        public static global::Avalonia.Styling.Styles CreateStyles2 (global::System.IServiceProvider sp)
+        public static global::Avalonia.Styling.Styles CreateKeycapStyles (global::System.IServiceProvider sp)
         {
             var resolver = sp;
             var rv = new global::Avalonia.Styling.Styles();
