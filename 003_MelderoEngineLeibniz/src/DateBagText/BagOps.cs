@@ -446,8 +446,9 @@ internal static class BagOps
     };
 
     /// <summary>
-    /// Nested bags all render as "[Bag]", so under this key every bag element collapses to one
-    /// entry in DISTINCT.
+    /// Nested bags render as "[Bag]", so a bag's key lists its elements' keys instead, and two
+    /// different nested bags stay apart in DISTINCT.
     /// </summary>
-    private static string ValueKey(Value v) => $"{v.Kind}:{ValueToString(v)}";
+    private static string ValueKey(Value v) =>
+        v.Kind == ValueKind.Bag ? $"{v.Kind}:[{string.Join(", ", v.AsBag.Select(ValueKey))}]" : $"{v.Kind}:{ValueToString(v)}";
 }

@@ -87,6 +87,8 @@ public class BuiltInFunctionTests
         Assert.Equal(3m, Call("bag_median", Bag(9, 1, 4, 2)).AsDecimal);
         var date = Value.Date(new DateTimeOffset(2024, 2, 29, 10, 0, 0, TimeSpan.Zero));
         Assert.Equal("2024-02-29", Call("date_iso", date).AsText);
+        var distinct = Call("bag_distinct", Value.Bag([Bag(1, 2), Bag(3), Bag(1, 2)])).AsBag;
+        Assert.Equal(new[] { 2, 1 }, distinct.Select(b => b.AsBag.Count));
     }
 
     [Fact]
