@@ -58,8 +58,8 @@ public partial class SchoolPercentsView : UserControl
             var swatch = new Border { VerticalAlignment = VerticalAlignment.Center };
             tagStack.Children.Add(swatch);
             // A resource observable keeps the swatch on the current theme brush when resources
-            // change, without rebuilding the row.
-            swatch.Bind(Border.BackgroundProperty, swatch.GetResourceObservable("brush.accent.soft"));
+            // change, without rebuilding the row; at style priority, so the hue classes' fills win.
+            swatch.Bind(Border.BackgroundProperty, swatch.GetResourceObservable("brush.accent.soft"), BindingPriority.Style);
             swatch.Classes.Add("pct-sw");
             BindHueClasses(swatch, "Index");
 
