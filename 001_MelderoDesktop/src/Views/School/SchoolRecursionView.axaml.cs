@@ -13,6 +13,7 @@ public partial class SchoolRecursionView : UserControl
 {
     private ScrollViewer? _scroller;
     private StackPanel? _propsStack;
+    private DispatcherTimer? _trainTimer;
     /// <summary>
     /// Starts at -1 so that an index of 0 still counts as a change on the first tick and scrolls to
     /// the start.
@@ -22,6 +23,8 @@ public partial class SchoolRecursionView : UserControl
     public SchoolRecursionView()
     {
         InitializeComponent();
+        // Subscribed here, as a data context set before the view loads changes before OnLoaded.
+        DataContextChanged += OnDataContextChanged;
     }
 
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
@@ -32,12 +35,18 @@ public partial class SchoolRecursionView : UserControl
         _scroller   = this.FindControl<ScrollViewer>("TrainScroll");
         _propsStack = this.FindControl<StackPanel>("PropsStack");
 
-        DataContextChanged += OnDataContextChanged;
+        RebuildPropsStack();
 
         // Poll for train index changes driven by the BoxerWindow digit buttons
-        var timer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(50) };
-        timer.Tick += (_, _) => CheckTrainIndex();
-        timer.Start();
+        _trainTimer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(50) };
+        _trainTimer.Tick += (_, _) => CheckTrainIndex();
+        _trainTimer.Start();
+    }
+
+    protected override void OnUnloaded(Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        base.OnUnloaded(e);
+        _trainTimer?.Stop();
     }
 
     private void OnDataContextChanged(object? sender, System.EventArgs e)
